@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.Authentication.CyveTor.Ropcg
+{
+    public class RopcgOptions
+    {
+        public string? TokenPath { get; set; }
+    }
+}

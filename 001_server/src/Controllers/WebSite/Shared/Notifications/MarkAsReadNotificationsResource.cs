@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared.Notifications;
+
+public record MarkAsReadNotificationsResource(int[] NotificationIds);

@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Authentication.MultiMethod.ApiTokens;
+
+public record ApiTokenCreatedByDocument(string Id, string Name);

@@ -1,0 +1,11 @@
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams;
+
+[UiRequest(UiRequestAccess.ReadOnly)]
+public record GetActiveDirectoryUsersForGroupRequest(string DomainName, string GroupSid) : IRequest<GetActiveDirectoryUsersForGroupResponse>;
+
+public record GetActiveDirectoryUsersForGroupResponse(ActiveDirectoryUserModel[] ActiveDirectoryUsers);
+
+public record ActiveDirectoryUserModel(string Name, string Sid);

@@ -1,0 +1,5 @@
+namespace Oblatix.CyveTor.Server.Mailing.Settings;
+
+public record EmailReportStateKey(
+	string Id,
+	int? PersonalReportRecipientId);

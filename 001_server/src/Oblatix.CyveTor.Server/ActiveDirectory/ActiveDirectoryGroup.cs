@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.ActiveDirectory;
+
+public record ActiveDirectoryGroup(string Sid, string Name, IReadOnlyList<ActiveDirectoryUser> Users);

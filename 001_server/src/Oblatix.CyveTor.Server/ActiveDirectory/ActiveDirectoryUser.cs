@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.ActiveDirectory;
+
+public record ActiveDirectoryUser(string Sid, string Name, string Username);

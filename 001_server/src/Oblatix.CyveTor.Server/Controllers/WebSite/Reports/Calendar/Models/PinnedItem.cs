@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Calendar.Models;
+
+public record PinnedItem(int UserId);

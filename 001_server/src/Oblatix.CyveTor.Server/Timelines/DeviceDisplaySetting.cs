@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Timelines;
+
+public record DeviceDisplaySetting(int Order, string Visibility);

@@ -1,0 +1,12 @@
+using Oblatix.CyveTor.Server.Authentication.MultiMethod;
+using Oblatix.CyveTor.Server.Authentication.MultiMethod.Entra;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Multitenancy;
+using Oblatix.CyveTor.Shared.Security;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
+
+[UiRequest(UiRequestAccess.PrivateShell)]
+public record GetEntraConfigurationRequest : IRequest<GetEntraConfigurationResponse>;

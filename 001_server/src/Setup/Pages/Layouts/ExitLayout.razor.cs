@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Components;
+
+namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts;
+
+public partial class ExitLayout : LayoutComponentBase
+{
+}

@@ -1,0 +1,42 @@
+using Oblatix.CyveTor.Server.Users;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Profiling;
+using Oblatix.CyveTor.Shared.Users;
+
+namespace Oblatix.CyveTor.Server.Security;
+
+public class UserContextFactory
+{
+    private readonly AuthorizationReader _authorizationReader;
+
+    public UserContextFactory(AuthorizationReader authorizationReader)
+    {
+        _authorizationReader = authorizationReader;
+    }
+
+    public Task<UserContext> CreateAsync(ResolvedRequestUser requestUser, CancellationToken cancellationToken = default)
+    {
+        return CreateAsync(requestUser.User, requestUser.SignedInAuthMethod, cancellationToken);
+    }
+
+    public Task<UserContext> CreateAsync(ServerUser user, CancellationToken cancellationToken = default)
+    {
+        return CreateAsync(user, null, cancellationToken);
+    }
+
+    private async Task<UserContext> CreateAsync(ServerUser user, ServerUserAuthMethod? signedInAuthMethod,
+        CancellationToken cancellationToken)
+    {
+        using var _ = Profiler.Task("UserContextAccessor.CreateAsync");
+
+        var authorizationUser = AuthorizationUser.Create(user);
+
+        var authorizationToken = await _authorizationReader
+            .CreateAuthorizationTokenAsync(authorizationUser, cancellationToken)
+            .ConfigureAwait(false);
+
+        var settingsScopes = SettingsScopes.User(user.UserId);
+
+        return new UserContext(user, authorizationToken, settingsScopes, signedInAuthMethod);
+    }
+}

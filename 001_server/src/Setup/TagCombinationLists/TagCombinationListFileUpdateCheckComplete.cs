@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.TagCombinationLists;
+
+public class TagCombinationListFileUpdateCheckComplete;

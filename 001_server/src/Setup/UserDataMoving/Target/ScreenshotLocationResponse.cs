@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Server.UserDataMoving.Target;
+
+public class ScreenshotLocationResponse
+{
+	public string Location { get; set; }
+}

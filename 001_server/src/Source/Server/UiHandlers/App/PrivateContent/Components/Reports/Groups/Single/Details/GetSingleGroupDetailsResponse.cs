@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Groups.Single.Details;
+
+public record GetSingleGroupDetailsResponse(SingleGroupDetailRowModel[] Rows);

@@ -1,0 +1,11 @@
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.Authentication;
+
+[UiRequest(UiRequestAccess.PublicOrAuthorized)]
+public record ChangePasswordRequest(string OldPassword, string Password, string ConfirmPassword)
+    : IRequest<ChangePasswordResponse>;
+
+public record ChangePasswordResponse(OldPasswordResultModel OldPassword, bool PasswordSuccess,
+    string? PasswordValidationMessage);

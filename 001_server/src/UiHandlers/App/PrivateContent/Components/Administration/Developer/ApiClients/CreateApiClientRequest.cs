@@ -1,0 +1,11 @@
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Developer.ApiClients;
+
+[UiRequest(UiRequestAccess.SystemManager)]
+public record CreateApiClientRequest(
+    string ClientName,
+    ApiClientTypeModel Type,
+    string[] RedirectUris)
+    : IRequest<CreateApiClientResponse>;

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail;
+
+public static class ReportMailLeaveHelper
+{
+    public static bool IncludeLeaveInReport(MailReportPeriod period) =>
+        period is not (MailReportPeriod.Day or MailReportPeriod.Monthly);
+}

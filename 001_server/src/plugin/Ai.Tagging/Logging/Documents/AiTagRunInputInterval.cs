@@ -1,0 +1,20 @@
+using Autofac;
+
+using Oblatix.CyveTor.Shared.Configuration;
+using Oblatix.CyveTor.Shared.Logging.DocumentLogging;
+using Oblatix.CyveTor.Shared.Reflection;
+
+using System.Collections.Immutable;
+using System.Reactive.Linq;
+
+using Privero.DocumentLogger;
+using Privero.DocumentLogger.Blazor;
+
+namespace Oblatix.CyveTor.Server.Ai.Tagging.Logging.Documents;
+
+public record AiTagRunInputInterval(DateTime Start, DateTime End)
+{
+    public static AiTagRunInputInterval Create(Interval interval) => new(interval.Start, interval.End);
+
+    public Interval CreateInterval() => new(Start, End);
+}

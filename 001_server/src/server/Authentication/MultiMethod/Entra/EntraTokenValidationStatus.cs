@@ -1,0 +1,12 @@
+namespace Oblatix.CyveTor.Server.Authentication.MultiMethod.Entra;
+
+public enum EntraTokenValidationStatus
+{
+    Succeeded,
+
+    InvalidToken,
+
+    MetadataUnavailable,
+
+    SigningKeysUnavailable
+}

@@ -1,0 +1,12 @@
+namespace Oblatix.CyveTor.Server.Authentication.MultiMethod.Password;
+
+public enum PasswordAttemptResult
+{
+    Verified,
+
+    VerifiedRehashNeeded,
+
+    InvalidCredentials,
+
+    TooManyAttempts
+}

@@ -1,0 +1,12 @@
+namespace Oblatix.CyveTor.Server.Authentication.MultiMethod.Windows;
+
+public enum WindowsSignInIdentityStatus
+{
+    Succeeded,
+
+    Unavailable,
+
+    ChallengeRequired,
+
+    InvalidIdentity
+}

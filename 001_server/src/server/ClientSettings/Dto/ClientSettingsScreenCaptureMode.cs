@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.ClientSettings.Dto;
+
+public enum ClientSettingsScreenCaptureMode
+{
+    AllScreens,
+    ActiveScreen,
+    ActiveWindow
+}

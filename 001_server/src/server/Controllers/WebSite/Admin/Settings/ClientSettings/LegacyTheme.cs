@@ -1,0 +1,10 @@
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettings;
+
+public enum LegacyTheme
+{
+    Blue,
+    Green,
+    Windows,
+    Dark,
+    HighContrast
+}

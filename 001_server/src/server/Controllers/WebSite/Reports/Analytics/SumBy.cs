@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
+
+public enum SumBy
+{
+    Day,
+    Month
+}

@@ -1,0 +1,5 @@
+namespace Oblatix.CyveTor.Server.Diagnostics;
+
+public record ServerDiagnosticsReportLogEntry(
+	ServerDiagnosticsReport Report
+);

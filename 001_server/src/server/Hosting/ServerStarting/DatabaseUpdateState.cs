@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.Hosting.ServerStarting;
+
+public enum DatabaseUpdateState
+{
+    None,
+    Creating,
+    Upgrading
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.Hosting;
+
+public enum StartupServicesState
+{
+    NotStarted,
+    Started
+}

@@ -1,0 +1,13 @@
+namespace Oblatix.CyveTor.Server.LeaveOfAbsence;
+
+public enum LeaveApprovalStatus
+{
+    Approved = 0,
+    NotRequired = 1,
+    Pending = 2,
+
+    /// <summary>
+    /// Deletion request state, valid only while <see cref="LeaveManagement.IsDeleted"/> is <c>false</c>.
+    /// </summary>
+    DeleteRequested = 3
+}

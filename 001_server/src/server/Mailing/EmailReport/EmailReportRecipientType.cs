@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Server.Mailing.EmailReport;
+
+public enum EmailReportRecipientType
+{
+    Personal
+}

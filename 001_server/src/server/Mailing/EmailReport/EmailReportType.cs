@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.Mailing.EmailReport;
+
+public enum EmailReportType
+{
+    Summary,
+    RequiredPresenceViolations,
+    OvertimeViolations
+}

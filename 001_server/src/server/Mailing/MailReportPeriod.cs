@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Server.Mailing;
+
+public enum MailReportPeriod
+{
+    Annual,
+    Monthly,
+    Weekly,
+    Daily
+}

@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Mailing.RequiredPresenceViolationsMail;
+
+public record DailyRequiredPresenceViolationsUserModel(string Username, string ArriveLate, string LeaveEarly);

@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail;
+
+public enum ComparisonResult
+{
+    Smaller,
+    Equal,
+    Bigger
+}

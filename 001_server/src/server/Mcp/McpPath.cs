@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Server.Mcp;
+
+public static class McpPath
+{
+    public const string Base = "/mcp";
+}

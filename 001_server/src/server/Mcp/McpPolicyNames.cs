@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Server.Mcp;
+
+public static class McpPolicyNames
+{
+    public const string McpTools = "McpTools";
+}

@@ -1,0 +1,13 @@
+using System.ComponentModel;
+
+namespace Oblatix.CyveTor.Server.Mcp.Tools.SearchHelpDocs;
+
+public record SearchHelpDocsServerMcpResult(
+    [property: Description("Product, article and section headings, for example 'Windows client > Autotagging > Rules'.")]
+    string Title,
+
+    [property: Description("Link to the section on the configured documentation site.")]
+    string Url,
+
+    [property: Description("Section content as markdown.")]
+    string Content);

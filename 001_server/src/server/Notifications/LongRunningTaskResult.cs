@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.Notifications;
+
+public enum LongRunningTaskResult
+{
+    Success,
+    Canceled,
+    Error
+}

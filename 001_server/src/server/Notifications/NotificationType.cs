@@ -1,0 +1,10 @@
+namespace Oblatix.CyveTor.Server.Notifications;
+
+public enum NotificationType
+{
+    Info,
+    Error,
+    InProgress,
+    Success,
+    Canceled
+}

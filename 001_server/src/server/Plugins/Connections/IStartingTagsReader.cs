@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Server.Plugins.Connections;
+
+public interface IStartingTagsReader
+{
+    string[] GetStartingTags();
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.Plugins.Scheduler;
+
+public interface IPluginScheduler
+{
+    void Start();
+    Task Stop();
+}

@@ -1,0 +1,11 @@
+namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;
+
+public enum PersonalReportWorkHistoryType
+{
+    ExpectedWorktimeAchieved,
+    ExpectedWorktimeNotAchieved,
+    Unknown,
+    Leave,
+    NotInsideFirstActiveTime,
+    NoStatus
+}

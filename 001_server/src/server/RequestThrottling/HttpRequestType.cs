@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.RequestThrottling;
+
+public enum HttpRequestType
+{
+    Api,
+    Js,
+    Other
+}

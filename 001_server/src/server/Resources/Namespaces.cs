@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Server.Resources;
+
+public static class Namespaces
+{
+    public const string Default = "";
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Server.Users;
+
+public record WindowsDirectorySearchResult(
+    bool Available,
+    WindowsDirectoryAccount[] Accounts,
+    string? UnavailableReason
+)
+{
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.Settings;
+
+public enum CustomWorkTimeSetingsType
+{
+    Ignore,
+    Inherit,
+    Custom
+}

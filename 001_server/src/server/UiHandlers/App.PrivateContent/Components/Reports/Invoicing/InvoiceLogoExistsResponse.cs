@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Invoicing;
+
+public record InvoiceLogoExistsResponse(bool Exists);

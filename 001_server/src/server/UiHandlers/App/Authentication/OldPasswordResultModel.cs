@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.Authentication;
+
+public enum OldPasswordResultModel
+{
+    Correct,
+    Incorrect,
+    TooManyAttempts
+}

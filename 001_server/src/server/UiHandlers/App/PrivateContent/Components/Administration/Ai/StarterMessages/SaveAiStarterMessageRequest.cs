@@ -1,0 +1,8 @@
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Ai.StarterMessages;
+
+[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.SignIn)]
+public record SaveAiStarterMessageRequest(string? Id, string Title, string Instructions) : IRequest<Unit>;

@@ -1,0 +1,11 @@
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Ai.Tagging;
+
+#region Get Settings
+
+[UiRequest(UiRequestAccess.Shell)]
+public record GetAiTaggingSettingsRequest : IRequest<GetAiTaggingSettingsResponse>;
+
+#endregion

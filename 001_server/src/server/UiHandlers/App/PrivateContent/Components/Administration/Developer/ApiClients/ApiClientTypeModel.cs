@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Developer.ApiClients;
+
+public enum ApiClientTypeModel
+{
+    Web,
+    Native
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.EmailReports;
+
+public enum EmailReportRecipientTypeModel
+{
+    Personal
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
+
+public enum AssigneeTypeModel
+{
+    User = 0,
+    Team = 1
+}

@@ -1,0 +1,8 @@
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
+
+[UiRequest(UiRequestAccess.External)]
+public record RevokeUserSignInMethodRequest(int UserId, string MethodType) : IRequest<Unit>;

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
+
+public enum DayFractionTypeModel
+{
+    FullDay,
+    HalfDay
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard;
+
+public enum PersonalDashboardWorkHistoryPeriod
+{
+    Week,
+    Month
+}

@@ -1,0 +1,11 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;
+
+public interface ICategoriesRequest
+{
+    DateOnly From { get; }
+    DateOnly To { get; }
+    string[] UserIds { get; }
+    int? TeamId { get; }
+    string DaysOfWeek { get; }
+    string HoursOfDay { get; }
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.TimesheetContainer.TimesheetEmails;
+
+public enum ScheduleFrequencyModel
+{
+    Daily,
+    Weekly,
+    Monthly,
+    Yearly
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.UntaggedTime.Details;
+
+public enum UntaggedDaysOptions
+{
+    All,
+    WithUntaggedTime
+}

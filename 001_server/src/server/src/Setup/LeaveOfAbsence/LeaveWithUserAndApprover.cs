@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.LeaveOfAbsence;
+
+public record LeaveWithUserAndApprover(LeaveWithUser LeaveWithUser,  int? ApproverId,  string ApproverDisplayName);

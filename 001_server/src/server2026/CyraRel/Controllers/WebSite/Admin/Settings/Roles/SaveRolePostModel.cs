@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Roles;
+
+public record SaveRolePostModel(string RoleId, string SelectedUsers, int[] SelectedUserIds);

@@ -1,0 +1,7 @@
+namespace CyveTor.Server.Plugins.Zoom.Authentication;
+
+public record CallbackHandlerResult(
+   AuthenticationSession? Session,
+   AuthenticationTokens? Tokens,
+   string? ErrorMessage
+);

@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Authentication.MultiMethod;
+
+public record OfferedAuthMethodDescriptor(string Type, AuthMethodDescriptor Descriptor);

@@ -1,0 +1,7 @@
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.Authentication;
+
+[UiRequest(UiRequestAccess.None)]
+public record ChangePasswordRequest(string OldPassword, string Password, string ConfirmPassword) : IRequest<ChangePasswordResponse>;

@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Users;
+
+public sealed record WindowsStoredAccount(string SecurityIdentifier, string Username);

@@ -1,0 +1,131 @@
+using Oblatix.CyveTor.Server.Notifications;
+using Oblatix.CyveTor.Server.Web.ScopedTasks;
+using ServerTransferAutoTagsToTagsService =
+    Oblatix.CyveTor.Server.UiHandlers.Shared.Pages.DayView.Services.ServerTransferAutoTagsToTagsService;
+using Oblatix.CyveTor.Shared.Tagging;
+using Oblatix.CyveTor.Shared.UiHandlers.Shared.Pages.DayView.UiRequests;
+using Oblatix.CyveTor.Shared.Users;
+using Microsoft.Extensions.Logging;
+using System.Collections.Generic;
+
+namespace Oblatix.CyveTor.Server.ServerTagging;
+
+public class AutoTagTransferBackgroundRunner
+{
+	public const string DailySuccessKey = "dayView.dailyCopyAutoTagsToTagsSuccess";
+	public const string DailySomeTagsNotAllowedKey = "dayView.dailyCopyAutoTagsToTagsSomeTagsNotAllowed";
+	public const string DailyFailedKey = "dayView.dailyCopyAutoTagsToTagsFailed";
+	private const string CanceledKey = "dayView.copyAutoTagsToTagsCanceled";
+
+	private readonly LongRunningTaskRunner _taskRunner;
+	private readonly IScopedTaskRunner _scopedTaskRunner;
+
+	public AutoTagTransferBackgroundRunner(
+		LongRunningTaskRunner taskRunner,
+		IScopedTaskRunner scopedTaskRunner)
+	{
+		_taskRunner = taskRunner;
+		_scopedTaskRunner = scopedTaskRunner;
+	}
+
+	public static string Key(int userId) => $"TransferAutoTagsToTags/{userId}";
+
+	public static string NotificationKey(int userId) => $"TransferAutoTagsToTagsForRange/{userId}";
+
+	public void StartRange(
+		ServerUser user,
+		int currentUserId,
+		DateOnly from,
+		DateOnly to,
+		TagMode tagMode,
+		string autoTagTimelineKey)
+	{
+		_taskRunner.RunAsync(
+			Key(user.UserId),
+			inProgress: CreateInProgressNotification(user.UserId, currentUserId),
+			operation: ct => TransferAsync(user, from, to, tagMode, autoTagTimelineKey, ct),
+			createNotificationCallback: null,
+			canceledTranslationKey: CanceledKey);
+	}
+
+	public Task<LongRunningTaskResult> RunDayAsync(
+		ServerUser user,
+		DateOnly date,
+		string autoTagTimelineKey,
+		string tagTimelineKey)
+	{
+		var resultCode = TransferAutoTagsToTagsResultCode.Success;
+
+		return _taskRunner.RunAsync(
+			Key(user.UserId),
+			inProgress: CreateInProgressNotification(user.UserId, user.UserId) with
+			{
+				ErrorContentTranslationKey = DailyFailedKey,
+				TranslationValues = DateValues(date),
+			},
+			operation: async ct =>
+			{
+				resultCode = await TransferAsync(user, date, date, TagMode.MergeTags, autoTagTimelineKey, ct)
+					.ConfigureAwait(false);
+			},
+			createNotificationCallback: baseNotification => baseNotification with
+			{
+				ContentTranslationKey = resultCode == TransferAutoTagsToTagsResultCode.SomeTagsNotAllowed
+					? DailySomeTagsNotAllowedKey
+					: DailySuccessKey,
+				Url = DayViewUrlHelper.Create(date, tagTimelineKey),
+			},
+			canceledTranslationKey: CanceledKey);
+	}
+
+	public static CreateNotification CreateDailyFailedNotification(int userId, DateOnly date) =>
+		CreateNotification.User(
+			userId,
+			NotificationKey(userId),
+			NotificationType.Error,
+			contentTranslationKey: null,
+			errorContentTranslationKey: DailyFailedKey,
+			translationValues: DateValues(date));
+
+	private static Dictionary<string, string> DateValues(DateOnly date) => new()
+	{
+		["{date}"] = date.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
+	};
+
+	private static CreateNotification CreateInProgressNotification(int userId, int currentUserId) =>
+		CreateNotification.UserInProgress(
+			userId: currentUserId,
+			key: NotificationKey(userId),
+			contentTranslationKey: null,
+			targetUrl: Key(userId),
+			inProgressContentTranslationKey: "dayView.copyAutoTagsToTagsInProgress",
+			errorContentTranslationKey: "dayView.copyAutoTagsToTagsError",
+			translationValues: null);
+
+	private async Task<TransferAutoTagsToTagsResultCode> TransferAsync(
+		ServerUser user,
+		DateOnly from,
+		DateOnly to,
+		TagMode tagMode,
+		string autoTagTimelineKey,
+		CancellationToken cancellationToken)
+	{
+		var resultCode = TransferAutoTagsToTagsResultCode.Success;
+
+		await _scopedTaskRunner.ExecuteAsync<ServerTransferAutoTagsToTagsService>(
+				async service =>
+				{
+					resultCode = await service.TransferAutoTagsToTagsAsync(
+						from,
+						to,
+						user,
+						tagMode,
+						autoTagTimelineKey,
+						cancellationToken).ConfigureAwait(false);
+				},
+				cancellationToken)
+			.ConfigureAwait(false);
+
+		return resultCode;
+	}
+}

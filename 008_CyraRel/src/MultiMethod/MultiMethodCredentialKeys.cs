@@ -1,0 +1,5 @@
+using Microsoft.IdentityModel.Tokens;
+
+namespace Oblatix.CyveTor.Server.Authentication.MultiMethod;
+
+public record MultiMethodCredentialKeys(RsaSecurityKey SigningKey, RsaSecurityKey EncryptionKey);

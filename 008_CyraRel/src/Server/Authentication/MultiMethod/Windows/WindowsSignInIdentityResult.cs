@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.Authentication.MultiMethod.Windows;
+
+/// <summary>A found identity, or the reason none could be found.</summary>
+public record WindowsSignInIdentityResult(
+    WindowsSignInIdentityStatus Status,
+    AuthMethodIdentity? Identity = null
+);

@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Timesheets.EmailReports;
+
+public record TimesheetReportMailTemplateViewModel(string Title, string BodyText);
