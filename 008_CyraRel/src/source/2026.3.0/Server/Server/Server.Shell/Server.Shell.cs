@@ -13,6 +13,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Host.WindowsService;
+using Oblatix.CyveTor.Server.Hosting;
+using Oblatix.CyveTor.Server.Hosting.ServerStarting;
 using Oblatix.CyveTor.Server.Runtime;
 using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.Setup;
@@ -397,6 +399,15 @@ namespace Server.Shell
             _fileLoggerWriter = fileLoggerWriter;
             _getAppTime = getAppTime;
             _runtimeContext = runtimeContext;
+        }
+
+        public bool Start(CancellationToken cancellationToken)
+        {
+            _serviceProvider.GetRequiredService<ServerStartingHost>().Start(_fileLoggerWriter);
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+            _startupServiceController.StartAllServicesAsync(cancellationToken).GetAwaiter().GetResult();
+            _serviceProvider.GetRequiredService<StartupServicesStateAccessor>().SetStarted();
+            return _webHost.Url != null;
         }
 
         public void Stop(string reason)

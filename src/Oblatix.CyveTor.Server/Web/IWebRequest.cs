@@ -1,0 +1,16 @@
+using System.Net.Mime;
+
+namespace Oblatix.CyveTor.Server.Web;
+
+/// <summary>
+/// The current HTTP request.
+/// </summary>
+public interface IWebRequest
+{
+    Uri Url { get; }
+    string ClientAddress { get; }
+    ContentType[] AcceptTypes { get; }
+    int ApiVersion { get; set; }
+    string UserHostName { get; }
+    string PathBase { get; }
+}

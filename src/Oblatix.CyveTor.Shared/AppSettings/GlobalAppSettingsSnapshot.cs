@@ -1,0 +1,16 @@
+using Newtonsoft.Json.Linq;
+
+namespace Oblatix.CyveTor.Shared.AppSettings;
+
+public class GlobalAppSettingsSnapshot(JObject values) : IGlobalAppSettingsSnapshot
+{
+    internal JObject Values => values;
+
+    public T Get<T>(string key)
+    {
+        var token = new DynamicSettings(values).Get(key);
+        return token == null ? default! : token.ToObject<T>()!;
+    }
+
+    public T[] GetArray<T>(string key) => Get<T[]>(key) ?? [];
+}

@@ -1,0 +1,17 @@
+namespace Oblatix.CyveTor.Shared.AppSettings;
+
+/// <summary>
+/// The settings as they stand at one moment, for one set of scopes.
+/// </summary>
+public interface IGlobalAppSettingsSnapshot
+{
+    /// <summary>
+    /// The value of a dotted key such as <c>web.host.portNumber</c>, converted to T; default(T) where it is not set.
+    /// </summary>
+    T Get<T>(string key);
+
+    /// <summary>
+    /// The array value of the key; empty where it is not set.
+    /// </summary>
+    T[] GetArray<T>(string key);
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared.ConsoleWriting;
+
+public enum ConsoleLineEnding
+{
+    NewLine,
+    NoLine
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Shared;
+
+public enum HostEnvironmentType
+{
+    Direct,
+    Service,
+    IIS,
+    Client
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Shared.Http;
+
+public static class MediaTypes
+{
+    public const string TextHtml = "text/html";
+}

@@ -1,0 +1,31 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+
+namespace Oblatix.CyveTor.Shared.Http;
+
+/// <summary>
+/// A media type such as <c>application/vnd.cyvetor.v3+json</c>: a vendor subtype may carry the API version.
+/// </summary>
+public partial class ParsedMediaType
+{
+    public bool IsVendorSubType { get; }
+    public int? ApiVersion { get; }
+
+    private ParsedMediaType(bool isVendorSubType, int? apiVersion)
+    {
+        IsVendorSubType = isVendorSubType;
+        ApiVersion = apiVersion;
+    }
+
+    public static ParsedMediaType Parse(string mediaType)
+    {
+        var typeAndSubType = mediaType.Split(';')[0].Trim().Split('/', 2);
+        var subType = typeAndSubType.Length > 1 ? typeAndSubType[1] : string.Empty;
+        var version = VersionPattern().Match(subType);
+        return new ParsedMediaType(subType.StartsWith("vnd.", StringComparison.OrdinalIgnoreCase),
+            version.Success ? int.Parse(version.Groups[1].Value, CultureInfo.InvariantCulture) : null);
+    }
+
+    [GeneratedRegex(@"\.v(\d+)(\+|$)", RegexOptions.IgnoreCase)]
+    private static partial Regex VersionPattern();
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared.Runtime;
+
+/// <summary>
+/// The runtime context of CyveTor Server.
+/// </summary>
+public class ServerRuntimeContext : RuntimeContext
+{
+}

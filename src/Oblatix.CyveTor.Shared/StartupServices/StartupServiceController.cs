@@ -1,0 +1,49 @@
+using Microsoft.Extensions.Logging;
+
+namespace Oblatix.CyveTor.Shared.StartupServices;
+
+/// <summary>
+/// Starts the startup services in their registration order and stops the started ones in reverse order.
+/// </summary>
+public class StartupServiceController(IEnumerable<IStartupService> startupServices, ILogger<StartupServiceController> logger)
+{
+    private readonly Stack<IStartupService> _startedServices = new();
+
+    public async Task StartAllServicesAsync(CancellationToken cancellationToken)
+    {
+        foreach (var startupService in startupServices)
+        {
+            var result = await startupService.StartAsync(cancellationToken).ConfigureAwait(false);
+            lock (_startedServices)
+            {
+                _startedServices.Push(startupService);
+            }
+
+            logger.LogInformation("Startup service {StartupService}: {Result}", startupService.GetType().Name, result);
+        }
+    }
+
+    public async Task StopAllServicesAsync(TimeSpan timeout, CancellationToken cancellationToken)
+    {
+        while (true)
+        {
+            IStartupService startupService;
+            lock (_startedServices)
+            {
+                if (!_startedServices.TryPop(out startupService!))
+                {
+                    return;
+                }
+            }
+
+            try
+            {
+                await startupService.StopAsync(cancellationToken).WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                logger.LogError(exception, "Stopping startup service {StartupService} failed", startupService.GetType().Name);
+            }
+        }
+    }
+}

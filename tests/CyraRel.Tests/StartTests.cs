@@ -1,0 +1,45 @@
+using System.Net;
+
+namespace CyraRel.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public async Task Server_starts_answers_started_and_stops_on_ctrl_c()
+    {
+        using var server = new ServerProcess();
+        await server.WaitUntilListeningAsync();
+
+        var request = new HttpRequestMessage(HttpMethod.Get, "/") { Headers = { { "CyveTor-Refresh", "true" } } };
+        var response = await server.Client.SendAsync(request);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("Started", await response.Content.ReadAsStringAsync());
+        Assert.Contains($"Listening on: http://127.0.0.1:{server.Port}/", server.Output);
+        Assert.Equal(0, await server.StopAsync());
+        Assert.Matches(@"CyveTor Server \S+ stopped\.", server.Output);
+        Assert.Contains("Startup service WebHostStartupService: Started",
+            await File.ReadAllTextAsync(Path.Combine(server.DataDir, "Logs", "CyraRel.log")));
+    }
+
+    [Fact]
+    public async Task Settings_file_in_the_data_folder_wins_over_the_environment()
+    {
+        var port = ServerProcess.FreePort();
+        using var server = new ServerProcess(prepare: s => File.WriteAllText(Path.Combine(s.DataDir, "CyraRelSettings.json"),
+            $$"""{ "web": { "host": { "portNumber": {{port}} } } }"""));
+        await server.WaitUntilListeningAsync();
+
+        Assert.Contains($"Listening on: http://127.0.0.1:{port}/", server.Output);
+        Assert.Equal(HttpStatusCode.NotFound, (await new HttpClient().GetAsync($"http://127.0.0.1:{port}/none")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Install_is_refused_outside_windows()
+    {
+        using var server = new ServerProcess("install");
+
+        Assert.NotEqual(0, await server.WaitForExitAsync());
+        Assert.Contains("Install is supported only on Windows", server.Output);
+    }
+}
