@@ -2,7 +2,10 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Oblatix.CyveTor.Server.Authentication;
+using Oblatix.CyveTor.Server.Database;
+using Oblatix.CyveTor.Server.Database.Locking;
 using Oblatix.CyveTor.Server.Hosting;
+using Oblatix.CyveTor.Server.Setup;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Ioc.Autofac;
@@ -40,8 +43,13 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterInstance(effectiveAuthenticationType).AsSelf().As<IEffectiveAuthenticationTypeReader>();
 
         builder.RegisterModule<HostingModule>();
+        builder.RegisterModule(new DatabaseModule(appSettings.GetSnapshot()));
+        builder.RegisterModule<DatabaseLockingModule>();
 
+        // The startup services, in the order they start.
         builder.RegisterType<StartupServiceController>().SingleInstance();
+        builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<ServerDatabaseInitializationService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<WebHostStartupService>().As<IStartupService>().SingleInstance();
 
         return new AutofacServiceProvider(UpdatableContainer.Build(builder));

@@ -4,7 +4,7 @@ namespace Oblatix.CyveTor.Server;
 
 /// <summary>
 /// The command line of CyraRel: <c>CyraRel [command] [switches]</c>. Without a command (or with <c>consolehost</c>)
-/// the server runs at the console. Commands: <c>setup</c>, <c>install</c>, <c>uninstall</c>, <c>start</c>,
+/// the server runs at the console; <c>initdb</c> runs its startup services up to the database initialization. Commands: <c>setup</c>, <c>install</c>, <c>uninstall</c>, <c>start</c>,
 /// <c>stop</c>, <c>service</c> (run as the Windows service), <c>addadmin -u NAME -p PASSWORD</c>, <c>initdb</c>.
 /// Switches: <c>-wait</c>, <c>-f json</c> (console output format).
 /// </summary>
@@ -20,7 +20,7 @@ public class ServerStartupArguments
         var command = string.IsNullOrEmpty(parsed?.Command) ? null : parsed.Command.ToLowerInvariant();
         var parameters = parsed?.Parameters ?? [];
 
-        ConsoleHost = command is null or "consolehost";
+        ConsoleHost = command is null or "consolehost" or "initdb";
         Setup = command == "setup";
         Service = command == "service";
         Install = command == "install";

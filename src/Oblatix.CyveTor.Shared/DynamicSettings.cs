@@ -19,6 +19,8 @@ public class DynamicSettings
         _values = values;
     }
 
+    internal JObject Values => _values;
+
     /// <summary>
     /// The value of the key, or null where it is not set.
     /// </summary>

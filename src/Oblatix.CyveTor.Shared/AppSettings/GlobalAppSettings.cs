@@ -1,15 +1,19 @@
 using System.Collections.Immutable;
 using Newtonsoft.Json.Linq;
+using Oblatix.CyveTor.Shared.AsyncHelpers;
 
 namespace Oblatix.CyveTor.Shared.AppSettings;
 
 /// <summary>
 /// The application's settings, from sources in the order they are added: a later source wins over an earlier one,
-/// and within that a narrower scope (e.g. a user's) over the global one.
+/// the source of the settings changed at run time (<see cref="SetSourceUpdater"/>) over all of them, and a narrower
+/// scope (e.g. a user's) over the global one.
 /// </summary>
 public class GlobalAppSettings
 {
+    private readonly AsyncLock _updateLock = new();
     private ImmutableList<IDynamicSettingsSource> _sources = ImmutableList<IDynamicSettingsSource>.Empty;
+    private ISettingsSourceUpdater? _sourceUpdater;
 
     /// <summary>
     /// Gives the scopes of the current context, used by <see cref="GetSnapshot()"/>.
@@ -24,20 +28,38 @@ public class GlobalAppSettings
     public void AddReadOnlySource(IDynamicSettingsSource source) =>
         ImmutableInterlocked.Update(ref _sources, sources => sources.Add(source));
 
+    /// <summary>
+    /// Makes the source the one that keeps the settings changed at run time.
+    /// </summary>
+    public void SetSourceUpdater(ISettingsSourceUpdater sourceUpdater) => _sourceUpdater = sourceUpdater;
+
     public IGlobalAppSettingsSnapshot GetSnapshot() => CreateSnapshot(ScopesAccessor?.Scopes);
 
     public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope() => CreateSnapshot(null);
 
-    private GlobalAppSettingsSnapshot CreateSnapshot(SettingsScope[]? scopes)
+    /// <summary>
+    /// Waits until no other updater is open, and opens one for the global settings.
+    /// </summary>
+    public async Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default)
+    {
+        var sourceUpdater = _sourceUpdater ?? throw new InvalidOperationException("No settings source keeps the settings changed at run time.");
+        var updateLock = await _updateLock.LockAsync(cancellationToken).ConfigureAwait(false);
+        return new GlobalAppSettingsUpdater(this, sourceUpdater, SettingsScope.Global, [SettingsScope.Global], updateLock);
+    }
+
+    internal GlobalAppSettingsSnapshot CreateSnapshot(SettingsScope[]? scopes, (SettingsScope Scope, DynamicSettings Settings)? pending = null)
     {
         var values = new JObject();
         var sources = _sources;
+        var sourceUpdater = _sourceUpdater;
         foreach (var scope in new[] { SettingsScope.Global }.Concat((scopes ?? []).Where(s => s != SettingsScope.Global)))
         {
             foreach (var source in sources)
             {
                 source.GetSettings(scope)?.MergeInto(values);
             }
+
+            (pending?.Scope == scope ? pending.Value.Settings : sourceUpdater?.GetSettings(scope))?.MergeInto(values);
         }
 
         return new GlobalAppSettingsSnapshot(values);

@@ -9,7 +9,10 @@ public class StartupServiceController(IEnumerable<IStartupService> startupServic
 {
     private readonly Stack<IStartupService> _startedServices = new();
 
-    public async Task StartAllServicesAsync(CancellationToken cancellationToken)
+    /// <summary>
+    /// Starts the services; false where one of them says that the server is to exit instead.
+    /// </summary>
+    public async Task<bool> StartAllServicesAsync(CancellationToken cancellationToken)
     {
         foreach (var startupService in startupServices)
         {
@@ -20,7 +23,13 @@ public class StartupServiceController(IEnumerable<IStartupService> startupServic
             }
 
             logger.LogInformation("Startup service {StartupService}: {Result}", startupService.GetType().Name, result);
+            if (result == StartupServiceStartResult.ExitInstantly)
+            {
+                return false;
+            }
         }
+
+        return true;
     }
 
     public async Task StopAllServicesAsync(TimeSpan timeout, CancellationToken cancellationToken)

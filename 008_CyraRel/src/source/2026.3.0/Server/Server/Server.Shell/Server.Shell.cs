@@ -405,7 +405,8 @@ namespace Server.Shell
         {
             _serviceProvider.GetRequiredService<ServerStartingHost>().Start(_fileLoggerWriter);
             _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
-            _startupServiceController.StartAllServicesAsync(cancellationToken).GetAwaiter().GetResult();
+            if (!_startupServiceController.StartAllServicesAsync(cancellationToken).GetAwaiter().GetResult())
+                return false;
             _serviceProvider.GetRequiredService<StartupServicesStateAccessor>().SetStarted();
             return _webHost.Url != null;
         }

@@ -1,0 +1,22 @@
+namespace Oblatix.CyveTor.Shared.AppSettings;
+
+internal sealed class GlobalAppSettingsUpdater(GlobalAppSettings appSettings, ISettingsSourceUpdater source, SettingsScope scope,
+    SettingsScope[] scopes, IDisposable updateLock) : IGlobalAppSettingsUpdater
+{
+    private DynamicSettings _settings = source.GetSettings(scope) ?? new DynamicSettings();
+
+    public T Get<T>(string key) => Snapshot().Get<T>(key);
+
+    public T[] GetArray<T>(string key) => Snapshot().GetArray<T>(key);
+
+    public void Update(string key, object? value, UpdateOptions options) =>
+        _settings = _settings.UpdateOrNull(key, value, options.HasFlag(UpdateOptions.Force) ? new DynamicSettings() : appSettings.Defaults);
+
+    public void Delete(string key, DeleteOptions options) => _settings = _settings.UpdateOrNull(key, null, appSettings.Defaults);
+
+    public Task CommitAsync(CancellationToken cancellationToken = default) => source.SaveAsync(scope, _settings, cancellationToken);
+
+    public void Dispose() => updateLock.Dispose();
+
+    private IGlobalAppSettingsSnapshot Snapshot() => appSettings.CreateSnapshot(scopes, (scope, _settings));
+}

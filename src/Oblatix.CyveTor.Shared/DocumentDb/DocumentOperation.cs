@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared.DocumentDb;
+
+internal enum DocumentOperation
+{
+    Create,
+    Update,
+    Delete
+}
