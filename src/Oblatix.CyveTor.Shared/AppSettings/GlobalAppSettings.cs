@@ -14,6 +14,7 @@ public class GlobalAppSettings
     private readonly AsyncLock _updateLock = new();
     private ImmutableList<IDynamicSettingsSource> _sources = ImmutableList<IDynamicSettingsSource>.Empty;
     private ISettingsSourceUpdater? _sourceUpdater;
+    private ImmutableList<Action<IGlobalAppSettingsSnapshot>> _subscribers = ImmutableList<Action<IGlobalAppSettingsSnapshot>>.Empty;
 
     /// <summary>
     /// Gives the scopes of the current context, used by <see cref="GetSnapshot()"/>.
@@ -25,13 +26,29 @@ public class GlobalAppSettings
     /// </summary>
     public DynamicSettings Defaults { get; set; } = new();
 
-    public void AddReadOnlySource(IDynamicSettingsSource source) =>
+    public void AddReadOnlySource(IDynamicSettingsSource source)
+    {
         ImmutableInterlocked.Update(ref _sources, sources => sources.Add(source));
+        NotifySubscribers();
+    }
 
     /// <summary>
     /// Makes the source the one that keeps the settings changed at run time.
     /// </summary>
-    public void SetSourceUpdater(ISettingsSourceUpdater sourceUpdater) => _sourceUpdater = sourceUpdater;
+    public void SetSourceUpdater(ISettingsSourceUpdater sourceUpdater)
+    {
+        _sourceUpdater = sourceUpdater;
+        NotifySubscribers();
+    }
+
+    /// <summary>
+    /// Calls the action with the global settings whenever they change, until the result is disposed.
+    /// </summary>
+    public IDisposable Subscribe(Action<IGlobalAppSettingsSnapshot> onChanged)
+    {
+        ImmutableInterlocked.Update(ref _subscribers, subscribers => subscribers.Add(onChanged));
+        return new Helpers.Disposable(() => ImmutableInterlocked.Update(ref _subscribers, subscribers => subscribers.Remove(onChanged)));
+    }
 
     public IGlobalAppSettingsSnapshot GetSnapshot() => CreateSnapshot(ScopesAccessor?.Scopes);
 
@@ -40,11 +57,32 @@ public class GlobalAppSettings
     /// <summary>
     /// Waits until no other updater is open, and opens one for the global settings.
     /// </summary>
-    public async Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default)
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) =>
+        GetUpdaterAsync(SettingsScopes.Global, cancellationToken);
+
+    /// <summary>
+    /// An updater for the narrowest scope of the current context (the signed-in user's; else the global scope).
+    /// </summary>
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken = default) =>
+        GetUpdaterAsync(ScopesAccessor?.Scopes ?? SettingsScopes.Global, cancellationToken);
+
+    /// <summary>
+    /// Waits until no other updater is open, and opens one for the narrowest of the scopes.
+    /// </summary>
+    public async Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, CancellationToken cancellationToken = default)
     {
         var sourceUpdater = _sourceUpdater ?? throw new InvalidOperationException("No settings source keeps the settings changed at run time.");
         var updateLock = await _updateLock.LockAsync(cancellationToken).ConfigureAwait(false);
-        return new GlobalAppSettingsUpdater(this, sourceUpdater, SettingsScope.Global, [SettingsScope.Global], updateLock);
+        return new GlobalAppSettingsUpdater(this, sourceUpdater, scopes.LastOrDefault() ?? SettingsScope.Global, scopes, updateLock);
+    }
+
+    internal void NotifySubscribers()
+    {
+        var snapshot = GetSnapshotForGlobalScope();
+        foreach (var subscriber in _subscribers)
+        {
+            subscriber(snapshot);
+        }
     }
 
     internal GlobalAppSettingsSnapshot CreateSnapshot(SettingsScope[]? scopes, (SettingsScope Scope, DynamicSettings Settings)? pending = null)
@@ -62,6 +100,6 @@ public class GlobalAppSettings
             (pending?.Scope == scope ? pending.Value.Settings : sourceUpdater?.GetSettings(scope))?.MergeInto(values);
         }
 
-        return new GlobalAppSettingsSnapshot(values);
+        return new GlobalAppSettingsSnapshot(values, sourceUpdater != null);
     }
 }

@@ -2,7 +2,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Oblatix.CyveTor.Shared.AppSettings;
 
-public class GlobalAppSettingsSnapshot(JObject values) : IGlobalAppSettingsSnapshot
+public class GlobalAppSettingsSnapshot(JObject values, bool canUpdate) : IGlobalAppSettingsSnapshot
 {
     internal JObject Values => values;
 
@@ -13,4 +13,6 @@ public class GlobalAppSettingsSnapshot(JObject values) : IGlobalAppSettingsSnaps
     }
 
     public T[] GetArray<T>(string key) => Get<T[]>(key) ?? [];
+
+    public bool CanUpdate(string key) => canUpdate;
 }

@@ -9,12 +9,18 @@ internal sealed class GlobalAppSettingsUpdater(GlobalAppSettings appSettings, IS
 
     public T[] GetArray<T>(string key) => Snapshot().GetArray<T>(key);
 
-    public void Update(string key, object? value, UpdateOptions options) =>
+    public bool CanUpdate(string key) => true;
+
+    public void Update(string key, object? value, UpdateOptions options = UpdateOptions.None) =>
         _settings = _settings.UpdateOrNull(key, value, options.HasFlag(UpdateOptions.Force) ? new DynamicSettings() : appSettings.Defaults);
 
     public void Delete(string key, DeleteOptions options) => _settings = _settings.UpdateOrNull(key, null, appSettings.Defaults);
 
-    public Task CommitAsync(CancellationToken cancellationToken = default) => source.SaveAsync(scope, _settings, cancellationToken);
+    public async Task CommitAsync(CancellationToken cancellationToken = default)
+    {
+        await source.SaveAsync(scope, _settings, cancellationToken).ConfigureAwait(false);
+        appSettings.NotifySubscribers();
+    }
 
     public void Dispose() => updateLock.Dispose();
 

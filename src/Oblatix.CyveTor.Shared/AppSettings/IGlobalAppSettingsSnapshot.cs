@@ -14,4 +14,9 @@ public interface IGlobalAppSettingsSnapshot
     /// The array value of the key; empty where it is not set.
     /// </summary>
     T[] GetArray<T>(string key);
+
+    /// <summary>
+    /// Whether the key can be changed at run time: the settings have their store for run-time changes.
+    /// </summary>
+    bool CanUpdate(string key);
 }

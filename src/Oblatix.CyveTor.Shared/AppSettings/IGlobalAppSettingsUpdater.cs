@@ -4,11 +4,7 @@ namespace Oblatix.CyveTor.Shared.AppSettings;
 /// Changes the stored settings of one scope; reads give the settings with the changes. Nothing is stored before
 /// <see cref="CommitAsync"/>. Only one updater is open at a time; disposing it lets the next one open.
 /// </summary>
-public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDisposable
+public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsWriter, IDisposable
 {
-    void Update(string key, object? value, UpdateOptions options);
-
-    void Delete(string key, DeleteOptions options);
-
     Task CommitAsync(CancellationToken cancellationToken = default);
 }

@@ -3,5 +3,6 @@ namespace Oblatix.CyveTor.Shared.ConsoleWriting;
 public enum ConsoleLineEnding
 {
     NewLine,
+    Newline = NewLine,
     NoLine
 }

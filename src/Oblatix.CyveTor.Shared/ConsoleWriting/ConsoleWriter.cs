@@ -12,4 +12,7 @@ public static class ConsoleWriter
     public static void Success(string text) => Output.Write(ConsoleWriterEntryType.Success, text, ConsoleLineEnding.NewLine);
 
     public static void Error(string text) => Output.Write(ConsoleWriterEntryType.Error, text, ConsoleLineEnding.NewLine);
+
+    public static void Write(ConsoleWriterEntryType entryType, string text, ConsoleLineEnding lineEnding, ConsoleLogging logging) =>
+        Output.Write(entryType, text, lineEnding);
 }

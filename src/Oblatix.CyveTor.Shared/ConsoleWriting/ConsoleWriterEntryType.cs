@@ -3,6 +3,10 @@ namespace Oblatix.CyveTor.Shared.ConsoleWriting;
 public enum ConsoleWriterEntryType
 {
     Info,
+    Information = Info,
     Success,
-    Error
+    Warning,
+    Warn = Warning,
+    Error,
+    Err = Error
 }

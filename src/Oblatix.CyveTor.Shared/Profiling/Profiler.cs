@@ -15,6 +15,11 @@ public static class Profiler
     /// </summary>
     public static IDisposable NewTask(string name) => new TaskTiming(name);
 
+    /// <summary>
+    /// Starts timing a step; disposing the result ends it.
+    /// </summary>
+    public static IDisposable Task(string name) => new TaskTiming(name);
+
     internal record TaskTotals(long Count, TimeSpan Duration);
 
     private sealed class TaskTiming(string name) : IDisposable

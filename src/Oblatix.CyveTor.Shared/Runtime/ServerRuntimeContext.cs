@@ -5,4 +5,5 @@ namespace Oblatix.CyveTor.Shared.Runtime;
 /// </summary>
 public class ServerRuntimeContext : RuntimeContext
 {
+    public DeploymentLocation Location => IsCloud ? DeploymentLocation.MasterServerAndTenants : DeploymentLocation.OnPremises;
 }

@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Authentication.MultiMethod;
 using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.Authentication.MultiMethod;

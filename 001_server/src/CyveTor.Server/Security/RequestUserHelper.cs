@@ -135,7 +135,7 @@ public class RequestUserHelper
             {
                 await _userService.RenameDuplicateUsernamesAsync(CancellationToken.None);
 
-                if (getOrCreateUserResult.ServerUser.ActiveStatus == ServerUserActiveStatus.Archived
+                if (getOrCreateUserResult.ServerUser.ActiveStatus == UserActiveStatus.Archived
                     && userSource.UserType == "Windows")
                 {
                     await _notificationService.CreateAsync(

@@ -21,7 +21,7 @@ public class SetUserArchivedErrorMiddleware
         var response = context.Response;
         if (response is { HasStarted: false, StatusCode: 403 })
         {
-            if (userAccessor is { HasValue: true, User: { ActiveStatus: ServerUserActiveStatus.Archived } })
+            if (userAccessor is { HasValue: true, User: { ActiveStatus: UserActiveStatus.Archived } })
             {
                 throw new OperationValidationException("User is archived", UserErrorCodes.UserArchived);
             }

@@ -70,7 +70,7 @@ public class UserMiddleware
                 context.Response.Headers.Append("CyveTor-Auth-User", AuthUserHeader.GetValue(resolvedUser, context.User));
             }
 
-            if (user?.ActiveStatus == ServerUserActiveStatus.Disabled)
+            if (user?.ActiveStatus == UserActiveStatus.Disabled)
             {
                 context.Response.StatusCode = 403; // Forbidden
                 await context.Response.WriteAsync("User not active");

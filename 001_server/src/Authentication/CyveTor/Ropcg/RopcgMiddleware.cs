@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.ClientEnvironmentHandling;
-using Oblatix.CyveTor.Server.Controllers.Base;
 using Oblatix.CyveTor.Server.ExceptionHandling;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared.Authentication;

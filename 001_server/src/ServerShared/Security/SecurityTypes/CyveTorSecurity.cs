@@ -1,7 +1,5 @@
 using Oblatix.CyveTor.Server.PasswordPolicy;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
-using Oblatix.CyveTor.Server.Security.SinglePages;
-using Oblatix.CyveTor.Server.Security.TwoFactor;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Server.Web.ScopedTasks;

@@ -414,7 +414,7 @@ public class MultiMethodSecurity : ISecurityService
     {
         await AdministratorRoleHelper.GrantAsync(_serverRoleDatabase, user, logger, cancellationToken).ConfigureAwait(false);
 
-        return user.ActiveStatus == StatusType.Archived
+        return user.ActiveStatus == UserActiveStatus.Archived
             ? AddAdministratorResult.Archived
             : AddAdministratorResult.Created;
     }
@@ -444,7 +444,7 @@ public class MultiMethodSecurity : ISecurityService
 
         logger.Log(ConsoleWriterEntryType.Information, "User created.");
 
-        if (user.ActiveStatus == StatusType.Archived)
+        if (user.ActiveStatus == UserActiveStatus.Archived)
         {
             logger.Log(
                 ConsoleWriterEntryType.Warning,
@@ -476,7 +476,7 @@ public class MultiMethodSecurity : ISecurityService
 
     private static void LogArchivedUserGrant(ServerUser user, SecurityLogger logger)
     {
-        if (user.ActiveStatus != StatusType.Archived)
+        if (user.ActiveStatus != UserActiveStatus.Archived)
         {
             return;
         }

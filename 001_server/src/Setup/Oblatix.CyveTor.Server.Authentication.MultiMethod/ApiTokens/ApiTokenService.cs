@@ -38,7 +38,7 @@ public class ApiTokenService(
       throw new ArgumentValidationException("The expiry must be in the future.");
 
     var user = await userDatabase.GetUserAsync(userId, cancellationToken).ConfigureAwait(false);
-    if (user is null || user.UserType != "MultiMethod" || user.ActiveStatus != ActiveStatus.Active)
+    if (user is null || user.UserType != "MultiMethod" || user.ActiveStatus != UserActiveStatus.Active)
       throw new ArgumentValidationException($"User {userId} is not an active user.");
 
     using var userDeleteLock = await userDatabase.LockDeleteAsync(userId, cancellationToken).ConfigureAwait(false);

@@ -1,11 +1,9 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Server.ActionRequest;
 using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod.Password;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared.Login;
-using Oblatix.CyveTor.Server.Controllers.WebSite.ValidationCode;
 using Oblatix.CyveTor.Server.PasswordPolicy;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Users;

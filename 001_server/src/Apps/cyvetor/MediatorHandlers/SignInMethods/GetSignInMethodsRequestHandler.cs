@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Server.ClientSettings.Dto;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Authentication.MultiMethod;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.TranslationServices;

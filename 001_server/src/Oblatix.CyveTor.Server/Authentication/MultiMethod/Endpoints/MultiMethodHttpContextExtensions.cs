@@ -55,7 +55,7 @@ public static class MultiMethodHttpContextExtensions
         {
             return null;
         }
-        if (user.ActiveStatus != ActiveStatus.Active)
+        if (user.ActiveStatus != UserActiveStatus.Active)
         {
             refusal = MultiMethodPrincipalRefusal.AccountNotActive;
             return null;

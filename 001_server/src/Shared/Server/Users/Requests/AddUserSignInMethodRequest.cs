@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Shared.Authorization.Attributes;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
 

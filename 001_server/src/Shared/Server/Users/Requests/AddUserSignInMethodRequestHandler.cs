@@ -1,6 +1,5 @@
 using System.Security;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
-using Oblatix.CyveTor.Server.Authorization.Rules;
 using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared;

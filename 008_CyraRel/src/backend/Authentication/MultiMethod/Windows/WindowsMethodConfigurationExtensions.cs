@@ -89,7 +89,7 @@ public class WindowsNegotiateGrantHandler : ITokenGrantHandler
 
       var resolvedUser = await _signInUserResolver.ResolveOrCreateAsync(identity, context.RequestAborted).ConfigureAwait(false);
 
-      if (resolvedUser is null || resolvedUser.Deleted || resolvedUser.ActiveStatus != ServerUserStatus.Active)
+      if (resolvedUser is null || resolvedUser.Deleted || resolvedUser.ActiveStatus != UserActiveStatus.Active)
       {
          if (resolvedUser is null)
             _logger.LogWarning("Windows negotiate sign-in for SID {Sid} did not resolve to a user; the sign-in is refused.", identity.ExternalKey);

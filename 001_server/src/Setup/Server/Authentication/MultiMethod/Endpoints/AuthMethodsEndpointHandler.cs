@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Authentication.MultiMethod;
 using Oblatix.CyveTor.Shared.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,5 +1,4 @@
 using System;
-using Oblatix.CyveTor.Server.Endpoints.OpenIddict;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.AspNetCore.Http;
@@ -102,7 +101,7 @@ public class EntraTokenExchangeGrantHandler : ITokenGrantHandler
                 var knownUser = await _signInUserResolver
                     .ResolveOrCreateAsync(identity, context.RequestAborted)
                     .ConfigureAwait(false);
-                if (knownUser is null || knownUser.Deleted || knownUser.ActiveStatus != ServerUserStatus.Active)
+                if (knownUser is null || knownUser.Deleted || knownUser.ActiveStatus != UserActiveStatus.Active)
                 {
                     if (knownUser is null)
                     {

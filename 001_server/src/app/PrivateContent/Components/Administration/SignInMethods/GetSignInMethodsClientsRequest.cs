@@ -2,7 +2,6 @@ using Oblatix.CyveTor.Server.ClientEnvironmentHandling;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Security;
-using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;

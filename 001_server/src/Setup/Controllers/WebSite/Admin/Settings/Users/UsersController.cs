@@ -215,12 +215,12 @@ public class UsersController : Controller
 
         switch (user.ActiveStatus)
         {
-            case ActiveStatus.PendingActivation:
+            case UserActiveStatus.Inactive:
                 await _userAccountMail.SendActivationMailAsync(
                     user.UserId, user.Username.MustNotBeNull(), secret);
                 break;
 
-            case ActiveStatus.Locked:
+            case UserActiveStatus.Forced:
                 await _userAccountMail.SendPasswordResetMailForLockedUserAsync(
                     user.UserId, user.Username.MustNotBeNull(), secret);
                 break;

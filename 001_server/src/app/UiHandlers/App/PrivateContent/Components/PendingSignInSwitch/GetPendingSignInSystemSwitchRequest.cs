@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.AppInfo;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Mediator;

@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.PrimaryTeams;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Mediator;

@@ -12,7 +12,6 @@ using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Teams;
-using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams

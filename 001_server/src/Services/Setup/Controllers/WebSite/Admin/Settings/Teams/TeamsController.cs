@@ -3,7 +3,6 @@ using Oblatix.CyveTor.Server.Authentication.MultiMethod;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Teams;
-using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -28,7 +28,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Roles
         private readonly IUserService _userService;
         private readonly ServerRoleDatabase _serverRoleDatabase;
         private readonly IWindowsUserFinder _windowsUserFinder;
-        private readonly Shared.Teams.TeamDatabase _teamDatabase;
+        private readonly Oblatix.CyveTor.Shared.Teams.TeamDatabase _teamDatabase;
         private readonly ResourceService _resourceService;
         private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
         private readonly IGlobalAppSettingsSnapshot _appSettingsSnapshot;
@@ -46,7 +46,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Roles
             IUserService userService,
             ServerRoleDatabase serverRoleDatabase,
             IWindowsUserFinder windowsUserFinder,
-            Shared.Teams.TeamDatabase teamDatabase,
+            Oblatix.CyveTor.Shared.Teams.TeamDatabase teamDatabase,
             ResourceService resourceService,
             IAuthorizationTokenAccessor authorizationTokenAccessor,
             IGlobalAppSettingsSnapshot appSettingsSnapshot,

@@ -39,7 +39,7 @@ public class ValidateCategoryNameRequestHandler : IRequestHandler<ValidateCatego
             : _appSettings.GetSnapshotForGlobalScope();
 
         var categories = snapshot.GetCustomCategories().ToArray();
-        var translation = await _translationCache.GetTranslationAsync(multitenancySettingsOverride: false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        var translation = await _translationCache.GetTranslationAsync(returnEnglishWhenUnknown: false, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 
         var isDuplicate = categories.Any(c =>
             c.Id != request.CategoryId &&

@@ -1,5 +1,4 @@
 using System.Linq;
-using Oblatix.CyveTor.Helpers;
 using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod.Password;

@@ -1,6 +1,4 @@
-using Oblatix.CyveTor.Server.NamedOptions;
 using Oblatix.CyveTor.Shared.Mediator;
-using Oblatix.CyveTor.Shared.OAuth;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Ui;
 using OpenIddict.Abstractions;

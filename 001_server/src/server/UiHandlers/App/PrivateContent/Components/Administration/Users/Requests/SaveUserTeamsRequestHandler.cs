@@ -1,5 +1,4 @@
 using System.Security;
-using Oblatix.CyveTor.Server.PrimaryTeams;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Mediator;

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Shared.ConsoleWriting;
+
+/// <summary>
+/// Where a console entry goes.
+/// </summary>
+public enum ConsoleLogging
+{
+    LogToConsole
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Shared.Mediator;
+
+/// <summary>
+/// The answer of a request that has nothing to answer.
+/// </summary>
+public readonly record struct Unit
+{
+    public static Unit Value => default;
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared.Security;
+
+public enum ResourceType
+{
+    Server,
+    Team
+}
