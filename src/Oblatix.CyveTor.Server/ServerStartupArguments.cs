@@ -58,4 +58,9 @@ public class ServerStartupArguments
     public string? Password { get; }
     public bool Wait { get; }
     public string? ConsoleOutputFormat { get; }
+
+    /// <summary>
+    /// Whether requests may name their user in a Test-User header; no switch turns it on.
+    /// </summary>
+    public bool TestMode => false;
 }

@@ -52,6 +52,13 @@ public class GlobalAppSettings
 
     public IGlobalAppSettingsSnapshot GetSnapshot() => CreateSnapshot(ScopesAccessor?.Scopes);
 
+    /// <summary>
+    /// The settings of the given scopes; without scopes those of the current context, or the global ones where
+    /// <paramref name="useCurrentScopes"/> is false.
+    /// </summary>
+    public IGlobalAppSettingsSnapshot GetSnapshot(SettingsScope[]? scopes, bool useCurrentScopes = true) =>
+        CreateSnapshot(scopes ?? (useCurrentScopes ? ScopesAccessor?.Scopes : null));
+
     public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope() => CreateSnapshot(null);
 
     /// <summary>

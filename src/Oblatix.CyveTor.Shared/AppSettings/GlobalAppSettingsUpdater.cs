@@ -14,7 +14,7 @@ internal sealed class GlobalAppSettingsUpdater(GlobalAppSettings appSettings, IS
     public void Update(string key, object? value, UpdateOptions options = UpdateOptions.None) =>
         _settings = _settings.UpdateOrNull(key, value, options.HasFlag(UpdateOptions.Force) ? new DynamicSettings() : appSettings.Defaults);
 
-    public void Delete(string key, DeleteOptions options) => _settings = _settings.UpdateOrNull(key, null, appSettings.Defaults);
+    public void Delete(string key, DeleteOptions options = DeleteOptions.None) => _settings = _settings.UpdateOrNull(key, null, appSettings.Defaults);
 
     public async Task CommitAsync(CancellationToken cancellationToken = default)
     {
@@ -22,7 +22,15 @@ internal sealed class GlobalAppSettingsUpdater(GlobalAppSettings appSettings, IS
         appSettings.NotifySubscribers();
     }
 
+    public IEnumerable<string> GetAllRootKeys() => _settings.Values.Properties().Select(p => p.Name).ToArray();
+
     public void Dispose() => updateLock.Dispose();
+
+    public ValueTask DisposeAsync()
+    {
+        Dispose();
+        return ValueTask.CompletedTask;
+    }
 
     private IGlobalAppSettingsSnapshot Snapshot() => appSettings.CreateSnapshot(scopes, (scope, _settings));
 }

@@ -7,5 +7,5 @@ public interface IGlobalAppSettingsWriter : IGlobalAppSettingsSnapshot
 {
     void Update(string key, object? value, UpdateOptions options = UpdateOptions.None);
 
-    void Delete(string key, DeleteOptions options);
+    void Delete(string key, DeleteOptions options = DeleteOptions.None);
 }

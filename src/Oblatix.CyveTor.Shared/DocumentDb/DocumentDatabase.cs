@@ -63,7 +63,7 @@ public class DocumentDatabase(DatabaseProvider databaseProvider, TimeProvider ti
     /// <summary>
     /// Deletes the documents of the query and tells how many there were.
     /// </summary>
-    public async Task<long> DeleteAsync<T>(DocumentQuery query, CancellationToken cancellationToken)
+    public async Task<int> DeleteAsync<T>(DocumentQuery query, CancellationToken cancellationToken)
     {
         await using var connection = await databaseProvider.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var command = DatabaseCommands.Create(connection, null, "DELETE FROM Documents WHERE " + Where(GetConfiguration<T>().DocumentType, query));

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod.Password;
 using Oblatix.CyveTor.Server.Mailing.UserAccountMail;

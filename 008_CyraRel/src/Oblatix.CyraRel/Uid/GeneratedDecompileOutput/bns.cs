@@ -20,7 +20,7 @@ namespace Oblatix.CyveTor.Server.Licensing
 
 		public ServerLicense GetLicense()
 		{
-			ClientSettingsDto clientSettings = appSettings.GetSnapshotForGlobalScope((Func<(IDynamicSettingsSource, IReadOnlyDictionary<SettingsScope, DynamicSettings>)[], IReadOnlyDictionary<SettingsScope, DynamicSettings>[]>)null, false).GetClientSettings().DeserializeGlobal();
+			ClientSettingsDto clientSettings = appSettings.GetSnapshotForGlobalScope().GetClientSettings().DeserializeGlobal();
 			ClientSettingsLicensingDto licensing = ((clientSettings == null) ? null : clientSettings.Licensing);
 			LicensingSettingsHelper.Prepare(licensing);
 			LicenseLink link = LicenseLink.DeserializeFromServerStorage((licensing == null) ? null : licensing.License);

@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server.Licensing;
 /// Implements a <see cref="LicenseProvider"/> by validation
 /// a license key.
 /// </summary>
-internal partial class LicenseKeyLicenseProvider : LicenseProvider {
+internal partial class LicenseKeyLicenseProvider : System.ComponentModel.LicenseProvider {
 	#region Members
 
 			#region private

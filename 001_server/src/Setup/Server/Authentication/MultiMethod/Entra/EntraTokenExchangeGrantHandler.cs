@@ -24,7 +24,7 @@ public class EntraTokenExchangeGrantHandler : ITokenGrantHandler
 
     private const string RefusedAccountDescription = "The Microsoft account cannot sign in to this server.";
 
-    private readonly CyveTor.Shared.AppSettings.GlobalAppSettings _appSettings;
+    private readonly Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings _appSettings;
     private readonly AuthMethodRegistry _methodRegistry;
     private readonly EntraTokenValidationService _tokenValidationService;
     private readonly IMultiMethodSignInUserResolver _signInUserResolver;
@@ -33,7 +33,7 @@ public class EntraTokenExchangeGrantHandler : ITokenGrantHandler
     private readonly ILogger<EntraTokenExchangeGrantHandler> _logger;
 
     public EntraTokenExchangeGrantHandler(
-        CyveTor.Shared.AppSettings.GlobalAppSettings appSettings,
+        Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings appSettings,
         AuthMethodRegistry methodRegistry,
         EntraTokenValidationService tokenValidationService,
         IMultiMethodSignInUserResolver signInUserResolver,

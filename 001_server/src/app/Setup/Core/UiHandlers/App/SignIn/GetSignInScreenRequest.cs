@@ -2,6 +2,7 @@ using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod.Endpoints;
 using Oblatix.CyveTor.Server.Web;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
 using Microsoft.AspNetCore.Authentication;

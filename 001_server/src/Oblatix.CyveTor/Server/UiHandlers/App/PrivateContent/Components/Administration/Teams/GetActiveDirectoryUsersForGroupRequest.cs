@@ -28,7 +28,7 @@ public class GetActiveDirectoryUsersForGroupRequestHandler : IRequestHandler<Get
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.TeamWrite);
         var allUsers = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
         var serverUserSids = allUsers.SelectMany(ActiveDirectoryGroupMembership.GetWindowsSids).ToHashSet();
-        var group = _activeDirectoryApi.GetGroup(request.DomainName, request.GroupSid, recursive: true);
+        var group = _activeDirectoryApi.GetGroup(request.DomainName, request.GroupSid, includeUsers: true);
         var activeDirectoryUsers = Array.Empty<ActiveDirectoryUserModel>();
         if (group?.Users == null || group.Users.Count == 0)
         {

@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace Oblatix.CyveTor.Shared;
 
-public static class NullableExtensions
+public static class ObjectAssertionExtensions
 {
     /// <summary>
     /// The value; throws where it is null.

@@ -1,0 +1,14 @@
+using Oblatix.CyveTor.Shared.DocumentDb;
+
+namespace Oblatix.CyveTor.Server.Licensing;
+
+/// <summary>
+/// The registered license, as the single License document.
+/// </summary>
+internal class LicenseDatabase(DocumentDatabase documentDatabase) : IDocumentDatabase
+{
+    public async Task<StoredLicense> GetAsync(CancellationToken cancellationToken) =>
+        await documentDatabase.GetAsync<StoredLicense>(DocumentQuery.All, cancellationToken).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
+
+    void IDocumentDatabase.Configure() => documentDatabase.Configure(DocumentConfiguration.Create<StoredLicense>().SetDocumentType("License"));
+}

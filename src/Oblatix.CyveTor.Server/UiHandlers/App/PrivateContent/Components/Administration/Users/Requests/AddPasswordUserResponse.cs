@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
+
+public record AddPasswordUserResponse(UserManagementUserModel User);

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.SignIn;
+
+public enum SignInResultModel
+{
+    SignedIn,
+    InvalidCredentials,
+    TooManyAttempts,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared;
+
+public enum UrlMessageType
+{
+    Info,
+    Success,
+    Error
+}
