@@ -4,8 +4,9 @@ namespace Oblatix.CyveTor.Server;
 
 /// <summary>
 /// The command line of CyraRel: <c>CyraRel [command] [switches]</c>. Without a command (or with <c>consolehost</c>)
-/// the server runs at the console; <c>initdb</c> runs its startup services up to the database initialization. Commands: <c>setup</c>, <c>install</c>, <c>uninstall</c>, <c>start</c>,
-/// <c>stop</c>, <c>service</c> (run as the Windows service), <c>addadmin -u NAME -p PASSWORD</c>, <c>initdb</c>.
+/// the server runs at the console, as it does with <c>addadmin -u NAME -p PASSWORD</c> (which adds the administrator
+/// at start); <c>initdb</c> runs the startup services up to the database initialization and exits. Other commands:
+/// <c>setup</c>, <c>install</c>, <c>uninstall</c>, <c>start</c>, <c>stop</c>, <c>service</c> (run as the Windows service).
 /// Switches: <c>-wait</c>, <c>-f json</c> (console output format).
 /// </summary>
 public class ServerStartupArguments
@@ -20,7 +21,7 @@ public class ServerStartupArguments
         var command = string.IsNullOrEmpty(parsed?.Command) ? null : parsed.Command.ToLowerInvariant();
         var parameters = parsed?.Parameters ?? [];
 
-        ConsoleHost = command is null or "consolehost" or "initdb";
+        ConsoleHost = command is null or "consolehost" or "initdb" or "addadmin";
         Setup = command == "setup";
         Service = command == "service";
         Install = command == "install";

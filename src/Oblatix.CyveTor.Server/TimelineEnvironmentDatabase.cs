@@ -1,4 +1,5 @@
 using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.SystemInformation;
 
 namespace Oblatix.CyveTor.Server;
 
@@ -28,6 +29,17 @@ public class TimelineEnvironmentDatabase(DocumentDatabase documentDatabase) : ID
 
     public async Task<TimelineEnvironment?> GetAsync(string environmentId, CancellationToken cancellationToken = default) =>
         (await GetAllAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(e => EnvironmentId(e) == environmentId);
+
+    public Task SaveAsync(TimelineEnvironment environment, CancellationToken cancellationToken = default) =>
+        documentDatabase.UpdateAsync(environment, cancellationToken);
+
+    /// <summary>
+    /// Whether the two say the same of their environment: the same values by name (names ignoring case).
+    /// </summary>
+    public static bool EnvironmentsEqual(SystemEnvironment? environment, SystemEnvironment? other) =>
+        environment == null || other == null
+            ? environment == other
+            : environment.Count == other.Count && environment.All(e => other.TryGetValue(e.Key, out var value) && value == e.Value);
 
     void IDocumentDatabase.Configure()
     {

@@ -15,11 +15,12 @@ public class CommandLineTests
     }
 
     [Fact]
-    public void A_command_takes_the_place_of_the_console_host_and_reads_its_switches()
+    public void A_command_reads_its_switches()
     {
         var arguments = new ServerStartupArguments(["AddAdmin", "-U", "admin", "-p", "secret word"]);
 
-        Assert.False(arguments.ConsoleHost);
+        Assert.False(new ServerStartupArguments(["install"]).ConsoleHost);
+        Assert.True(arguments.ConsoleHost);
         Assert.True(arguments.AddAdmin);
         Assert.Equal("admin", arguments.Username);
         Assert.Equal("secret word", arguments.Password);

@@ -1,28 +1,29 @@
 using System.Globalization;
-using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Screenshots.Storage;
 
 namespace Oblatix.CyveTor.Server.Screenshots;
 
 /// <summary>
-/// Looks after the screenshot files, kept in a folder per user (named by the user id) under the folder Screenshots
-/// of the data folder.
+/// Looks after the screenshot store: deletes a user's screenshots, every device's folder of the user and the
+/// records of their devices' stores.
 /// </summary>
-public class ScreenshotsDiagnosticsService(GlobalAppSettings appSettings)
+public class ScreenshotsDiagnosticsService(IScreenshotStorageProvider storageProvider, ScreenshotsDatabase screenshotsDatabase)
 {
-    public Task DeleteScreenshotsForUserAsync(string userId, CancellationToken cancellationToken)
+    public async Task DeleteScreenshotsForUserAsync(string userId, CancellationToken cancellationToken)
     {
-        if (!int.TryParse(userId, NumberStyles.None, CultureInfo.InvariantCulture, out _))
+        if (!int.TryParse(userId, NumberStyles.None, CultureInfo.InvariantCulture, out var id))
         {
             throw new ArgumentException($"Invalid user id '{userId}'.", nameof(userId));
         }
 
-        var directory = Path.Combine(appSettings.GetSnapshot().DataDir(), "Screenshots", userId);
-        return Task.Run(() =>
+        foreach (var storageId in await storageProvider.GetDeviceLevelDirectoriesAsync(id, cancellationToken).ConfigureAwait(false))
         {
-            if (Directory.Exists(directory))
-            {
-                Directory.Delete(directory, true);
-            }
-        }, cancellationToken);
+            await storageProvider.DeleteDeviceLevelDirectoryAsync(id, storageId, cancellationToken).ConfigureAwait(false);
+        }
+
+        foreach (var document in await screenshotsDatabase.GetByUserAsync(userId, cancellationToken).ConfigureAwait(false))
+        {
+            await screenshotsDatabase.DeleteAsync(userId, document.EnvironmentId, cancellationToken).ConfigureAwait(false);
+        }
     }
 }

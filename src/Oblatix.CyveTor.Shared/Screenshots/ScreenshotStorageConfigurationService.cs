@@ -1,9 +1,40 @@
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Screenshots.Settings;
+using Oblatix.CyveTor.Shared.Screenshots.Storage;
+using Oblatix.CyveTor.Shared.StartupServices;
+
 namespace Oblatix.CyveTor.Shared.Screenshots;
 
-public class ScreenshotStorageConfigurationService
+/// <summary>
+/// Prepares the screenshot store at start where screenshots are enabled, and names the default storage provider.
+/// A store that cannot be written to is logged; the server starts anyway.
+/// </summary>
+public class ScreenshotStorageConfigurationService(
+    IScreenshotStorageProvider storageProvider,
+    GlobalAppSettings appSettings,
+    ILogger<ScreenshotStorageConfigurationService> logger) : IStartupService
 {
     /// <summary>
     /// The screenshot storage provider used where the settings name none.
     /// </summary>
     public static string DefaultProviderName { get; set; }
+
+    public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
+    {
+        if (appSettings.GetSnapshot().GetScreenshotsSettings().Enabled)
+        {
+            try
+            {
+                await storageProvider.EstablishStorageEnvironmentAsync(null, true, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                logger.LogError(e, "The screenshot store cannot be written to.");
+            }
+        }
+
+        return StartupServiceStartResult.Started;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

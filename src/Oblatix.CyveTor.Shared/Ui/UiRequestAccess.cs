@@ -11,13 +11,21 @@ public enum UiRequestAccess
     Anonymous = None,
 
     Authenticated = 1,
+    AuthenticatedUser = Authenticated,
+    NotAuthenticated = Authenticated,
+    Post = Authenticated,
+    Public = Authenticated,
     PublicOrAuthorized = Authenticated,
+    Read = Authenticated,
+    ServerMessageServer = Authenticated,
+    User = Authenticated,
 
     Administration = 2,
     Access = Administration,
     AccountAdministrator = Administration,
     AdministratorOnly = Administration,
     AllowAnonymous = Administration,
+    CompanyAdmin = Administration,
     Authentication = Administration,
     CurrentSession = Administration,
     EditUsers = Administration,
@@ -28,7 +36,11 @@ public enum UiRequestAccess
     Page = Administration,
     PrivateShell = Administration,
     ReadOnly = Administration,
+    Remote = Administration,
+    Shell = Administration,
+    SignIn = Administration,
     SignedArea = Administration,
     SystemManager = Administration,
-    Users = Administration
+    Users = Administration,
+    Writer = Administration
 }

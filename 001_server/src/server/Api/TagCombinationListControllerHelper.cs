@@ -68,7 +68,7 @@ public class TagCombinationListControllerHelper
             }
         }
 
-        if (_tagCombinationListService.GetSourceSettings().SourceType != TagCombinationSourceType.Manual)
+        if (_tagCombinationListService.GetSourceSettings().SourceType != TagCombinationListSourceType.Manual)
         {
             return new ObjectResult("Tag combination source type is not set to 'Manual'. ") { StatusCode = StatusCodes.Status400BadRequest };
         }

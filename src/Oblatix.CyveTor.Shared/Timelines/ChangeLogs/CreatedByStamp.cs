@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
@@ -8,4 +9,11 @@ namespace Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 public record CreatedByStamp(int Id, string Name)
 {
     public static CreatedByStamp ForUser(ServerUser user) => new(user.UserId, user.DisplayName);
+
+    /// <summary>
+    /// The stamp for changes the current user makes to the timeline: null where the user owns it, so that the
+    /// change counts as the owner's; otherwise the editing user.
+    /// </summary>
+    public static CreatedByStamp? FormatForEdit(IUserAccessor userAccessor, Timeline timeline) =>
+        userAccessor.User.UserId == timeline.OwnerId ? null : ForUser(userAccessor.User);
 }

@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
+
+/// <summary>
+/// An activity of a timeline with its tags resolved: the names of its group, or of the groups of its group list
+/// (a tag combination).
+/// </summary>
+public record TimelineActivity(int ActivityId, ActivityTimeInterval Interval, string[] Tags, string? Notes, bool? IsActive, string? Name,
+    int? GroupId, int? GroupListId);
