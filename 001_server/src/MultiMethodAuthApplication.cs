@@ -80,7 +80,7 @@ public class AuthApplicationDatabase(DocumentDatabaseWithCachingFactory document
 	/// <summary>Returns the number of stored applications.</summary>
 	public async Task<long> CountAsync(CancellationToken cancellationToken)
 	{
-		using var _ = Profiler.Task("AuthApplicationDatabase.Count", null);
+		using var _ = Profiler.Task("AuthApplicationDatabase.Count");
 		var all = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 		return all.Length;
 	}
@@ -88,7 +88,7 @@ public class AuthApplicationDatabase(DocumentDatabaseWithCachingFactory document
 	/// <summary>Returns all applications by clone. Cloned so callers can't mutate the shared cached instances.</summary>
 	public async Task<IReadOnlyList<AuthApplication>> GetAllAsync(CancellationToken cancellationToken)
 	{
-		using var _ = Profiler.Task("AuthApplicationDatabase.GetAll", null);
+		using var _ = Profiler.Task("AuthApplicationDatabase.GetAll");
 		var all = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 		return all.Select(a => a.Clone()).ToArray();
 	}
@@ -96,7 +96,7 @@ public class AuthApplicationDatabase(DocumentDatabaseWithCachingFactory document
 	/// <summary>Returns all application ids without cloning each application.</summary>
 	public async Task<HashSet<string>> GetIdsAsync(CancellationToken cancellationToken)
 	{
-		using var _ = Profiler.Task("AuthApplicationDatabase.GetIds", null);
+		using var _ = Profiler.Task("AuthApplicationDatabase.GetIds");
 		var all = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 		return all.Select(a => a.Id.MustNotBeNull()).ToHashSet();
 	}
@@ -104,7 +104,7 @@ public class AuthApplicationDatabase(DocumentDatabaseWithCachingFactory document
 	/// <summary>Returns the application with the given Id (GUID) by clone. Null if missing.</summary>
 	public async Task<AuthApplication?> GetAsync(string id, CancellationToken cancellationToken)
 	{
-		using var _ = Profiler.Task("AuthApplicationDatabase.Get", null);
+		using var _ = Profiler.Task("AuthApplicationDatabase.Get");
 		var application = await _documentDatabase.GetSingleAsync(id, cancellationToken).ConfigureAwait(false);
 		return application?.Clone();
 	}
@@ -112,7 +112,7 @@ public class AuthApplicationDatabase(DocumentDatabaseWithCachingFactory document
 	/// <summary>Returns the application with the given ClientId by clone. Null if no match.</summary>
 	public async Task<AuthApplication?> GetByClientIdAsync(string clientId, CancellationToken cancellationToken)
 	{
-		using var _ = Profiler.Task("AuthApplicationDatabase.GetByClientId", null);
+		using var _ = Profiler.Task("AuthApplicationDatabase.GetByClientId");
 		var all = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 		return all.SingleOrDefault(a => a.ClientId == clientId)?.Clone();
 	}
@@ -120,7 +120,7 @@ public class AuthApplicationDatabase(DocumentDatabaseWithCachingFactory document
 	/// <summary>Creates a new application; enforces DisplayName uniqueness for API clients.</summary>
 	public async Task<AuthApplication> CreateAsync(AuthApplication application, CancellationToken cancellationToken)
 	{
-		using var _ = Profiler.Task("AuthApplicationDatabase.Create", null);
+		using var _ = Profiler.Task("AuthApplicationDatabase.Create");
 		using var saveLock = await _saveLock.LockAsync(cancellationToken).ConfigureAwait(false);
 
 		await AssertNameIsFreeAsync(application, cancellationToken).ConfigureAwait(false);
@@ -131,7 +131,7 @@ public class AuthApplicationDatabase(DocumentDatabaseWithCachingFactory document
 	/// <summary>Updates the application with optimistic concurrency; enforces DisplayName uniqueness for API clients.</summary>
 	public async Task<AuthApplication> UpdateAsync(AuthApplication application, CancellationToken cancellationToken)
 	{
-		using var _ = Profiler.Task("AuthApplicationDatabase.Update", null);
+		using var _ = Profiler.Task("AuthApplicationDatabase.Update");
 		using var saveLock = await _saveLock.LockAsync(cancellationToken).ConfigureAwait(false);
 
 		await AssertNameIsFreeAsync(application, cancellationToken).ConfigureAwait(false);
@@ -143,7 +143,7 @@ public class AuthApplicationDatabase(DocumentDatabaseWithCachingFactory document
 	public async Task DeleteAsync(AuthApplication application, CancellationToken cancellationToken)
 	{
 		application.Timestamp.MustNotBeNull();
-		using var _ = Profiler.Task("AuthApplicationDatabase.Delete", null);
+		using var _ = Profiler.Task("AuthApplicationDatabase.Delete");
 		await _documentDatabase.DeleteAsync(application.Clone(), cancellationToken).ConfigureAwait(false);
 	}
 

@@ -48,8 +48,7 @@ public sealed class ProgramServices : IAsyncDisposable
             ? new JObject()
             : new JObject { ["database"] = new JObject { ["provider"] = "PostgreSql", ["connectionString"] = $"{PostgreSqlServer};Database={postgreSqlDatabase}" } };
         var services = new ProgramServices(dataDir, settings);
-        var storage = services.Get<IEnumerable<IStartupService>>().OfType<StorageConfigurationStartupService>().Single();
-        await storage.StartAsync(CancellationToken.None);
+        await services.Get<StorageConfigurationStartupService>().StartAsync(CancellationToken.None);
         return services;
     }
 

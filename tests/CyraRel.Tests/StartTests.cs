@@ -31,7 +31,7 @@ public class StartTests
         await server.WaitUntilListeningAsync();
 
         Assert.Contains($"Listening on: http://127.0.0.1:{port}/", server.Output);
-        Assert.Equal(HttpStatusCode.NotFound, (await new HttpClient().GetAsync($"http://127.0.0.1:{port}/none")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await new HttpClient().GetAsync($"http://127.0.0.1:{port}/")).StatusCode);
     }
 
     [Fact]

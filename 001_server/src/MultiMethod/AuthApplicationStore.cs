@@ -52,7 +52,7 @@ public class AuthApplicationStore : IOpenIddictApplicationStore<AuthApplication>
                 .ConfigureAwait(false);
         }
         catch (DBConcurrencyException e) {
-            throw new ConcurrencyException($"Application {applicationId} was not deleted because " +
+            throw new OpenIddictExceptions.ConcurrencyException($"Application {applicationId} was not deleted because " +
                                            "it was concurrently modified or already removed.", e);
         }
 
@@ -340,7 +340,7 @@ public class AuthApplicationStore : IOpenIddictApplicationStore<AuthApplication>
                 .ConfigureAwait(false);
         }
         catch (DBConcurrencyException e) {
-            throw new ConcurrencyException($"Application {application.Id} was not updated because it was concurrently modified.", e);
+            throw new OpenIddictExceptions.ConcurrencyException($"Application {application.Id} was not updated because it was concurrently modified.", e);
         }
 
         application.Timestamp = updatedApplication.Timestamp;

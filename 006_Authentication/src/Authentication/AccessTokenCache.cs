@@ -7,7 +7,7 @@ public class AccessTokenCache
 {
     private readonly TimeProvider _timeProvider;
     
-    private readonly LruCache<string, (string AccessToken, DateTime AccessTokenExpiresAt)> _tokens = new(maximumSize: null, expiration: TimeSpan.FromHours(1));
+    private readonly LruCache<string, (string AccessToken, DateTime AccessTokenExpiresAt)> _tokens = new(maximumSize: null, maxAge: TimeSpan.FromHours(1));
 
     public AccessTokenCache(TimeProvider timeProvider)
     {

@@ -14,7 +14,7 @@ public class AuthenticationSessionService
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly ConnectionUrls _connectionUrls;
 
-    private readonly LruCache<string, AuthenticationSession> _sessions = new(maximumSize: null, expiration: TimeSpan.FromHours(1));
+    private readonly LruCache<string, AuthenticationSession> _sessions = new(maximumSize: null, maxAge: TimeSpan.FromHours(1));
 
     public AuthenticationSessionService(AuthenticationApi authenticationApi, ILogger<AuthenticationSessionService> logger, IHttpContextAccessor httpContextAccessor, ConnectionUrls connectionUrls)
     {

@@ -10,5 +10,7 @@ internal class LicenseDatabase(DocumentDatabase documentDatabase) : IDocumentDat
     public async Task<StoredLicense> GetAsync(CancellationToken cancellationToken) =>
         await documentDatabase.GetAsync<StoredLicense>(DocumentQuery.All, cancellationToken).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
 
+    public Task SaveAsync(StoredLicense license, CancellationToken cancellationToken) => documentDatabase.UpdateAsync(license, cancellationToken);
+
     void IDocumentDatabase.Configure() => documentDatabase.Configure(DocumentConfiguration.Create<StoredLicense>().SetDocumentType("License"));
 }

@@ -6,10 +6,14 @@ namespace Oblatix.CyveTor.Server.Licensing;
 /// </summary>
 internal class LicenseReader(LicenseDatabase licenseDatabase, ILicenseDataProvider licenseDataProvider)
 {
+    /// <summary>
+    /// What a trial shows: no more than is allowed without a license.
+    /// </summary>
+    private static readonly LicenseData TrialData = new(1, null, false, null);
+
     public CurrentLicense GetCurrent()
     {
-        // Callers read the license synchronously, and the document database is asynchronous only.
-        var stored = licenseDatabase.GetAsync(CancellationToken.None).GetAwaiter().GetResult();
+        var stored = ReadStored();
         if (stored == null)
         {
             return null;
@@ -18,4 +22,23 @@ internal class LicenseReader(LicenseDatabase licenseDatabase, ILicenseDataProvid
         var data = licenseDataProvider.Get(stored.LicenseName, stored.LicenseKey);
         return data == null || data.Expired ? null : new CurrentLicense(stored, data);
     }
+
+    /// <summary>
+    /// The registered license with what its key grants, expired or not; null where none is registered or its key is
+    /// not valid for its name.
+    /// </summary>
+    public LicenseDetails ReadLicenseDetails()
+    {
+        var stored = ReadStored();
+        if (stored?.Type == LicenseType.Trial)
+        {
+            return new LicenseDetails(stored, TrialData);
+        }
+
+        var data = stored == null ? null : licenseDataProvider.Get(stored.LicenseName, stored.LicenseKey);
+        return data == null ? null : new LicenseDetails(stored, data);
+    }
+
+    // Callers read the license synchronously, and the document database is asynchronous only.
+    private StoredLicense ReadStored() => licenseDatabase.GetAsync(CancellationToken.None).GetAwaiter().GetResult();
 }

@@ -53,6 +53,9 @@ public class NotificationService(
     public Task<Notification[]> GetAllForUserAsync(int userId, CancellationToken cancellationToken) =>
         notificationDatabase.GetAsync(userId, null, cancellationToken);
 
+    public async Task<bool> NotificationExistsAsync(string key, CancellationToken cancellationToken) =>
+        (await notificationDatabase.GetAsync(null, key, cancellationToken).ConfigureAwait(false)).Length > 0;
+
     public async Task MarkAsReadForUser(int userId, int[] notificationIds, CancellationToken cancellationToken)
     {
         var notifications = await GetAllForUserAsync(userId, cancellationToken).ConfigureAwait(false);

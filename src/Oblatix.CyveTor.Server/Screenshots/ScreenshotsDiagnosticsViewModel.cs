@@ -1,7 +1,16 @@
 namespace Oblatix.CyveTor.Server.Screenshots;
 
 /// <summary>
-/// The screenshots a device has in the store, for the diagnostics of the user's timelines: how many, their size in
-/// bytes and the time of the latest.
+/// The screenshots a device has in the store, for the diagnostics: whose device, its name, its store folder, how many
+/// screenshots, their size in bytes and the time of the latest. A folder no device record names has no environment
+/// id and device name.
 /// </summary>
-public record ScreenshotsDiagnosticsViewModel(string EnvironmentId, int FileCount, long TotalSize, DateTimeOffset? LastScreenshotTime);
+public record ScreenshotsDiagnosticsViewModel(
+    int UserId,
+    string UserName,
+    string EnvironmentId,
+    string DeviceName,
+    string StorageId,
+    int FileCount,
+    long TotalSize,
+    DateTimeOffset? LastScreenshotTime);

@@ -1,6 +1,9 @@
+using System.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Security;
+using Oblatix.CyveTor.Shared.Teams;
+using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.Security;
 
@@ -8,7 +11,8 @@ namespace Oblatix.CyveTor.Server.Security;
 /// Works out what a user may do from the roles they hold: their server roles and the default role (every user's),
 /// and their roles on teams. An archived user gets a role's archived-member permissions where it has them.
 /// </summary>
-public class AuthorizationReader(ServerRoleDatabase serverRoleDatabase, AuthorizerCache authorizerCache, GlobalAppSettings appSettings)
+public class AuthorizationReader(ServerRoleDatabase serverRoleDatabase, AuthorizerCache authorizerCache, GlobalAppSettings appSettings,
+    TeamDatabase teamDatabase)
 {
     public Task<AuthorizationToken> CreateAuthorizationTokenAsync(AuthorizationUser user, CancellationToken cancellationToken = default)
     {
@@ -41,5 +45,48 @@ public class AuthorizationReader(ServerRoleDatabase serverRoleDatabase, Authoriz
 
             return new AuthorizationToken(new Dictionary<ResourceKey, IReadOnlySet<Operation>> { [ResourceKey.Server] = serverOperations }, resourceIds);
         });
+    }
+
+    /// <summary>
+    /// Of the users, those on whom the user may do the operation: all where it is allowed on the server, else the
+    /// members of the teams it is allowed on.
+    /// </summary>
+    public async Task<ServerUser[]> GetTargetUsersForOperationAsync(AuthorizationUser user, Operation operation, IEnumerable<ServerUser> users,
+        CancellationToken cancellationToken = default)
+    {
+        var token = await CreateAuthorizationTokenAsync(user, cancellationToken).ConfigureAwait(false);
+        if (token.IsAuthorized(operation))
+        {
+            return users.ToArray();
+        }
+
+        var memberIds = await GetTeamMemberIdsAsync(token, operation, cancellationToken).ConfigureAwait(false);
+        return users.Where(u => memberIds.Contains(u.UserId)).ToArray();
+    }
+
+    /// <summary>
+    /// Throws a <see cref="SecurityException"/> unless the operation is allowed on the server or through a team on the
+    /// target user; without a target user, on any team.
+    /// </summary>
+    public async Task AssertAuthorizedAsync(AuthorizationToken token, int? targetUserId, Operation operation, CancellationToken cancellationToken = default)
+    {
+        var allowed = token.IsAuthorized(operation) || (targetUserId is { } userId
+            ? (await GetTeamMemberIdsAsync(token, operation, cancellationToken).ConfigureAwait(false)).Contains(userId)
+            : token.GetAuthorizedTeamIds(operation).Count > 0);
+        if (!allowed)
+        {
+            throw new SecurityException($"Operation {operation} is not allowed.");
+        }
+    }
+
+    private async Task<HashSet<int>> GetTeamMemberIdsAsync(AuthorizationToken token, Operation operation, CancellationToken cancellationToken)
+    {
+        var teamIds = token.GetAuthorizedTeamIds(operation);
+        return teamIds.Count == 0
+            ? []
+            : (await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+                .Where(t => teamIds.Contains(t.TeamId))
+                .SelectMany(t => t.Members.Select(m => m.UserId))
+                .ToHashSet();
     }
 }

@@ -14,4 +14,9 @@ public static class PasswordPolicySettingsExtensions
     /// </summary>
     public static int GetPasswordPolicyMinCharacterGroups(this IGlobalAppSettingsSnapshot snapshot) =>
         snapshot.Get<int?>("passwordPolicy.minCharacterGroups") ?? 3;
+
+    public static void SetPasswordPolicyMinLength(this IGlobalAppSettingsWriter writer, int value) => writer.Update("passwordPolicy.minLength", value);
+
+    public static void SetPasswordPolicyMinCharacterGroups(this IGlobalAppSettingsWriter writer, int value) =>
+        writer.Update("passwordPolicy.minCharacterGroups", value);
 }

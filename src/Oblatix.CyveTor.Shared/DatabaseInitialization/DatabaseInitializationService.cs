@@ -92,6 +92,15 @@ public class DatabaseInitializationService(
         }
     }
 
+    /// <summary>
+    /// Forgets this run's initialization of the database, as when setup lets go of a database it connected to.
+    /// </summary>
+    public Task UninitializeAsync(CancellationToken cancellationToken = default)
+    {
+        databaseUpgrades.Remove(databaseProvider.ConnectionInfoKey, DocumentSchemaName);
+        return Task.CompletedTask;
+    }
+
     private async Task<string> AcquireLockAsync(DbConnection connection, IDatabaseLockProvider lockProvider, CancellationToken cancellationToken)
     {
         var lockValue = lockProvider.CreateLock();

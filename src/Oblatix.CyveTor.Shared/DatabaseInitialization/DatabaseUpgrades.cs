@@ -14,4 +14,6 @@ public class DatabaseUpgrades
         ?? throw new InvalidOperationException($"The {name} schema of {connectionInfoKey} has not been initialized.");
 
     internal void Set(string connectionInfoKey, string name, DatabaseUpgrade upgrade) => _upgrades[(connectionInfoKey, name)] = upgrade;
+
+    internal void Remove(string connectionInfoKey, string name) => _upgrades.TryRemove((connectionInfoKey, name), out _);
 }

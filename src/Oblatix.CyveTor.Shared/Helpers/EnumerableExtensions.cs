@@ -9,4 +9,6 @@ public static class EnumerableExtensions
             action(item);
         }
     }
+
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> items) where T : class => items.Where(item => item != null)!;
 }

@@ -10,4 +10,7 @@ public static class StringSplitExtensions
         var index = value.LastIndexOf(separator, StringComparison.Ordinal);
         return index < 0 ? (value, null) : (value[..index], value[(index + separator.Length)..]);
     }
+
+    public static string[] SplitIntoLines(this string value, StringSplitOptions options = StringSplitOptions.None) =>
+        value.Split(["\r\n", "\n", "\r"], options);
 }

@@ -4,4 +4,5 @@ public static class MediaTypes
 {
     public const string TextHtml = "text/html";
     public const string ApplicationJson = "application/json";
+    public const string ImagePng = "image/png";
 }

@@ -11,10 +11,17 @@ public partial class ParsedMediaType
     public bool IsVendorSubType { get; }
     public int? ApiVersion { get; }
 
-    private ParsedMediaType(bool isVendorSubType, int? apiVersion)
+    /// <summary>
+    /// The data format, lower case: the subtype's suffix where it has one (<c>json</c> of <c>vnd.cyvetor.v3+json</c>),
+    /// else the subtype (<c>png</c> of <c>image/png</c>).
+    /// </summary>
+    public string Format { get; }
+
+    private ParsedMediaType(bool isVendorSubType, int? apiVersion, string format)
     {
         IsVendorSubType = isVendorSubType;
         ApiVersion = apiVersion;
+        Format = format;
     }
 
     public static ParsedMediaType Parse(string mediaType)
@@ -23,7 +30,8 @@ public partial class ParsedMediaType
         var subType = typeAndSubType.Length > 1 ? typeAndSubType[1] : string.Empty;
         var version = VersionPattern().Match(subType);
         return new ParsedMediaType(subType.StartsWith("vnd.", StringComparison.OrdinalIgnoreCase),
-            version.Success ? int.Parse(version.Groups[1].Value, CultureInfo.InvariantCulture) : null);
+            version.Success ? int.Parse(version.Groups[1].Value, CultureInfo.InvariantCulture) : null,
+            subType[(subType.LastIndexOf('+') + 1)..].ToLowerInvariant());
     }
 
     [GeneratedRegex(@"\.v(\d+)(\+|$)", RegexOptions.IgnoreCase)]

@@ -33,6 +33,12 @@ public static class ApplicationLog
         ConsoleWriter.Error(exception.Message);
     }
 
+    public static void WriteError(string message)
+    {
+        Write(LogLevel.Error, message, null);
+        ConsoleWriter.Error(message);
+    }
+
     private static void Write(LogLevel level, string message, Exception? exception)
     {
         if (Logger != null)

@@ -6,4 +6,6 @@ namespace Oblatix.CyveTor.Shared.Mediator;
 public readonly record struct Unit
 {
     public static Unit Value => default;
+
+    public static Unit Default => default;
 }

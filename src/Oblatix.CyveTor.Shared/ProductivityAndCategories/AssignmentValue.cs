@@ -1,6 +1,6 @@
 namespace Oblatix.CyveTor.Shared.ProductivityAndCategories;
 
 /// <summary>
-/// The category assigned: the one that applies and the one set by hand, if any.
+/// What is assigned: the category that applies and the one set by hand, if any, and the productivity, if any.
 /// </summary>
-public record AssignmentValue(int? CategoryId, int? ManualCategoryId);
+public record AssignmentValue(int? CategoryId, int? ManualCategoryId, ProductivityType? ProductivityType = null);

@@ -3,9 +3,10 @@ using Microsoft.Extensions.Logging;
 namespace Oblatix.CyveTor.Shared.StartupServices;
 
 /// <summary>
-/// Starts the startup services in their registration order and stops the started ones in reverse order.
+/// Starts the startup services in their registration order and stops the started ones in reverse order. Each service
+/// is created when its turn comes, so it can depend on what the services before it set up.
 /// </summary>
-public class StartupServiceController(IEnumerable<IStartupService> startupServices, ILogger<StartupServiceController> logger)
+public class StartupServiceController(IEnumerable<Lazy<IStartupService>> startupServices, ILogger<StartupServiceController> logger)
 {
     private readonly Stack<IStartupService> _startedServices = new();
 
@@ -14,8 +15,9 @@ public class StartupServiceController(IEnumerable<IStartupService> startupServic
     /// </summary>
     public async Task<bool> StartAllServicesAsync(CancellationToken cancellationToken)
     {
-        foreach (var startupService in startupServices)
+        foreach (var lazyStartupService in startupServices)
         {
+            var startupService = lazyStartupService.Value;
             var result = await startupService.StartAsync(cancellationToken).ConfigureAwait(false);
             lock (_startedServices)
             {

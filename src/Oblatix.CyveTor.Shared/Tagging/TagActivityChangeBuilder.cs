@@ -116,7 +116,8 @@ public class TagActivityChangeBuilder
         var activityId = _nextActivityId++;
         _activities[activityId] = activity;
         _changes.Add(new Change(Activity, activityId, ChangeType.Create, EntityValues.CreateNonNullValues(activity.Interval.CreateFieldValue(),
-            new KeyValuePair<string, object?>(GroupListIdField, groupListId), new KeyValuePair<string, object?>(NotesField, activity.Notes))));
+            new KeyValuePair<string, object?>(GroupListIdField, groupListId), new KeyValuePair<string, object?>(NotesField, activity.Notes),
+            new KeyValuePair<string, object?>(StatusField, activity.Status == TagActivityStatus.Draft ? nameof(TagActivityStatus.Draft) : null))));
     }
 
     private int GetOrCreateGroupId(string tag)

@@ -20,6 +20,12 @@ public readonly record struct DateTimeSeconds
 
     public static explicit operator DateTime(DateTimeSeconds value) => value.Value;
 
+    public DateTime ToDateTime() => Value;
+
+    public static bool operator <(DateTimeSeconds left, DateTimeSeconds right) => left.Value < right.Value;
+
+    public static bool operator >(DateTimeSeconds left, DateTimeSeconds right) => left.Value > right.Value;
+
     public override string ToString() => Value.ToString("s", CultureInfo.InvariantCulture);
 
     private sealed class DateTimeSecondsJsonConverter : JsonConverter<DateTimeSeconds>

@@ -15,5 +15,7 @@ public sealed record UserDatabaseQuery
 
     public UserDatabaseQuery WithUserIds(params int[] userIds) => this with { UserIds = userIds };
 
+    public UserDatabaseQuery WithUserId(int userId) => WithUserIds(userId);
+
     public UserDatabaseQuery WithUserTypeAndKey(string userType, string userKey) => this with { TypeAndKey = (userType, userKey) };
 }

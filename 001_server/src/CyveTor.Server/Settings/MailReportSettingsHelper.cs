@@ -44,22 +44,15 @@ public static class MailReportSettingsHelper
       reportWithState.IsAnnualSelected,
       reportWithState.Recipients.SplitIntoLines(StringSplitOptions.None),
       [],
+      null,
+      0,
       null);
       
     var state = new EmailReportStateWithLegacySettings(
       reportWithState.Id,
-      LastSend: null,
-      WeeklyLastSend: reportWithState.WeeklyLastSend,
-      MonthlyLastSend: reportWithState.MonthlyLastSend,
-      YearlyLastSend: reportWithState.AnnualLastSend,
-      DailyLastSendDate: null,
-      DailyLastSendAtSeconds: null,
-      WeeklyLastSendDate: null,
-      WeeklyLastSendAtSeconds: null,
-      MonthlyLastSendDate: null,
-      MonthlyLastSendAtSeconds: null,
-      YearlyLastSendDate: null,
-      YearlyLastSendAtSeconds: null);
+      WeeklyLastSent: reportWithState.WeeklyLastSend,
+      MonthlyLastSent: reportWithState.MonthlyLastSend,
+      YearlyLastSent: reportWithState.AnnualLastSend);
 
     return (settings, state);
   }

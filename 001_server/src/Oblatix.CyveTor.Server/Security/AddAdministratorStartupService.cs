@@ -40,8 +40,8 @@ public class AddAdministratorStartupService : IStartupService
 			await _securityService.AddAdministratorAsync(
 				username: username,
 				password: password,
-				overwriteIfExisting: false,
-				fromStartupArguments: false,
+				updateUserIfExists: false,
+				logToConsole: false,
 				cancellationToken: cancellationToken
 			).ConfigureAwait(false);
 			return StartupServiceStartResult.NoAction;
@@ -53,8 +53,8 @@ public class AddAdministratorStartupService : IStartupService
 			var result = await _securityService.AddAdministratorAsync(
 				username: _startupArguments.Username!,
 				password: _startupArguments.Password!,
-				overwriteIfExisting: true,
-				fromStartupArguments: true,
+				updateUserIfExists: true,
+				logToConsole: true,
 				cancellationToken: cancellationToken
 			).ConfigureAwait(false);
 			return result.IsSuccess() ? StartupServiceStartResult.Success : StartupServiceStartResult.NoAction;

@@ -2,6 +2,7 @@
 
 using System.Reflection;
 using System.Security.Cryptography;
+using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.Encryption;
 

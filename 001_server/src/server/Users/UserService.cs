@@ -24,7 +24,6 @@ using Oblatix.CyveTor.Server.Screenshots;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Settings;
-using Oblatix.CyveTor.Server.Utilities;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.AsyncHelpers;
@@ -567,13 +566,13 @@ public class UserService : IUserService
             // roles
             await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
 
-            using (_userContextScopeFactory.CreateWithPermissions(user, Operation.PreviewUserTimeOfAbsenceList))
+            using (_userContextScopeFactory.CreateWithPermissions(user, [Operation.PreviewUserTimeOfAbsenceList]))
             await _leaveService.DeleteAllForUserAsync(user.UserId, cancellationToken);
 
             // Must be deleted before users
             await _notificationService.DeleteAllForUser(user.UserId, cancellationToken);
 
-            using (_userContextScopeFactory.CreateWithPermissions(user, Operation.UserAdministration))
+            using (_userContextScopeFactory.CreateWithPermissions(user, [Operation.UserAdministration]))
             {
                 // delete annual leaves
                 var annualLeaves = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
@@ -588,7 +587,7 @@ public class UserService : IUserService
                 // team productivity assignments
                 if (_multitenancySettings.Enabled)
                 {
-                    using (_userContextScopeFactory.CreateWithPermissions(user, Operation.CategoriesAdministration, Operation.UserAdministration))
+                    using (_userContextScopeFactory.CreateWithPermissions(user, [Operation.CategoriesAdministration, Operation.UserAdministration]))
                         await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
 
                     await _tagCombinationListDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);

@@ -290,15 +290,15 @@ public class DataAccessApi
             return;
         if (statusCode == HttpStatusCode.Unauthorized)
             await _notificationService.CreateAsync(
-                CreateNotification.System(notificationKey: notificationKey, type: NotificationType.Error,
-                    navigationUrl: "private/administration/connectionsConfiguration",
-                    title: "freshBooks.unauthorizedErrorNotification"), cancellationToken).ConfigureAwait(false);
+                CreateNotification.System(key: notificationKey, type: NotificationType.Error,
+                    url: "private/administration/connectionsConfiguration",
+                    contentTranslationKey: "freshBooks.unauthorizedErrorNotification", translationValues: new Dictionary<string, string>()), cancellationToken).ConfigureAwait(false);
         else
             await _notificationService.CreateAsync(
-                CreateNotification.System(notificationKey: notificationKey, type: NotificationType.Error,
-                    navigationUrl: "private/administration/connectionsConfiguration",
-                    title: "freshBooks.httpErrorNotification",
-                    bodyParameters: new Dictionary<string, string>
+                CreateNotification.System(key: notificationKey, type: NotificationType.Error,
+                    url: "private/administration/connectionsConfiguration",
+                    contentTranslationKey: "freshBooks.httpErrorNotification",
+                    translationValues: new Dictionary<string, string>
                     {
                         { "[errorCode]", statusCode.ToString() }
                     }), cancellationToken).ConfigureAwait(false);

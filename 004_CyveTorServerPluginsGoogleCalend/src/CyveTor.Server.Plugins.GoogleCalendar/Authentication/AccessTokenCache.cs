@@ -6,7 +6,7 @@ namespace CyveTor.Server.Plugins.GoogleCalendar.Authentication;
 public class AccessTokenCache(TimeProvider timeProvider)
 {
 	private readonly TimeProvider _timeProvider = timeProvider;
-	private readonly LruCache<string, (string AccessToken, DateTime ExpirationTime)> _tokens = new(entryLifetime: TimeSpan.FromHours(1));
+	private readonly LruCache<string, (string AccessToken, DateTime ExpirationTime)> _tokens = new(maxAge: TimeSpan.FromHours(1));
 
 	public void Add(string refreshToken, string accessToken, DateTime expirationUtcTime)
 	{

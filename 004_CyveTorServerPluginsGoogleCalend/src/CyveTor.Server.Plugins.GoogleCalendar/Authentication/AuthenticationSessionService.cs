@@ -16,7 +16,7 @@ public class AuthenticationSessionService(
 	private readonly IHttpContextAccessor _httpContextAccessor = httpContextAccessor;
 	private readonly ConnectionUrls _connectionUrls = connectionUrls;
 
-	private readonly LruCache<string, AuthenticationSession> _sessions = new(entryLifetime: TimeSpan.FromHours(1));
+	private readonly LruCache<string, AuthenticationSession> _sessions = new(maxAge: TimeSpan.FromHours(1));
 
 	public string StartSession(AuthenticationSession session)
 	{

@@ -3,6 +3,7 @@ using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Http;
 using Google.Apis.Services;
+using IHttpClientFactory = Google.Apis.Http.IHttpClientFactory;
 using CyveTor.GoogleCalendar;
 using CyveTor.Server.Plugins.GoogleCalendar.Authentication;
 

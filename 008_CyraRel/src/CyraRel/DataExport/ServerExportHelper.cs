@@ -37,7 +37,7 @@ namespace Oblatix.CyveTor.Server.DataExport {
             }
 
             return format != TimeSpanFormat.Decimal ? 
-                ((TimeSpan)time.Value).ToString("hh\\:mm") : 
+                $"{(int)time.Value.TotalHours}:{((TimeSpan)time.Value).Minutes:00}" : 
                 time.Value.TotalHours.ToString("F", CultureInfo.InvariantCulture).Replace(".", decimalSeparator) + "h";
         }
 

@@ -5,6 +5,8 @@ using Autofac;
 using Autofac.Core;
 using Autofac.Core.Lifetime;
 using Autofac.Core.Resolving;
+using Autofac.Core.Resolving.Pipeline;
+using Autofac.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Shared.Helpers;
 
 namespace Oblatix.CyveTor.Shared.Ioc.Autofac;
@@ -32,6 +34,22 @@ public sealed class UpdatableContainer : IContainer
     {
         var container = new UpdatableContainer();
         builder.RegisterInstance(container).As<IContainer>().ExternallyOwned();
+
+        // Server-wide components are made in the root scope, which never sees later updates: those that ask for a
+        // scope or a service provider get the container, which resolves from the newest scope.
+        builder.ComponentRegistryBuilder.Registered += (_, registered) =>
+        {
+            if (registered.ComponentRegistration.Lifetime is RootScopeLifetime)
+            {
+                registered.ComponentRegistration.PipelineBuilding += (_, pipeline) => pipeline.Use(PipelinePhase.ParameterSelection,
+                    (context, next) =>
+                    {
+                        context.ChangeParameters(context.Parameters.Append(new TypedParameter(typeof(ILifetimeScope), container))
+                            .Append(new TypedParameter(typeof(IServiceProvider), new AutofacServiceProvider(container))));
+                        next(context);
+                    });
+            }
+        };
         container._root = builder.Build();
         container._current = container._root;
         return container;

@@ -3,7 +3,7 @@ namespace Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 /// <summary>
 /// The entity types of the Group and GroupList change logs and their fields: folders hold groups (tags,
 /// applications …), group lists combine groups (tag combinations), activities give a group or group list a time
-/// interval.
+/// interval; a tag activity with the status "Draft" is a proposal to confirm or reject.
 /// </summary>
 public static class ChangeLogEntityTypes
 {
@@ -18,4 +18,5 @@ public static class ChangeLogEntityTypes
     public const string GroupListIdField = "groupListId";
     public const string NotesField = "notes";
     public const string IsActiveField = "isActive";
+    public const string StatusField = "status";
 }

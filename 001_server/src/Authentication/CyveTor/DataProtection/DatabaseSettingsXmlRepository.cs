@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
+using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.Authentication.CyveTor.DataProtection
 {

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using System.Threading.Tasks;
+using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.Authentication.CyveTor.Ropcg
 {

@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.Authentication.CyveTor.Ropcg
 {
@@ -125,7 +126,7 @@ namespace Oblatix.CyveTor.Server.Authentication.CyveTor.Ropcg
 
         private static bool IsOldClientRequest(HttpContext context)
         {
-            return context.GetClientEnvironment().IsCyveTorClientWithoutMultiMethodSupport();
+            return CyveTorClientRules.IsCyveTorClientWithoutMultiMethodSupport(context.GetClientEnvironment());
         }
 
         private async Task WriteResponseAsync(

@@ -153,7 +153,7 @@ public class AiTagAutoAcceptService
 
 	private record DueDrafts(DateOnly Date, int[] ActivityIds);
 
-	private DateOnly GetCreatedDay(ActivityReport.ActivityReportActivity draft, DayStartShift dayStartShift)
+	private DateOnly GetCreatedDay(Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReportActivity draft, DayStartShift dayStartShift)
 	{
 		if (draft.GetCreatedUtcTime() is { } createdUtcTime)
 		{

@@ -48,7 +48,7 @@ public partial class AuthAuthorizationStore : IOpenIddictAuthorizationStore<Auth
         }
         catch (DBConcurrencyException ex)
         {
-            throw new ConcurrencyException($"Authorization {authorizationId} was not deleted because it was concurrently modified or already removed.", ex);
+            throw new OpenIddictExceptions.ConcurrencyException($"Authorization {authorizationId} was not deleted because it was concurrently modified or already removed.", ex);
         }
 
         await _tokenDatabase.DeleteByAuthorizationIdAsync(authorizationId, cancellationToken).ConfigureAwait(false);
@@ -233,7 +233,7 @@ public partial class AuthAuthorizationStore : IOpenIddictAuthorizationStore<Auth
         }
         catch (DBConcurrencyException ex)
         {
-            throw new ConcurrencyException($"Authorization {authorization.Id} was not updated because it was concurrently modified.", ex);
+            throw new OpenIddictExceptions.ConcurrencyException($"Authorization {authorization.Id} was not updated because it was concurrently modified.", ex);
         }
     }
 

@@ -4,7 +4,8 @@ using Autofac;
 
 public class PasswordAuthMethodProvider : IAuthMethodProvider
 {
-    public string MethodType => "password";
+    public const string MethodType = "password";
+    string IAuthMethodProvider.MethodType => MethodType;
     public bool IsDirectoryBacked => false;
     public bool CanLinkByEmail => false;
     public bool IsSupportedByHost => true;

@@ -54,8 +54,8 @@ public class PasswordSignInAttemptLimiter : ICacheThings
                 !string.IsNullOrEmpty(password))
             {
                 return passwordResult == Microsoft.AspNetCore.Identity.PasswordVerificationResult.SuccessRehashNeeded
-                    ? PasswordAttemptResult.AuthenticatedRehashRequired
-                    : PasswordAttemptResult.Authenticated;
+                    ? PasswordAttemptResult.VerifiedRehashNeeded
+                    : PasswordAttemptResult.Verified;
             }
 
             var failureCount = (byte)1;

@@ -7,7 +7,6 @@ using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DayStartShifting;
 using Oblatix.CyveTor.Shared.Multitenancy;
-using Oblatix.CyveTor.Shared.Reporting.Activities;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.TimeProviders;
 using Oblatix.CyveTor.Shared.Timelines;

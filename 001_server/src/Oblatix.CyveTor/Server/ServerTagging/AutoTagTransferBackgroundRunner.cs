@@ -33,7 +33,7 @@ namespace Oblatix.CyveTor.Server.ServerTagging
                 Key(user.UserId),
                 CreateInProgressNotification(user.UserId, currentUserId),
                 ct => TransferAsync(user, from, to, tagMode, autoTagTimelineKey, ct),
-                canceled: CanceledKey);
+                canceledContentTranslationKey: CanceledKey);
         }
 
         public Task<LongRunningTaskResult> RunDayAsync(ServerUser user, DateOnly date, string autoTagTimelineKey, string tagTimelineKey)
@@ -56,7 +56,7 @@ namespace Oblatix.CyveTor.Server.ServerTagging
                     ContentTranslationKey = resultCode == TransferAutoTagsToTagsResultCode.SomeTagsNotAllowed ? DailySomeTagsNotAllowedKey : DailySuccessKey,
                     Url = DayViewUrlHelper.Create(date, tagTimelineKey)
                 },
-                canceled: CanceledKey);
+                canceledContentTranslationKey: CanceledKey);
         }
 
         public static CreateNotification CreateDailyFailedNotification(int userId, DateOnly date)
@@ -80,7 +80,7 @@ namespace Oblatix.CyveTor.Server.ServerTagging
                 null,
                 Key(userId),
                 "dayView.copyAutoTagsToTagsInProgress",
-                "dayView.copyAutoTagsToTagsError");
+                "dayView.copyAutoTagsToTagsError", null);
         }
 
         private async Task<TransferAutoTagsToTagsResultCode> TransferAsync(ServerUser user, DateOnly from, DateOnly to, TagMode tagMode, string autoTagTimelineKey, CancellationToken cancellationToken)

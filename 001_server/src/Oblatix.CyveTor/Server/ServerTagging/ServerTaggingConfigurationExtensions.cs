@@ -8,7 +8,7 @@ namespace Oblatix.CyveTor.Server.ServerTagging
     {
         public static ContainerBuilder RegisterServerTagging(this ContainerBuilder builder)
         {
-            builder.RegisterType<ServerTagTimelineService>().AsSelf().As<ITagTimelineReader>().As<ITagTimelineWriter>().SingleInstance();
+            builder.RegisterType<ServerTagTimelineService>().AsSelf().As<ITagTimelineReader>().As<ITagTimelineWriter>().InstancePerLifetimeScope();
             return builder.RegisterServerTaggingValidation();
         }
     }

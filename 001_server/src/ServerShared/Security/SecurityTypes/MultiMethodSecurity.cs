@@ -415,7 +415,7 @@ public class MultiMethodSecurity : ISecurityService
         await AdministratorRoleHelper.GrantAsync(_serverRoleDatabase, user, logger, cancellationToken).ConfigureAwait(false);
 
         return user.ActiveStatus == UserActiveStatus.Archived
-            ? AddAdministratorResult.Archived
+            ? AddAdministratorResult.CreatedArchived
             : AddAdministratorResult.Created;
     }
 

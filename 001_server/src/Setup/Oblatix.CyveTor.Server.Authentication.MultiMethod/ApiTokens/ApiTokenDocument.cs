@@ -14,14 +14,14 @@ public record ApiTokenDocument(
   RandomSequence? Timestamp,
   DateTime UpdatedUtcTime) {
   public static ApiTokenDocument Create(ApiToken token) =>
-    new(token.Id, token.ValueHash, token.UserId, token.Name, new(token.CreatedBy.Id, token.CreatedBy.Name),
+    new(token.Id, token.ValueHash, token.UserId, token.Name, new(token.CreatedBy.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), token.CreatedBy.Name),
       token.CreatedUtcTime, token.ExpiresUtcTime, token.Timestamp, token.UpdatedUtcTime);
 
   public ApiToken CreateApiToken() =>
     new(Id, ValueHash,
       UserId,
       Name,
-      new(CreatedBy.Id, CreatedBy.Name),
+      new(int.Parse(CreatedBy.Id, System.Globalization.CultureInfo.InvariantCulture), CreatedBy.Name),
       DateTime.SpecifyKind(CreatedUtcTime, DateTimeKind.Utc),
       ExpiresUtcTime is null ? null : DateTime.SpecifyKind(ExpiresUtcTime.Value, DateTimeKind.Utc),
       Timestamp,

@@ -46,7 +46,7 @@ public class ApiTokenService(
     var value = ApiTokenValue.Generate();
 
     var token = await apiTokenDatabase.SaveAsync(new(null, ApiTokenValue.Hash(value), user.UserId, validName,
-      CreatedByStamp.ForUser(userAccessor.User), utcNow, expiresUtcTime), cancellationToken).ConfigureAwait(false);
+      CreatedByStamp.ForUser(userAccessor.User), utcNow, expiresUtcTime, null, utcNow), cancellationToken).ConfigureAwait(false);
 
     return new(token, user, value);
   }

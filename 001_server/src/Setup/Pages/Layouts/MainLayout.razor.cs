@@ -7,7 +7,7 @@ using Microsoft.JSInterop;
 
 namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts
 {
-    public partial class MainLayout
+    public partial class MainLayout : LayoutComponentBase
     {
         [Inject]
         private DatabaseConnectionHandler DatabaseConnectionHandler { get; set; } = null!;

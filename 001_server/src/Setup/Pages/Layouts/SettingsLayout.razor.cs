@@ -5,7 +5,7 @@ using Microsoft.JSInterop;
 
 namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts
 {
-    public partial class SettingsLayout
+    public partial class SettingsLayout : ComponentBase
     {
         private CancellationTokenSource? _cancellationTokenSource;
         private bool _isLoading;

@@ -46,10 +46,6 @@ public class SecurityModule : Module
             .SingleInstance();
 
         builder
-            .RegisterType<ServerRolesGarbageCollector>()
-            .SingleInstance();
-
-        builder
             .RegisterType<ResourceService>()
             .SingleInstance();
 

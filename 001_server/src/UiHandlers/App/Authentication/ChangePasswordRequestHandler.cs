@@ -71,8 +71,8 @@ public class ChangePasswordRequestHandler : IRequestHandler<ChangePasswordReques
     {
         return _effectiveAuthenticationTypeReader.Value switch
                {
-                   AuthenticationTypes.CyveTor    => ChangeLegacyPasswordAsync(request),
-                   AuthenticationTypes.MultiMethod  => ChangeMultiMethodPasswordAsync(request, cancellationToken),
+                   ServerAuthenticationType.CyveTor    => ChangeLegacyPasswordAsync(request),
+                   ServerAuthenticationType.MultiMethod  => ChangeMultiMethodPasswordAsync(request, cancellationToken),
                    _                                => throw CreateNotFoundException()
                };
     }
@@ -89,7 +89,7 @@ public class ChangePasswordRequestHandler : IRequestHandler<ChangePasswordReques
         var username = user.Username.MustNotBeNull();
         var (success, message) = ValidateNewPassword(request, username);
         var passwordVerificationResult = _passwordHasher.VerifyHashedPassword(user.Password.MustNotBeNull(), request.OldPassword ?? "");
-        var oldPasswordResult = passwordVerificationResult == PasswordVerificationResult.Incorrect
+        var oldPasswordResult = passwordVerificationResult == Microsoft.AspNetCore.Identity.PasswordVerificationResult.Failed
                                     ? OldPasswordResultModel.Incorrect
                                     : OldPasswordResultModel.Correct;
         
@@ -135,14 +135,14 @@ public class ChangePasswordRequestHandler : IRequestHandler<ChangePasswordReques
 
         var externalKey = signedInUserMethod.ExternalKey;
         var user = await _userDatabase.GetUserAsync(_userAccessor.User.UserId, cancellationToken).ConfigureAwait(false) ?? throw CreateNotFoundException();
-        var method = user.FindBoundMethod(PasswordAuthMethodProvider.MethodType, externalKey) ?? throw CreateNotFoundException();
+        var method = MultiMethodUserLookup.FindBoundMethod(user, PasswordAuthMethodProvider.MethodType, externalKey) ?? throw CreateNotFoundException();
 
         var (success, message) = ValidateNewPassword(request, method.Username);
         var attemptResult = _attemptLimiter.VerifyPassword(externalKey, request.OldPassword, () => method.PasswordHash);
         
         var oldPasswordResult = attemptResult switch
                                 {
-                                    PasswordAttemptResult.Success or PasswordAttemptResult.SuccessRehashNeeded => OldPasswordResultModel.Correct,
+                                    PasswordAttemptResult.Verified or PasswordAttemptResult.VerifiedRehashNeeded => OldPasswordResultModel.Correct,
                                     PasswordAttemptResult.TooManyAttempts => OldPasswordResultModel.TooManyAttempts,
                                     _ => OldPasswordResultModel.Incorrect
                                 };

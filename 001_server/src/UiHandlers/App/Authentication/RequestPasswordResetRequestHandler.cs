@@ -69,13 +69,13 @@ public class RequestPasswordResetRequestHandler : IRequestHandler<RequestPasswor
         }
 
         var user = await _userDatabase.GetUserAsync(boundMethod.UserId, cancellationToken).ConfigureAwait(false);
-        if (user?.UserType != Users.AuthenticationTypes.MultiMethod || user.Deleted)
+        if (user?.UserType != ServerAuthenticationType.MultiMethod || user.Deleted)
         {
             return Unit.Value;
         }
 
         var passwordMethod = user.AuthMethods?.SingleOrDefault(m => m.MethodType == PasswordAuthMethodProvider.MethodType && m.ExternalKey == externalKey);
-        if (passwordMethod == null || passwordMethod.IsPendingActivation())
+        if (passwordMethod == null || PasswordLinkRules.IsPendingActivation(passwordMethod))
         {
             return Unit.Value;
         }

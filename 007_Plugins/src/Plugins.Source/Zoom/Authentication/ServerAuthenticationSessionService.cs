@@ -86,7 +86,7 @@ namespace CyveTor.Server.Plugins.Zoom.Authentication
 
             if (result.ErrorMessage is not null)
             {
-               return _connectionUrls.Message(CreateErrorMessage(translation, result.ErrorMessage));
+               return _connectionUrls.Message(CreateErrorMessage(translation, result.ErrorMessage), UrlMessageType.Error);
             }
 
             return _connectionUrls.Message(

@@ -21,7 +21,8 @@ public static class ChangeLogIndexActivities
                 var groupListId = ToInt(e.Values[ChangeLogEntityTypes.GroupListIdField]);
                 return new TimelineActivity(e.EntityId, e.Interval!, index.GetTags(groupId, groupListId),
                     e.Values[ChangeLogEntityTypes.NotesField] as string, e.Values[ChangeLogEntityTypes.IsActiveField] as bool?,
-                    e.Values[ChangeLogEntityTypes.NameField] as string, groupId, groupListId);
+                    e.Values[ChangeLogEntityTypes.NameField] as string, groupId, groupListId,
+                    e.Values[ChangeLogEntityTypes.StatusField] as string);
             })
             .OrderBy(a => a.Interval.Start)
             .ToArray();

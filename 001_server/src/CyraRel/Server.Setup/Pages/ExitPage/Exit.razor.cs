@@ -72,7 +72,7 @@ public partial class Exit : ComponentBase
 
                     try
                     {
-                        await StartupServiceController.StopAllServicesAsync(TimeSpan.FromMinutes(1));
+                        await StartupServiceController.StopAllServicesAsync(TimeSpan.FromMinutes(1), CancellationToken.None);
                     }
                     catch (Exception e)
                     {

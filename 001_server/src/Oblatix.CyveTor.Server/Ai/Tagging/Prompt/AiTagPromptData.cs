@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Server.Ai.Tagging.Day;
 using Oblatix.CyveTor.Server.Ai.Tagging.Services;
-using Oblatix.CyveTor.Shared.Models;
 using Oblatix.CyveTor.Shared.Tags.Validation;
 
 namespace Oblatix.CyveTor.Server.Ai.Tagging.Prompt;

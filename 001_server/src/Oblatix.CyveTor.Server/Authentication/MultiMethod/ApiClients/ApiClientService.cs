@@ -32,7 +32,7 @@ public class ApiClientService
 
     public async Task<IReadOnlyList<ApiClient>> GetAllAsync(CancellationToken cancellationToken)
     {
-        using var _ = Profiler.Task("ApiClientService.GetAll", null);
+        using var _ = Profiler.Task("ApiClientService.GetAll");
 
         AssertCanManageApiClients();
 
@@ -42,7 +42,7 @@ public class ApiClientService
 
     public async Task<CreatedApiClient> CreateAsync(string name, ApiClientType type, IReadOnlyList<string> redirectUris, CancellationToken cancellationToken)
     {
-        using var _ = Profiler.Task("ApiClientService.Create", null);
+        using var _ = Profiler.Task("ApiClientService.Create");
 
         AssertCanManageApiClients();
 
@@ -67,7 +67,7 @@ public class ApiClientService
 
     public async Task<ApiClient> UpdateAsync(string clientId, string name, IReadOnlyList<string> redirectUris, CancellationToken cancellationToken)
     {
-        using var _ = Profiler.Task("ApiClientService.Update", null);
+        using var _ = Profiler.Task("ApiClientService.Update");
 
         AssertCanManageApiClients();
         var application = await GetApplicationAsync(clientId, cancellationToken).ConfigureAwait(false);
@@ -90,7 +90,7 @@ public class ApiClientService
     /// </summary>
     public async Task<string> RegenerateSecretAsync(string clientId, CancellationToken cancellationToken)
     {
-        using var _ = Profiler.Task("ApiClientService.RegenerateSecret", null);
+        using var _ = Profiler.Task("ApiClientService.RegenerateSecret");
 
         AssertCanManageApiClients();
         var application = await GetApplicationAsync(clientId, cancellationToken).ConfigureAwait(false);
@@ -102,7 +102,7 @@ public class ApiClientService
 
     public async Task DeleteAsync(string clientId, CancellationToken cancellationToken)
     {
-        using var _ = Profiler.Task("ApiClientService.Delete", null);
+        using var _ = Profiler.Task("ApiClientService.Delete");
 
         AssertCanManageApiClients();
         var application = await GetApplicationAsync(clientId, cancellationToken).ConfigureAwait(false);

@@ -65,6 +65,6 @@ public static class TokenEndpointHandler
         }
         // Refresh the account's profile claims before the tokens are issued.
         TokenGrants.SetProfileClaims(principal, signedIn.User, signedIn.MethodType, signedIn.ExternalKey);
-        return Results.SignIn(principal, scheme: OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
+        return Results.SignIn(principal, authenticationScheme: OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
     }
 }

@@ -16,9 +16,9 @@ namespace Oblatix.CyveTor.Server.Ai.Tagging.History;
 /// </remarks>
 public class TagProfileReader(CombinedActivityReader combinedActivityReader)
 {
-    private static readonly FieldToInclude[] Fields;
+    private static readonly FieldToInclude[] Fields = [new("activity/gitRepository"), new("activity/gitBranch")];
 
-    private static readonly SummaryTypeModel[] SummaryTypes;
+    private static readonly SummaryTypeModel[] SummaryTypes = [SummaryTypeModel.Application, SummaryTypeModel.Document, SummaryTypeModel.WebSite, SummaryTypeModel.Tag];
 
     /// <summary>Profiles covering <paramref name="fromTime"/> .. <paramref name="toTime"/>.</summary>
     /// <param name="maxSignalsPerKind">

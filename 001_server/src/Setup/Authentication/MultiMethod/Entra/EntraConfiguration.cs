@@ -1,4 +1,5 @@
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.Authentication.MultiMethod.Entra;
 

@@ -49,7 +49,7 @@ internal class EntraOpenIdConnectEvents : OpenIdConnectEvents
     {
         context.HandleResponse();
         SignInRedirectHelper.RedirectToSignIn(context.HttpContext, GetReturnUrl(context.Properties),
-            showError: false);
+            failed: false);
         return Task.CompletedTask;
     }
 
@@ -59,7 +59,7 @@ internal class EntraOpenIdConnectEvents : OpenIdConnectEvents
 
         context.HandleResponse();
         SignInRedirectHelper.RedirectToSignIn(context.HttpContext, GetReturnUrl(context.Properties),
-            showError: true);
+            failed: true);
         return Task.CompletedTask;
     }
 
@@ -73,7 +73,7 @@ internal class EntraOpenIdConnectEvents : OpenIdConnectEvents
         var configuration = _appSettings.GetSnapshot().GetEntraConfiguration();
         if (!EntraTenantValidator.IsValid(context.Principal, configuration?.TenantId, _logger))
         {
-            SignInRedirectHelper.RedirectToSignIn(context.HttpContext, returnUrl, showError: true);
+            SignInRedirectHelper.RedirectToSignIn(context.HttpContext, returnUrl, failed: true);
             return;
         }
 
@@ -85,7 +85,7 @@ internal class EntraOpenIdConnectEvents : OpenIdConnectEvents
 
         if (serverUser == null)
         {
-            SignInRedirectHelper.RedirectToSignIn(context.HttpContext, returnUrl, showError: true);
+            SignInRedirectHelper.RedirectToSignIn(context.HttpContext, returnUrl, failed: true);
             return;
         }
 

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.Authentication.MultiMethod.Entra;
 

@@ -51,7 +51,7 @@ public static class EntraSignInEndpointHandler
             context.RequestServices.GetRequiredService<ILoggerFactory>()
                 .CreateLogger(typeof(EntraSignInEndpointHandler))
                 .LogWarning(e, "Entra sign-in could not be started.");
-            SignInRedirectHelper.RedirectToSignIn(context, returnUrl, showError: true);
+            SignInRedirectHelper.RedirectToSignIn(context, returnUrl, failed: true);
         }
     }
 

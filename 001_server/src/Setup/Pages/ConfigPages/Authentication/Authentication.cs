@@ -196,10 +196,10 @@ public class AuthenticationTypeConfigSummary : IConfigSummary
             Title: t.Mapper.GetValueOrDefault("setup.authTitle") ?? "Authentication",
             Value: GetAuthenticationTypeLabel(authenticationType, t),
             Description: t.Mapper.GetValueOrDefault("setup.authDescription") ?? "Use “Windows users” if this machine and users are part of the same domain.",
-            IconKey: "users",
-            OnChangeAsync: nm => nm.NavigateTo(Urls.Authentication(), false),
-            ChangeKey: null,
-            AlwaysShowChange: false);
+            IconName: "users",
+            Action: nm => nm.NavigateTo(Urls.Authentication(), false),
+            ButtonText: null,
+            IsRequired: false);
     }
 
     private static string GetAuthenticationTypeLabel(string authenticationType, Translation translation)

@@ -26,11 +26,11 @@ public class PortNumberConfigSummary : IConfigSummary
         return
             new ConfigSummaryViewModel(
                 Title: translation.Mapper.GetValueOrDefault("setup.portTitle") ?? "Port",
-                ValueText: _settingsFileUpdater.GetSnapshot().Get<string?>("web.host.portNumber") ?? "8080",
+                Value: _settingsFileUpdater.GetSnapshot().Get<string?>("web.host.portNumber") ?? "8080",
                 Description:
                 translation.Mapper.GetValueOrDefault("setup.portDescription") ??
                 "CyveTor Server is a web server, which responds to requests on the specified port.",
-                Icon: "ethernet-port",
-                NavigateToConfigPage: static nm => nm.NavigateTo(Urls.PortNumber()));
+                IconName: "ethernet-port",
+                Action: static nm => nm.NavigateTo(Urls.PortNumber()));
     }
 }

@@ -42,7 +42,7 @@ public static class GetPersonalLeaveChartResponseFactory
 
         var legend = leavesByTypes.Select(type => new LeaveChartHeaderItem(new LeaveChartLeaveTypeModel(type.Key.Id,
                                                                                                         type.Key.Name,
-                                                                                                        type.Key.Name,
+                                                                                                        type.Key.Color,
                                                                                                         type.Key.SpecialType,
                                                                                                         type.Key.IsEditable),
                                                                            type.Count(),

@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
-using Oblatix.CyveTor.Server.FullSync;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AnnualLeaveDays;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 
 using Oblatix.CyveTor.Server.Ai.Tagging.FeatureSource;
-using Oblatix.CyveTor.Server.Tagging.Classification;
 using Oblatix.CyveTor.Shared.Mcp.Tools;
 using Oblatix.CyveTor.Shared.Mcp.Tools.CombinedActivities;
 

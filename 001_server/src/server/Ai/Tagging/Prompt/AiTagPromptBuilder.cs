@@ -105,7 +105,7 @@ public class AiTagPromptBuilder
             classifications = ResolvedClassifications.Empty;
         }
 
-        var day = await _dayReader.GetDayAsync(dayStart, dayEnd, classifications, userId, withRawNotes: true,
+        var day = await _dayReader.GetDayAsync(dayStart, dayEnd, classifications, userId, readTags: true,
                 cancellationToken)
             .ConfigureAwait(false);
         var profiles = await _tagProfileReader.GetAsync(
@@ -118,7 +118,7 @@ public class AiTagPromptBuilder
         // is approved; they become fixed entries and are kept apart from the admin grants.
         var approvedTags = await _approvedTagsContainerReader.GetAsync(userId, cancellationToken)
             .ConfigureAwait(false);
-        AvailableTagsReading.RecentTag[] importedTags;
+        Oblatix.CyveTor.Shared.Tagging.AvailableTagsReading.RecentTag[] importedTags;
         try
         {
             importedTags = await _externalSourceTagsReader.GetAsync(userId, cancellationToken).ConfigureAwait(false);

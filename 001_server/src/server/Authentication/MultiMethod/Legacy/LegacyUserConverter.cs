@@ -55,25 +55,27 @@ public static class LegacyUserConverter
     private static ServerUserAuthMethod CreateWindowsMethod(ServerUser user)
     {
         return new ServerUserAuthMethod(
-            Type: "windows",
-            Account: user.Username.MustNotBeNull(),
+            MethodType: "windows",
+            Username: user.Username.MustNotBeNull(),
             ExternalKey: user.UserKey,
             Email: user.Email,
             Name: user.Name,
             AccountType: Windows.WindowsAccountName.IsMachineLocal(user.Username) ? Windows.WindowsAccountTypes.Local : Windows.WindowsAccountTypes.Domain,
+            PasswordHash: null, PasswordResetSecret: null, PasswordResetDate: null,
             SecurityStamp: AuthMethodFactory.CreateSecurityStamp());
     }
 
     private static ServerUserAuthMethod CreatePasswordMethod(ServerUser user)
     {
         return new ServerUserAuthMethod(
-            Type: "password",
-            Account: user.Username.MustNotBeNull(),
+            MethodType: "password",
+            Username: user.Username.MustNotBeNull(),
             ExternalKey: Password.PasswordAuthMethodProvider.CreateExternalKey(user.Username).MustNotBeNull(),
             Email: user.Username,
-            Secret: user.LockSecret == null ? user.Password : null,
-            ResetSecret: user.LockSecret ?? user.PasswordResetSecret,
-            ResetExpiresUtcTime: user.LockSecret != null ? null : user.PasswordResetDate,
+            Name: null, AccountType: null,
+            PasswordHash: user.LockSecret == null ? user.Password : null,
+            PasswordResetSecret: user.LockSecret ?? user.PasswordResetSecret,
+            PasswordResetDate: user.LockSecret != null ? null : user.PasswordResetDate,
             SecurityStamp: AuthMethodFactory.CreateSecurityStamp());
     }
 }

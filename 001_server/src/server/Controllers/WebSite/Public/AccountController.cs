@@ -44,7 +44,7 @@ public class AccountController(AccountControllerService accountControllerService
     {
         var authenticationType = _effectiveAuthenticationTypeReader.Value;
 
-        if (authenticationType == nameof(AuthenticationType.MultiMethod))
+        if (authenticationType == ServerAuthenticationType.MultiMethod)
         {
             return NotFoundUnderMultiMethod();
         }
@@ -57,7 +57,7 @@ public class AccountController(AccountControllerService accountControllerService
     [HttpPost]
     public async Task<IActionResult> Login([FromBody] LoginViewModel loginViewModel)
     {
-        if (_effectiveAuthenticationTypeReader.Value == nameof(AuthenticationType.MultiMethod))
+        if (_effectiveAuthenticationTypeReader.Value == ServerAuthenticationType.MultiMethod)
         {
             return NotFoundUnderMultiMethod();
         }
@@ -75,7 +75,7 @@ public class AccountController(AccountControllerService accountControllerService
         (await _authorizationReader.CreateAuthorizationTokenAsync(AuthorizationUser.Create(authenticatedUser)).ConfigureAwait(false))
             .AssertAuthorized(Operation.Login);
 
-        await _accountControllerService.SignInAsync(loginViewModel.RememberMe, authenticatedUser.UserKey, authenticatedUser.DisplayName, EncryptionHelper.Decrypt(authenticatedUser.CookieSecret), isSsoLogin: false);
+        await _accountControllerService.SignInAsync(loginViewModel.RememberMe, authenticatedUser.UserKey, authenticatedUser.DisplayName, EncryptionHelper.Decrypt(authenticatedUser.CookieSecret), isDemoAdmin: false);
 
         if (verification == PasswordVerificationResult.SuccessRehashNeeded)
         {
@@ -89,7 +89,7 @@ public class AccountController(AccountControllerService accountControllerService
     [Route("setPassword/{secret}")]
     public IActionResult SetPassword(string secret)
     {
-        if (_effectiveAuthenticationTypeReader.Value == nameof(AuthenticationType.MultiMethod))
+        if (_effectiveAuthenticationTypeReader.Value == ServerAuthenticationType.MultiMethod)
         {
             var passwordLink = PasswordLinkRules.Find(_userCache.Users, secret, _timeProvider.GetUtcNow().UtcDateTime);
             if (passwordLink == null)
@@ -100,7 +100,7 @@ public class AccountController(AccountControllerService accountControllerService
             return new ObjectResult(new SetPasswordUser { Name = passwordLink.User.Name, Username = passwordLink.Method.Username });
         }
 
-        if (_accountControllerService.IsForbidden() && _effectiveAuthenticationTypeReader.Value != nameof(AuthenticationType.OpenIdConnect))
+        if (_accountControllerService.IsForbidden() && _effectiveAuthenticationTypeReader.Value != ServerAuthenticationType.OpenIdConnect)
         {
             return new StatusCodeResult(403);
         }
@@ -118,12 +118,12 @@ public class AccountController(AccountControllerService accountControllerService
     [Route("setPassword/{secret}")]
     public async Task<IActionResult> SetPassword([FromBody] SetPasswordModel setPasswordModel, string secret)
     {
-        if (_effectiveAuthenticationTypeReader.Value == nameof(AuthenticationType.MultiMethod))
+        if (_effectiveAuthenticationTypeReader.Value == ServerAuthenticationType.MultiMethod)
         {
             return NotFoundUnderMultiMethod();
         }
 
-        if (_effectiveAuthenticationTypeReader.Value == nameof(AuthenticationType.Windows))
+        if (_effectiveAuthenticationTypeReader.Value == ServerAuthenticationType.Windows)
         {
             return new StatusCodeResult(403);
         }
@@ -184,7 +184,7 @@ public class AccountController(AccountControllerService accountControllerService
     [Route("validatePassword")]
     public IActionResult ValidatePassword([FromBody] ValidatePasswordModel validatePasswordModel)
     {
-        if (_accountControllerService.IsForbidden() && _effectiveAuthenticationTypeReader.Value is not nameof(AuthenticationType.OpenIdConnect) and not nameof(AuthenticationType.MultiMethod))
+        if (_accountControllerService.IsForbidden() && _effectiveAuthenticationTypeReader.Value is not ServerAuthenticationType.OpenIdConnect and not ServerAuthenticationType.MultiMethod)
         {
             return new StatusCodeResult(403);
         }

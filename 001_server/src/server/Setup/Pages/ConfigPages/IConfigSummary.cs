@@ -2,5 +2,5 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
 
 public interface IConfigSummary
 {
-    Task<ConfigSummaryViewModel> GetViewModelAsync(CancellationToken cancellationToken);
+    Task<ConfigSummaryViewModel> GetViewModelAsync(CancellationToken cancellationToken = default);
 }

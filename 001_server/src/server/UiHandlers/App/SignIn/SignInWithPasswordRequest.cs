@@ -53,7 +53,7 @@ public class SignInWithPasswordRequestHandler : IRequestHandler<SignInWithPasswo
             return new SignInResponse(SignInResultModel.InvalidCredentials);
         }
 
-        Shared.Users.ServerUserAuthMethod? method = null;
+        Oblatix.CyveTor.Shared.Users.ServerUserAuthMethod? method = null;
         var attemptResult = _attemptLimiter.VerifyPassword(externalKey, request.Password, () =>
         {
             method = _userCache.GetMultiMethodUser(PasswordAuthMethodProvider.MethodType, externalKey)
@@ -77,7 +77,7 @@ public class SignInWithPasswordRequestHandler : IRequestHandler<SignInWithPasswo
             method.Email,
             method.Name,
             method.AccountType,
-            MustCreateAccount: false);
+            CanSupplyProfile: false);
 
         var user = await _signInService.SignInAsync(identity, cancellationToken).ConfigureAwait(false);
         if (user is null)

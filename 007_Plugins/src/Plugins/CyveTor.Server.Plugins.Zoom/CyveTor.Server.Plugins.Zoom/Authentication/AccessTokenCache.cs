@@ -8,7 +8,7 @@ public class AccessTokenCache
 {
     private readonly TimeProvider _timeProvider;
     
-    private readonly LruCache<string, (string accessToken, DateTime expirationUtcTime)> _tokens = new(slidingExpiration: TimeSpan.FromHours(1));
+    private readonly LruCache<string, (string accessToken, DateTime expirationUtcTime)> _tokens = new(maxAge: TimeSpan.FromHours(1));
 
     public AccessTokenCache(TimeProvider timeProvider)
     {

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Shared;
-using CyveTor.Server.Plugins.Zoom.Authentication.LoginHandler;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -16,7 +15,7 @@ public class AuthenticationSessionService
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly ConnectionUrls _connectionUrls;
 
-    private readonly LruCache<string, AuthenticationSession> _sessions = new(slidingExpiration: TimeSpan.FromHours(1));
+    private readonly LruCache<string, AuthenticationSession> _sessions = new(maxAge: TimeSpan.FromHours(1));
 
     public AuthenticationSessionService(AuthenticationApi authenticationApi, ILogger<AuthenticationSessionService> logger, IHttpContextAccessor httpContextAccessor, ConnectionUrls connectionUrls)
     {

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Oblatix.CyveTor.Server.Authentication.Providers;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Ai;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Users;

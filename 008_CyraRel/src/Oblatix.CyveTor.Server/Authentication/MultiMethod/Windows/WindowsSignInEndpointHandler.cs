@@ -32,7 +32,7 @@ public static class WindowsSignInEndpointHandler
 
         if (identityResult.Status == WindowsSignInIdentityStatus.InvalidIdentity)
         {
-            SignInRedirectHelper.RedirectToSignIn(context, returnUrl);
+            SignInRedirectHelper.RedirectToSignIn(context, returnUrl, failed: true);
             return;
         }
 
@@ -41,7 +41,7 @@ public static class WindowsSignInEndpointHandler
         var user = await signInService.SignInAsync(identity, context.RequestAborted).ConfigureAwait(false);
         if (user is null)
         {
-            SignInRedirectHelper.RedirectToSignIn(context, returnUrl);
+            SignInRedirectHelper.RedirectToSignIn(context, returnUrl, failed: true);
             return;
         }
 
@@ -50,7 +50,7 @@ public static class WindowsSignInEndpointHandler
 
     private static async Task ChallengeAsync(HttpContext context, string? returnUrl)
     {
-        var callbackUrl = SignInRedirectHelper.GetSignInUrl(context.Request, returnUrl);
+        var callbackUrl = SignInRedirectHelper.GetSignInUrl(context.Request, returnUrl, failed: true);
         await context.ChallengeAsync("Windows").ConfigureAwait(false);
         context.Response.ContentType = "text/html; charset=utf-8";
         var script = JsonSerializer.Serialize(callbackUrl);

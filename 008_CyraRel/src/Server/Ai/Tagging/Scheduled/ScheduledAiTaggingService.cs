@@ -34,22 +34,14 @@ public class ScheduledAiTaggingService
 	/// <summary>
 	/// Summary types the existence probe includes.
 	/// </summary>
-	private static readonly SummaryTypeModel[] ActivitySummaryTypes = typeof(CombinedActivityModel)
-		.GetProperties()
-		.Select(p => SummaryTypeConverter.ToSummaryType(p.Name))
-		.Where(x => x != SummaryType.Other)
-		.DistinctBy(x => x.SummaryTypeId)
-		.Select(x => new SummaryTypeModel(x.SummaryTypeId, x.Name, x.LocalizationKey, x.ImageUrl))
+	private static readonly SummaryTypeModel[] ActivitySummaryTypes = Enum.GetValues<SummaryTypeModel>()
+		.Where(x => x != SummaryTypeModel.Tag)
 		.ToArray();
 
 	/// <summary>
 	/// Fields the existence probe reads.
 	/// </summary>
-	private static readonly FieldToInclude[] ActivityProbeFields = typeof(CombinedActivityModel)
-		.GetProperties()
-		.Select(p => new FieldToInclude(SummaryTypeConverter.ToSummaryType(p.Name).SummaryTypeId, p.Name))
-		.Where(x => x.SummaryTypeId != SummaryType.Other.SummaryTypeId)
-		.ToArray();
+	private static readonly FieldToInclude[] ActivityProbeFields = [];
 
 	private readonly GlobalAppSettings _appSettings;
 	private readonly IUserDatabase _userDatabase;

@@ -19,7 +19,7 @@ public static class WindowsMethodConfigurationExtensions
    public static ContainerBuilder RegisterWindowsMethod(this ContainerBuilder builder)
    {
       builder.Register(c =>
-             WindowsAccountStatusCheck.Read(c.Resolve<Shared.AppSettings.GlobalAppSettings>().GetSnapshot()))
+             WindowsAccountStatusCheck.Read(c.Resolve<Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings>().GetSnapshot()))
          .SingleInstance();
 
       builder.RegisterType<WindowsAuthMethodProvider>().As<IAuthMethodProvider>().SingleInstance();

@@ -2,7 +2,6 @@ using System.DirectoryServices;
 using Oblatix.CyveTor.Server.Security.SecurityTypes;
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Server.Setup.ErrorMessageHandling;
-using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.CompanyName;
 using Oblatix.CyveTor.Server.Setup.Pages.Layouts;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.TranslationServices;

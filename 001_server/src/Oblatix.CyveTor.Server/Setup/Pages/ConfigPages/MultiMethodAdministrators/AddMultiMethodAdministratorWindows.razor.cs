@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
-using Oblatix.CyveTor.Server.Database.Users;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Administrators;
 using Oblatix.CyveTor.Server.Setup.Pages.Layouts;
 using Oblatix.CyveTor.Shared;

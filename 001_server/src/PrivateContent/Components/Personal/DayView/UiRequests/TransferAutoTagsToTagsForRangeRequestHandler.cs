@@ -37,7 +37,7 @@ public class TransferAutoTagsToTagsForRangeRequestHandler
 		var user = await _tagEditingUserHelper.GetUserForTagEditingAsync(request.UserId, cancellationToken)
 			.ConfigureAwait(false);
 
-		var tagMode = Enum.Parse<TagMode>(input: request.TagMode, ignoreCase: true);
+		var tagMode = Enum.Parse<TagMode>(value: request.TagMode, ignoreCase: true);
 
 		try
 		{

@@ -30,7 +30,7 @@ public class TransferAutoTagsToTagsRequestHandler
 			.GetUserForTagEditingAsync(request.UserId, cancellationToken)
 			.ConfigureAwait(false);
 
-		var tagMode = Enum.Parse<TagMode>(input: request.TagMode, ignoreCase: true);
+		var tagMode = Enum.Parse<TagMode>(value: request.TagMode, ignoreCase: true);
 
 		var result = await _serverTransferAutoTagsToTagsService
 			.TransferAutoTagsToTagsAsync(

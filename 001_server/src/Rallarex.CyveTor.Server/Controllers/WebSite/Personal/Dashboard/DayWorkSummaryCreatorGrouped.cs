@@ -4,10 +4,8 @@ using Oblatix.CyveTor.Server.Reporting.ReportQueries.Activities.Timeline.Core;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.TimelineGrouping;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.TimelineGrouping.Core;
-using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.TimelineGrouping.Extensions;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Time;
-using Oblatix.CyveTor.Shared.Tools.Extensions;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard;
 

@@ -33,7 +33,7 @@ public class EntraSignInIdentityService
             var method = knownUser.AuthMethods.MustNotBeNull()
                 .Single(m => m.MethodType == "entra"
                              && m.ExternalKey == objectId);
-            return AuthMethodIdentityHelper.FromBoundMethod(method, emailIsVerified: true);
+            return AuthMethodIdentityHelper.FromBoundMethod(method, canSupplyProfile: true);
         }
 
         return EntraIdentityHelper.CreateIdentity(validatedPrincipal, _logger);

@@ -5,7 +5,7 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Administrators;
 
 public static class AddAdministratorResultHelper
 {
-    public static string GetErrorTranslationKey(AddAdministratorResult result, bool isWindowsAccountName)
+    public static string GetErrorTranslationKey(this AddAdministratorResult result, bool isWindowsAccountName)
     {
         switch (result)
         {

@@ -34,7 +34,7 @@ public class SetupAdministrationService
         _setupAuthenticationTypeReader = setupAuthenticationTypeReader;
     }
 
-    public Task<string> GetAuthenticationTypeAsync(CancellationToken cancellationToken)
+    public Task<string> GetAuthenticationTypeAsync(CancellationToken cancellationToken = default)
     {
         return _setupAuthenticationTypeReader.GetAsync(cancellationToken);
     }
@@ -74,7 +74,7 @@ public class SetupAdministrationService
     public Task RemoveAdministratorAsync(int userId, CancellationToken cancellationToken)
     {
         return _setupDatabaseServiceProvider.GetRequiredService<ServerRoleDatabase>()
-            .RevokeAsync(userId, cancellationToken);
+            .RemoveMembersAsync(AdministratorRoleKey, cancellationToken, userId);
     }
 
     public async Task<IReadOnlyList<string>> GetAddableMethodTypesAsync(CancellationToken cancellationToken)

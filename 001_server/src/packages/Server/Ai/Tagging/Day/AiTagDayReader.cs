@@ -12,31 +12,31 @@ public class AiTagDayReader(CombinedActivityReader combinedActivityReader, Devic
 
     private static readonly SummaryTypeModel[] DaySummaryTypes =
     [
-        new() { SummaryType = "Windows.Application", Include = SummarySelectionInclude.Full },
-        new() { SummaryType = "Timeline.Document"  , Include = SummarySelectionInclude.Full },
-        new() { SummaryType = "Timeline.Website"   , Include = SummarySelectionInclude.Full },
-        new() { SummaryType = "Timeline.Tag"       , Include = SummarySelectionInclude.Full }
+        SummaryTypeModel.Application,
+        SummaryTypeModel.Document,
+        SummaryTypeModel.WebSite,
+        SummaryTypeModel.Tag
     ];
 
     private static readonly SummaryTypeModel[] ActivitySummaryTypes =
     [
-        new() { SummaryType = "Windows.Application", Include = SummarySelectionInclude.Full },
-        new() { SummaryType = "Timeline.Document"  , Include = SummarySelectionInclude.Full },
-        new() { SummaryType = "Timeline.Website"   , Include = SummarySelectionInclude.Full }
+        SummaryTypeModel.Application,
+        SummaryTypeModel.Document,
+        SummaryTypeModel.WebSite
     ];
 
-    private static readonly CombinedActivities.FieldToInclude[] DayFields =
-        [CombinedActivities.FieldToInclude.GitRepository, CombinedActivities.FieldToInclude.GitBranch];
+    private static readonly FieldToInclude[] DayFields =
+        [new("activity/gitRepository"), new("activity/gitBranch"), new("activity/virtualDesktop"), new("activity/workplace")];
 
     private static readonly IReadOnlySet<string> BlockFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        CombinedActivities.FieldToInclude.GitRepository.ToString(),
-        CombinedActivities.FieldToInclude.GitBranch.ToString()
+        "group/name", "activity/name", "activity/gitRepository", "activity/gitBranch",
+        AiTagGroupedActivitiesRequestFields.GroupCategory, AiTagGroupedActivitiesRequestFields.GroupProductivity
     };
 
-    private static readonly string ApplicationSummaryType = SummaryType.Application.ToString();
-    private static readonly string DocumentSummaryType    = SummaryType.Document.ToString();
-    private static readonly string WebSiteSummaryType     = SummaryType.WebSite.ToString();
+    private static readonly string ApplicationSummaryType = SummaryTypeModel.Application.ToString();
+    private static readonly string DocumentSummaryType    = SummaryTypeModel.Document.ToString();
+    private static readonly string WebSiteSummaryType     = SummaryTypeModel.WebSite.ToString();
 
     public async Task<AiTagDay> GetDayAsync(DateTime fromTime, DateTime toTime,
         ResolvedClassifications classifications, int? userId = null, bool readTags = true, CancellationToken cancellationToken = default)
@@ -161,7 +161,7 @@ public class AiTagDayReader(CombinedActivityReader combinedActivityReader, Devic
                 else
                 {
                     index = tags.Count;
-                    tags.Add(new TagInterval(tagName, tag.Notes, start, end, IsDraft: tag.Status == nameof(ActivityStatus.Draft)));
+                    tags.Add(new TagInterval(tagName, tag.Notes, start, end, IsDraft: tag.Status == nameof(Oblatix.CyveTor.Shared.Tagging.TagActivityStatus.Draft)));
                 }
 
                 nextOpenTags[tag] = index;
@@ -192,12 +192,12 @@ public class AiTagDayReader(CombinedActivityReader combinedActivityReader, Devic
             page?.Group?.Name,
             page?.Group?.Key,
             page?.Name,
-            WebSite: isWebsite,
+            IsWebSite: isWebsite,
             GitRepository: page?.GitRepository ?? application?.GitRepository,
             GitBranch: page?.GitBranch ?? application?.GitBranch,
             VirtualDesktop: page?.VirtualDesktop ?? application?.VirtualDesktop,
             Workplace: page?.Workplace ?? application?.Workplace,
-            Classification: classification.Category,
+            Category: classification.Category,
             Productivity: classification.Productivity);
     }
 }

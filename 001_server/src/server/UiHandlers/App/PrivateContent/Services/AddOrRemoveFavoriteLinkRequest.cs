@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Reactive;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Mediator;
@@ -30,6 +29,6 @@ public class AddOrRemoveFavoriteLinkRequestHandler(GlobalAppSettings globalAppSe
         updater.SetFavoriteLinksReports(links);
         await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
 
-        return Unit.Default;
+        return Unit.Value;
     }
 }

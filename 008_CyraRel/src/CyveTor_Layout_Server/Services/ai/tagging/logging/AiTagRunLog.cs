@@ -60,7 +60,7 @@ public class AiTagRunLog
             Blocks: prompt.Blocks.Count,
             Gaps: prompt.Gaps?.Count ?? 0,
             Continuations: prompt.Continuations?.Count ?? 0,
-            Seconds: (long)prompt.ActiveIntervals.Sum(a => (a.End - a.Start).TotalSeconds),
+            ActiveSeconds: (long)prompt.ActiveIntervals.Sum(a => (a.End - a.Start).TotalSeconds),
             Language: prompt.Language);
         _inputPrompt = AiTagRunInputPrompt.Create(prompt);
     }
@@ -71,11 +71,11 @@ public class AiTagRunLog
     {
         _calls.Add(new AiTagRunCall(
             Pass: pass,
-            SystemHash: Hash(systemPrompt),
-            UserChars: userPrompt.Length,
+            SystemPromptHash: Hash(systemPrompt),
+            UserPromptLength: userPrompt.Length,
             InputTokens: response.Usage?.InputTokenCount,
             OutputTokens: response.Usage?.OutputTokenCount,
-            Ms: (long)duration.TotalMilliseconds,
+            DurationMs: (long)duration.TotalMilliseconds,
             ParseError: parseError,
             Suggestions: CreateSuggestions(suggestions)));
         _inputCalls.Add(new AiTagRunInputCall(pass, systemPrompt, userPrompt, response.Text));
@@ -104,22 +104,22 @@ public class AiTagRunLog
         };
 
         return new AiTagRunDocument(
-            runId: RunId,
+            RunId: RunId,
             UserId,
             Day,
-            startedUtc: StartedUtcTime,
-            endedUtc: _timeProvider.GetUtcNow().UtcDateTime,
-            status: status,
-            error: exception?.Message,
-            serverVersion: ServerVersion,
-            provider: _provider,
-            model: _model,
-            reviewEnabled: _review.Enabled,
-            reviewAutoAcceptAfterDays: _review.AutoAcceptAfterDays,
-            prompt: _prompt,
-            calls: _calls.ToArray(),
-            clipped: _clipped,
-            final: _final);
+            StartedUtcTime: StartedUtcTime,
+            EndedUtcTime: _timeProvider.GetUtcNow().UtcDateTime,
+            Status: status,
+            Error: exception?.Message,
+            ServerVersion: ServerVersion,
+            Provider: _provider,
+            Model: _model,
+            ReviewEnabled: _review.Enabled,
+            AutoAcceptAfterDays: _review.AutoAcceptAfterDays,
+            Prompt: _prompt,
+            Calls: _calls.ToArray(),
+            ClippedSuggestions: _clipped,
+            FinalSuggestions: _final);
     }
 
     /// <summary>The input prompt document: what was about to be sent, plain text.</summary>

@@ -64,17 +64,17 @@ public class WorkTimeCustomWorkTimeSettings
     {
         OwnerId = settings.OwnerId;
         ExpectedUserWorkHoursType = settings.ExpectedWorkHours == null 
-            ? CustomWorkTimeSetingsType.Default
+            ? CustomWorkTimeSetingsType.Inherit
             : settings.ExpectedWorkHours.Enabled
-                ? CustomWorkTimeSetingsType.Enabled
-                : CustomWorkTimeSetingsType.Disabled;
+                ? CustomWorkTimeSetingsType.Custom
+                : CustomWorkTimeSetingsType.Ignore;
         ExpectedUserWorkHours = settings.ExpectedWorkHours?.Hours;
 
         RequiredPresenceType = settings.RequiredPresence == null
-            ? CustomWorkTimeSetingsType.Default
+            ? CustomWorkTimeSetingsType.Inherit
             : settings.RequiredPresence.Enabled
-                ? CustomWorkTimeSetingsType.Enabled
-                : CustomWorkTimeSetingsType.Disabled;
+                ? CustomWorkTimeSetingsType.Custom
+                : CustomWorkTimeSetingsType.Ignore;
 
         RequiredPresenceFrom = settings.RequiredPresence?.StartTimeOfDay;
         RequiredPresenceTo = settings.RequiredPresence?.EndTimeOfDay;

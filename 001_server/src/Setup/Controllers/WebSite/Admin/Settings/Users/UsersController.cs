@@ -184,7 +184,7 @@ public class UsersController : Controller
             if (PasswordLinkRules.IsPendingActivation(passwordMethod))
             {
                 await _userAccountMail.SendInvitationMailAsync(
-                    user.UserId, passwordMethod.Username, methodSecret);
+                    user.UserId, passwordMethod.Username, methodSecret, CancellationToken.None);
             }
             else
             {
@@ -202,7 +202,7 @@ public class UsersController : Controller
                 });
 
                 await _userAccountMail.SendPasswordResetMailForLockedUserAsync(
-                    user.UserId, passwordMethod.Username, methodSecret);
+                    user.UserId, passwordMethod.Username, methodSecret, CancellationToken.None);
             }
 
             return new StatusCodeResult(200);
@@ -217,12 +217,12 @@ public class UsersController : Controller
         {
             case UserActiveStatus.Inactive:
                 await _userAccountMail.SendActivationMailAsync(
-                    user.UserId, user.Username.MustNotBeNull(), secret);
+                    user.UserId, user.Username.MustNotBeNull(), secret, CancellationToken.None);
                 break;
 
             case UserActiveStatus.Forced:
                 await _userAccountMail.SendPasswordResetMailForLockedUserAsync(
-                    user.UserId, user.Username.MustNotBeNull(), secret);
+                    user.UserId, user.Username.MustNotBeNull(), secret, CancellationToken.None);
                 break;
 
             default:

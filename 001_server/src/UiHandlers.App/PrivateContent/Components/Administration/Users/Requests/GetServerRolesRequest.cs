@@ -1,4 +1,4 @@
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[Shared.Ui.UiRequest(Shared.Ui.UiRequestAccess.Logged)]
-public record GetServerRolesRequest : Shared.Mediator.IRequest<GetServerRolesResponse>;
+[Oblatix.CyveTor.Shared.Ui.UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Logged)]
+public record GetServerRolesRequest : Oblatix.CyveTor.Shared.Mediator.IRequest<GetServerRolesResponse>;

@@ -49,7 +49,7 @@ public record OfferedSignInMethodModel(string Id, string Name, string SignInUrl,
 /// </summary>
 public class GetSignInScreenRequestHandler : IRequestHandler<GetSignInScreenRequest, GetSignInScreenResponse>
 {
-	private readonly Shared.AppSettings.GlobalAppSettings _appSettings;
+	private readonly Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings _appSettings;
 	private readonly AuthMethodRegistry _authMethodRegistry;
 	private readonly AuthApplicationDatabase _applicationDatabase;
 	private readonly IEffectiveAuthenticationTypeReader _effectiveAuthenticationTypeReader;
@@ -64,7 +64,7 @@ public class GetSignInScreenRequestHandler : IRequestHandler<GetSignInScreenRequ
 	/// <param name="effectiveAuthenticationTypeReader">The reader of the authentication type sign-in currently runs as.</param>
 	/// <param name="httpContextAccessor">The accessor of the current HTTP context.</param>
 	public GetSignInScreenRequestHandler(
-		Shared.AppSettings.GlobalAppSettings appSettings,
+		Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings appSettings,
 		AuthMethodRegistry authMethodRegistry,
 		AuthApplicationDatabase applicationDatabase,
 		IEffectiveAuthenticationTypeReader effectiveAuthenticationTypeReader,
@@ -88,7 +88,7 @@ public class GetSignInScreenRequestHandler : IRequestHandler<GetSignInScreenRequ
 			?? throw new InvalidOperationException("The sign-in screen can only be read while handling a request.");
 
 		HttpRequest httpRequest = httpContext.Request;
-		Shared.AppSettings.IGlobalAppSettingsSnapshot settings = _appSettings.GetSnapshot();
+		Oblatix.CyveTor.Shared.AppSettings.IGlobalAppSettingsSnapshot settings = _appSettings.GetSnapshot();
 
 		IReadOnlyList<OfferedAuthMethodDescriptor> offered = _authMethodRegistry.GetOfferedMethodDescriptors(settings);
 		OfferedSignInMethodModel[] methods = offered
@@ -106,7 +106,7 @@ public class GetSignInScreenRequestHandler : IRequestHandler<GetSignInScreenRequ
 			: await FindConnectingClientAsync(httpRequest.PathBase, returnUrl, cancellationToken)
 				.ConfigureAwait(false);
 
-		Shared.Users.ServerUser? signedInUser = connectingClient is null
+		Oblatix.CyveTor.Shared.Users.ServerUser? signedInUser = connectingClient is null
 			? null
 			: await GetSignedInUserAsync(httpContext).ConfigureAwait(false);
 
@@ -145,7 +145,7 @@ public class GetSignInScreenRequestHandler : IRequestHandler<GetSignInScreenRequ
 			.ConfigureAwait(false);
 	}
 
-	private static async Task<Shared.Users.ServerUser?> GetSignedInUserAsync(HttpContext httpContext)
+	private static async Task<Oblatix.CyveTor.Shared.Users.ServerUser?> GetSignedInUserAsync(HttpContext httpContext)
 	{
 		AuthenticateResult cookies = await httpContext.AuthenticateAsync("MultiMethodCookies")
 			.ConfigureAwait(false);

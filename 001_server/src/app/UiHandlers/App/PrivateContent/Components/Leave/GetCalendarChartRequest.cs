@@ -1,6 +1,4 @@
-using Oblatix.CyveTor.Server.AppInfo;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
-using Oblatix.CyveTor.Server.Security.Models;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.WorkDay;
 using Oblatix.CyveTor.Shared.Helpers;

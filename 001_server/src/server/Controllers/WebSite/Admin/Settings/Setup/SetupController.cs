@@ -73,7 +73,7 @@ public class SetupController : Controller
                 if (users.Length == 0)
                     return ClientValidStatus.Invalid;
                 var user = users.SingleOrDefault(x => x.LockSecret == null);
-                return user == null ? ClientValidStatus.Invalid : ClientValidStatus.Valid;
+                return user == null ? ClientValidStatus.Invalid : ClientValidStatus.Success;
             }
 
             var split = clientUsername.Split(new[] {'\\'});
@@ -88,7 +88,7 @@ public class SetupController : Controller
                 clientPassword = deploymentFile?.Server?.Password;
             }
 
-            return CheckWindowsUser(split[0], split[1], clientPassword) ? ClientValidStatus.Valid : ClientValidStatus.UsernameOrPasswordIncorrect;
+            return CheckWindowsUser(split[0], split[1], clientPassword) ? ClientValidStatus.Success : ClientValidStatus.Invalid;
         }
         catch (Exception e)
         {

@@ -104,7 +104,7 @@ public class TagsController : Controller
         else
         {
             await _tagCombinationListService.SetSourceSettingsAsync(TagCombinationListSourceSettings.Manual, CancellationToken.None);
-            var tagCombinationLists = Shared.Tags.TagsParser.LineParser.ParseTagCombinationLists(manualTags);
+            var tagCombinationLists = Oblatix.CyveTor.Shared.Tags.TagsParser.LineParser.ParseTagCombinationLists(manualTags);
             await _tagCombinationListService.SaveAsync(tagCombinationLists, CancellationToken.None);
         }
 

@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Invoicing.Invoices;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Ui;

@@ -51,7 +51,7 @@ public class SendMailReportRequestHandler : IRequestHandler<SendMailReportReques
             return new SendMailReportResponse(false);
         }
 
-        var recipientAddresses = await _userDatabase.GetRecipientAddressesAsync(mailReport, _multitenancySettings.Enabled, cancellationToken).ConfigureAwait(false);
+        var recipientAddresses = await _userDatabase.GetRecipientAddressesAsync([mailReport], _multitenancySettings.Enabled, cancellationToken).ConfigureAwait(false);
         var mailReportPeriods = GetReportPeriods(mailReport).ToArray();
         var tenant = _tenantAccessor.Tenant;
         var sendNowKey = SendNowKey(tenant);
@@ -69,7 +69,7 @@ public class SendMailReportRequestHandler : IRequestHandler<SendMailReportReques
                     }, cancellationToken);
                 },
                 successNotification => successNotification with { ContentTranslationKey = "administration.emailReports.emailSent" },
-                canceledTextKey: "administration.emailReports.sendNowCanceled"
+                canceledContentTranslationKey: "administration.emailReports.sendNowCanceled"
             );
         }
         catch (TaskAlreadyRunningException)
@@ -88,7 +88,7 @@ public class SendMailReportRequestHandler : IRequestHandler<SendMailReportReques
         var userId = tenant.UserId.HasValue ? _userAccessor.User.UserId : (int?)null;
         return new CreateNotification(userId, noTenantUser, key, NotificationType.InProgress, null, key,
                                       "administration.emailReports.sendNowInProgress",
-                                      "administration.emailReports.emailSendError");
+                                      "administration.emailReports.emailSendError", null);
     }
 
     private static IEnumerable<MailReportPeriod> GetReportPeriods(EmailReportSettings mailReport)

@@ -280,7 +280,7 @@ public class TimelinesViewHelper
 
         var archivedUsers = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
         var archivedUserByUserId = archivedUsers
-            .Where(u => u.ActiveStatus == ServerUserActiveStatus.Archived)
+            .Where(u => u.ActiveStatus == UserActiveStatus.Archived)
             .ToDictionary(u => u.UserId);
 
         if (archivedUserByUserId.Any() is false)
@@ -294,7 +294,7 @@ public class TimelinesViewHelper
             yield break;
 
         var archivedSummaries = _activityReportDatabase.GetTimelineActivitySummaries(archivedUsersTimelineByPublishKey.Keys.ToArray(), cancellationToken)
-            .Where(t => date < t.FirstActivityStartTime.ShiftedStartDate(dayStartShift) || date > t.LastActivityEndTime.ShiftedEndDate(dayStartShift))
+            .Where(t => date < t.FirstActivityStartTime.AsStartDateOnly(dayStartShift) || date > t.LastActivityEndTime.AddTicks(-1).AsStartDateOnly(dayStartShift))
             .Select(t => archivedUsersTimelineByPublishKey[t.TimelinePublishKey]);
 
         await foreach (var summary in archivedSummaries.ConfigureAwait(false))

@@ -58,8 +58,8 @@ public record UsersHandler_UserModel(
                 .Select(type => new UsersHandler_SignInMethodModel(
                     type,
                     LegacyMethodTypes.GetAccount(type, username.MustNotBeNull(nameof(username)), email),
-                    IsPendingActivation: false,
-                    IsPendingPasswordReset: false))
+                    PendingActivation: false,
+                    PendingPasswordReset: false))
                 .ToArray();
 
         return new UsersHandler_UserModel(

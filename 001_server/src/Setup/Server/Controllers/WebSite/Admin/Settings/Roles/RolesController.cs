@@ -101,7 +101,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Roles
                 .GroupBy(srm => srm.ResourceRoleKey)
                 .ToDictionary(
                     g => g.Key,
-                    g => g.Select(i => i.MemberId).Distinct().Select(id => members[id].GetName()).ToArray());
+                    g => g.Select(i => i.MemberId).Distinct().Select(id => members[id].DisplayName).ToArray());
 
             var translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
 

@@ -102,9 +102,9 @@ public class GetAnnualLeaveSummaryRequestHandler(
 			users
 				.Select(u => (User: u, Leaves: leavesByUserIds.GetValueOrDefault(u.UserId)))
 				.Where(x => LeaveUserHelper.ShouldDisplayUser(
-					x.User.ActiveStatus == ObjectStatus.Deleted,
-					excludeViewOnlyDeleted: false,
-					isInLeaves: x.Leaves != null))
+					x.User.ActiveStatus == UserActiveStatus.Archived,
+					isPinned: false,
+					hasLeave: x.Leaves != null))
 				.Select(x => (
 					x.User,
 					Leaves: x.Leaves?

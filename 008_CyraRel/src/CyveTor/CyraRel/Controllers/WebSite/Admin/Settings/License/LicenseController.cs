@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.License.Infralution;
-using Oblatix.CyveTor.Server.License;
-using Oblatix.CyveTor.Shared.License;
+using Oblatix.CyveTor.Server.Licensing;
 using Oblatix.CyveTor.Shared.Security;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -67,7 +66,7 @@ public class LicenseController : Controller
 
         try
         {
-            var result = _licenseDataProvider.GetInfo(licenseName?.Trim(), licenseKey?.Trim());
+            var result = _licenseDataProvider.Get(licenseName?.Trim(), licenseKey?.Trim());
             return result == null ?
                 LicenseCheckResult.InvalidLicenseKey :
                 result.Expired ?
@@ -88,8 +87,8 @@ public class LicenseController : Controller
 
         var license = viewModel.LicenseType switch
         {
-            "license" => License.RegisteredForTest(viewModel.LicenseName!, viewModel.LicenseKey!),
-            "trial" => License.Trial,
+            "license" => StoredLicense.RegisteredForTest(viewModel.LicenseName!, viewModel.LicenseKey!),
+            "trial" => StoredLicense.Trial,
             _ => null
         };
 

@@ -5,12 +5,12 @@ using System.Linq;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
-using Shared;
-using Shared.Mediator;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Mediator;
 using Server.Authentication.MultiMethod;
-using Shared.Security;
-using Shared.TimeProviders;
-using Shared.Users;
+using Oblatix.CyveTor.Shared.Security;
+using Oblatix.CyveTor.Shared.TimeProviders;
+using Oblatix.CyveTor.Shared.Users;
 using Server.Users;
 
 /// <summary>
@@ -58,13 +58,13 @@ public class RevokeUserSignInMethodRequestHandler : IRequestHandler<RevokeUserSi
                 "You cannot remove the sign-in method you are signed in with from your own user.");
 
         var remainingMethods = user.AuthMethods.Where(m => m.MethodType != request.MethodType).ToArray();
-        var updatedUser = user.WithoutSourcesFrom(request.MethodType) with
+        var updatedUser = UserAuthMethodRules.WithoutSourcesFrom(user, request.MethodType) with
         {
             AuthMethods = new(remainingMethods),
             UpdatedUtcTime = SettingsTimeProvider.Current.GetUtcDateTimeNow(DateTimeKind.Utc),
             MailError = method.MethodType == "password" ? null : user.MailError,
         };
-        updatedUser = await _userDatabase.FollowOnlyPasswordMethodAsync(updatedUser, cancellationToken)
+        updatedUser = await ProfileEmailRules.FollowOnlyPasswordMethodAsync(_userDatabase, updatedUser, cancellationToken)
             .ConfigureAwait(false);
         await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
 

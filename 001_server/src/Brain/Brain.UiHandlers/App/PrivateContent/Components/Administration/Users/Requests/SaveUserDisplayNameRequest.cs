@@ -1,8 +1,8 @@
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
 using Shared;
-using Shared.Mediator;
-using Shared.Ui;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
 
 /// <summary>
 /// Request to set a user's display name: <see cref="SourceMethodType" /> equal to <c>null</c>
@@ -14,5 +14,5 @@ using Shared.Ui;
 /// the manually entered name.</param>
 /// <param name="DisplayName">The manually entered display name (used only with <c>null</c>
 /// <paramref name="SourceMethodType" />); required.</param>
-[UiRequest(Shared.Ui.UiRequestAccess.Users)]
+[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Users)]
 public record SaveUserDisplayNameRequest(int UserId, string? SourceMethodType, string? DisplayName) : IRequest<Unit>;

@@ -5,12 +5,12 @@ using System.Linq;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
-using Shared;
-using Shared.Mediator;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Mediator;
 using Server.Authentication.MultiMethod;
-using Shared.Security;
-using Shared.TimeProviders;
-using Shared.Users;
+using Oblatix.CyveTor.Shared.Security;
+using Oblatix.CyveTor.Shared.TimeProviders;
+using Oblatix.CyveTor.Shared.Users;
 using Server.Users;
 
 /// <summary>
@@ -62,7 +62,7 @@ public class SaveUserDisplayNameRequestHandler : IRequestHandler<SaveUserDisplay
     {
         var method = user.AuthMethods!.FirstOrDefault(m => m.MethodType == methodType) ??
             throw new ArgumentValidationException("The user does not sign in with '" + methodType + "'.");
-        if (!method.CanSupplyName())
+        if (!UserAuthMethodRules.CanSupplyName(method))
             throw new ArgumentValidationException("'" + methodType + "' cannot supply this user's display name.");
         return user with { NameSource = methodType, Name = method.Name ?? "" };
     }

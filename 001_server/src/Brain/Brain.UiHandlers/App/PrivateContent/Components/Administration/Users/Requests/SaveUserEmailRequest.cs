@@ -1,8 +1,8 @@
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
 using Shared;
-using Shared.Mediator;
-using Shared.Ui;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
 
 /// <summary>
 /// Request to set a user's email: either typed manually or taken from one of the user's sign-in
@@ -13,5 +13,5 @@ using Shared.Ui;
 /// the manually typed address.</param>
 /// <param name="Email">The manually typed email address (used only with <c>null</c>
 /// <paramref name="SourceMethodType" />); validated.</param>
-[UiRequest(Shared.Ui.UiRequestAccess.Users)]
+[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Users)]
 public record SaveUserEmailRequest(int UserId, string? SourceMethodType, string? Email) : IRequest<Unit>;

@@ -5,13 +5,13 @@ using System.Linq;
 using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
-using Shared;
-using Shared.Mediator;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Mediator;
 using Server.Authentication.MultiMethod;
-using Shared.Helpers;
-using Shared.Security;
-using Shared.TimeProviders;
-using Shared.Users;
+using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Security;
+using Oblatix.CyveTor.Shared.TimeProviders;
+using Oblatix.CyveTor.Shared.Users;
 using Server.Users;
 
 /// <summary>
@@ -68,7 +68,7 @@ public class SaveUserEmailRequestHandler : IRequestHandler<SaveUserEmailRequest,
     {
         var method = user.AuthMethods!.FirstOrDefault(m => m.MethodType == methodType) ??
             throw new ArgumentValidationException("The user does not sign in with '" + methodType + "'.");
-        if (!method.CanSupplyEmail())
+        if (!UserAuthMethodRules.CanSupplyEmail(method))
             throw new ArgumentValidationException("'" + methodType + "' cannot supply this user's email address.");
 
         var email = method.Email!;
@@ -76,7 +76,7 @@ public class SaveUserEmailRequestHandler : IRequestHandler<SaveUserEmailRequest,
         // An address already used by another user is not copied; the user's current email stays.
         var emailOccupied = !string.IsNullOrEmpty(email) && !string.Equals(email, user.Email,
             StringComparison.OrdinalIgnoreCase) &&
-            !await _userDatabase.IsEmailAvailableAsync(user.UserId, email, cancellationToken).ConfigureAwait(false);
+            !await ProfileEmailRules.IsEmailAvailableAsync(_userDatabase, user.UserId, email, cancellationToken).ConfigureAwait(false);
 
         return emailOccupied ? user with { EmailSource = methodType } :
             user with { EmailSource = methodType, Email = email };

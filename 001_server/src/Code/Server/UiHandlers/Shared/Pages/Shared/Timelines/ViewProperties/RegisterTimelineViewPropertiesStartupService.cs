@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.LifetimeScopes;
 using Oblatix.CyveTor.Shared.StartupServices;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.Shared.Pages.Shared.Timelines.ViewProperties;

@@ -55,7 +55,7 @@ public class ChangeUserSignInEmailRequestHandler : IRequestHandler<ChangeUserSig
                      ?? throw new ArgumentValidationException("The user has no password sign-in method.");
 
         var typedIdentifier = AuthMethodFactory.GetTypedIdentifier("password",
-            issuer: null,
+            username: null,
             request.Email);
         if (typedIdentifier == method.Username)
             return Unit.Value;

@@ -29,8 +29,8 @@ public class GetTimelinesForEnvironmentRequestHandler : IRequestHandler<GetTimel
         }
 
         var timelinesResult = await _timelinesViewHelper.GetPersonalTimelineResultAsync(environment.OwnerId.ToString(),
-                includeToday: false,
-                onlyConnected: true,
+                asAnotherUser: false,
+                includeHidden: false,
                 _globalAppSettings.GetSnapshot().GetDayStartShift(),
                 cancellationToken)
             .ConfigureAwait(false);

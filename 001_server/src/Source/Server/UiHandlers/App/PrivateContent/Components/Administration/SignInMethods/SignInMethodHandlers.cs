@@ -168,13 +168,13 @@ public class TestEntraConnectionRequestHandler : IRequestHandler<TestEntraConnec
     private readonly EntraAuthMethodProvider _entraAuthMethodProvider;
     private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
     private readonly ILogger<TestEntraConnectionRequestHandler> _logger;
-    private readonly Shared.TranslationServices.TranslationCache _translationCache;
+    private readonly Oblatix.CyveTor.Shared.TranslationServices.TranslationCache _translationCache;
 
     public TestEntraConnectionRequestHandler(
         EntraAuthMethodProvider entraAuthMethodProvider,
         IAuthorizationTokenAccessor authorizationTokenAccessor,
         ILogger<TestEntraConnectionRequestHandler> logger,
-        Shared.TranslationServices.TranslationCache translationCache)
+        Oblatix.CyveTor.Shared.TranslationServices.TranslationCache translationCache)
     {
         _entraAuthMethodProvider = entraAuthMethodProvider;
         _authorizationTokenAccessor = authorizationTokenAccessor;

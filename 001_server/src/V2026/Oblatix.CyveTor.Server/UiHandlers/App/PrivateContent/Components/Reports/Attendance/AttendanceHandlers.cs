@@ -1,14 +1,8 @@
 using Oblatix.CyveTor.Server.Ui;
-using Oblatix.CyveTor.Server.Ui.Savers;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
 using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.Enums;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
-using Oblatix.CyveTor.Shared.Ui.Defaults;
-using Oblatix.CyveTor.Shared.Ui.LogicModels;
-using Oblatix.CyveTor.Shared.Ui.Resources.Dictionaries;
-using Oblatix.CyveTor.Shared.Ui.ViewModels;
 using System;
 using Autofac;
 

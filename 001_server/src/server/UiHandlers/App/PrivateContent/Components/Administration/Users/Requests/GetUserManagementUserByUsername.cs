@@ -3,6 +3,7 @@ using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Ui;
+using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
@@ -60,12 +61,12 @@ public class GetUserManagementUserByUsernameRequestHandler : IRequestHandler<Get
 			Email: user.Email ?? string.Empty,
 			Name: user.Name,
 			DisplayName: user.DisplayName,
-			SetPasswordUrl: string.IsNullOrEmpty(user.LockSecret)
+			ActivationLink: string.IsNullOrEmpty(user.LockSecret)
 				? null
 				: _mailUrlBuilder.GetSetPasswordUrl(EncryptionHelper.Decrypt(user.LockSecret)),
 			ActiveStatus: user.ActiveStatus,
 			UserType: user.UserType,
 			IsCurrentUser: user.UserId == _userAccessor.User.UserId,
-			Operations: allowedOperations.Select(o => o.ToString()).ToArray()));
+			AllowedOperations: allowedOperations.Select(o => o.ToString()).ToArray()));
 	}
 }

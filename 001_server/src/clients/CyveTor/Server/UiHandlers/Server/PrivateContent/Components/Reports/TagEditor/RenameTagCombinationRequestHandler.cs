@@ -1,4 +1,3 @@
-using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
@@ -11,6 +10,6 @@ public class RenameTagCombinationRequestHandler(TagEditorService tagEditorServic
 	public Task<Unit> Handle(RenameTagCombinationRequest request, CancellationToken cancellationToken)
 	{
 		tagEditorLongUpdateTaskRunner.StartAndForget(TagEditorUpdateType.GroupList, request, nameof(RenameTagCombinationRequest).Replace("Request", string.Empty), "tagEditor.tagCombinationRenameInProgress", "tagEditor.tagCombinationRenameError", "tagEditor.tagCombinationRenameCanceled", (int userId, int groupListId, CancellationToken updateCancellationToken) => tagEditorService.RenameTagCombination(groupListId, request.NewName, userId, updateCancellationToken));
-		return Task.FromResult(Unit.Default);
+		return Task.FromResult(Unit.Value);
 	}
 }

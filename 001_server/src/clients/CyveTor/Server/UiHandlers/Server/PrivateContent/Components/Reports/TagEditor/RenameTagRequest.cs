@@ -1,4 +1,3 @@
-using System.Reactive;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
 

@@ -1,4 +1,3 @@
-using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
@@ -11,6 +10,6 @@ public class RenameTagRequestHandler(TagEditorService tagEditorService, TagEdito
 	public Task<Unit> Handle(RenameTagRequest request, CancellationToken cancellationToken)
 	{
 		tagEditorLongUpdateTaskRunner.StartAndForget(TagEditorUpdateType.Group, request, nameof(RenameTagRequest).Replace("Request", string.Empty), "tagEditor.tagRenameInProgress", "tagEditor.tagRenameError", "tagEditor.tagRenameCanceled", (int userId, int groupId, CancellationToken updateCancellationToken) => tagEditorService.RenameTag(groupId, request.NewName, userId, updateCancellationToken));
-		return Task.FromResult(Unit.Default);
+		return Task.FromResult(Unit.Value);
 	}
 }

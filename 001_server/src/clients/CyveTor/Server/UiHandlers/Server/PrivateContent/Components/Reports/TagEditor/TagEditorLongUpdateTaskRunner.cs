@@ -16,7 +16,7 @@ public class TagEditorLongUpdateTaskRunner(TagEditorService tagEditorService, IT
 	public void StartAndForget(TagEditorUpdateType updateType, ITagEditorUpdateRequest request, string updateName, string inProgressTranslationKey, string errorTranslationKey, string canceledTranslationKey, TagEditorUpdateDelegate updateAsync)
 	{
 		string reportKey = updateName + "/" + Guid.NewGuid().ToString("N");
-		longRunningTaskRunner.RunAsync(reportKey, CreateNotification.UserInProgress(userAccessor.User.UserId, reportKey, reportKey: reportKey, inProgressTranslationKey: inProgressTranslationKey, errorTranslationKey: errorTranslationKey), async cancellationToken =>
+		longRunningTaskRunner.RunAsync(reportKey, CreateNotification.UserInProgress(userAccessor.User.UserId, reportKey, url: null, cancelKey: reportKey, contentTranslationKey: inProgressTranslationKey, errorContentTranslationKey: errorTranslationKey, translationValues: null), async cancellationToken =>
 		{
 			var userIds = await tagEditorService.GetUserIdsForTagEditingAsync(request.UserId, request.TeamId, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			foreach (var userId in userIds)
@@ -31,6 +31,6 @@ public class TagEditorLongUpdateTaskRunner(TagEditorService tagEditorService, IT
 				};
 				if (commonId.HasValue) await updateAsync(userId, commonId.Value, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
-		}, canceledTranslationKey: canceledTranslationKey);
+		}, canceledContentTranslationKey: canceledTranslationKey);
 	}
 }

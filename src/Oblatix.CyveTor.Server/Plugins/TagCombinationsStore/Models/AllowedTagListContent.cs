@@ -1,7 +1,0 @@
-namespace Oblatix.CyveTor.Server.Plugins.TagCombinationsStore.Models;
-
-/// <summary>
-/// The content of the stored list of allowed tag combinations: the parsed combinations (user and team sections
-/// encoded, see <c>TagCombinations</c>) and the lines as entered.
-/// </summary>
-public record AllowedTagListContent(string[] TagCombinations, string[] UnparsedTagCombinations);

@@ -1,0 +1,10 @@
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Invoicing;
+
+/// <summary>
+/// The invoice with the id; none without an id.
+/// </summary>
+[UiRequest(UiRequestAccess.AuthenticatedUser)]
+public record GetInvoiceRequest(int? Id) : IRequest<GetInvoiceResponse>;

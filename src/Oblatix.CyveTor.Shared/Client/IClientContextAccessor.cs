@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Shared.Client;
+
+/// <summary>
+/// The client context of the current request.
+/// </summary>
+public interface IClientContextAccessor
+{
+    ClientContext Context { get; set; }
+}

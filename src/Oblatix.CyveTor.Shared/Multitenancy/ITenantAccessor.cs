@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Shared.Multitenancy;
+
+/// <summary>
+/// Gives the tenant of the current context.
+/// </summary>
+public interface ITenantAccessor
+{
+    Tenant Tenant { get; }
+}

@@ -1,0 +1,32 @@
+using Oblatix.CyveTor.Shared.Reporting.Diagnostics;
+using Oblatix.CyveTor.Shared.Timelines;
+using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Indexes.RealTime;
+
+namespace Oblatix.CyveTor.Shared.Reporting;
+
+/// <summary>
+/// Brings the activity report (null: every report) of all timelines, or of the timeline with the publish key, up to
+/// date: reports are made from the timelines' change log indexes, which are read again up to the latest change.
+/// </summary>
+public class ReportUpdateController(ITimelineService timelineService, IRealTimeChangeLogIndexProvider indexProvider)
+{
+    public Task DeleteAllReportsAsync(string? reportName, CancellationToken cancellationToken) =>
+        UpdateAsync(reportName, _ => true, cancellationToken);
+
+    public Task DeleteReportAsync(string? reportName, string timelinePublishKey, CancellationToken cancellationToken) =>
+        UpdateAsync(reportName, t => t.PublishKey == timelinePublishKey, cancellationToken);
+
+    private async Task UpdateAsync(string? reportName, Func<Timeline, bool> isIncluded, CancellationToken cancellationToken)
+    {
+        if (reportName != null && reportName != ReportingDiagnostics.ActivityReportName)
+        {
+            throw new NotFoundException($"There is no report '{reportName}'.");
+        }
+
+        foreach (var timeline in (await timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
+                     .Where(t => t.PublicChangeLog != null && isIncluded(t)))
+        {
+            await indexProvider.GetIndexAsync(timeline, cancellationToken).ConfigureAwait(false);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Oblatix.CyveTor.Shared.Time;
+
+/// <summary>
+/// How durations are shown: as hours and minutes (1:30) or as decimal hours (1.5h).
+/// </summary>
+public enum TimeSpanFormat
+{
+    HourMinute,
+    DecimalHour,
+    Decimal = DecimalHour
+}
