@@ -36,7 +36,8 @@ public sealed class UpdatableContainer : IContainer
         builder.RegisterInstance(container).As<IContainer>().ExternallyOwned();
 
         // Server-wide components are made in the root scope, which never sees later updates: those that ask for a
-        // scope or a service provider get the container, which resolves from the newest scope.
+        // scope or a service provider get the container, which resolves from the newest scope, and services that only
+        // an update registered (such as ASP.NET's) come from the newest scope.
         builder.ComponentRegistryBuilder.Registered += (_, registered) =>
         {
             if (registered.ComponentRegistration.Lifetime is RootScopeLifetime)
@@ -45,7 +46,11 @@ public sealed class UpdatableContainer : IContainer
                     (context, next) =>
                     {
                         context.ChangeParameters(context.Parameters.Append(new TypedParameter(typeof(ILifetimeScope), container))
-                            .Append(new TypedParameter(typeof(IServiceProvider), new AutofacServiceProvider(container))));
+                            .Append(new TypedParameter(typeof(IServiceProvider), new AutofacServiceProvider(container)))
+                            .Append(new ResolvedParameter(
+                                (parameter, componentContext) => !componentContext.IsRegistered(parameter.ParameterType) &&
+                                                                 container._current.IsRegistered(parameter.ParameterType),
+                                (parameter, _) => container._current.Resolve(parameter.ParameterType))));
                         next(context);
                     });
             }

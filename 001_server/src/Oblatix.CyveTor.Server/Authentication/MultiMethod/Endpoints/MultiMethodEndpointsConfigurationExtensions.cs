@@ -33,9 +33,9 @@ public static class MultiMethodEndpointsConfigurationExtensions
     /// </summary>
     public static void MapMultiMethodEndpoints(this IEndpointRouteBuilder endpoints)
     {
-        endpoints.MapGet(AuthorizationEndpointHandler.EndpointPath, AuthorizationEndpointHandler.HandleAsync)
+        endpoints.MapGet(AuthorizationEndpointHandler.EndpointPath, (Func<HttpContext, Task<IResult>>)AuthorizationEndpointHandler.HandleAsync)
             .AllowAnonymous();
-        endpoints.MapPost("connect/token", TokenEndpointHandler.HandleAsync)
+        endpoints.MapPost("connect/token", (Func<HttpContext, Task<IResult>>)TokenEndpointHandler.HandleAsync)
             .AllowAnonymous();
         endpoints.MapGet("/.well-known/auth-methods", AuthMethodsEndpointHandler.Handle)
             .AllowAnonymous();
