@@ -16,9 +16,23 @@ public sealed class MultiMethodServer : IAsyncLifetime
     public const string Password = "Secret-Pass-123";
     private const string Verifier = "verifier-0123456789-0123456789-0123456789-0123456789";
 
-    public ServerProcess Server { get; } = new($"addadmin -u {Username} -p {Password}");
+    public MultiMethodServer() : this(new ServerProcess($"addadmin -u {Username} -p {Password}"))
+    {
+    }
+
+    internal MultiMethodServer(ServerProcess server) => Server = server;
+
+    public ServerProcess Server { get; }
 
     public Task InitializeAsync() => Server.WaitUntilListeningAsync();
+
+    public static async Task<(string AccessToken, string RefreshToken)> ReadTokensAsync(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        var json = JsonDocument.Parse(body).RootElement;
+        return (json.GetProperty("access_token").GetString()!, json.GetProperty("refresh_token").GetString()!);
+    }
 
     public Task DisposeAsync()
     {
@@ -68,10 +82,10 @@ public class MultiMethodSignInTests(MultiMethodServer fixture) : IClassFixture<M
     [Fact]
     public async Task The_authorization_code_flow_gives_tokens_that_ui_requests_accept()
     {
-        var tokens = await ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
+        var tokens = await MultiMethodServer.ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
         Assert.Equal(HttpStatusCode.OK, (await fixture.GetServerRolesAsync(tokens.AccessToken)).StatusCode);
 
-        var refreshed = await ReadTokensAsync(await fixture.RefreshAsync(tokens.RefreshToken));
+        var refreshed = await MultiMethodServer.ReadTokensAsync(await fixture.RefreshAsync(tokens.RefreshToken));
         Assert.Equal(HttpStatusCode.OK, (await fixture.GetServerRolesAsync(refreshed.AccessToken)).StatusCode);
     }
 
@@ -87,10 +101,10 @@ public class MultiMethodSignInTests(MultiMethodServer fixture) : IClassFixture<M
     [Fact]
     public async Task A_replayed_refresh_token_revokes_its_whole_family()
     {
-        var tokens = await ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
-        var renewed = await ReadTokensAsync(await fixture.RefreshAsync(tokens.RefreshToken));
+        var tokens = await MultiMethodServer.ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
+        var renewed = await MultiMethodServer.ReadTokensAsync(await fixture.RefreshAsync(tokens.RefreshToken));
         // A retry with the old token while its renewal is unused is a lost answer, not a replay.
-        var retried = await ReadTokensAsync(await fixture.RefreshAsync(tokens.RefreshToken));
+        var retried = await MultiMethodServer.ReadTokensAsync(await fixture.RefreshAsync(tokens.RefreshToken));
 
         Assert.Equal(HttpStatusCode.BadRequest, (await fixture.RefreshAsync(renewed.RefreshToken)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await fixture.RefreshAsync(retried.RefreshToken)).StatusCode);
@@ -99,7 +113,7 @@ public class MultiMethodSignInTests(MultiMethodServer fixture) : IClassFixture<M
     [Fact]
     public async Task An_api_token_made_through_a_ui_request_authenticates_until_deleted()
     {
-        var tokens = await ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
+        var tokens = await MultiMethodServer.ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
         var created = await fixture.Server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "ui-api/requests/CreateApiTokenRequest")
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken) },
@@ -115,13 +129,5 @@ public class MultiMethodSignInTests(MultiMethodServer fixture) : IClassFixture<M
             Content = JsonContent.Create(new { tokenId = json.GetProperty("token").GetProperty("tokenId").GetString() })
         });
         Assert.Equal(HttpStatusCode.Unauthorized, (await fixture.GetServerRolesAsync(apiToken)).StatusCode);
-    }
-
-    private static async Task<(string AccessToken, string RefreshToken)> ReadTokensAsync(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, body);
-        var json = JsonDocument.Parse(body).RootElement;
-        return (json.GetProperty("access_token").GetString()!, json.GetProperty("refresh_token").GetString()!);
     }
 }

@@ -13,14 +13,17 @@ public sealed class ServerProcess : IDisposable
     private readonly Process _process;
     private readonly StringBuilder _output = new();
     private readonly TaskCompletionSource _listening = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly bool _ownsDataDir;
 
     public string DataDir { get; }
     public int Port { get; }
     public HttpClient Client { get; }
 
-    public ServerProcess(string arguments = "", Action<ServerProcess>? prepare = null, int? port = null)
+    /// <param name="dataDir">The data folder of an earlier run to start on again; else a new one, deleted at the end.</param>
+    public ServerProcess(string arguments = "", Action<ServerProcess>? prepare = null, int? port = null, string? dataDir = null)
     {
-        DataDir = Directory.CreateTempSubdirectory("cyrarel-test-").FullName;
+        _ownsDataDir = dataDir == null;
+        DataDir = dataDir ?? Directory.CreateTempSubdirectory("cyrarel-test-").FullName;
         Port = port ?? FreePort();
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
         prepare?.Invoke(this);
@@ -103,7 +106,10 @@ public sealed class ServerProcess : IDisposable
 
         _process.Dispose();
         Client.Dispose();
-        Directory.Delete(DataDir, recursive: true);
+        if (_ownsDataDir)
+        {
+            Directory.Delete(DataDir, recursive: true);
+        }
     }
 
     private void OnOutput(string? line)

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Net;
 using Npgsql;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
@@ -35,11 +36,59 @@ public class StorageTests : IDisposable
         }
         finally
         {
-            NpgsqlConnection.ClearAllPools();
-            await using var connection = new NpgsqlConnection(ProgramServices.PostgreSqlServer);
-            await connection.OpenAsync();
-            await new NpgsqlCommand($"DROP DATABASE IF EXISTS {database} WITH (FORCE)", connection).ExecuteNonQueryAsync();
+            await DropDatabaseAsync(database);
         }
+    }
+
+    [Fact]
+    public Task A_sign_in_survives_a_restart_on_sqlite() => SignInAndRestartAsync(null);
+
+    [Fact]
+    public async Task A_sign_in_survives_a_restart_on_postgresql()
+    {
+        var database = "cyrarel_test_" + Guid.NewGuid().ToString("N");
+        try
+        {
+            await SignInAndRestartAsync(database);
+        }
+        finally
+        {
+            await DropDatabaseAsync(database);
+        }
+    }
+
+    /// <summary>
+    /// The administrator, the client application and the refresh token (documents of the first commit's user,
+    /// application and token databases) and the signing keys are read back by the next run.
+    /// </summary>
+    private async Task SignInAndRestartAsync(string? postgreSqlDatabase)
+    {
+        var settings = postgreSqlDatabase == null
+            ? "{}"
+            : $$"""{ "database": { "provider": "PostgreSql", "connectionString": "{{ProgramServices.PostgreSqlServer}};Database={{postgreSqlDatabase}}" } }""";
+        File.WriteAllText(Path.Combine(_dataDir, "CyraRelSettings.json"), settings);
+        string refreshToken;
+        using (var first = new ServerProcess($"addadmin -u {MultiMethodServer.Username} -p {MultiMethodServer.Password}", dataDir: _dataDir))
+        {
+            await first.WaitUntilListeningAsync();
+            var signIn = new MultiMethodServer(first);
+            refreshToken = (await MultiMethodServer.ReadTokensAsync(await signIn.RedeemCodeAsync(await signIn.AuthorizeAsync()))).RefreshToken;
+            Assert.Equal(0, await first.StopAsync());
+        }
+
+        using var second = new ServerProcess(dataDir: _dataDir);
+        await second.WaitUntilListeningAsync();
+        var restarted = new MultiMethodServer(second);
+        var tokens = await MultiMethodServer.ReadTokensAsync(await restarted.RefreshAsync(refreshToken));
+        Assert.Equal(HttpStatusCode.OK, (await restarted.GetServerRolesAsync(tokens.AccessToken)).StatusCode);
+    }
+
+    private static async Task DropDatabaseAsync(string database)
+    {
+        NpgsqlConnection.ClearAllPools();
+        await using var connection = new NpgsqlConnection(ProgramServices.PostgreSqlServer);
+        await connection.OpenAsync();
+        await new NpgsqlCommand($"DROP DATABASE IF EXISTS {database} WITH (FORCE)", connection).ExecuteNonQueryAsync();
     }
 
     private async Task UpdateAndRestartAsync(string? postgreSqlDatabase)
