@@ -99,7 +99,13 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterInstance(runtimeContext).AsSelf().As<RuntimeContext>().ExternallyOwned();
         builder.RegisterInstance(SettingsTimeProvider.Current).As<TimeProvider>().ExternallyOwned();
         builder.Register(c => new WebHostConfiguration(c.Resolve<GlobalAppSettings>().GetSnapshot())).SingleInstance();
-        builder.Populate(new ServiceCollection().AddHttpClient().AddHttpContextAccessor());
+        var services = new ServiceCollection().AddHttpClient().AddHttpContextAccessor();
+        if (HostRewriteHandler.Read(snapshot) is { } hostRewrites)
+        {
+            services.ConfigureHttpClientDefaults(client => client.AddHttpMessageHandler(() => new HostRewriteHandler(hostRewrites)));
+        }
+
+        builder.Populate(services);
         builder.RegisterInstance(LoggerFactory.Create(logging => logging.AddFileLogger(ApplicationLog.Writer!))).As<ILoggerFactory>();
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
 
