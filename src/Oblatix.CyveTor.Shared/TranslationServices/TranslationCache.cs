@@ -1,13 +1,16 @@
 using System.Collections.Concurrent;
+using System.Text.Json;
 using Newtonsoft.Json;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Invoicing.Invoices;
 
 namespace Oblatix.CyveTor.Shared.TranslationServices;
 
 /// <summary>
 /// Gives the translation of the display language of the current settings scopes (setting <c>display.language</c>, a
 /// user's over the server's), read once from the translation files that ship with the program
-/// (<c>Translations/{language}.json</c>). A language without a file, or no language set, gets English.
+/// (<c>Translations/{language}.json</c>). A language without a file, or no language set, gets English. The invoice
+/// labels saved in the settings replace the texts of their <c>invoicing.*</c> keys.
 /// </summary>
 public class TranslationCache(GlobalAppSettings appSettings)
 {
@@ -55,21 +58,30 @@ public class TranslationCache(GlobalAppSettings appSettings)
         return English;
     }
 
-    private static Translation Create((string Language, bool ReturnEnglishWhenUnknown) key)
+    private Translation Create((string Language, bool ReturnEnglishWhenUnknown) key)
     {
         var texts = Read(key.Language);
-        if (!key.ReturnEnglishWhenUnknown || key.Language == English)
+        if (key.ReturnEnglishWhenUnknown && key.Language != English)
         {
-            return new Translation(texts);
+            var merged = Read(English);
+            foreach (var (textKey, text) in texts)
+            {
+                merged[textKey] = text;
+            }
+
+            texts = merged;
         }
 
-        var merged = Read(English);
-        foreach (var (textKey, text) in texts)
+        var invoiceLabels = appSettings.GetSnapshot().GetInvoiceTranslations();
+        foreach (var property in invoiceLabels == null ? [] : typeof(InvoiceTranslations).GetProperties())
         {
-            merged[textKey] = text;
+            if (property.GetValue(invoiceLabels) is string { Length: > 0 } label)
+            {
+                texts["invoicing." + JsonNamingPolicy.CamelCase.ConvertName(property.Name)] = label;
+            }
         }
 
-        return new Translation(merged);
+        return new Translation(texts);
     }
 
     private static Dictionary<string, string> Read(string language) =>

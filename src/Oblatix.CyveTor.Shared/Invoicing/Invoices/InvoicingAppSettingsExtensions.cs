@@ -20,5 +20,7 @@ public static class InvoicingAppSettingsExtensions
 
     public static void SetInvoicingTaxes(this IGlobalAppSettingsWriter writer, InvoiceTax[] taxes) => writer.Update(TaxesKey, taxes);
 
+    public static InvoiceTranslations? GetInvoiceTranslations(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<InvoiceTranslations?>(TranslationsKey);
+
     public static void SetInvoiceTranslations(this IGlobalAppSettingsWriter writer, InvoiceTranslations translations) => writer.Update(TranslationsKey, translations);
 }

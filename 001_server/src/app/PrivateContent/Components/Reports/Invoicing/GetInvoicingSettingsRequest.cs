@@ -38,5 +38,5 @@ public class GetInvoicingSettingsRequestHandler : IRequestHandler<GetInvoicingSe
     }
 }
 
-[UiRequest(UiRequestAccess.Anonymous)]
+[UiRequest(UiRequestAccess.AuthenticatedUser)]
 public record GetInvoicingSettingsRequest : IRequest<GetInvoicingSettingsResponse>;

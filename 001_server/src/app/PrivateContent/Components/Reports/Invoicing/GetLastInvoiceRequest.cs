@@ -5,5 +5,5 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
 
 public record GetLastInvoiceResponse(GetInvoiceModel? Invoice);
 
-[UiRequest(UiRequestAccess.Anonymous)]
+[UiRequest(UiRequestAccess.AuthenticatedUser)]
 public record GetLastInvoiceRequest : IRequest<GetLastInvoiceResponse>;
