@@ -19,6 +19,7 @@ using Oblatix.CyveTor.Server.Encryption;
 using Oblatix.CyveTor.Server.Hosting;
 using Oblatix.CyveTor.Server.Licensing;
 using Oblatix.CyveTor.Server.Mcp;
+using Oblatix.CyveTor.Server.Plugins;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Server.Settings;
@@ -123,6 +124,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterModule<AttendanceModule>();
         builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterModule<LicenseKeyLicenseProviderFactory>();
+        builder.RegisterModule<PluginsModule>();
         builder.RegisterUsers(snapshot, runtimeContext.IsCloud);
         builder.RegisterMultiMethodAuthentication();
         builder.RegisterServerTagging();

@@ -20,6 +20,12 @@ public static class GoogleCalendarSettingsExtensions
             ? configuration with { ClientSecret = ie.D(configuration.ClientSecret) }
             : null;
 
+    public static void SetGoogleCalendarConfiguration(this IGlobalAppSettingsWriter writer, Configuration configuration, IE ie) =>
+        writer.Update("plugins.googleCalendar.configuration", configuration with { ClientSecret = ie.E(configuration.ClientSecret) });
+
+    public static void SetGoogleCalendarRefreshToken(this IGlobalAppSettingsWriter writer, string refreshToken, IE ie) =>
+        writer.Update("plugins.googleCalendar.refreshToken", ie.E(refreshToken));
+
     public static string? GetGoogleCalendarRefreshToken(this IGlobalAppSettingsSnapshot snapshot, IE ie) =>
         snapshot.Get<string?>("plugins.googleCalendar.refreshToken") is { } refreshToken ? ie.D(refreshToken) : null;
 }

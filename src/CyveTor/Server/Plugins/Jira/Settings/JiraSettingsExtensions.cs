@@ -17,6 +17,9 @@ public static class JiraSettingsExtensions
             ? configuration with { ClientSecret = ie.D(configuration.ClientSecret) }
             : null;
 
+    public static void SetJiraConfiguration(this IGlobalAppSettingsWriter writer, Configuration configuration, IE ie) =>
+        writer.Update("plugins.jira.configuration", configuration with { ClientSecret = ie.E(configuration.ClientSecret) });
+
     public static string? GetJiraRefreshToken(this IGlobalAppSettingsSnapshot snapshot, IE ie) =>
         snapshot.Get<string?>(RefreshTokenKey) is { } refreshToken ? ie.D(refreshToken) : null;
 

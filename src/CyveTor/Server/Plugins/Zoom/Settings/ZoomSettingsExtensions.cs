@@ -17,6 +17,9 @@ public static class ZoomSettingsExtensions
             ? configuration with { ClientSecret = ie.D(configuration.ClientSecret) }
             : null;
 
+    public static void SetZoomConfiguration(this IGlobalAppSettingsWriter writer, Configuration configuration, IE ie) =>
+        writer.Update(ConfigurationKey, configuration with { ClientSecret = ie.E(configuration.ClientSecret) });
+
     public static string? GetZoomRefreshToken(this IGlobalAppSettingsSnapshot snapshot, IE ie) =>
         snapshot.Get<string?>(RefreshTokenKey) is { } refreshToken ? ie.D(refreshToken) : null;
 
