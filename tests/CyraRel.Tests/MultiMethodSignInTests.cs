@@ -48,7 +48,14 @@ public sealed class MultiMethodServer : IAsyncLifetime
         using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = Server.Client.BaseAddress };
         var signIn = await browser.PostAsJsonAsync("ui-api/requests/SignInWithPasswordRequest", new { email = Username, password = Password });
         Assert.Equal(0, (await signIn.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("result").GetInt32());
+        return await AuthorizeAsync(browser);
+    }
 
+    /// <summary>
+    /// Goes through /connect/authorize with a browser that is signed in already; gives the code.
+    /// </summary>
+    public static async Task<string> AuthorizeAsync(HttpClient browser)
+    {
         var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(Verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         var authorize = await browser.GetAsync("connect/authorize?client_id=cyvetorclient&redirect_uri=http%3A%2F%2F127.0.0.1%2F&response_type=code" +
                                                $"&scope=openid%20cyvetor.api%20offline_access&code_challenge={challenge}&code_challenge_method=S256&account_chosen=1");

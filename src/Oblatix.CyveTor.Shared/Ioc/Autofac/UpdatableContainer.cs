@@ -7,6 +7,7 @@ using Autofac.Core.Lifetime;
 using Autofac.Core.Resolving;
 using Autofac.Core.Resolving.Pipeline;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Oblatix.CyveTor.Shared.Helpers;
 
 namespace Oblatix.CyveTor.Shared.Ioc.Autofac;
@@ -48,7 +49,8 @@ public sealed class UpdatableContainer : IContainer
                         context.ChangeParameters(context.Parameters.Append(new TypedParameter(typeof(ILifetimeScope), container))
                             .Append(new TypedParameter(typeof(IServiceProvider), new AutofacServiceProvider(container)))
                             .Append(new ResolvedParameter(
-                                (parameter, componentContext) => !componentContext.IsRegistered(parameter.ParameterType) &&
+                                (parameter, componentContext) => (!componentContext.IsRegistered(parameter.ParameterType) ||
+                                                                  IsConfiguredOnlyByUpdate(parameter.ParameterType, componentContext)) &&
                                                                  container._current.IsRegistered(parameter.ParameterType),
                                 (parameter, _) => container._current.Resolve(parameter.ParameterType))));
                         next(context);
@@ -59,6 +61,16 @@ public sealed class UpdatableContainer : IContainer
         container._current = container._root;
         return container;
     }
+
+    /// <summary>
+    /// Whether the type is options (<see cref="IOptions{TOptions}"/>, its monitor or snapshot) that the root never
+    /// configures, such as an ASP.NET authentication scheme's: those are read where an update configured them.
+    /// </summary>
+    private static bool IsConfiguredOnlyByUpdate(Type type, IComponentContext root) =>
+        type.IsGenericType && type.GetGenericTypeDefinition() is var definition &&
+        (definition == typeof(IOptions<>) || definition == typeof(IOptionsMonitor<>) || definition == typeof(IOptionsSnapshot<>)) &&
+        !root.IsRegistered(typeof(IConfigureOptions<>).MakeGenericType(type.GetGenericArguments())) &&
+        !root.IsRegistered(typeof(IPostConfigureOptions<>).MakeGenericType(type.GetGenericArguments()));
 
     /// <summary>
     /// Adds the builder's registrations; they override earlier registrations of the same services.
