@@ -58,10 +58,10 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         typeof(ServerDatabaseInitializationService),
         typeof(ServerEnvironmentIdStartupService),
         typeof(UserCache),
+        typeof(SignInSystemSwitchStartupService),
         typeof(EffectiveAuthenticationTypeStartupService),
         typeof(MultiMethodCredentialsStartupService),
         typeof(MultiMethodApplicationsStartupService),
-        typeof(SignInSystemSwitchStartupService),
         typeof(AddAdministratorStartupService),
     ];
 

@@ -134,8 +134,23 @@ public class EntraSignInTests(EntraServer fixture) : IClassFixture<EntraServer>
 
         fixture.Admin.DisplayName = "Ada Lovelace";
         await fixture.PostAsync("SyncDirectoryUserMethodRequest", new { userId = 1, methodType = "entra" });
-        var methods = await fixture.PostAsync("GetUserSignInMethodsRequest", new { userId = 1 });
-        Assert.Contains(methods.GetProperty("methods").EnumerateArray(), m => m.TryGetProperty("name", out var name) && name.GetString() == "Ada Lovelace");
+        Assert.Equal("Ada Lovelace", await GetEntraNameAsync());
+
+        fixture.Admin.DisplayName = "Ada King";
+        await fixture.PostAsync("SyncSignInMethodRequest", new { methodType = "entra" });
+        Assert.Equal("Ada King", await GetEntraNameAsync());
+    }
+
+    [Fact]
+    public async Task The_connection_test_tells_a_working_application_from_a_wrong_secret()
+    {
+        var working = await fixture.PostAsync("TestEntraConnectionRequest",
+            new { tenantId = fixture.Entra.TenantId, clientId = EntraServer.ClientId, clientSecret = EntraServer.ClientSecret });
+        var wrongSecret = await fixture.PostAsync("TestEntraConnectionRequest",
+            new { tenantId = fixture.Entra.TenantId, clientId = EntraServer.ClientId, clientSecret = "wrong-secret" });
+
+        Assert.False(working.TryGetProperty("error", out _), working.ToString());
+        Assert.Equal("unreadable", wrongSecret.GetProperty("error").GetString());
     }
 
     [Fact]
@@ -143,6 +158,10 @@ public class EntraSignInTests(EntraServer fixture) : IClassFixture<EntraServer>
     {
         Assert.Equal(HttpStatusCode.NotFound, (await _server.Client.GetAsync("sign-in/windows")).StatusCode);
     }
+
+    private async Task<string?> GetEntraNameAsync() =>
+        (await fixture.PostAsync("GetUserSignInMethodsRequest", new { userId = 1 })).GetProperty("methods").EnumerateArray()
+        .Single(m => m.GetProperty("methodType").GetString() == "entra").GetProperty("name").GetString();
 
     private Task<HttpResponseMessage> ExchangeAsync(string idToken) =>
         _server.Client.PostAsync("connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
