@@ -118,6 +118,17 @@ public class MultiMethodSignInTests(MultiMethodServer fixture) : IClassFixture<M
     }
 
     [Fact]
+    public async Task A_revoked_refresh_token_is_refused()
+    {
+        var tokens = await MultiMethodServer.ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
+        var revoked = await fixture.Server.Client.PostAsync("connect/revoke", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["token"] = tokens.RefreshToken, ["token_type_hint"] = "refresh_token", ["client_id"] = "cyvetorclient" }));
+
+        Assert.Equal(HttpStatusCode.OK, revoked.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await fixture.RefreshAsync(tokens.RefreshToken)).StatusCode);
+    }
+
+    [Fact]
     public async Task An_api_token_made_through_a_ui_request_authenticates_until_deleted()
     {
         var tokens = await MultiMethodServer.ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
