@@ -18,6 +18,7 @@ using Oblatix.CyveTor.Server.Database.Locking;
 using Oblatix.CyveTor.Server.Encryption;
 using Oblatix.CyveTor.Server.Hosting;
 using Oblatix.CyveTor.Server.Licensing;
+using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Mcp;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
@@ -109,6 +110,8 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterInstance(LoggerFactory.Create(logging => logging.AddFileLogger(ApplicationLog.Writer!))).As<ILoggerFactory>();
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
 
+        // SmtpMailSender and WebMailSender are mail senders too; MailSender chooses between them.
+        builder.RegisterType<MailSender>().As<IMailSender>().SingleInstance();
         builder.RegisterType<TenantAccessor>().As<ITenantAccessor>().As<ITenantScopeFactory>().SingleInstance();
         RegisterSubject<TagCombinationListSourceSettingsChanged>(builder);
         RegisterSubject<TagCombinationListFileUpdateCheckComplete>(builder);

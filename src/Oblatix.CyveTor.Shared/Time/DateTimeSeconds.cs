@@ -28,15 +28,20 @@ public readonly record struct DateTimeSeconds
 
     public override string ToString() => Value.ToString("s", CultureInfo.InvariantCulture);
 
-    private sealed class DateTimeSecondsJsonConverter : JsonConverter<DateTimeSeconds>
+    // Not a JsonConverter<DateTimeSeconds>: that one is also handed the nulls of DateTimeSeconds? and cannot give null.
+    private sealed class DateTimeSecondsJsonConverter : JsonConverter
     {
-        public override void WriteJson(JsonWriter writer, DateTimeSeconds value, JsonSerializer serializer) =>
-            writer.WriteValue(value.Value.ToString("O", CultureInfo.InvariantCulture));
+        public override bool CanConvert(Type objectType) => objectType == typeof(DateTimeSeconds) || objectType == typeof(DateTimeSeconds?);
 
-        public override DateTimeSeconds ReadJson(JsonReader reader, Type objectType, DateTimeSeconds existingValue, bool hasExistingValue,
-            JsonSerializer serializer) =>
-            reader.Value is DateTime dateTime
-                ? dateTime
-                : DateTime.Parse((string)reader.Value!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+        public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer) =>
+            writer.WriteValue(((DateTimeSeconds)value!).Value.ToString("O", CultureInfo.InvariantCulture));
+
+        public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer) =>
+            reader.Value switch
+            {
+                null => null,
+                DateTime dateTime => (DateTimeSeconds)dateTime,
+                var text => (DateTimeSeconds)DateTime.Parse((string)text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+            };
     }
 }

@@ -1,0 +1,231 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Mail;
+using System.Text.Json;
+using CyraRel.Stubs.Mail;
+using netDumbster.smtp;
+using Oblatix.CyveTor.Server.Mailing;
+using Oblatix.CyveTor.Server.Mailing.TestMail;
+
+namespace CyraRel.Tests;
+
+/// <summary>
+/// A multi-method server whose administrator is signed in, with an in-process SMTP server that receives its mail.
+/// </summary>
+public class MailServer : IAsyncLifetime
+{
+    private string _accessToken = null!;
+
+    public SimpleSmtpServer Smtp { get; } = Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(ServerProcess.FreePort()).Build();
+
+    public MultiMethodServer Admin { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        var settings = await SettingsAsync();
+        Admin = new MultiMethodServer(new ServerProcess($"addadmin -u {MultiMethodServer.Username} -p {MultiMethodServer.Password}",
+            s => File.WriteAllText(Path.Combine(s.DataDir, "CyraRelSettings.json"), JsonSerializer.Serialize(settings))));
+        await Admin.InitializeAsync();
+        _accessToken = (await MultiMethodServer.ReadTokensAsync(await Admin.RedeemCodeAsync(await Admin.AuthorizeAsync()))).AccessToken;
+    }
+
+    /// <summary>
+    /// The server's settings (CyraRelSettings.json in its data folder).
+    /// </summary>
+    protected virtual Task<object> SettingsAsync() => Task.FromResult<object>(new
+    {
+        email = new { hostName = "127.0.0.1", port = Smtp.Configuration.Port, fromAddress = "cyvetor@example.com", fromName = "CyveTor" }
+    });
+
+    public Task<HttpResponseMessage> PostAsync(string path, object body) =>
+        Admin.Server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, path)
+        {
+            Headers = { Authorization = new AuthenticationHeaderValue("Bearer", _accessToken) },
+            Content = JsonContent.Create(body)
+        });
+
+    public async Task<JsonElement> PostForJsonAsync(string path, object body)
+    {
+        var response = await PostAsync(path, body);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
+    }
+
+    /// <summary>
+    /// Waits until the recipient has the number of mails given, and gives them.
+    /// </summary>
+    public async Task<SmtpMessage[]> WaitForMailsAsync(string recipient, int count = 1, int seconds = 30)
+    {
+        for (var tenths = 0; tenths < seconds * 10; tenths++)
+        {
+            var mails = Smtp.ReceivedEmail.Where(m => m.ToAddresses.Any(a => a.Address == recipient)).ToArray();
+            if (mails.Length >= count)
+            {
+                return mails;
+            }
+
+            await Task.Delay(100);
+        }
+
+        Assert.Fail($"{recipient} did not get {count} mail(s):\n" + File.ReadAllText(Path.Combine(Admin.Server.DataDir, "Logs", "CyraRel.log")));
+        return [];
+    }
+
+    public virtual async Task DisposeAsync()
+    {
+        await Admin.DisposeAsync();
+        Smtp.Stop();
+    }
+}
+
+/// <summary>
+/// A mail server whose settings hold an email report and a timesheet email report that are due, so that the day-end
+/// jobs (a minute after the start) send them.
+/// </summary>
+public sealed class DueReportsMailServer : MailServer
+{
+    protected override Task<object> SettingsAsync() => Task.FromResult<object>(new
+    {
+        email = new { hostName = "127.0.0.1", port = Smtp.Configuration.Port, fromAddress = "cyvetor@example.com" },
+        emailReporting = new { reports = new[] { new { id = "day-end", isDailySelected = true, recipients = new[] { "dayend@example.com" }, recipientIds = Array.Empty<int>() } } },
+        emailTimesheet = new
+        {
+            reports = new[]
+            {
+                new
+                {
+                    id = "timesheet", name = "Hours", schedule = new { frequency = "Daily", timeOfDay = "00:00:00" },
+                    timesheet = new { dataSources = Array.Empty<object>(), dateRangeType = "Yesterday", groupBy = "Days", totalBy = "All" },
+                    email = new { recipients = new[] { "timesheet@example.com" }, attachmentType = "Csv" },
+                    updatedUtcTime = "2020-01-01T00:00:00Z"
+                }
+            }
+        }
+    });
+}
+
+public class MailTests(DueReportsMailServer fixture) : IClassFixture<DueReportsMailServer>
+{
+    [Fact]
+    public async Task An_email_report_sent_now_arrives_over_smtp()
+    {
+        await fixture.PostForJsonAsync("ui-api/requests/SaveEmailReportRequest", Report(["boss@example.com"], isDailySelected: true));
+        var settings = await fixture.PostForJsonAsync("ui-api/requests/GetMailingSettingsRequest", new { });
+        Assert.True(settings.GetProperty("mailingEnabled").GetBoolean());
+        var id = settings.GetProperty("mailReports").EnumerateArray().Single(r => r.GetProperty("recipients")[0].GetString() == "boss@example.com").GetProperty("id").GetString();
+
+        var sent = await fixture.PostForJsonAsync("ui-api/requests/SendMailReportRequest", new { mailReportId = id });
+
+        Assert.False(sent.GetProperty("alreadySending").GetBoolean());
+        var mail = (await fixture.WaitForMailsAsync("boss@example.com")).Single();
+        Assert.StartsWith("Summary report", mail.Subject);
+        Assert.Equal("cyvetor@example.com", mail.FromAddress.Address);
+        Assert.Contains("Admin", mail.MessageParts[0].BodyData);
+    }
+
+    [Fact]
+    public async Task The_day_end_jobs_send_the_due_email_report_and_timesheet()
+    {
+        var summary = (await fixture.WaitForMailsAsync("dayend@example.com", seconds: 120)).Single();
+        var timesheet = (await fixture.WaitForMailsAsync("timesheet@example.com")).Single();
+
+        Assert.StartsWith("Summary report", summary.Subject);
+        Assert.Equal("Hours", timesheet.Subject);
+        Assert.Contains("There is no time to report", timesheet.MessageParts[0].BodyData);
+    }
+
+    [Fact]
+    public async Task An_email_report_without_a_period_is_refused()
+    {
+        var response = await fixture.PostAsync("ui-api/requests/SaveEmailReportRequest", Report(["boss@example.com"], isDailySelected: false));
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task The_test_mail_goes_to_the_recipients_of_the_settings_given()
+    {
+        var dataDir = Directory.CreateTempSubdirectory("cyrarel-test-").FullName;
+        await using (var services = await ProgramServices.StartAsync(dataDir))
+        {
+            var settings = new EmailSettings(new MailAddress("cyvetor@example.com"), "127.0.0.1", fixture.Smtp.Configuration.Port, false, null, null, 0,
+                ["tester@example.com"]);
+            await services.Get<TestMail>().SendAsync(settings, CancellationToken.None);
+        }
+
+        Directory.Delete(dataDir, recursive: true);
+        Assert.Equal("CyveTor Server test email", (await fixture.WaitForMailsAsync("tester@example.com")).Single().Subject);
+    }
+
+    private static object Report(string[] recipients, bool isDailySelected) => new
+    {
+        mailReportId = (string?)null, recipients, recipientIds = Array.Empty<int>(), isDailySelected, isWeeklySelected = false,
+        isMonthlySelected = false, isAnnualSelected = false, emailReportType = 0, overtimeThreshold = 0
+    };
+}
+
+/// <summary>
+/// A mail server whose mail goes through the web mail relay (<see cref="WebMailRelay"/>), which hands it to the SMTP server.
+/// </summary>
+public sealed class RelayMailServer : MailServer
+{
+    private WebMailRelay? _relay;
+
+    protected override Task<object> SettingsAsync()
+    {
+        _relay = new WebMailRelay("127.0.0.1", Smtp.Configuration.Port);
+        return Task.FromResult<object>(new { email = new { mailingUrl = _relay.Url, fromAddress = "cyvetor@example.com" } });
+    }
+
+    public override async Task DisposeAsync()
+    {
+        await base.DisposeAsync();
+        await _relay!.DisposeAsync();
+    }
+}
+
+public class AccountMailTests : IClassFixture<RelayMailServer>
+{
+    private readonly RelayMailServer fixture;
+
+    public AccountMailTests(RelayMailServer fixture)
+    {
+        this.fixture = fixture;
+        fixture.Smtp.ClearReceivedEmail();
+    }
+
+    [Fact]
+    public async Task A_forgotten_password_is_replaced_through_the_link_of_the_reset_mail()
+    {
+        await fixture.PostForJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
+        var secret = Secret((await fixture.WaitForMailsAsync(MultiMethodServer.Username)).Single());
+
+        var set = await fixture.PostForJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "New-Secret-456", confirmPassword = "New-Secret-456" });
+        var reused = await fixture.PostForJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "Other-Secret-789", confirmPassword = "Other-Secret-789" });
+
+        Assert.True(set.GetProperty("success").GetBoolean(), set.ToString());
+        Assert.False(reused.GetProperty("success").GetBoolean());
+        var signIn = await fixture.PostForJsonAsync("ui-api/requests/SignInWithPasswordRequest", new { email = MultiMethodServer.Username, password = "New-Secret-456" });
+        Assert.Equal(0, signIn.GetProperty("result").GetInt32());
+    }
+
+    [Fact]
+    public async Task The_administrator_sends_the_reset_mail_again_for_an_outstanding_link()
+    {
+        await fixture.PostForJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
+        await fixture.WaitForMailsAsync(MultiMethodServer.Username);
+
+        await fixture.PostForJsonAsync("ui-api/users/sendActivationMail?userId=1", new { });
+
+        var mails = await fixture.WaitForMailsAsync(MultiMethodServer.Username, 2);
+        Assert.Equal(Secret(mails[0]), Secret(mails[1]));
+    }
+
+    private static string Secret(SmtpMessage mail)
+    {
+        var body = mail.MessageParts.Select(p => p.BodyData).First(b => b.Contains("setPassword"));
+        return Uri.UnescapeDataString(System.Text.RegularExpressions.Regex.Match(body, "/authentication/setPassword/([^\"<\\s]+)").Groups[1].Value);
+    }
+}
