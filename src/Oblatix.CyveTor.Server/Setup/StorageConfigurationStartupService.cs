@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Server.Settings.Migrations;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DatabaseInitialization;
 using Oblatix.CyveTor.Shared.DocumentDb;
@@ -7,13 +8,14 @@ namespace Oblatix.CyveTor.Server.Setup;
 
 /// <summary>
 /// Makes the database ready before the other services start: creates or upgrades it, configures every document
-/// database, and keeps the settings changed at run time in it.
+/// database, keeps the settings changed at run time in it, and stores the default settings of a new database.
 /// </summary>
 public class StorageConfigurationStartupService(
     DatabaseInitializationService databaseInitializationService,
     DocumentDatabaseConfigurator documentDatabaseConfigurator,
     DatabaseSettingsSource databaseSettingsSource,
-    GlobalAppSettings appSettings) : IStartupService
+    GlobalAppSettings appSettings,
+    DefaultSettingsMigrationService defaultSettingsMigrationService) : IStartupService
 {
     /// <summary>
     /// The database provider (<see cref="DatabaseProviderNames"/>) used where the settings name none.
@@ -26,6 +28,7 @@ public class StorageConfigurationStartupService(
         documentDatabaseConfigurator.EnsureConfigured();
         await databaseSettingsSource.RefreshAsync(cancellationToken).ConfigureAwait(false);
         appSettings.SetSourceUpdater(databaseSettingsSource);
+        await defaultSettingsMigrationService.MigrateAsync(cancellationToken).ConfigureAwait(false);
         return StartupServiceStartResult.Started;
     }
 
