@@ -38,16 +38,20 @@ public class MailServer : IAsyncLifetime
         email = new { hostName = "127.0.0.1", port = Smtp.Configuration.Port, fromAddress = "cyvetor@example.com", fromName = "CyveTor" }
     });
 
-    public Task<HttpResponseMessage> PostAsync(string path, object body) =>
-        Admin.Server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, path)
+    /// <summary>
+    /// Sends a request as the signed-in administrator: a POST with the body as JSON, else a GET.
+    /// </summary>
+    public Task<HttpResponseMessage> SendAsync(string path, object? body = null,
+        HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead) =>
+        Admin.Server.Client.SendAsync(new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, path)
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", _accessToken) },
-            Content = JsonContent.Create(body)
-        });
+            Content = body == null ? null : JsonContent.Create(body)
+        }, completion);
 
-    public async Task<JsonElement> PostForJsonAsync(string path, object body)
+    public async Task<JsonElement> ReadJsonAsync(string path, object? body = null)
     {
-        var response = await PostAsync(path, body);
+        var response = await SendAsync(path, body);
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, text);
         return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
@@ -111,12 +115,12 @@ public class MailTests(DueReportsMailServer fixture) : IClassFixture<DueReportsM
     [Fact]
     public async Task An_email_report_sent_now_arrives_over_smtp()
     {
-        await fixture.PostForJsonAsync("ui-api/requests/SaveEmailReportRequest", Report(["boss@example.com"], isDailySelected: true));
-        var settings = await fixture.PostForJsonAsync("ui-api/requests/GetMailingSettingsRequest", new { });
+        await fixture.ReadJsonAsync("ui-api/requests/SaveEmailReportRequest", Report(["boss@example.com"], isDailySelected: true));
+        var settings = await fixture.ReadJsonAsync("ui-api/requests/GetMailingSettingsRequest", new { });
         Assert.True(settings.GetProperty("mailingEnabled").GetBoolean());
         var id = settings.GetProperty("mailReports").EnumerateArray().Single(r => r.GetProperty("recipients")[0].GetString() == "boss@example.com").GetProperty("id").GetString();
 
-        var sent = await fixture.PostForJsonAsync("ui-api/requests/SendMailReportRequest", new { mailReportId = id });
+        var sent = await fixture.ReadJsonAsync("ui-api/requests/SendMailReportRequest", new { mailReportId = id });
 
         Assert.False(sent.GetProperty("alreadySending").GetBoolean());
         var mail = (await fixture.WaitForMailsAsync("boss@example.com")).Single();
@@ -139,24 +143,9 @@ public class MailTests(DueReportsMailServer fixture) : IClassFixture<DueReportsM
     [Fact]
     public async Task An_email_report_without_a_period_is_refused()
     {
-        var response = await fixture.PostAsync("ui-api/requests/SaveEmailReportRequest", Report(["boss@example.com"], isDailySelected: false));
+        var response = await fixture.SendAsync("ui-api/requests/SaveEmailReportRequest", Report(["boss@example.com"], isDailySelected: false));
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-    }
-
-    [Fact]
-    public async Task The_test_mail_goes_to_the_recipients_of_the_settings_given()
-    {
-        var dataDir = Directory.CreateTempSubdirectory("cyrarel-test-").FullName;
-        await using (var services = await ProgramServices.StartAsync(dataDir))
-        {
-            var settings = new EmailSettings(new MailAddress("cyvetor@example.com"), "127.0.0.1", fixture.Smtp.Configuration.Port, false, null, null, 0,
-                ["tester@example.com"]);
-            await services.Get<TestMail>().SendAsync(settings, CancellationToken.None);
-        }
-
-        Directory.Delete(dataDir, recursive: true);
-        Assert.Equal("CyveTor Server test email", (await fixture.WaitForMailsAsync("tester@example.com")).Single().Subject);
     }
 
     private static object Report(string[] recipients, bool isDailySelected) => new
@@ -164,6 +153,29 @@ public class MailTests(DueReportsMailServer fixture) : IClassFixture<DueReportsM
         mailReportId = (string?)null, recipients, recipientIds = Array.Empty<int>(), isDailySelected, isWeeklySelected = false,
         isMonthlySelected = false, isAnnualSelected = false, emailReportType = 0, overtimeThreshold = 0
     };
+}
+
+/// <summary>
+/// The test mail, which no request sends (the first commit has no caller), as the program's services send it.
+/// </summary>
+[Collection(nameof(ProgramServices))]
+public class TestMailTests
+{
+    [Fact]
+    public async Task The_test_mail_goes_to_the_recipients_of_the_settings_given()
+    {
+        using var smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(ServerProcess.FreePort()).Build();
+        var dataDir = Directory.CreateTempSubdirectory("cyrarel-test-").FullName;
+        await using (var services = await ProgramServices.StartAsync(dataDir))
+        {
+            var settings = new EmailSettings(new MailAddress("cyvetor@example.com"), "127.0.0.1", smtp.Configuration.Port, false, null, null, 0,
+                ["tester@example.com"]);
+            await services.Get<TestMail>().SendAsync(settings, CancellationToken.None);
+        }
+
+        Directory.Delete(dataDir, recursive: true);
+        Assert.Equal("CyveTor Server test email", smtp.ReceivedEmail.Single().Subject);
+    }
 }
 
 /// <summary>
@@ -199,25 +211,25 @@ public class AccountMailTests : IClassFixture<RelayMailServer>
     [Fact]
     public async Task A_forgotten_password_is_replaced_through_the_link_of_the_reset_mail()
     {
-        await fixture.PostForJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
+        await fixture.ReadJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
         var secret = Secret((await fixture.WaitForMailsAsync(MultiMethodServer.Username)).Single());
 
-        var set = await fixture.PostForJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "New-Secret-456", confirmPassword = "New-Secret-456" });
-        var reused = await fixture.PostForJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "Other-Secret-789", confirmPassword = "Other-Secret-789" });
+        var set = await fixture.ReadJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "New-Secret-456", confirmPassword = "New-Secret-456" });
+        var reused = await fixture.ReadJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "Other-Secret-789", confirmPassword = "Other-Secret-789" });
 
         Assert.True(set.GetProperty("success").GetBoolean(), set.ToString());
         Assert.False(reused.GetProperty("success").GetBoolean());
-        var signIn = await fixture.PostForJsonAsync("ui-api/requests/SignInWithPasswordRequest", new { email = MultiMethodServer.Username, password = "New-Secret-456" });
+        var signIn = await fixture.ReadJsonAsync("ui-api/requests/SignInWithPasswordRequest", new { email = MultiMethodServer.Username, password = "New-Secret-456" });
         Assert.Equal(0, signIn.GetProperty("result").GetInt32());
     }
 
     [Fact]
     public async Task The_administrator_sends_the_reset_mail_again_for_an_outstanding_link()
     {
-        await fixture.PostForJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
+        await fixture.ReadJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
         await fixture.WaitForMailsAsync(MultiMethodServer.Username);
 
-        await fixture.PostForJsonAsync("ui-api/users/sendActivationMail?userId=1", new { });
+        await fixture.ReadJsonAsync("ui-api/users/sendActivationMail?userId=1", new { });
 
         var mails = await fixture.WaitForMailsAsync(MultiMethodServer.Username, 2);
         Assert.Equal(Secret(mails[0]), Secret(mails[1]));

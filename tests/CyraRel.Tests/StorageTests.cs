@@ -7,6 +7,8 @@ using Oblatix.CyveTor.Shared.DocumentDb;
 
 namespace CyraRel.Tests;
 
+// ProgramServices keeps the log, the key file and the clock in static state: its tests run one at a time.
+[Collection(nameof(ProgramServices))]
 public class StorageTests : IDisposable
 {
     private readonly string _dataDir = Directory.CreateTempSubdirectory("cyrarel-storage-").FullName;
