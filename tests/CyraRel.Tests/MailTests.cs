@@ -224,15 +224,14 @@ public class AccountMailTests : IClassFixture<RelayMailServer>
     }
 
     [Fact]
-    public async Task The_administrator_sends_the_reset_mail_again_for_an_outstanding_link()
+    public async Task The_administrator_mails_a_users_password_reset_link()
     {
-        await fixture.ReadJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
-        await fixture.WaitForMailsAsync(MultiMethodServer.Username);
+        var reset = await fixture.ReadJsonAsync("ui-api/requests/ResetUserSignInMethodPasswordRequest", new { userId = 1 });
 
         await fixture.ReadJsonAsync("ui-api/users/sendActivationMail?userId=1", new { });
 
-        var mails = await fixture.WaitForMailsAsync(MultiMethodServer.Username, 2);
-        Assert.Equal(Secret(mails[0]), Secret(mails[1]));
+        var mail = (await fixture.WaitForMailsAsync(MultiMethodServer.Username)).Single();
+        Assert.Equal(Uri.UnescapeDataString(reset.GetProperty("passwordLink").GetString()!.Split('/').Last()), Secret(mail));
     }
 
     private static string Secret(SmtpMessage mail)
