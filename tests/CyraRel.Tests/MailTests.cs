@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Mail;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using CyraRel.Stubs.Mail;
 using netDumbster.smtp;
 using Oblatix.CyveTor.Server.Mailing;
@@ -200,43 +201,43 @@ public sealed class RelayMailServer : MailServer
 
 public class AccountMailTests : IClassFixture<RelayMailServer>
 {
-    private readonly RelayMailServer fixture;
+    private readonly RelayMailServer _fixture;
 
     public AccountMailTests(RelayMailServer fixture)
     {
-        this.fixture = fixture;
+        _fixture = fixture;
         fixture.Smtp.ClearReceivedEmail();
     }
 
     [Fact]
     public async Task A_forgotten_password_is_replaced_through_the_link_of_the_reset_mail()
     {
-        await fixture.ReadJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
-        var secret = Secret((await fixture.WaitForMailsAsync(MultiMethodServer.Username)).Single());
+        await _fixture.ReadJsonAsync("ui-api/requests/RequestPasswordResetRequest", new { email = MultiMethodServer.Username });
+        var secret = Secret((await _fixture.WaitForMailsAsync(MultiMethodServer.Username)).Single());
 
-        var set = await fixture.ReadJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "New-Secret-456", confirmPassword = "New-Secret-456" });
-        var reused = await fixture.ReadJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "Other-Secret-789", confirmPassword = "Other-Secret-789" });
+        var set = await _fixture.ReadJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "New-Secret-456", confirmPassword = "New-Secret-456" });
+        var reused = await _fixture.ReadJsonAsync("ui-api/requests/SetPasswordRequest", new { secret, password = "Other-Secret-789", confirmPassword = "Other-Secret-789" });
 
         Assert.True(set.GetProperty("success").GetBoolean(), set.ToString());
         Assert.False(reused.GetProperty("success").GetBoolean());
-        var signIn = await fixture.ReadJsonAsync("ui-api/requests/SignInWithPasswordRequest", new { email = MultiMethodServer.Username, password = "New-Secret-456" });
+        var signIn = await _fixture.ReadJsonAsync("ui-api/requests/SignInWithPasswordRequest", new { email = MultiMethodServer.Username, password = "New-Secret-456" });
         Assert.Equal(0, signIn.GetProperty("result").GetInt32());
     }
 
     [Fact]
     public async Task The_administrator_mails_a_users_password_reset_link()
     {
-        var reset = await fixture.ReadJsonAsync("ui-api/requests/ResetUserSignInMethodPasswordRequest", new { userId = 1 });
+        var reset = await _fixture.ReadJsonAsync("ui-api/requests/ResetUserSignInMethodPasswordRequest", new { userId = 1 });
 
-        await fixture.ReadJsonAsync("ui-api/users/sendActivationMail?userId=1", new { });
+        await _fixture.ReadJsonAsync("ui-api/users/sendActivationMail?userId=1", new { });
 
-        var mail = (await fixture.WaitForMailsAsync(MultiMethodServer.Username)).Single();
+        var mail = (await _fixture.WaitForMailsAsync(MultiMethodServer.Username)).Single();
         Assert.Equal(Uri.UnescapeDataString(reset.GetProperty("passwordLink").GetString()!.Split('/').Last()), Secret(mail));
     }
 
     private static string Secret(SmtpMessage mail)
     {
         var body = mail.MessageParts.Select(p => p.BodyData).First(b => b.Contains("setPassword"));
-        return Uri.UnescapeDataString(System.Text.RegularExpressions.Regex.Match(body, "/authentication/setPassword/([^\"<\\s]+)").Groups[1].Value);
+        return Uri.UnescapeDataString(Regex.Match(body, "/authentication/setPassword/([^\"<\\s]+)").Groups[1].Value);
     }
 }
