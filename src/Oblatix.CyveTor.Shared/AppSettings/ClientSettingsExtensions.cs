@@ -25,7 +25,11 @@ public static class ClientSettingsExtensions
 
     public static void SetClientSettings(this IGlobalAppSettingsWriter writer, ClientSettingsRecord value) => writer.Update(ClientSettingsKey, value);
 
-    public static DeploymentFileDto? GetDeploymentContent(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<DeploymentFileDto?>(DeploymentContentKey);
+    /// <summary>
+    /// The stored deployment file, else an empty one: the defaults.
+    /// </summary>
+    public static DeploymentFileDto GetDeploymentContent(this IGlobalAppSettingsSnapshot snapshot) =>
+        snapshot.Get<DeploymentFileDto?>(DeploymentContentKey) ?? new DeploymentFileDto();
 
     /// <summary>
     /// Stores the deployment file; null removes it.
