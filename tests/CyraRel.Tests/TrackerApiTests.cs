@@ -1,0 +1,144 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace CyraRel.Tests;
+
+/// <summary>
+/// What a desktop tracker does with the server (timelines, screenshots) and the administration pages around it.
+/// </summary>
+public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServer>
+{
+    private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3, 4];
+
+    private HttpClient Tracker => fixture.Tracker;
+
+    [Fact]
+    public async Task A_tracker_publishes_a_timeline_and_syncs_its_changes_and_properties()
+    {
+        var published = await fixture.PublishAsync("apps-1", "CyveTor/Applications");
+        var firstChangeId = published.GetProperty("lastChangeId").GetString();
+
+        var updated = await fixture.PostChangesAsync(published, TrackerServer.Create("group", 1, new { name = "Word" }));
+        Assert.Equal(1, updated.GetProperty("changeCount").GetInt64());
+        var changes = await TrackerServer.ReadAsync(await Tracker.GetAsync($"api/timelines/apps-1/changes?afterChangeId={firstChangeId}"));
+        Assert.Equal("Word", changes.GetProperty("changes")[0].GetProperty("values").GetProperty("name").GetString());
+
+        await TrackerServer.ReadAsync(await Tracker.PostAsync("api/timelines/apps-1/properties", TrackerServer.V3(new
+        {
+            timestamp = updated.GetProperty("timestamp").GetString(),
+            properties = new[] { new { name = "layout", value = "compact" } }
+        })));
+        var read = await TrackerServer.ReadAsync(await Tracker.GetAsync("api/timelines/apps-1?includeAllPropertyValues=true"));
+        Assert.Equal("compact", read.GetProperty("properties")[0].GetProperty("value").GetString());
+
+        (await Tracker.DeleteAsync("api/timelines/apps-1")).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.NotFound, (await Tracker.GetAsync("api/timelines/apps-1")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Stale_or_unfit_timeline_updates_are_refused()
+    {
+        var published = await fixture.PublishAsync("apps-2", "CyveTor/Applications");
+        await fixture.PostChangesAsync(published, TrackerServer.Create("group", 1, new { name = "Word" }));
+
+        Assert.Equal(HttpStatusCode.Conflict, (await Tracker.PostAsync("api/timelines/apps-2/changes", TrackerServer.V3(new
+        {
+            expectedLastChangeId = published.GetProperty("lastChangeId").GetString(),
+            schema = TrackerServer.Schema("CyveTor/Applications"),
+            changes = Array.Empty<object>()
+        }))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await Tracker.PostAsync("api/timelines/apps-2/properties", TrackerServer.V3(new
+        {
+            timestamp = published.GetProperty("timestamp").GetString(),
+            properties = new[] { new { name = "layout", value = "compact" } }
+        }))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await Tracker.PostAsync("api/timelines",
+            TrackerServer.V3(new { timelineKey = "apps-2", schema = TrackerServer.Schema("CyveTor/Applications") }))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Tracker.PostAsync("api/timelines",
+            TrackerServer.V3(new { timelineKey = "unknown-1", schema = new { name = "Other/Unknown", baseName = "Other/UnknownBase" } }))).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_tracker_uploads_lists_downloads_and_deletes_screenshots()
+    {
+        await fixture.PublishAsync("shots-1", "CyveTor/Applications");
+        (await fixture.Browser.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=true&isPathDefault=true", null)).EnsureSuccessStatusCode();
+
+        (await UploadAsync(sequence: 1)).EnsureSuccessStatusCode();
+        var settings = await TrackerServer.ReadAsync(await Tracker.GetAsync("api/screenshots"));
+        Assert.True(settings.GetProperty("enabled").GetBoolean());
+        var url = (await ListAsync()).Single().GetProperty("url").GetString()!;
+        Assert.Equal(Png, await Tracker.GetByteArrayAsync(url));
+
+        (await Tracker.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"api/screenshots/{TrackerServer.DeviceId}/byquery")
+            { Content = TrackerServer.V3(new { sequences = new[] { 1 } }) })).EnsureSuccessStatusCode();
+        // The deletion is stored and carried out by the stored-request round that runs every minute.
+        for (var i = 0; i < 70 && (await ListAsync()).Length > 0; i++)
+        {
+            await Task.Delay(1000);
+        }
+
+        Assert.Empty(await ListAsync());
+    }
+
+    [Fact]
+    public async Task Screenshot_settings_choose_the_folder_and_can_refuse_screenshots()
+    {
+        await fixture.PublishAsync("shots-2", "CyveTor/Applications");
+        var folder = Path.Combine(fixture.Server.DataDir, "OtherScreenshots");
+        (await fixture.Browser.PostAsync($"ui-api/screenshotsSettings?screenshotsEnabled=true&isPathDefault=false&path={Uri.EscapeDataString(folder)}&daysLimitValue=10", null))
+            .EnsureSuccessStatusCode();
+
+        var settings = await TrackerServer.ReadAsync(await fixture.Browser.GetAsync("ui-api/screenshotsSettings"));
+        Assert.Equal(folder, settings.GetProperty("dir").GetString());
+        (await UploadAsync(sequence: 5, day: "2026-01-07")).EnsureSuccessStatusCode();
+        Assert.Single(Directory.GetFiles(folder, "*_5_*.png", SearchOption.AllDirectories));
+
+        (await fixture.Browser.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=false", null)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(sequence: 6, day: "2026-01-07")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_day_view_lists_the_devices_timelines_and_refuses_editing_as_another_user()
+    {
+        await fixture.PublishAsync("day-1", "CyveTor/Applications");
+
+        var dayView = await fixture.RequestAsync("GetDayViewTimelinesRequest", new { includeHidden = false });
+        var device = dayView.GetProperty("users")[0].GetProperty("environments").EnumerateArray()
+            .Single(e => e.GetProperty("environmentId").GetString() == TrackerServer.DeviceId);
+        Assert.Equal("Laptop", device.GetProperty("name").GetString());
+        Assert.Contains(device.GetProperty("timelines").EnumerateArray(), t => t.GetProperty("timelineKey").GetString() == "day-1");
+        Assert.Contains("\"id\":\"device-1\"", (await fixture.RequestAsync("GetDevicesForUserRequest", new { })).GetRawText());
+
+        Assert.False((await fixture.RequestAsync("GetCanEditAsAnotherUserRequest", new { })).GetProperty("canEditAsAnotherUser").GetBoolean());
+        Assert.Equal(HttpStatusCode.Forbidden,
+            (await fixture.Browser.PostAsJsonAsync("ui-api/requests/GetDayViewTimelinesRequest", new { userId = 999, includeHidden = false })).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_deployment_file_downloads_with_the_server_address()
+    {
+        Assert.Equal(JsonValueKind.Object, (await TrackerServer.ReadAsync(await fixture.Browser.GetAsync("ui-api/setup"))).ValueKind);
+
+        var download = await fixture.Browser.PostAsync("ui-api/setup", null);
+        Assert.Equal("CyveTorTrackerSettings.json", download.Content.Headers.ContentDisposition?.FileName);
+        Assert.Equal(fixture.Server.Client.BaseAddress!.ToString().TrimEnd('/'),
+            (await TrackerServer.ReadAsync(download)).GetProperty("server").GetProperty("url").GetString());
+
+        Assert.Equal("0", await CheckUserAsync(PasswordSignInServer.Username));
+        Assert.Equal("1", await CheckUserAsync("nobody@example.com"));
+    }
+
+    private async Task<string> CheckUserAsync(string clientUsername) =>
+        await (await fixture.Browser.PostAsJsonAsync("ui-api/setup/checkUser", new { clientUsername })).Content.ReadAsStringAsync();
+
+    private Task<HttpResponseMessage> UploadAsync(int sequence, string day = "2026-01-05") =>
+        Tracker.PostAsync($"api/screenshots/{TrackerServer.DeviceId}?time={day}T08:30:00Z&width=800&height=600&sequence={sequence}",
+            new ByteArrayContent(Png) { Headers = { ContentType = new MediaTypeHeaderValue("image/png") } });
+
+    private async Task<JsonElement[]> ListAsync() =>
+        (await TrackerServer.ReadAsync(await Tracker.GetAsync($"api/screenshots/{TrackerServer.DeviceId}/list?fromTime=2026-01-05T00:00:00Z&toTime=2026-01-06T00:00:00Z")))
+        .GetProperty("screenshots").EnumerateArray().ToArray();
+}
