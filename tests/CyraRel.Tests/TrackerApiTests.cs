@@ -112,6 +112,10 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
         Assert.Contains(device.GetProperty("timelines").EnumerateArray(), t => t.GetProperty("timelineKey").GetString() == "day-1");
         Assert.Contains("\"id\":\"device-1\"", (await fixture.RequestAsync("GetDevicesForUserRequest", new { })).GetRawText());
 
+        await fixture.RequestAsync("SaveDeviceOrderRequest", new { saveDeviceOrderViewModel = new[] { new { environmentId = TrackerServer.DeviceId, isVisible = false } } });
+        Assert.DoesNotContain(TrackerServer.DeviceId, (await fixture.RequestAsync("GetDayViewTimelinesRequest", new { includeHidden = false })).GetRawText());
+        Assert.Contains(TrackerServer.DeviceId, (await fixture.RequestAsync("GetDayViewTimelinesRequest", new { includeHidden = true })).GetRawText());
+
         Assert.False((await fixture.RequestAsync("GetCanEditAsAnotherUserRequest", new { })).GetProperty("canEditAsAnotherUser").GetBoolean());
         Assert.Equal(HttpStatusCode.Forbidden,
             (await fixture.Browser.PostAsJsonAsync("ui-api/requests/GetDayViewTimelinesRequest", new { userId = 999, includeHidden = false })).StatusCode);
