@@ -56,6 +56,11 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
         }))).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await Tracker.PostAsync("api/timelines",
             TrackerServer.V3(new { timelineKey = "apps-2", schema = TrackerServer.Schema("CyveTor/Applications") }))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Tracker.PostAsync("api/timelines/apps-2/properties", TrackerServer.V3(new
+        {
+            timestamp = published.GetProperty("timestamp").GetString(),
+            properties = new[] { new { name = "layout", value = "compact", valueHash = "not-its-hash" } }
+        }))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Tracker.PostAsync("api/timelines",
             TrackerServer.V3(new { timelineKey = "unknown-1", schema = new { name = "Other/Unknown", baseName = "Other/UnknownBase" } }))).StatusCode);
     }

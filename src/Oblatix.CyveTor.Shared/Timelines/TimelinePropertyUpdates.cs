@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace Oblatix.CyveTor.Shared.Timelines;
 
 /// <summary>
@@ -16,7 +18,7 @@ public record TimelinePropertyUpdates(IReadOnlyDictionary<string, TimelineProper
         var property = TimelineProperty.Create(name, value);
         if (validateHash && valueHash != null && valueHash != property.ValueHash)
         {
-            throw new ArgumentException($"The value hash of property '{name}' does not match its value.", nameof(valueHash));
+            throw new ValidationException($"The value hash of property '{name}' does not match its value.");
         }
 
         return With(name, valueHash == null ? property : property with { ValueHash = valueHash });
