@@ -85,7 +85,8 @@ public class TagsTests(TrackerServer fixture) : IClassFixture<TrackerServer>
             TrackerServer.Create("group", 3, new { name = "Other" }),
             TrackerServer.Create("groupList", 1, new { groupIds = new[] { 1, 2 } }), TrackerServer.Create("groupList", 2, new { groupIds = new[] { 3 } }),
             TrackerServer.Create("activity", 1, new { groupListId = 1, interval = "2026-02-03T08:00:00Z/2026-02-03T09:00:00Z" }),
-            TrackerServer.Create("activity", 2, new { groupListId = 2, interval = "2026-02-03T10:00:00Z/2026-02-03T11:00:00Z" }));
+            TrackerServer.Create("activity", 2, new { groupListId = 2, interval = "2026-02-03T10:00:00Z/2026-02-03T11:00:00Z" }),
+            TrackerServer.Create("activity", 3, new { groupListId = 1, interval = "2026-02-04T08:00:00Z/2026-02-04T09:00:00Z" }));
         var tagTimeline = await fixture.ServerTagTimelineAsync();
 
         var transfer = await fixture.RequestAsync("TransferAutoTagsToTagsRequest", new { date = "2026-02-03", tagMode = "Overwrite" });
@@ -94,6 +95,11 @@ public class TagsTests(TrackerServer fixture) : IClassFixture<TrackerServer>
         var tags = (await fixture.ChangesAfterAsync(tagTimeline)).Where(c => c.GetProperty("entityType").GetString() == "group")
             .Select(c => c.GetProperty("values").GetProperty("name").GetString()).ToArray();
         Assert.Equal(["Project A", "Design"], tags);
+
+        // A range of days is transferred in the background.
+        await fixture.RequestAsync("TransferAutoTagsToTagsForRangeRequest", new { from = "2026-02-04", to = "2026-02-04", tagMode = "Overwrite", timelineKey = "auto-1" });
+        var activities = await WaitForChangesAsync(tagTimeline, count: 5);
+        Assert.StartsWith("2026-02-04T08:00", activities.Last().GetProperty("values").GetProperty("interval").GetString());
     }
 
     [Fact]
