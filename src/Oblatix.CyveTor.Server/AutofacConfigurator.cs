@@ -38,6 +38,8 @@ using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Runtime;
+using Oblatix.CyveTor.Shared.Screenshots.Settings;
+using Oblatix.CyveTor.Shared.Screenshots.Storage;
 using Oblatix.CyveTor.Shared.StartupServices;
 using Oblatix.CyveTor.Shared.TimeProviders;
 using Oblatix.CyveTor.Shared.Users.Caching;
@@ -116,6 +118,15 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         builder.RegisterType<TenantAccessor>().As<ITenantAccessor>().As<ITenantScopeFactory>().SingleInstance();
         RegisterSubject<TagCombinationListSourceSettingsChanged>(builder);
         RegisterSubject<TagCombinationListFileUpdateCheckComplete>(builder);
+
+        // Screenshots are stored on the local disk unless the settings name another storage, whose provider registers it.
+        builder.RegisterType<LocalDiskScreenshotStorageProvider>().As<IScreenshotStorageProvider>().SingleInstance();
+        var screenshotStorage = MainAssembly.GetTypes().SingleOrDefault(t =>
+            t.GetCustomAttribute<ScreenshotStorageServiceProviderAttribute>()?.Name == snapshot.GetScreenshotStorageProviderName());
+        if (screenshotStorage != null)
+        {
+            ((IScreenshotStorageServiceProvider)Activator.CreateInstance(screenshotStorage)!).RegisterServices(builder);
+        }
         builder.RegisterModule<HostingModule>();
         builder.RegisterModule(new DatabaseModule(snapshot));
         builder.RegisterModule<DatabaseLockingModule>();
