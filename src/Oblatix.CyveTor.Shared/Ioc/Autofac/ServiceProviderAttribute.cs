@@ -5,7 +5,7 @@ namespace Oblatix.CyveTor.Shared.Ioc.Autofac;
 /// <see cref="ServiceProviderRegistrationExtensions"/>.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-public abstract class ServiceProviderAttribute(object key) : Attribute
+public class ServiceProviderAttribute(object key) : Attribute
 {
     public object Key { get; } = key;
 }
