@@ -8,8 +8,9 @@ using Oblatix.CyveTor.Shared.Users;
 namespace Oblatix.CyveTor.Server.Security;
 
 /// <summary>
-/// Works out what a user may do from the roles they hold: their server roles and the default role (every user's),
-/// and their roles on teams. An archived user gets a role's archived-member permissions where it has them.
+/// Works out what a user may do: the basic operations every signed-in user has, and what the roles they hold give:
+/// their server roles and the default role (every user's), and their roles on teams. An archived user gets a role's
+/// archived-member permissions where it has them.
 /// </summary>
 public class AuthorizationReader(ServerRoleDatabase serverRoleDatabase, AuthorizerCache authorizerCache, GlobalAppSettings appSettings,
     TeamDatabase teamDatabase)
@@ -24,7 +25,7 @@ public class AuthorizationReader(ServerRoleDatabase serverRoleDatabase, Authoriz
                 .Select(m => m.ResourceRoleKey)
                 .Append(new ResourceRoleKey(ResourceKey.Server, defaultRoleId));
 
-            var serverOperations = new HashSet<Operation>();
+            var serverOperations = new HashSet<Operation>([.. Operation.Basic, .. Operation.UiBasic]);
             var resourceIds = new Dictionary<ResourceTypeOperation, IReadOnlySet<string>>();
             foreach (var resourceRoleKey in resourceRoleKeys)
             {
