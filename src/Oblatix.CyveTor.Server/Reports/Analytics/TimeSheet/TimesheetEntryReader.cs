@@ -35,7 +35,7 @@ public class TimesheetEntryReader(
         var environments = (await timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
             .ToDictionary(e => e.Environment.EnvironmentId ?? string.Empty);
         var timelines = await timelineReader.GetTimelinesAsync(GetTimelinesQuery.AllUsers(), cancellationToken)
-            .Where(t => t.PublicChangeLog != null && t.Schema.BaseType?.Name == ChangeLogSchemas.GroupList.Type.Name)
+            .Where(t => t.PublicChangeLog != null && t.Schema.Type.Name == ChangeLogSchemas.Tag.Type.Name)
             .Where(t => dataSources.Length == 0 || dataSources.Any(s => Includes(s, t, teams)))
             .ToArrayAsync(cancellationToken).ConfigureAwait(false);
 
