@@ -5,18 +5,19 @@ using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Indexes.RealTime;
 namespace Oblatix.CyveTor.Shared.Reporting;
 
 /// <summary>
-/// Brings the activity report (null: every report) of all timelines, or of the timeline with the publish key, up to
-/// date: reports are made from the timelines' change log indexes, which are read again up to the latest change.
+/// Resets the activity report (null: every report) of all timelines, or of the timeline with the publish key: reports
+/// are made from the timelines' change log indexes, which are dropped and rebuilt from the first change in the
+/// background (the report progress shows how far).
 /// </summary>
 public class ReportUpdateController(ITimelineService timelineService, IRealTimeChangeLogIndexProvider indexProvider)
 {
     public Task DeleteAllReportsAsync(string? reportName, CancellationToken cancellationToken) =>
-        UpdateAsync(reportName, _ => true, cancellationToken);
+        ResetAsync(reportName, _ => true, cancellationToken);
 
     public Task DeleteReportAsync(string? reportName, string timelinePublishKey, CancellationToken cancellationToken) =>
-        UpdateAsync(reportName, t => t.PublishKey == timelinePublishKey, cancellationToken);
+        ResetAsync(reportName, t => t.PublishKey == timelinePublishKey, cancellationToken);
 
-    private async Task UpdateAsync(string? reportName, Func<Timeline, bool> isIncluded, CancellationToken cancellationToken)
+    private async Task ResetAsync(string? reportName, Func<Timeline, bool> isIncluded, CancellationToken cancellationToken)
     {
         if (reportName != null && reportName != ReportingDiagnostics.ActivityReportName)
         {
@@ -26,7 +27,7 @@ public class ReportUpdateController(ITimelineService timelineService, IRealTimeC
         foreach (var timeline in (await timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
                      .Where(t => t.PublicChangeLog != null && isIncluded(t)))
         {
-            await indexProvider.GetIndexAsync(timeline, cancellationToken).ConfigureAwait(false);
+            indexProvider.Rebuild(timeline);
         }
     }
 }

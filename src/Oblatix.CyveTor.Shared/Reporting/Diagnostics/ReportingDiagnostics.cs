@@ -7,7 +7,8 @@ namespace Oblatix.CyveTor.Shared.Reporting.Diagnostics;
 
 /// <summary>
 /// Tells how far the activity report has read the timelines: reports are made from each timeline's change log index,
-/// which is brought up to date here; a timeline is read to the percentage of its changes that its index holds.
+/// which is brought up to date here unless it is being rebuilt; a timeline is read to the percentage of its changes
+/// that its index holds.
 /// </summary>
 public class ReportingDiagnostics(ITimelineService timelineService, IRealTimeChangeLogIndexProvider indexProvider, IUserDatabase userDatabase,
     TimelineEnvironmentDatabase environmentDatabase)
@@ -41,7 +42,7 @@ public class ReportingDiagnostics(ITimelineService timelineService, IRealTimeCha
     {
         try
         {
-            var index = await indexProvider.GetIndexAsync(timeline, cancellationToken).ConfigureAwait(false);
+            var index = indexProvider.GetRebuildingIndex(timeline) ?? await indexProvider.GetIndexAsync(timeline, cancellationToken).ConfigureAwait(false);
             var changeLog = timeline.PublicChangeLog!;
             // an index without the change number has read changes stored after the timeline was read
             var indexed = changeLog.GetChangeNumber(index.LastChangeId) ?? changeLog.ChangeCount;
