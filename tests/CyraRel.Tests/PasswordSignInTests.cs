@@ -98,3 +98,36 @@ public class PasswordSignInTests(PasswordSignInServer fixture) : IClassFixture<P
             }
         });
 }
+
+public class DefaultRoleTests(PasswordSignInServer fixture) : IClassFixture<PasswordSignInServer>
+{
+    [Fact]
+    public async Task Whatever_the_default_role_the_administrator_administers_and_a_user_reads_their_own_data()
+    {
+        using var admin = await SignInAsync(PasswordSignInServer.Username, PasswordSignInServer.Password);
+        // Without a licence one active user is allowed: the administrator, archived but still administrator, leaves it to Bob.
+        await RequestAsync(admin, "ArchiveUserRequest", new { userId = 1, keepUserAsAdministrator = true });
+        var bob = await RequestAsync(admin, "AddPasswordUserRequest",
+            new { username = "bob@example.com", displayName = "Bob", roleIds = Array.Empty<int>(), teamIds = Array.Empty<int>() });
+        var secret = bob.GetProperty("user").GetProperty("activationLink").GetString()!.Split('/').Last();
+        (await fixture.Server.Client.PostAsJsonAsync("ui-api/account/setPassword/" + secret,
+            new { password = "Other-Pass-456", confirmPassword = "Other-Pass-456" })).EnsureSuccessStatusCode();
+        using var user = await SignInAsync("bob@example.com", "Other-Pass-456");
+
+        (await admin.PostAsync("ui-api/generalSettings/saveDefaultRole?roleId=3", null)).EnsureSuccessStatusCode();
+
+        await RequestAsync(admin, "GetServerRolesRequest", new { });
+        await RequestAsync(user, "GetPersonalDayWorkSummaryDashboardRequest", new { date = "2026-03-10" });
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync("ui-api/requests/GetServerRolesRequest", new { })).StatusCode);
+    }
+
+    private async Task<HttpClient> SignInAsync(string username, string password)
+    {
+        var browser = new HttpClient { BaseAddress = fixture.Server.Client.BaseAddress };
+        (await browser.PostAsJsonAsync("ui-api/account/login", new { username, password })).EnsureSuccessStatusCode();
+        return browser;
+    }
+
+    private static async Task<JsonElement> RequestAsync(HttpClient browser, string requestName, object request) =>
+        await TrackerServer.ReadAsync(await browser.PostAsJsonAsync("ui-api/requests/" + requestName, request));
+}
