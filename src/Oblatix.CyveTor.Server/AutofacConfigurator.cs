@@ -162,7 +162,9 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
             .SelectMany(r => r.Services.OfType<TypedService>().Select(s => s.ServiceType).Append(r.Activator.LimitType))
             .Append(typeof(IWebRequest))
             .ToHashSet();
-        var moduleTypes = moduleRegistrations.Select(r => r.Activator.LimitType).ToHashSet();
+        // The database locking module registers its types only inside a cluster; they are its own.
+        var moduleTypes = moduleRegistrations.Select(r => r.Activator.LimitType)
+            .Concat(MainAssembly.GetTypes().Where(t => t.Namespace == typeof(DatabaseLockingModule).Namespace)).ToHashSet();
         var components = MainAssembly.GetTypes()
             .Where(t => IsComponent(t) && !moduleTypes.Contains(t) && !typeof(IStartupService).IsAssignableFrom(t))
             .ToDictionary(t => t, t => t.GetInterfaces().Where(IsOwnService).ToArray());

@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.Data.Sqlite;
 
 namespace CyraRel.Tests;
 
@@ -32,6 +33,25 @@ public class StartTests
 
         Assert.Contains($"Listening on: http://127.0.0.1:{port}/", server.Output);
         Assert.Equal(HttpStatusCode.OK, (await new HttpClient().GetAsync($"http://127.0.0.1:{port}/")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Server_starts_on_a_database_that_holds_another_servers_lock()
+    {
+        // Servers sharing a database on Kubernetes leave such a row; outside a cluster the locking stays off.
+        using var server = new ServerProcess(prepare: s =>
+        {
+            using var connection = new SqliteConnection($"Data Source={Path.Combine(s.DataDir, "CyraRel.db")};Pooling=False");
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+                CREATE TABLE DatabaseLocks (Name TEXT NOT NULL PRIMARY KEY, Value TEXT NOT NULL);
+                INSERT INTO DatabaseLocks VALUES ('DatabaseInitialization', '{"PodName":"other-server"}')
+                """;
+            command.ExecuteNonQuery();
+        });
+
+        await server.WaitUntilListeningAsync();
     }
 
     [Fact]
