@@ -11,9 +11,9 @@ internal class LicenseReader(LicenseDatabase licenseDatabase, ILicenseDataProvid
     /// </summary>
     private static readonly LicenseData TrialData = new(1, null, false, null);
 
-    public CurrentLicense GetCurrent()
+    public async Task<CurrentLicense> GetCurrentAsync(CancellationToken cancellationToken)
     {
-        var stored = ReadStored();
+        var stored = await licenseDatabase.GetAsync(cancellationToken).ConfigureAwait(false);
         if (stored == null)
         {
             return null;
@@ -27,9 +27,14 @@ internal class LicenseReader(LicenseDatabase licenseDatabase, ILicenseDataProvid
     /// The registered license with what its key grants, expired or not; null where none is registered or its key is
     /// not valid for its name.
     /// </summary>
-    public LicenseDetails ReadLicenseDetails()
+    public async Task<LicenseDetails> ReadLicenseDetailsAsync(CancellationToken cancellationToken) =>
+        GetDetails(await licenseDatabase.GetAsync(cancellationToken).ConfigureAwait(false));
+
+    // The license controller reads the license synchronously, and the document database is asynchronous only.
+    public LicenseDetails ReadLicenseDetails() => GetDetails(licenseDatabase.GetAsync(CancellationToken.None).GetAwaiter().GetResult());
+
+    private LicenseDetails GetDetails(StoredLicense stored)
     {
-        var stored = ReadStored();
         if (stored?.Type == LicenseType.Trial)
         {
             return new LicenseDetails(stored, TrialData);
@@ -38,7 +43,4 @@ internal class LicenseReader(LicenseDatabase licenseDatabase, ILicenseDataProvid
         var data = stored == null ? null : licenseDataProvider.Get(stored.LicenseName, stored.LicenseKey);
         return data == null ? null : new LicenseDetails(stored, data);
     }
-
-    // Callers read the license synchronously, and the document database is asynchronous only.
-    private StoredLicense ReadStored() => licenseDatabase.GetAsync(CancellationToken.None).GetAwaiter().GetResult();
 }

@@ -708,7 +708,7 @@ public class UserService : IUserService
 
     public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
     {
-        var license = _licenseReader.GetCurrent();
+        var license = await _licenseReader.GetCurrentAsync(cancellationToken).ConfigureAwait(false);
 
         var existingOperationalUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All with{ IncludeArchived = false }, cancellationToken)
             .ConfigureAwait(false);

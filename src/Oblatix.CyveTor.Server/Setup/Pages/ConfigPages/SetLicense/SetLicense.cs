@@ -34,7 +34,7 @@ public class SetLicense : ComponentBase
             return;
 
         Translation = await TranslationCache.GetTranslationAsync();
-        LicenseName = SetupDatabaseServiceProvider.GetRequiredService<LicenseReader>().ReadLicenseDetails()?.License.LicenseName;
+        LicenseName = (await SetupDatabaseServiceProvider.GetRequiredService<LicenseReader>().ReadLicenseDetailsAsync(CancellationToken.None))?.License.LicenseName;
     }
 
     private async Task OnOk()

@@ -14,7 +14,7 @@ public class SetLicenseConfigSummary(TranslationCache translationCache, ISetupDa
     public async Task<ConfigSummaryViewModel> GetViewModelAsync(CancellationToken cancellationToken)
     {
         var translation = await translationCache.GetTranslationAsync(false, cancellationToken);
-        var details = setupDatabaseServiceProvider.GetRequiredService<LicenseReader>().ReadLicenseDetails();
+        var details = await setupDatabaseServiceProvider.GetRequiredService<LicenseReader>().ReadLicenseDetailsAsync(cancellationToken);
         var value = details == null
             ? translation.Mapper.GetValueOrDefault("setup.noLicense") ?? "No license: 1 active user"
             : details.License.Type == LicenseType.Trial
