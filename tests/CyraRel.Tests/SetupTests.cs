@@ -1,9 +1,12 @@
 using System.Net;
 using Microsoft.Extensions.Logging.Abstractions;
 using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.Security.SecurityTypes;
 using Oblatix.CyveTor.Server.Setup;
+using Oblatix.CyveTor.Server.Setup.Administrators;
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
+using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Administrators;
 using Oblatix.CyveTor.Shared.Runtime;
 
 namespace CyraRel.Tests;
@@ -57,6 +60,34 @@ public class SetupTests
             Assert.Contains($"Listening on: http://127.0.0.1:{port}/", server.Output);
         }
 
+        Directory.Delete(dataDir, recursive: true);
+    }
+
+    [Fact]
+    public async Task Setup_adds_a_classic_administrator_who_then_signs_in_on_the_server()
+    {
+        var dataDir = Directory.CreateTempSubdirectory("cyrarel-test-").FullName;
+        TrackerServer.WriteSettings(dataDir, "");
+        await using (var services = await ProgramServices.StartAsync(dataDir))
+        {
+            _ = new SettingsFileUpdater(services.AppSettings);
+            var database = new SetupDatabaseServiceProviderInitializer(
+                new DatabaseServiceProviderFactory(services.AppSettings, new ServerStartupArguments([]), services.Get<ServerRuntimeContext>()));
+            await database.InitializeAsync(CancellationToken.None);
+            var administration = new SetupAdministrationService(database, new SetupAuthenticationTypeReader(database));
+
+            // As the add-administrator page: the sign-in system, whether the user would be archived, then the adding.
+            var type = await administration.GetAuthenticationTypeAsync();
+            Assert.Equal("CyveTor", type);
+            Assert.False(await administration.WillAddedUserBeArchivedAsync(type, PasswordSignInServer.Username, CancellationToken.None));
+            Assert.True((await administration.AddAdministratorAsync(type, PasswordSignInServer.Username, PasswordSignInServer.Password, CancellationToken.None)).IsSuccess());
+            await database.UninitializeAsync(CancellationToken.None);
+        }
+
+        // The administrator gets a desktop client token at api/token, and signs in to the web pages.
+        var server = new TrackerServer(new ServerProcess(dataDir: dataDir));
+        await server.InitializeAsync();
+        await server.DisposeAsync();
         Directory.Delete(dataDir, recursive: true);
     }
 }

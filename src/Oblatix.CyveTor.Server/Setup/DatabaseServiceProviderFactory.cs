@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
+using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Ioc.Autofac;
 using Oblatix.CyveTor.Shared.Runtime;
@@ -20,6 +21,9 @@ public class DatabaseServiceProviderFactory(GlobalAppSettings appSettings, Serve
     {
         cancellationToken.ThrowIfCancellationRequested();
         var serviceProvider = (AutofacServiceProvider)AutofacConfiguratorFactory.Create(appSettings, startupArguments, runtimeContext).Configure();
+        // The server's services encrypt with the data folder's key, which the server's web host reads at its start.
+        EncrpytionHelperInitializer.InitializeKey();
+        EncrpytionHelperInitializer.InitializeIv();
         if ((databaseProvider ?? appSettings.GetSnapshot().Get<string>("database.provider")) == DatabaseProviderNames.PostgreSql)
         {
             var builder = new ContainerBuilder();
