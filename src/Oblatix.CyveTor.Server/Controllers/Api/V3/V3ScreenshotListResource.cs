@@ -1,4 +1,5 @@
 using Oblatix.CyveTor.Server.Links;
+using Oblatix.CyveTor.Server.Resources;
 using Oblatix.CyveTor.Server.Resources.V3;
 
 namespace Oblatix.CyveTor.Server.Controllers.Api.V3;
@@ -21,8 +22,8 @@ public class V3ScreenshotListResource
             Screenshots = screenshots ?? [],
             UpdatedTimestamp = updatedTimestamp,
             Links = updatedTimestamp == null
-                ? [V3Link.Create("self", uris.ListScreenshots(environmentId))]
-                : [V3Link.Create("self", uris.ListScreenshots(environmentId)), V3Link.Create("updates", uris.ListScreenshotsUpdates(environmentId, updatedTimestamp))],
+                ? [V3Link.Create(Relations.Self, uris.ListScreenshots(environmentId))]
+                : [V3Link.Create(Relations.Self, uris.ListScreenshots(environmentId)), V3Link.Create(Relations.ListScreenshotsUpdates, uris.ListScreenshotsUpdates(environmentId, updatedTimestamp))],
         };
 
     public static V3ScreenshotListResource CreateGenerateThumbnails(IUris uris, string environmentId, V3ScreenshotResource[]? screenshots) =>
@@ -30,6 +31,6 @@ public class V3ScreenshotListResource
         {
             EnvironmentId = environmentId,
             Screenshots = screenshots ?? [],
-            Links = [V3Link.Create("self", uris.GenerateScreenshotThumbnails(environmentId))],
+            Links = [V3Link.Create(Relations.Self, uris.GenerateScreenshotThumbnails(environmentId))],
         };
 }

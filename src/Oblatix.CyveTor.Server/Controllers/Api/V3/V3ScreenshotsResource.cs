@@ -1,4 +1,5 @@
 using Oblatix.CyveTor.Server.Links;
+using Oblatix.CyveTor.Server.Resources;
 using Oblatix.CyveTor.Server.Resources.V3;
 using Oblatix.CyveTor.Shared.Screenshots.Settings;
 
@@ -28,6 +29,16 @@ public class V3ScreenshotsResource
         MinInterval = minInterval,
         KeepDays = settings.KeepDays,
         Environments = environments,
-        Links = [V3Link.Create("self", uris.Screenshots()), .. environments.Select(e => V3Link.Create("environment", uris.ScreenshotsEnvironment(e.EnvironmentId)))],
+        Links =
+        [
+            V3Link.Create(Relations.Self, uris.Screenshots()),
+            .. environments.SelectMany(e => new[]
+            {
+                V3Link.Create(Relations.AddScreenshot, uris.ScreenshotsEnvironment(e.EnvironmentId)),
+                V3Link.Create(Relations.DeleteScreenshotsByQuery, uris.ScreenshotsByQuery(e.EnvironmentId)),
+                V3Link.Create(Relations.ListScreenshots, uris.ListScreenshots(e.EnvironmentId)),
+                V3Link.Create(Relations.GenerateScreenshotThumbnails, uris.GenerateScreenshotThumbnails(e.EnvironmentId)),
+            }),
+        ],
     };
 }

@@ -1,4 +1,5 @@
 using Oblatix.CyveTor.Server.Links;
+using Oblatix.CyveTor.Server.Resources;
 using Oblatix.CyveTor.Server.Resources.V3;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Timelines;
@@ -40,10 +41,12 @@ public class V3TimelineResource
         TimelineEnvironment? timelineEnvironment, string? updateState, Func<TimelineProperty, V3TimelinePropertyResource> createProperty,
         IEnumerable<Change>? changes, bool isServerTagTimeline, bool hasTimelineModificationAccess)
     {
-        var links = new List<V3Link> { V3Link.Create("self", uris.Timeline(timeline.TimelineKey)), V3Link.Create("properties", uris.TimelineProperties(timeline.TimelineKey)) };
+        var links = new List<V3Link> { V3Link.Create(Relations.Self, uris.Timeline(timeline.TimelineKey)), V3Link.Create(Relations.EditProperties, uris.TimelineProperties(timeline.TimelineKey)) };
         if (timeline.PublicChangeLog != null)
         {
-            links.Add(V3Link.Create("changes", uris.TimelineChanges(timeline.TimelineKey)));
+            links.Add(V3Link.Create(Relations.GetChanges, uris.TimelineChanges(timeline.TimelineKey)));
+            links.Add(V3Link.Create(Relations.AddChanges, uris.TimelineChanges(timeline.TimelineKey)));
+            links.Add(V3Link.Create(Relations.Activities, uris.TimelineActivities(timeline.TimelineKey)));
         }
 
         return new V3TimelineResource
