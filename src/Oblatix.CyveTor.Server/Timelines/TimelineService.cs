@@ -88,12 +88,12 @@ public class TimelineService(DocumentDatabase documentDatabase, TimelineEnvironm
         return stored;
     }
 
-    public async Task<TimelineChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId, int maxChangeCount,
+    public async Task<TimelineChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence? afterChangeId, int maxChangeCount,
         CancellationToken cancellationToken = default)
     {
         var timeline = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         var changeLog = timeline?.PublicChangeLog ?? throw new TimelineNotFoundException(timelineKey);
-        var after = changeLog.GetChangeNumber(afterChangeId)
+        var after = afterChangeId == null ? 0 : changeLog.GetChangeNumber(afterChangeId)
             ?? throw new DBConcurrencyException($"Timeline '{timelineKey}' has no change '{afterChangeId.Format()}'.");
 
         var last = Math.Min(changeLog.ChangeCount, after + Math.Max(0, maxChangeCount));

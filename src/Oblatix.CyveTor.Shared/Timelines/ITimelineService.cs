@@ -21,11 +21,11 @@ public interface ITimelineService
     Task<Timeline> CreateTimelineAsync(CreateTimeline create, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Up to <paramref name="maxChangeCount"/> public changes after the one with <paramref name="afterChangeId"/>;
-    /// throws <see cref="TimelineNotFoundException"/> where there is no such timeline or public change log and
+    /// Up to <paramref name="maxChangeCount"/> public changes after the one with <paramref name="afterChangeId"/> (null:
+    /// from the first); throws <see cref="TimelineNotFoundException"/> where there is no such timeline or public change log and
     /// <see cref="System.Data.DBConcurrencyException"/> where the log has no change with the id.
     /// </summary>
-    Task<TimelineChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId, int maxChangeCount,
+    Task<TimelineChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence? afterChangeId, int maxChangeCount,
         CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -74,7 +74,7 @@ public class V3TimelineChangesControllers : Controller
             changes = await _timelineService
                 .GetNewPublicChangesAsync(
                     timelineKey,
-                    RandomSequence.Parse(afterChangeId),
+                    afterChangeId == null ? null : RandomSequence.Parse(afterChangeId),
                     Math.Min(1000, maxChangeCount ?? 1000),
                     cancellationToken);
         }
