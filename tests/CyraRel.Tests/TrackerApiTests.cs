@@ -38,6 +38,33 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
     }
 
     [Fact]
+    public async Task A_tracker_starts_from_the_api_home_and_follows_its_links()
+    {
+        await fixture.PostChangesAsync(await fixture.PublishAsync("home-1", "CyveTor/Applications"), TrackerServer.Create("group", 1, new { name = "Word" }));
+
+        var home = await TrackerServer.ReadAsync(await Tracker.GetAsync("api"));
+        Assert.Equal(home.GetRawText(), (await TrackerServer.ReadAsync(await Tracker.GetAsync(""))).GetRawText());
+        foreach (var rel in new[] { "cyvetor/tagcombinationlist", "cyvetor/screenshots", "cyvetor/clientsettings" })
+        {
+            await TrackerServer.ReadAsync(await Tracker.GetAsync(TrackerServer.Link(home, rel)));
+        }
+
+        var token = await fixture.Server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, TrackerServer.Link(home, "cyvetor/token"))
+        {
+            Headers = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } },
+            Content = new FormUrlEncodedContent(new Dictionary<string, string>
+                { ["grant_type"] = "password", ["username"] = PasswordSignInServer.Username, ["password"] = PasswordSignInServer.Password })
+        });
+        Assert.NotEmpty((await TrackerServer.ReadAsync(token)).GetProperty("token").GetString()!);
+
+        // A new tracker holds no change yet: it reads the timeline's changes from the first.
+        var timeline = (await TrackerServer.ReadAsync(await Tracker.GetAsync(TrackerServer.Link(home, "cyvetor/timelines")))).GetProperty("timelines")
+            .EnumerateArray().Single(t => t.GetProperty("timelineKey").GetString() == "home-1");
+        var changes = await TrackerServer.ReadAsync(await Tracker.GetAsync(TrackerServer.Link(timeline, "cyvetor/getchanges")));
+        Assert.Equal("Word", changes.GetProperty("changes")[0].GetProperty("values").GetProperty("name").GetString());
+    }
+
+    [Fact]
     public async Task Stale_or_unfit_timeline_updates_are_refused()
     {
         var published = await fixture.PublishAsync("apps-2", "CyveTor/Applications");

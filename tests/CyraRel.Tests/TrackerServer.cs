@@ -111,6 +111,12 @@ public sealed class TrackerServer : IAsyncLifetime
             .Single(t => t.GetProperty("isServerTagTimeline").GetBoolean());
     }
 
+    /// <summary>
+    /// The address of a resource's link of the relation.
+    /// </summary>
+    public static string Link(JsonElement resource, string rel) =>
+        resource.GetProperty("links").EnumerateArray().Single(l => l.GetProperty("rel").GetString() == rel).GetProperty("href").GetString()!;
+
     public async Task<JsonElement[]> ChangesAfterAsync(JsonElement timeline) =>
         (await ReadAsync(await Tracker.GetAsync(
             $"api/timelines/{timeline.GetProperty("timelineKey").GetString()}/changes?afterChangeId={timeline.GetProperty("lastChangeId").GetString()}")))
