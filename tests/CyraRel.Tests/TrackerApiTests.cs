@@ -133,6 +133,21 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
     }
 
     [Fact]
+    public async Task An_upload_whose_content_type_is_not_a_media_type_is_refused_and_nothing_is_written()
+    {
+        await fixture.PublishAsync("shots-3", "CyveTor/Applications");
+        (await fixture.Browser.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=true&isPathDefault=true", null)).EnsureSuccessStatusCode();
+
+        var content = new ByteArrayContent(Png);
+        content.Headers.TryAddWithoutValidation("Content-Type", "image/png/../../../../../escaped");
+        var upload = await Tracker.PostAsync($"api/screenshots/{TrackerServer.DeviceId}?time=2026-01-08T08:30:00Z&width=800&height=600&sequence=9", content);
+
+        Assert.Equal(HttpStatusCode.BadRequest, upload.StatusCode);
+        Assert.Empty(Directory.GetFiles(fixture.Server.DataDir, "*escaped*", SearchOption.AllDirectories));
+        Assert.Empty(Directory.GetFiles(fixture.Server.DataDir, "*_9_*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
     public async Task The_day_view_lists_the_devices_timelines_and_refuses_editing_as_another_user()
     {
         await fixture.PublishAsync("day-1", "CyveTor/Applications");
