@@ -148,6 +148,19 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
     }
 
     [Fact]
+    public async Task A_teams_tracker_settings_profile_reaches_a_user_as_soon_as_they_join_the_team()
+    {
+        var before = await Tracker.GetAsync("api/clientSettings");
+        Assert.DoesNotContain("blurScreenshots", await before.Content.ReadAsStringAsync());
+
+        await fixture.RequestAsync("SaveTeamRequest", new { teamName = "Team 1", selectedUsers = Array.Empty<string>(), selectedUserIds = new[] { 1 } });
+
+        var after = await Tracker.GetAsync("api/clientSettings");
+        Assert.Contains("\"blurScreenshots\":true", await after.Content.ReadAsStringAsync());
+        Assert.NotEqual(before.Headers.GetValues("CyveTor-ClientSettings-ETag").Single(), after.Headers.GetValues("CyveTor-ClientSettings-ETag").Single());
+    }
+
+    [Fact]
     public async Task The_day_view_lists_the_devices_timelines_and_refuses_editing_as_another_user()
     {
         await fixture.PublishAsync("day-1", "CyveTor/Applications");

@@ -24,12 +24,17 @@ public sealed class TrackerServer : IAsyncLifetime
     public HttpClient Browser { get; private set; } = null!;
 
     /// <summary>
-    /// The sign-in system the tracker's <c>api/token</c> works with, and further settings.
+    /// The sign-in system the tracker's <c>api/token</c> works with, a tracker settings profile for the first team, and
+    /// further settings.
     /// </summary>
     public static void WriteSettings(ServerProcess server) => WriteSettings(server.DataDir, "");
 
     public static void WriteSettings(string dataDir, string moreSettings) =>
-        File.WriteAllText(Path.Combine(dataDir, "CyraRelSettings.json"), $$"""{ "web": { "authentication": { "type": "CyveTor" } } {{moreSettings}} }""");
+        File.WriteAllText(Path.Combine(dataDir, "CyraRelSettings.json"), $$"""
+            { "web": { "authentication": { "type": "CyveTor" } },
+              "clientSettings": { "profiles": [ { "name": "Team 1", "enabled": true, "settings": "{\"server\":{\"blurScreenshots\":true} }", "teamIds": [1] } ] }
+              {{moreSettings}} }
+            """);
 
     public async Task InitializeAsync()
     {
