@@ -31,7 +31,9 @@ public class StartTests
         await server.WaitUntilListeningAsync();
 
         Assert.Contains($"Listening on: http://127.0.0.1:{port}/", server.Output);
-        Assert.Equal(HttpStatusCode.OK, (await new HttpClient().GetAsync($"http://127.0.0.1:{port}/")).StatusCode);
+        // As a browser asks: a request without Accept is a tracker's, whose home needs a sign-in.
+        var page = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/") { Headers = { { "Accept", "text/html" } } };
+        Assert.Equal(HttpStatusCode.OK, (await new HttpClient().SendAsync(page)).StatusCode);
     }
 
     [Fact]
