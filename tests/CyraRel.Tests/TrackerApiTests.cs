@@ -38,6 +38,33 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
     }
 
     [Fact]
+    public async Task A_tracker_starts_from_the_api_home_and_follows_its_links()
+    {
+        await fixture.PostChangesAsync(await fixture.PublishAsync("home-1", "CyveTor/Applications"), TrackerServer.Create("group", 1, new { name = "Word" }));
+
+        var home = await TrackerServer.ReadAsync(await Tracker.GetAsync("api"));
+        Assert.Equal(home.GetRawText(), (await TrackerServer.ReadAsync(await Tracker.GetAsync(""))).GetRawText());
+        foreach (var rel in new[] { "cyvetor/tagcombinationlist", "cyvetor/screenshots", "cyvetor/clientsettings" })
+        {
+            await TrackerServer.ReadAsync(await Tracker.GetAsync(TrackerServer.Link(home, rel)));
+        }
+
+        var token = await fixture.Server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, TrackerServer.Link(home, "cyvetor/token"))
+        {
+            Headers = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } },
+            Content = new FormUrlEncodedContent(new Dictionary<string, string>
+                { ["grant_type"] = "password", ["username"] = PasswordSignInServer.Username, ["password"] = PasswordSignInServer.Password })
+        });
+        Assert.NotEmpty((await TrackerServer.ReadAsync(token)).GetProperty("token").GetString()!);
+
+        // A new tracker holds no change yet: it reads the timeline's changes from the first.
+        var timeline = (await TrackerServer.ReadAsync(await Tracker.GetAsync(TrackerServer.Link(home, "cyvetor/timelines")))).GetProperty("timelines")
+            .EnumerateArray().Single(t => t.GetProperty("timelineKey").GetString() == "home-1");
+        var changes = await TrackerServer.ReadAsync(await Tracker.GetAsync(TrackerServer.Link(timeline, "cyvetor/getchanges")));
+        Assert.Equal("Word", changes.GetProperty("changes")[0].GetProperty("values").GetProperty("name").GetString());
+    }
+
+    [Fact]
     public async Task Stale_or_unfit_timeline_updates_are_refused()
     {
         var published = await fixture.PublishAsync("apps-2", "CyveTor/Applications");
@@ -103,6 +130,34 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
 
         (await fixture.Browser.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=false", null)).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(sequence: 6, day: "2026-01-07")).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_upload_whose_content_type_is_not_a_media_type_is_refused_and_nothing_is_written()
+    {
+        await fixture.PublishAsync("shots-3", "CyveTor/Applications");
+        (await fixture.Browser.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=true&isPathDefault=true", null)).EnsureSuccessStatusCode();
+
+        var content = new ByteArrayContent(Png);
+        content.Headers.TryAddWithoutValidation("Content-Type", "image/png/../../../../../escaped");
+        var upload = await Tracker.PostAsync($"api/screenshots/{TrackerServer.DeviceId}?time=2026-01-08T08:30:00Z&width=800&height=600&sequence=9", content);
+
+        Assert.Equal(HttpStatusCode.BadRequest, upload.StatusCode);
+        Assert.Empty(Directory.GetFiles(fixture.Server.DataDir, "*escaped*", SearchOption.AllDirectories));
+        Assert.Empty(Directory.GetFiles(fixture.Server.DataDir, "*_9_*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task A_teams_tracker_settings_profile_reaches_a_user_as_soon_as_they_join_the_team()
+    {
+        var before = await Tracker.GetAsync("api/clientSettings");
+        Assert.DoesNotContain("blurScreenshots", await before.Content.ReadAsStringAsync());
+
+        await fixture.RequestAsync("SaveTeamRequest", new { teamName = "Team 1", selectedUsers = Array.Empty<string>(), selectedUserIds = new[] { 1 } });
+
+        var after = await Tracker.GetAsync("api/clientSettings");
+        Assert.Contains("\"blurScreenshots\":true", await after.Content.ReadAsStringAsync());
+        Assert.NotEqual(before.Headers.GetValues("CyveTor-ClientSettings-ETag").Single(), after.Headers.GetValues("CyveTor-ClientSettings-ETag").Single());
     }
 
     [Fact]
