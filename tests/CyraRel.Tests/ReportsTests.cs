@@ -7,11 +7,18 @@ namespace CyraRel.Tests;
 
 /// <summary>
 /// A server whose administrator's tracker published a Tuesday (10 March 2026): active 08:00-10:00 and idle until
-/// 10:30, Word 08:00-09:30 and Mail until 10:00, tagged "Project X" 08:00-09:00.
+/// 10:30, Word 08:00-09:30 and Mail until 10:00, tagged "Project X" 08:00-09:00. The administrator (user 1) is
+/// expected to work 2 hours a day.
 /// </summary>
 public sealed class TrackedDayServer : ReportsServer
 {
-    public TrackedDayServer() : base(new JsonObject())
+    public TrackedDayServer() : base(new JsonObject
+    {
+        ["workTime"] = new JsonObject
+        {
+            ["customWorkTime"] = new JsonArray(new JsonObject { ["ownerId"] = 1, ["expectedWorkHours"] = new JsonObject { ["enabled"] = true, ["hours"] = 2 } })
+        }
+    })
     {
     }
 
@@ -39,6 +46,21 @@ public class ReportsTests(TrackedDayServer server) : IClassFixture<TrackedDaySer
         Assert.StartsWith("2026-03-10T10:00:00", today.GetProperty("endTime").GetString());
         Assert.Equal(3600, dashboard.GetProperty("untaggedTimeData").GetProperty("untaggedTime").GetInt32());
         Assert.Equal(0, dashboard.GetProperty("monthlyComparisonData").GetProperty("previousMonthAverageActiveTime").GetInt32());
+    }
+
+    [Fact]
+    public async Task The_personal_dashboard_shows_the_weeks_work_history_against_the_expected_work_time()
+    {
+        var dashboard = await server.RequestAsync("GetPersonalDayWorkSummaryDashboardRequest", new { date = "2026-03-11" });
+
+        var history = dashboard.GetProperty("workHistoryData");
+        Assert.True(dashboard.GetProperty("settings").GetProperty("showWorkHistory").GetBoolean());
+        Assert.Equal(0, history.GetProperty("period").GetInt32());
+        var days = history.GetProperty("days").EnumerateArray()
+            .Select(d => $"{d.GetProperty("date").GetString()} {d.GetProperty("type").GetInt32()} {d.GetProperty("workTime").GetInt32()}");
+        // Thursday, Friday and Monday before the first activity (4), the weekend (5), Tuesday reached the expected
+        // 2 hours (0), Wednesday did not (1).
+        Assert.Equal(["2026-03-05 4 0", "2026-03-06 4 0", "2026-03-07 5 0", "2026-03-08 5 0", "2026-03-09 4 0", "2026-03-10 0 7200", "2026-03-11 1 0"], days);
     }
 
     [Fact]
