@@ -1,13 +1,10 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Mail;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CyraRel.Stubs.Mail;
 using netDumbster.smtp;
-using Oblatix.CyveTor.Server.Mailing;
-using Oblatix.CyveTor.Server.Mailing.TestMail;
 
 namespace CyraRel.Tests;
 
@@ -149,34 +146,26 @@ public class MailTests(DueReportsMailServer fixture) : IClassFixture<DueReportsM
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
     }
 
+    [Fact]
+    public async Task The_administrator_saves_the_email_settings_and_tests_them_on_the_recipients_given()
+    {
+        var read = await fixture.ReadJsonAsync("ui-api/emailSettings");
+        var smtp = $"mailingEnabled=true&hostName={read.GetProperty("hostName")}&port={read.GetProperty("port")}";
+        await fixture.ReadJsonAsync($"ui-api/emailSettings?{smtp}&fromMailAddress={read.GetProperty("fromMailAddress")}&fromMail=Saved", new { });
+
+        await fixture.ReadJsonAsync($"ui-api/emailSettings/sendTestMail?{smtp}&fromMailAddress=given@example.com&recipients=tester@example.com", new { });
+
+        Assert.Equal("Saved", (await fixture.ReadJsonAsync("ui-api/emailSettings")).GetProperty("fromMail").GetString());
+        var mail = (await fixture.WaitForMailsAsync("tester@example.com")).Single();
+        Assert.Equal("CyveTor Server test email", mail.Subject);
+        Assert.Equal("given@example.com", mail.FromAddress.Address);
+    }
+
     private static object Report(string[] recipients, bool isDailySelected) => new
     {
         mailReportId = (string?)null, recipients, recipientIds = Array.Empty<int>(), isDailySelected, isWeeklySelected = false,
         isMonthlySelected = false, isAnnualSelected = false, emailReportType = 0, overtimeThreshold = 0
     };
-}
-
-/// <summary>
-/// The test mail, which no request sends (the first commit has no caller), as the program's services send it.
-/// </summary>
-[Collection(nameof(ProgramServices))]
-public class TestMailTests
-{
-    [Fact]
-    public async Task The_test_mail_goes_to_the_recipients_of_the_settings_given()
-    {
-        using var smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(ServerProcess.FreePort()).Build();
-        var dataDir = Directory.CreateTempSubdirectory("cyrarel-test-").FullName;
-        await using (var services = await ProgramServices.StartAsync(dataDir))
-        {
-            var settings = new EmailSettings(new MailAddress("cyvetor@example.com"), "127.0.0.1", smtp.Configuration.Port, false, null, null, 0,
-                ["tester@example.com"]);
-            await services.Get<TestMail>().SendAsync(settings, CancellationToken.None);
-        }
-
-        Directory.Delete(dataDir, recursive: true);
-        Assert.Equal("CyveTor Server test email", smtp.ReceivedEmail.Single().Subject);
-    }
 }
 
 /// <summary>

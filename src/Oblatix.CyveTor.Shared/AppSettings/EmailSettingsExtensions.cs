@@ -4,7 +4,7 @@ using Oblatix.CyveTor.Server.Mailing;
 namespace Oblatix.CyveTor.Shared.AppSettings;
 
 /// <summary>
-/// Reads the mailing settings under <c>email</c>: the sender (<c>email.fromAddress</c>, <c>email.fromName</c>), the
+/// Reads and writes the mailing settings under <c>email</c>: the sender (<c>email.fromAddress</c>, <c>email.fromName</c>), the
 /// SMTP server (<c>email.hostName</c>, <c>email.port</c>, <c>email.sslEnabled</c>, <c>email.username</c>,
 /// <c>email.password</c>, <c>email.smtpProviderId</c>), the test mail recipients (<c>email.recipients</c>) and the
 /// web mail relay (<c>email.mailingUrl</c>), which is used instead of SMTP where it is set.
@@ -23,6 +23,19 @@ public static class EmailSettingsExtensions
             NullIfEmpty(snapshot.Get<string?>("email.password")),
             snapshot.Get<int>("email.smtpProviderId"),
             snapshot.GetArray<string>("email.recipients"));
+    }
+
+    public static void SetEmailSettings(this IGlobalAppSettingsWriter writer, EmailSettings settings)
+    {
+        writer.Update("email.fromAddress", settings.MailAddress?.Address);
+        writer.Update("email.fromName", settings.MailAddress?.DisplayName);
+        writer.Update("email.hostName", settings.EmailHostName);
+        writer.Update("email.port", settings.EmailPort);
+        writer.Update("email.sslEnabled", settings.EmailSslEnabled);
+        writer.Update("email.username", settings.EmailUsername);
+        writer.Update("email.password", settings.EmailPassword);
+        writer.Update("email.smtpProviderId", settings.SmtpProviderId);
+        writer.Update("email.recipients", settings.Recipients);
     }
 
     /// <summary>
