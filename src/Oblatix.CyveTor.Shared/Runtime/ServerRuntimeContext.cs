@@ -5,5 +5,10 @@ namespace Oblatix.CyveTor.Shared.Runtime;
 /// </summary>
 public class ServerRuntimeContext : RuntimeContext
 {
-    public DeploymentLocation Location => IsCloud ? DeploymentLocation.MasterServerAndTenants : DeploymentLocation.OnPremises;
+    /// <summary>
+    /// Where the server runs; a server on premises is also its own master server and tenant.
+    /// </summary>
+    public DeploymentLocation Location => IsCloud
+        ? DeploymentLocation.MasterServerAndTenants
+        : DeploymentLocation.OnPremises | DeploymentLocation.MasterServerAndTenants;
 }
