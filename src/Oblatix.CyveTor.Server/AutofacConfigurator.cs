@@ -8,6 +8,7 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Oblatix.CyveTor.Server.Ai.Tagging;
 using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Server.Authentication.CyveTor;
 using Oblatix.CyveTor.Server.Authentication.MultiMethod;
@@ -116,6 +117,8 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         // SmtpMailSender and WebMailSender are mail senders too; MailSender chooses between them.
         builder.RegisterType<MailSender>().As<IMailSender>().SingleInstance();
         builder.RegisterType<TenantAccessor>().As<ITenantAccessor>().As<ITenantScopeFactory>().SingleInstance();
+        // AI tagging runs on after the request that starts it: in a scope of the server's root, not of the request.
+        builder.RegisterType<AiTagBackgroundRunner>().SingleInstance();
         RegisterSubject<TagCombinationListSourceSettingsChanged>(builder);
         RegisterSubject<TagCombinationListFileUpdateCheckComplete>(builder);
 
