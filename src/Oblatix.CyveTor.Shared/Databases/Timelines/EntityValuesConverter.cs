@@ -31,9 +31,8 @@ public class EntityValuesConverter : JsonConverter<EntityValues>
         if (reader.TokenType == JsonToken.Null)
             return null;
 
-        var values = JObject.Load(reader).Properties()
-            .Select(p => new KeyValuePair<string, object?>(p.Name, p.Value is JValue value ? value.Value : p.Value))
-            .ToArray();
-        return EntityValues.CreateNonNullValues(values: values);
+        // A null value is kept: in an update it clears the field (such as a confirmed tag's status).
+        return new EntityValues(JObject.Load(reader).Properties()
+            .ToDictionary(p => p.Name, p => p.Value is JValue value ? value.Value : (object?)p.Value));
     }
 }
