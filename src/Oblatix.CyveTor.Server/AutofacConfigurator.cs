@@ -200,6 +200,7 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         type is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false } &&
         (!type.IsNested || type.IsNestedPublic) &&
         !type.IsDefined(typeof(CompilerGeneratedAttribute)) &&
+        type.GetMethod("<Clone>$") == null &&
         type.GetConstructors().Length > 0 &&
         !typeof(Exception).IsAssignableFrom(type) &&
         !typeof(Attribute).IsAssignableFrom(type) &&

@@ -21,7 +21,7 @@ public static class McpServerBuilderExtensions
             .ToArray();
 
         return builder
-            .WithTools(toolTypes)
+            .WithTools((IEnumerable<Type>)toolTypes)
             .WithRequestFilters(filters => filters
                 .AddListToolsFilter(next => async (context, cancellationToken) =>
                 {
