@@ -13,7 +13,8 @@ namespace Oblatix.CyveTor.Server.Mcp.Tools.SaveTagActivities;
 
 /// <summary>
 /// Writes tag activities into the current user's server tag timeline (created where there is none), under its
-/// update lock, meeting existing tags as the tag mode says. Only approved tag combinations are saved.
+/// update lock, meeting existing tags as the tag mode says, as drafts (to confirm in the day view) where asked. Only
+/// approved tag combinations are saved.
 /// </summary>
 public class SaveTagActivitiesForMcpRequestHandler(
     ILogger<SaveTagActivitiesForMcpRequestHandler> logger,
@@ -35,13 +36,9 @@ public class SaveTagActivitiesForMcpRequestHandler(
                 throw new ArgumentException($"Between 1 and {MaxActivityCount} activities can be saved at a time.");
             }
 
-            if (request.SaveAsDraft)
-            {
-                throw new NotSupportedException("This server does not keep draft tag activities; save them without saveAsDraft.");
-            }
-
             var approvedTags = await approvedTagsContainerReader.GetAsync(null, cancellationToken).ConfigureAwait(false);
-            var activities = request.Activities.Select(activity => ToTagActivity(activity, approvedTags)).ToArray();
+            var status = request.SaveAsDraft ? TagActivityStatus.Draft : TagActivityStatus.Confirmed;
+            var activities = request.Activities.Select(activity => ToTagActivity(activity, approvedTags) with { Status = status }).ToArray();
 
             var timeline = await tagTimelineWriter.GetOrCreateTagTimelineAsync(null, cancellationToken).ConfigureAwait(false)
                 ?? throw new InvalidOperationException("The current user has no tag timeline.");
@@ -54,7 +51,7 @@ public class SaveTagActivitiesForMcpRequestHandler(
             }
 
             await timelineService.AddChangesAsync(timelineLock.Timeline, builder.Changes, null, null, false, cancellationToken).ConfigureAwait(false);
-            return new SaveTagActivitiesForMcpResponse($"Saved {activities.Length} tag activities ({request.TagMode}).");
+            return new SaveTagActivitiesForMcpResponse($"Saved {activities.Length} tag activities ({request.TagMode}{(request.SaveAsDraft ? ", as drafts" : "")}).");
         }
         catch (Exception ex)
         {
