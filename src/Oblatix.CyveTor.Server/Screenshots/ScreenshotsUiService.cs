@@ -34,23 +34,12 @@ public class ScreenshotsUiService(
         }
 
         var after = long.TryParse(updatedAfterTimestamp, NumberStyles.Integer, CultureInfo.InvariantCulture, out var sequence) ? sequence : -1;
-        var files = new List<ScreenshotCaptureFile>();
-        foreach (var day in await storageProvider.GetCaptureLevelDirectoriesAsync(userId, document.StorageId, cancellationToken).ConfigureAwait(false))
-        {
-            if (!DateTime.TryParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
-                || (fromTime != null && date < fromTime.Value.UtcDateTime.Date) || (toTime != null && date > toTime.Value.UtcDateTime.Date))
-            {
-                continue;
-            }
-
-            files.AddRange((await storageProvider.GetScreenshotLevelFilesAsync(userId, document.StorageId, date, cancellationToken).ConfigureAwait(false))
-                .Select(f => ScreenshotCaptureFile.Parse(userId, document.StorageId, f.Path))
-                .OfType<ScreenshotCaptureFile>()
-                .Where(f => f.Sequence > after && (fromTime == null || f.Time >= fromTime) && (toTime == null || f.Time < toTime)));
-        }
-
+        var files = (await GetCaptureFilesAsync(userId, document, fromTime, toTime, cancellationToken).ConfigureAwait(false))
+            .Select(f => f.File)
+            .Where(f => f.Sequence > after)
+            .ToArray();
         var withThumbnails = appSettings.GetSnapshot().GetScreenshotsSettings().GenerateThumbnails;
-        var diffs = files.OrderBy(f => f.Time).Select(f =>
+        var diffs = files.Select(f =>
         {
             var url = uris.Screenshot(environmentId, f.FileName);
             return new ScreenshotListUpdateDiff(new ScreenshotKey(f.Time, f.Sequence, f.Width, f.Height, f.IsApplicationChange), url, withThumbnails ? url : null);
@@ -60,12 +49,49 @@ public class ScreenshotsUiService(
     }
 
     /// <summary>
+    /// The current user's screenshots of the device taken from one time to another (either open), in time order, with
+    /// their file sizes.
+    /// </summary>
+    public async Task<(ScreenshotCaptureFile File, long Size)[]> GetCaptureFilesAsync(string environmentId, DateTimeOffset? fromTime, DateTimeOffset? toTime,
+        CancellationToken cancellationToken)
+    {
+        var userId = userAccessor.User.UserId;
+        var document = await screenshotsDatabase.GetAsync(userId.ToString(CultureInfo.InvariantCulture), environmentId, cancellationToken).ConfigureAwait(false);
+        return document == null ? [] : await GetCaptureFilesAsync(userId, document, fromTime, toTime, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// The screenshots of the day (UTC) of <paramref name="currentTime"/>, with their thumbnails.
     /// </summary>
     public Task<ScreenshotsUiResult> GenerateThumbnail(string environmentId, DateTimeOffset currentTime, CancellationToken cancellationToken)
     {
         var day = new DateTimeOffset(currentTime.UtcDateTime.Date, TimeSpan.Zero);
         return GetScreenshots(day, day.AddDays(1), environmentId, null, cancellationToken);
+    }
+
+    private async Task<(ScreenshotCaptureFile File, long Size)[]> GetCaptureFilesAsync(int userId, ScreenshotDocument document, DateTimeOffset? fromTime,
+        DateTimeOffset? toTime, CancellationToken cancellationToken)
+    {
+        var files = new List<(ScreenshotCaptureFile File, long Size)>();
+        foreach (var day in await storageProvider.GetCaptureLevelDirectoriesAsync(userId, document.StorageId, cancellationToken).ConfigureAwait(false))
+        {
+            if (!DateTime.TryParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+                || (fromTime != null && date < fromTime.Value.UtcDateTime.Date) || (toTime != null && date > toTime.Value.UtcDateTime.Date))
+            {
+                continue;
+            }
+
+            foreach (var stored in await storageProvider.GetScreenshotLevelFilesAsync(userId, document.StorageId, date, cancellationToken).ConfigureAwait(false))
+            {
+                if (ScreenshotCaptureFile.Parse(userId, document.StorageId, stored.Path) is { } file
+                    && (fromTime == null || file.Time >= fromTime) && (toTime == null || file.Time < toTime))
+                {
+                    files.Add((file, stored.Size));
+                }
+            }
+        }
+
+        return files.OrderBy(f => f.File.Time).ToArray();
     }
 
     public async Task<ScreenshotImage> GetImageStream(string environmentId, string fileName, CancellationToken cancellationToken)

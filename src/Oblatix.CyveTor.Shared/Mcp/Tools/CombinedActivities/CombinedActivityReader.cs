@@ -130,7 +130,10 @@ public class CombinedActivityReader(ITimelineReader timelineReader, IRealTimeCha
         return group == null ? null : new ActivityGroupModel(group["key"] as string ?? name, name, summaryType.ToString());
     }
 
-    private static SummaryTypeModel GetSummaryType(Timeline timeline, EntityValues? group) =>
+    /// <summary>
+    /// The summary type of an activity of the timeline (of a type that has summary types) with the group's values.
+    /// </summary>
+    public static SummaryTypeModel GetSummaryType(Timeline timeline, EntityValues? group) =>
         timeline.Schema.Type.Name == ChangeLogSchemas.Document.Type.Name
             ? string.Equals(group?["groupType"] as string, nameof(SummaryTypeModel.WebSite), StringComparison.OrdinalIgnoreCase)
                 ? SummaryTypeModel.WebSite
