@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Azure.Storage.Blobs;
 
 namespace CyraRel.Tests;
 
@@ -66,26 +67,56 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
     }
 
     [Fact]
-    public async Task A_tracker_uploads_lists_downloads_and_deletes_screenshots()
+    public Task A_tracker_uploads_lists_downloads_and_deletes_screenshots() => UploadListDownloadAndDeleteAsync(fixture, () => Task.CompletedTask);
+
+    [Fact]
+    public async Task Screenshots_in_an_azure_blob_container_are_listed_downloaded_and_deleted()
     {
-        await fixture.PublishAsync("shots-1", "CyveTor/Applications");
-        (await fixture.Browser.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=true&isPathDefault=true", null)).EnsureSuccessStatusCode();
+        // Azurite's well-known development account, on the port .ci/run starts it on.
+        var azurite = "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;" +
+                      $"BlobEndpoint=http://127.0.0.1:{Environment.GetEnvironmentVariable("AZURITE_BLOB_PORT") ?? "10000"}/devstoreaccount1;";
+        var container = new BlobContainerClient(azurite, $"shots{Guid.NewGuid():N}");
+        var server = new TrackerServer(new ServerProcess($"addadmin -u {PasswordSignInServer.Username} -p {PasswordSignInServer.Password}", s => TrackerServer.WriteSettings(s.DataDir,
+            $$""", "screenshots": { "storageProviderName": "AzureBlob", "azureBlob": { "connectionString": "{{azurite}}", "containerName": "{{container.Name}}" } }""")));
+        try
+        {
+            await server.InitializeAsync();
+            // Named relative to the container: user, device store, day, file.
+            await UploadListDownloadAndDeleteAsync(server, async () =>
+                Assert.Matches(@"^\d+/[^/]+/2026-01-05/[^/]+\.png$", Assert.Single(await container.GetBlobsAsync().Select(b => b.Name).ToArrayAsync())));
+        }
+        finally
+        {
+            await server.DisposeAsync();
+            await container.DeleteIfExistsAsync();
+        }
+    }
 
-        (await UploadAsync(sequence: 1)).EnsureSuccessStatusCode();
-        var settings = await TrackerServer.ReadAsync(await Tracker.GetAsync("api/screenshots"));
+    /// <summary>
+    /// Screenshots turned on at run time: one uploaded is listed and downloads whole (then <paramref name="stored"/>
+    /// checks the store), and deleting it leaves none listed.
+    /// </summary>
+    private static async Task UploadListDownloadAndDeleteAsync(TrackerServer server, Func<Task> stored)
+    {
+        await server.PublishAsync("shots-1", "CyveTor/Applications");
+        (await server.Browser.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=true&isPathDefault=true", null)).EnsureSuccessStatusCode();
+
+        (await UploadAsync(server, sequence: 1)).EnsureSuccessStatusCode();
+        var settings = await TrackerServer.ReadAsync(await server.Tracker.GetAsync("api/screenshots"));
         Assert.True(settings.GetProperty("enabled").GetBoolean());
-        var url = (await ListAsync()).Single().GetProperty("url").GetString()!;
-        Assert.Equal(Png, await Tracker.GetByteArrayAsync(url));
+        var url = (await ListAsync(server)).Single().GetProperty("url").GetString()!;
+        Assert.Equal(Png, await server.Tracker.GetByteArrayAsync(url));
+        await stored();
 
-        (await Tracker.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"api/screenshots/{TrackerServer.DeviceId}/byquery")
+        (await server.Tracker.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"api/screenshots/{TrackerServer.DeviceId}/byquery")
             { Content = TrackerServer.V3(new { sequences = new[] { 1 } }) })).EnsureSuccessStatusCode();
         // The deletion is stored and carried out by the stored-request round that runs every minute.
-        for (var i = 0; i < 70 && (await ListAsync()).Length > 0; i++)
+        for (var i = 0; i < 70 && (await ListAsync(server)).Length > 0; i++)
         {
             await Task.Delay(1000);
         }
 
-        Assert.Empty(await ListAsync());
+        Assert.Empty(await ListAsync(server));
     }
 
     [Fact]
@@ -98,11 +129,11 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
 
         var settings = await TrackerServer.ReadAsync(await fixture.Browser.GetAsync("ui-api/screenshotsSettings"));
         Assert.Equal(folder, settings.GetProperty("dir").GetString());
-        (await UploadAsync(sequence: 5, day: "2026-01-07")).EnsureSuccessStatusCode();
+        (await UploadAsync(fixture, sequence: 5, day: "2026-01-07")).EnsureSuccessStatusCode();
         Assert.Single(Directory.GetFiles(folder, "*_5_*.png", SearchOption.AllDirectories));
 
         (await fixture.Browser.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=false", null)).EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(sequence: 6, day: "2026-01-07")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(fixture, sequence: 6, day: "2026-01-07")).StatusCode);
     }
 
     [Fact]
@@ -143,11 +174,11 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
     private async Task<string> CheckUserAsync(string clientUsername) =>
         await (await fixture.Browser.PostAsJsonAsync("ui-api/setup/checkUser", new { clientUsername })).Content.ReadAsStringAsync();
 
-    private Task<HttpResponseMessage> UploadAsync(int sequence, string day = "2026-01-05") =>
-        Tracker.PostAsync($"api/screenshots/{TrackerServer.DeviceId}?time={day}T08:30:00Z&width=800&height=600&sequence={sequence}",
+    private static Task<HttpResponseMessage> UploadAsync(TrackerServer server, int sequence, string day = "2026-01-05") =>
+        server.Tracker.PostAsync($"api/screenshots/{TrackerServer.DeviceId}?time={day}T08:30:00Z&width=800&height=600&sequence={sequence}",
             new ByteArrayContent(Png) { Headers = { ContentType = new MediaTypeHeaderValue("image/png") } });
 
-    private async Task<JsonElement[]> ListAsync() =>
-        (await TrackerServer.ReadAsync(await Tracker.GetAsync($"api/screenshots/{TrackerServer.DeviceId}/list?fromTime=2026-01-05T00:00:00Z&toTime=2026-01-06T00:00:00Z")))
+    private static async Task<JsonElement[]> ListAsync(TrackerServer server) =>
+        (await TrackerServer.ReadAsync(await server.Tracker.GetAsync($"api/screenshots/{TrackerServer.DeviceId}/list?fromTime=2026-01-05T00:00:00Z&toTime=2026-01-06T00:00:00Z")))
         .GetProperty("screenshots").EnumerateArray().ToArray();
 }

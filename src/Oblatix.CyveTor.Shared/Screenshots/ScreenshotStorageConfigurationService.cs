@@ -1,17 +1,14 @@
-using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Screenshots.Settings;
 using Oblatix.CyveTor.Shared.Screenshots.Storage;
 using Oblatix.CyveTor.Shared.StartupServices;
 
 namespace Oblatix.CyveTor.Shared.Screenshots;
 
 /// <summary>
-/// Prepares the screenshot store at start where screenshots are enabled, and names the default storage provider.
-/// A store that cannot be written to is logged; the server starts anyway.
+/// Prepares the screenshot store at start, also where screenshots are off, so that turning them on at run time finds
+/// it ready; and names the default storage provider. A store that cannot be written to is logged; the server starts anyway.
 /// </summary>
 public class ScreenshotStorageConfigurationService(
     IScreenshotStorageProvider storageProvider,
-    GlobalAppSettings appSettings,
     ILogger<ScreenshotStorageConfigurationService> logger) : IStartupService
 {
     /// <summary>
@@ -21,16 +18,13 @@ public class ScreenshotStorageConfigurationService(
 
     public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
     {
-        if (appSettings.GetSnapshot().GetScreenshotsSettings().Enabled)
+        try
         {
-            try
-            {
-                await storageProvider.EstablishStorageEnvironmentAsync(null, true, cancellationToken).ConfigureAwait(false);
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            {
-                logger.LogError(e, "The screenshot store cannot be written to.");
-            }
+            await storageProvider.EstablishStorageEnvironmentAsync(null, true, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            logger.LogError(e, "The screenshot store cannot be written to.");
         }
 
         return StartupServiceStartResult.Started;

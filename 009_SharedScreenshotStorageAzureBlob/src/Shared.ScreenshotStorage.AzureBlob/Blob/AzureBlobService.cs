@@ -40,7 +40,7 @@ public class AzureBlobService
         var mappedVirtualDirectory = _directoryMapper.GetMappedVirtualDirectory(directoryPath);
         return await _screenshotCloudBlobContainer.BlobContainer
             .ListSubDirectoriesAsync(mappedVirtualDirectory, cancellationToken)
-            .Select(b => _directoryMapper.GetLocalDirectory(b))
+            .Select(b => Path.GetFileName(_directoryMapper.GetLocalDirectory(b)))
             .ToArrayAsync(cancellationToken)
             .ConfigureAwait(false);
     }
