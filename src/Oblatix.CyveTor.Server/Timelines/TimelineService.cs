@@ -65,6 +65,7 @@ public class TimelineService(DocumentDatabase documentDatabase, TimelineEnvironm
             PublicChangeLog = create.IsPrivate ? null : TimelineChangeLog.CreateNew(),
             Properties = TimelinePropertyUpdates.Empty.ApplyTo(create.Properties),
             CreatedFromEnvironment = create.CreatedFromEnvironment,
+            Source = create.Source,
             Timestamp = existing?.Timestamp,
         };
 

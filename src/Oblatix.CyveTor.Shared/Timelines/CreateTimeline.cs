@@ -6,7 +6,8 @@ namespace Oblatix.CyveTor.Shared.Timelines;
 /// <summary>
 /// What a new timeline is made from: its key, owner, home environment (the device it belongs to), schema and
 /// properties, who writes its changes and the environment it was created from. A timeline with a
-/// <see cref="SingleInstanceKey"/> exists once per key (such as a user's server tag timeline).
+/// <see cref="SingleInstanceKey"/> exists once per key (such as a user's server tag timeline); one with a
+/// <see cref="Source"/> has its activities read from that external source.
 /// </summary>
 public record CreateTimeline(
     string TimelineKey,
@@ -18,7 +19,8 @@ public record CreateTimeline(
     TimelineProperty[] Properties,
     SystemEnvironment CreatedFromEnvironment,
     TimelineMaster Master,
-    bool IsPrivate = false)
+    bool IsPrivate = false,
+    TimelineSource? Source = null)
 {
     public static CreateTimeline Device(string timelineKey, SystemEnvironment environment, int ownerId, string? name,
         ChangeLogSchema schema, TimelineProperty[]? properties, bool isPrivate) =>
@@ -29,6 +31,6 @@ public record CreateTimeline(
         new(timelineKey, singleInstanceKey, serverEnvironment, ownerId, name, schema, properties ?? [], createdFromEnvironment, TimelineMaster.Server);
 
     public static CreateTimeline External(string timelineKey, string? singleInstanceKey, SystemEnvironment homeEnvironment,
-        int ownerId, string? name, ChangeLogSchema schema, TimelineProperty[]? properties, SystemEnvironment createdFromEnvironment) =>
-        new(timelineKey, singleInstanceKey, homeEnvironment, ownerId, name, schema, properties ?? [], createdFromEnvironment, TimelineMaster.External);
+        int ownerId, string? name, ChangeLogSchema schema, TimelineProperty[]? properties, SystemEnvironment createdFromEnvironment, TimelineSource? source = null) =>
+        new(timelineKey, singleInstanceKey, homeEnvironment, ownerId, name, schema, properties ?? [], createdFromEnvironment, TimelineMaster.External, Source: source);
 }

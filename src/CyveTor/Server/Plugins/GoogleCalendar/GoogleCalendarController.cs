@@ -14,12 +14,12 @@ namespace CyveTor.Server.Plugins.GoogleCalendar;
 
 /// <summary>
 /// The Google Calendar plugin's actions (<c>ui-api/googlecalendar</c>): an administrator sets the OAuth client, a
-/// user signs in at Google, whose redirect to the callback connects the user's Google account, and the connected
-/// account's calendars are listed.
+/// user signs in at Google, whose redirect to the callback connects the user's Google account (and gives the user a
+/// Google Calendar timeline), and the connected account's calendars are listed.
 /// </summary>
 [Route("ui-api/googlecalendar"), Authorize]
 public class GoogleCalendarController(GlobalAppSettings appSettings, AuthenticationSessionService sessionService, DataAccessApi dataAccessApi,
-    IAuthorizationTokenAccessor authorizationTokenAccessor, IUserAccessor userAccessor, UrlHelper urlHelper, IE ie) : Controller
+    SettingsService settingsService, IAuthorizationTokenAccessor authorizationTokenAccessor, IUserAccessor userAccessor, UrlHelper urlHelper, IE ie) : Controller
 {
     private static readonly ConnectionUrls Urls = new("googlecalendar");
 
@@ -45,9 +45,7 @@ public class GoogleCalendarController(GlobalAppSettings appSettings, Authenticat
             return Redirect($"{Request.PathBase}/{Urls.Message(result.ErrorMessage ?? "OK", result.ErrorMessage == null ? UrlMessageType.Info : UrlMessageType.Error)}");
         }
 
-        await using var updater = await appSettings.GetUpdaterAsync(SettingsScopes.User(userAccessor.User.UserId), cancellationToken);
-        updater.SetGoogleCalendarRefreshToken(result.Tokens!.RefreshToken, ie);
-        await updater.CommitAsync(cancellationToken);
+        await settingsService.CreateTimelineAndSaveRefreshTokenAsync(userAccessor.User, result.Tokens!.RefreshToken, cancellationToken);
         return Redirect($"{Request.PathBase}/{ConnectionUrls.MyConnections}");
     }
 

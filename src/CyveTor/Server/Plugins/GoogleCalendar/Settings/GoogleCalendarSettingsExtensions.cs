@@ -15,6 +15,9 @@ public static class GoogleCalendarSettingsExtensions
     public static string[] GetGoogleCalendarSettings(this IGlobalAppSettingsSnapshot snapshot) =>
         snapshot.Get<string[]?>("plugins.googleCalendar.calendarIds") ?? [];
 
+    public static void SetGoogleCalendarSettings(this IGlobalAppSettingsWriter writer, string[] calendarIds) =>
+        writer.Update("plugins.googleCalendar.calendarIds", calendarIds);
+
     public static Configuration? GetGoogleCalendarConfiguration(this IGlobalAppSettingsSnapshot snapshot, IE ie) =>
         snapshot.Get<Configuration?>("plugins.googleCalendar.configuration") is { } configuration
             ? configuration with { ClientSecret = ie.D(configuration.ClientSecret) }

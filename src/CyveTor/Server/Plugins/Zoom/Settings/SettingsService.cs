@@ -8,13 +8,14 @@ using Oblatix.CyveTor.Shared.Users;
 namespace CyveTor.Server.Plugins.Zoom.Settings;
 
 /// <summary>
-/// Connects a user's Zoom account: gives the user a Zoom meetings timeline (one per user) and keeps the account's
-/// refresh token and Zoom user id in the user's settings.
+/// Connects a user's Zoom account: gives the user a Zoom meetings timeline (one per user), whose meetings are read
+/// from the source <see cref="SourceName"/>, and keeps the account's refresh token and Zoom user id in the user's settings.
 /// </summary>
 public class SettingsService(ITimelineService timelineService, GlobalAppSettings appSettings, IE ie)
 {
     public const string TimelineDeviceName = "Zoom";
     public const string DeviceId = "CyveTor.Server.Plugins.Zoom";
+    public const string SourceName = "Zoom";
 
     public static readonly ChangeLogSchema MeetingsSchema = ChangeLogSchemas.Group.CreateInherited("CyveTor/ZoomMeetings", new Version(1, 0, 0, 0));
 
@@ -25,7 +26,7 @@ public class SettingsService(ITimelineService timelineService, GlobalAppSettings
         var existing = await timelineService.GetTimelineBySingleInstanceKeyAsync(singleInstanceKey, cancellationToken).ConfigureAwait(false);
         await timelineService.CreateTimelineAsync(
             CreateTimeline.External(existing?.TimelineKey ?? Guid.NewGuid().ToString("N"), singleInstanceKey, systemEnvironment,
-                user.UserId, TimelineDeviceName, MeetingsSchema, null, systemEnvironment),
+                user.UserId, TimelineDeviceName, MeetingsSchema, null, systemEnvironment, new TimelineSource(SourceName)),
             cancellationToken).ConfigureAwait(false);
 
         await using var updater = await appSettings.GetUpdaterAsync(SettingsScopes.User(user.UserId), cancellationToken).ConfigureAwait(false);
