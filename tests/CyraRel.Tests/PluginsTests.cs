@@ -3,22 +3,29 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CyraRel.Tests.StandIns;
+using CyraRel.Tests.Stubs.Ai;
 
 namespace CyraRel.Tests;
 
 /// <summary>
-/// A server whose plugins reach the stand-ins of their outside services, where an OAuth app is registered for each.
+/// A server whose plugins reach the stand-ins of their outside services, where an OAuth app is registered for each,
+/// with AI tagging on against an AI stand-in.
 /// </summary>
 public sealed class PluginsServer : ReportsServer
 {
-    public PluginsServer() : this(PluginServices.StartAsync().GetAwaiter().GetResult())
+    public PluginsServer() : this(PluginServices.StartAsync().GetAwaiter().GetResult(), new OpenAiStandIn("ai-key", "ai-model"))
     {
     }
 
-    private PluginsServer(PluginServices services)
-        : base(new JsonObject { ["http"] = new JsonObject { ["hostRewrites"] = JsonSerializer.SerializeToNode(services.HostRewrites) } })
+    private PluginsServer(PluginServices services, OpenAiStandIn ai)
+        : base(new JsonObject
+        {
+            ["http"] = new JsonObject { ["hostRewrites"] = JsonSerializer.SerializeToNode(services.HostRewrites) },
+            ["ai"] = JsonSerializer.SerializeToNode(new { connection = new { endpoint = ai.Endpoint, apiKey = "ai-key", model = "ai-model" }, tagging = new { enabled = true } })
+        })
     {
         Services = services;
+        Ai = ai;
         foreach (var oauth in new[] { services.Zoom, services.Google, services.Harvest, services.Atlassian })
         {
             oauth.Apps["app-id"] = "app-secret";
@@ -26,11 +33,13 @@ public sealed class PluginsServer : ReportsServer
     }
 
     public PluginServices Services { get; }
+    public OpenAiStandIn Ai { get; }
 
     public override async Task DisposeAsync()
     {
         await base.DisposeAsync();
         await Services.DisposeAsync();
+        await Ai.DisposeAsync();
     }
 
     /// <summary>
@@ -72,7 +81,7 @@ public class PluginsTests(PluginsServer server) : IClassFixture<PluginsServer>
 
         var timelines = await server.Client.GetFromJsonAsync<JsonElement>("api/timelines");
         Assert.Contains(timelines.GetProperty("timelines").EnumerateArray(),
-            t => t.GetProperty("name").GetString() == "Zoom" && t.GetProperty("schema").GetProperty("name").GetString() == "CyveTor/ZoomMeetings");
+            t => t.GetProperty("schema").GetProperty("name").GetString() == "CyveTor/ZoomMeetings" && t.GetProperty("name").GetString() == "Zoom");
     }
 
     [Fact]
@@ -96,6 +105,30 @@ public class PluginsTests(PluginsServer server) : IClassFixture<PluginsServer>
 
         var calendar = Assert.Single(await server.Client.GetFromJsonAsync<JsonElement[]>("ui-api/googlecalendar/getcalendars") ?? []);
         Assert.Equal("Work", calendar.GetProperty("summary").GetString());
+    }
+
+    [Fact]
+    public async Task Ai_tagging_sees_the_days_meetings_of_the_connected_google_calendar_and_zoom_account()
+    {
+        static DateTimeOffset At(string time) => new(DateTime.Parse("2026-03-10T" + time));
+        server.Services.GoogleCalendars["work@example.com"] = ("Work", "#3366cc", [("event-1", "Design review", At("09:00"), At("09:45"))]);
+        server.Services.ZoomMeetings.Add(new { id = 81234567890, topic = "Customer call", start_time = At("10:00").UtcDateTime.ToString("O"), duration = 30, type = 2 });
+        foreach (var plugin in new[] { "googlecalendar", "zoom" })
+        {
+            await server.ConfigureAsync(plugin, App);
+            await server.ConnectAsync(plugin);
+        }
+
+        await server.PublishAsync("CyveTor/Applications", ReportsServer.Group(1, "Word"), ReportsServer.Activity(1, 1, "2026-03-10T08:00", "2026-03-10T11:00"));
+        await server.RequestAsync("StartAiTaggingRequest", new { dayDate = "2026-03-10" });
+        for (var i = 0; i < 60 && server.Ai.Prompts.IsEmpty; i++)
+        {
+            await Task.Delay(1000);
+        }
+
+        var prompt = Assert.Single(server.Ai.Prompts.Take(1));
+        Assert.Contains("09:00-09:45 Design review", prompt);
+        Assert.Contains("10:00-10:30 Customer call", prompt);
     }
 
     [Fact]
