@@ -69,8 +69,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Settings
         {
             EmailSettings emailSettings = settingsSnapshot.GetEmailSettings();
 
-            FromMail = emailSettings.MailAddress.DisplayName;
-            FromMailAddress = emailSettings.MailAddress.Address;
+            FromMail = emailSettings.MailAddress?.DisplayName;
+            FromMailAddress = emailSettings.MailAddress?.Address;
             PredefinedSmtpProviderId = emailSettings.SmtpProviderId;
             Port = emailSettings.EmailPort;
             HostName = emailSettings.EmailHostName;
