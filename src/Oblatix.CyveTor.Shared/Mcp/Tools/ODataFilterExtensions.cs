@@ -9,14 +9,21 @@ public static class ODataFilterExtensions
     /// type; all items where the filter is empty.
     /// </summary>
     public static IEnumerable<T> ApplyODataFilter<T>(this IEnumerable<T> items, string? filter, IEdmModel model,
-        IEdmEntitySet entitySet)
+        IEdmEntitySet entitySet) =>
+        items.ApplyODataFilter(filter, entitySet.EntityType);
+
+    /// <summary>
+    /// The items that match the OData <c>$filter</c> expression, whose fields are checked against the type; all items
+    /// where the filter is empty.
+    /// </summary>
+    public static IEnumerable<T> ApplyODataFilter<T>(this IEnumerable<T> items, string? filter, IEdmType type)
     {
         if (string.IsNullOrWhiteSpace(filter))
         {
             return items;
         }
 
-        var matches = ODataFilter.Compile(filter, entitySet.EntityType);
+        var matches = ODataFilter.Compile(filter, type);
         return items.Where(item => matches(item));
     }
 }

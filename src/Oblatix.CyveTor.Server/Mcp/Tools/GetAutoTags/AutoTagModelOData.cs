@@ -12,16 +12,8 @@ public static class AutoTagModelOData
 {
     private static readonly IEdmType EdmType = CreateEdmType();
 
-    public static IEnumerable<AutoTagModel> ApplyODataFilter(this IEnumerable<AutoTagModel> autoTags, string? filter)
-    {
-        if (string.IsNullOrWhiteSpace(filter))
-        {
-            return autoTags;
-        }
-
-        var matches = ODataFilter.Compile(filter, EdmType);
-        return autoTags.Where(autoTag => matches(autoTag));
-    }
+    public static IEnumerable<AutoTagModel> ApplyODataFilter(this IEnumerable<AutoTagModel> autoTags, string? filter) =>
+        autoTags.ApplyODataFilter(filter, EdmType);
 
     private static IEdmType CreateEdmType()
     {

@@ -14,16 +14,8 @@ public record GroupModel(string Key, string SummaryType, string Name, ActivityTi
 {
     private static readonly IEdmType EdmType = CreateEdmType();
 
-    public static IEnumerable<GroupModel> ApplyODataFilter(IEnumerable<GroupModel> groups, string? filter)
-    {
-        if (string.IsNullOrWhiteSpace(filter))
-        {
-            return groups;
-        }
-
-        var matches = ODataFilter.Compile(filter, EdmType);
-        return groups.Where(group => matches(group));
-    }
+    public static IEnumerable<GroupModel> ApplyODataFilter(IEnumerable<GroupModel> groups, string? filter) =>
+        groups.ApplyODataFilter(filter, EdmType);
 
     private static IEdmType CreateEdmType()
     {
