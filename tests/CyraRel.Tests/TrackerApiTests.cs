@@ -176,6 +176,11 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
         Assert.Equal(HttpStatusCode.BadRequest, upload.StatusCode);
         Assert.Empty(Directory.GetFiles(fixture.Server.DataDir, "*escaped*", SearchOption.AllDirectories));
         Assert.Empty(Directory.GetFiles(fixture.Server.DataDir, "*_9_*", SearchOption.AllDirectories));
+
+        var noContentType = await Tracker.PostAsync($"api/screenshots/{TrackerServer.DeviceId}?time=2026-01-08T08:31:00Z&width=800&height=600&sequence=10", new ByteArrayContent(Png));
+        Assert.Equal(HttpStatusCode.BadRequest, noContentType.StatusCode);
+        Assert.Contains("Invalid content type.", await noContentType.Content.ReadAsStringAsync());
+        Assert.Empty(Directory.GetFiles(fixture.Server.DataDir, "*_10_*", SearchOption.AllDirectories));
     }
 
     [Fact]

@@ -13,8 +13,8 @@ public partial class ParsedMediaType
 
     /// <summary>
     /// The data format, lower case: the subtype's suffix where it has one (<c>json</c> of <c>vnd.cyvetor.v3+json</c>),
-    /// else the subtype (<c>png</c> of <c>image/png</c>); empty where the value is not a media type (one <c>/</c> between
-    /// type and subtype).
+    /// else the subtype (<c>png</c> of <c>image/png</c>); empty where the value is missing or not a media type (one <c>/</c>
+    /// between type and subtype).
     /// </summary>
     public string Format { get; }
 
@@ -27,7 +27,7 @@ public partial class ParsedMediaType
 
     public static ParsedMediaType Parse(string mediaType)
     {
-        var typeAndSubType = mediaType.Split(';')[0].Trim().Split('/');
+        var typeAndSubType = (mediaType ?? string.Empty).Split(';')[0].Trim().Split('/');
         var subType = typeAndSubType.Length == 2 ? typeAndSubType[1] : string.Empty;
         var version = VersionPattern().Match(subType);
         return new ParsedMediaType(subType.StartsWith("vnd.", StringComparison.OrdinalIgnoreCase),
