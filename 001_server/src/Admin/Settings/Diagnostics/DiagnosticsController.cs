@@ -98,6 +98,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Diagnostics
         [HttpGet("getReportProgress")]
         public async Task<ReportProgressViewModel> GetReportProgress(CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.Administration);
+
             var deviceInfo = _globalAppSettings.GetSnapshot().GetEnvironment();
 
             return (await _reportingDiagnostics.GetReportProgressAsync(cancellationToken).ConfigureAwait(false))
