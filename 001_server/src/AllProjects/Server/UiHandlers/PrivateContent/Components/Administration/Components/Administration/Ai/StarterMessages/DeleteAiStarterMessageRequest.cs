@@ -32,7 +32,7 @@ public class DeleteAiStarterMessageRequestHandler : IRequestHandler<DeleteAiStar
 
     public async Task<Unit> Handle(DeleteAiStarterMessageRequest request, CancellationToken cancellationToken)
     {
-        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ViewSystemSettings);
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ManageSettings);
 
         if (AiStarterMessages.System.Any(x => x.Id == request.Id))
             throw new InvalidOperationException("System starter messages cannot be deleted.");
