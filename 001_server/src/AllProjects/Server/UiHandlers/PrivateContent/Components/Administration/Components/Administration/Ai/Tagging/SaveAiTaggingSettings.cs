@@ -52,7 +52,7 @@ public class SaveAiTaggingSettingsRequestHandler : IRequestHandler<SaveAiTagging
 
     public async Task<Unit> Handle(SaveAiTaggingSettingsRequest request, CancellationToken cancellationToken)
     {
-        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ViewSystemSettings);
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ManageSettings);
         if (request.AutoAcceptAfterDays is < 1 or > 7)
         {
             throw new OperationValidationException(
