@@ -22,6 +22,7 @@ public class RequestLoggingMiddleware
 
     private RequestMatcher? _requestMatcher;
     private readonly object _requestMatcherInitializationLock = new();
+    private bool _subscribedToAppSettings;
     private RequestLoggingSettings _requestLoggingSettings = RequestLoggingSettings.Default;
 
     public RequestLoggingMiddleware(
@@ -142,7 +143,11 @@ public class RequestLoggingMiddleware
                 return;
 
             OnAppSettingsChanged(_appSettings.GetSnapshot());
-            _appSettings.Subscribe(OnAppSettingsChanged);
+            if (!_subscribedToAppSettings)
+            {
+                _appSettings.Subscribe(OnAppSettingsChanged);
+                _subscribedToAppSettings = true;
+            }
         }
     }
 
