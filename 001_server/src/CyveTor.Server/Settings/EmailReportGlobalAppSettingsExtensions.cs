@@ -54,6 +54,11 @@ public static class EmailReportGlobalAppSettingsExtensions
         var reportToKeepBasedOnIdType = reportToKeep(r);
         if (reportToKeepBasedOnIdType is not null)
         {
+          if (r.RecipientIds?.Count() != reportToKeepBasedOnIdType.RecipientIds?.Count())
+          {
+            anythingDeleted = true;
+          }
+
           yield return reportToKeepBasedOnIdType;
           continue;
         }
