@@ -34,7 +34,7 @@ public class WindowsActiveDirectoryApi : IActiveDirectoryApi
     public ActiveDirectoryGroup GetGroup(string domainName, string groupSid, bool includeUsers)
     {
         using var _ = Profiler.Task($"WindowsActiveDirectoryApi.GetGroup ({includeUsers})");
-        using var context = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain);
+        using var context = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, domainName);
         using var groupPrincipal = System.DirectoryServices.AccountManagement.GroupPrincipal.FindByIdentity(context, System.DirectoryServices.AccountManagement.IdentityType.Sid, groupSid);
 
         if (groupPrincipal is null)
