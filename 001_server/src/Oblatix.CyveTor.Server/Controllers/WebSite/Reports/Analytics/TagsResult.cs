@@ -115,7 +115,7 @@ public class DatetimeHeaderGenerator : IHeaderGenerator<DateTime>
             case SumBy.Day:
                 return date.ToString();
             case SumBy.Month:
-                return date.Month.ToString();
+                return _start.Year == _end.Year ? date.Month.ToString() : $"{date.Month}.{date.Year}";
             default:
                 throw new ArgumentOutOfRangeException();
         }
