@@ -26,7 +26,7 @@ namespace Oblatix.CyveTor.Server.Hosting
         {
             Url = new Uri(httpContextAccessor.HttpContext.Request.GetEncodedUrl());
             UserHostName = httpContextAccessor.HttpContext.Request.Host.ToString();
-            ClientAddress = httpContextAccessor.HttpContext.Connection.RemoteIpAddress.ToString();
+            ClientAddress = httpContextAccessor.HttpContext.Connection.RemoteIpAddress?.ToString();
             AcceptTypes = CreateAcceptTypes(httpContextAccessor.HttpContext);
             PathBase = httpContextAccessor.HttpContext.Request.PathBase;
         }
