@@ -43,7 +43,7 @@ namespace Oblatix.CyveTor.Server.Hosting
 
                 request.ApiVersion = acceptVersion.Value;
             }
-            else
+            else if (contentVersion == null)
             {
                 request.ApiVersion = DefaultApiVersion;
             }
