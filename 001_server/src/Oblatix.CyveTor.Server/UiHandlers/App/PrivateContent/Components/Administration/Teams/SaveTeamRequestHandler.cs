@@ -79,10 +79,9 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 
             if (request.SelectedUserIds != null)
             {
-                if (request.SelectedUserIds.Length != 0)
-                {
-                    team = team.SetMembers(await GetMembersByUserIdsAsync(team, request.SelectedUserIds, cancellationToken).ConfigureAwait(false));
-                }
+                team = team.SetMembers(request.SelectedUserIds.Length == 0
+                    ? Array.Empty<TeamMember>()
+                    : await GetMembersByUserIdsAsync(team, request.SelectedUserIds, cancellationToken).ConfigureAwait(false));
             }
             else if (request.SelectedUsers.Any())
             {
