@@ -23,7 +23,7 @@ namespace Oblatix.CyveTor.Server.AppInsights
                     builder.Use(next => new ExtendedSamplingTelemetryProcessor(next, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
                 }
 
-                var excludedTypes = settings.ExcludedTypes == null ? null : string.Join(",", settings.ExcludedTypes);
+                var excludedTypes = settings.ExcludedTypes == null ? null : string.Join(";", settings.ExcludedTypes);
 
                 builder.UseSampling(settings.Percentage.Value, excludedTypes: excludedTypes);
                 builder.Build();
