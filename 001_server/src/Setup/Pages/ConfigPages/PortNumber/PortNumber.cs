@@ -51,7 +51,7 @@ public class PortNumber : ComponentBase
 
         set
         {
-            if(int.TryParse(value, out _))
+            if(int.TryParse(value, out int port) && port is > 0 and <= 65535)
             {
                 _portInput = value;
             }
@@ -137,6 +137,7 @@ public class PortNumber : ComponentBase
     private async Task OnOk()
     {
         IsLoading = true;
+        ErrorMessage = null;
         await InvokeAsync(StateHasChanged);
 
         try
