@@ -182,6 +182,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.General
         [HttpPost("saveCustomWorkTimeSettings")]
         public async Task SaveCustomWorkTimeSettings(string customWorkTimeSettingsJson)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditWorktime);
+
             var settingsSnapshot = _globalAppSettings.GetSnapshot();
 
             var parsedCustomWorkTimeSettings = customWorkTimeSettingsJson == null ? null : JsonConvert.DeserializeObject<CustomWorkTimeSettingsDto[]>(customWorkTimeSettingsJson);
