@@ -77,8 +77,8 @@ public class GetAnnualLeaveSummaryRequestHandler(
 		{
 			annualLeaveRemainingByUserId = await annualLeaveReader
 				.GetAnnualLeaveRemainingAsync(
-					request.Year,
-					request.Year,
+					from.Year,
+					from.Year,
 					users.Select(u => u.UserId),
 					leaves.Where(x => x.LeaveTypeId == annualLeaveType.Id),
 					[],
@@ -94,7 +94,7 @@ public class GetAnnualLeaveSummaryRequestHandler(
 			{
 				return YearAnnualLeaveRemaining.Create(remaining);
 			}
-			return YearAnnualLeaveRemaining.CreateEmpty(userId, request.Year);
+			return YearAnnualLeaveRemaining.CreateEmpty(userId, from.Year);
 		}
 			: null;
 
