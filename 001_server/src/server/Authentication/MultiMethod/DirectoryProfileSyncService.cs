@@ -493,7 +493,7 @@ public class DirectoryProfileSyncService : IMultiMethodSignInRecorder
 
 		public ProfileEmailSnapshot(IEnumerable<ServerUser> users)
 		{
-			foreach (var user in users)
+			foreach (var user in users.Where(user => !user.Deleted))
 				Add(user);
 		}
 
@@ -515,8 +515,10 @@ public class DirectoryProfileSyncService : IMultiMethodSignInRecorder
 			if (MultiMethodUserLookup.NormalizeEmailForStorage(user.Email) is not { } email)
 				return;
 
+			if (!_userIdByEmail.TryAdd(email, user.UserId))
+				return;
+
 			_emailByUserId[user.UserId] = email;
-			_userIdByEmail.Add(email, user.UserId);
 		}
 
 		private void Remove(int userId)
