@@ -12,7 +12,7 @@ public class SharedReportTableViewModel
     private bool GetIsComplete()
     {
         var groups = Groups;
-        if (groups == null)
+        if (groups == null || groups.Length == 0)
         {
             return true;
         }
