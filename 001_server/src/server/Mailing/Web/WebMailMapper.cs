@@ -89,9 +89,10 @@ public class WebMailSender(
 				try
 				{
 					var serializedMail = JsonConvert.SerializeObject(webMail, JsonSettings.Default);
-					await httpClient.PostAsync(url,
+					using var response = await httpClient.PostAsync(url,
 							new StringContent(serializedMail, System.Text.Encoding.UTF8, MediaTypes.ApplicationJson), cancellationToken)
 						.ConfigureAwait(false);
+					response.EnsureSuccessStatusCode();
 					successfullySentTo.AddRange(mailAddresses);
 				}
 				catch (Exception ex)
