@@ -64,7 +64,7 @@ namespace Oblatix.CyveTor.Server.Authentication.CyveTor.Ropcg
                     var mediaTypes = acceptHeader.Split(',').Select(mt => mt.Trim());
 
                     var mediaType = outputFormatter.SupportedMediaTypes
-                        .SingleOrDefault(smt => mediaTypes.Any(mt => mt.Equals(smt, StringComparison.OrdinalIgnoreCase)));
+                        .FirstOrDefault(smt => mediaTypes.Any(mt => mt.Equals(smt, StringComparison.OrdinalIgnoreCase)));
 
                     if (mediaType is not null)
                     {

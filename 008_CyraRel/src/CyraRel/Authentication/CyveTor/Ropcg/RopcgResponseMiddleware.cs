@@ -43,7 +43,7 @@ namespace Oblatix.CyveTor.Server.Authentication.CyveTor.Ropcg
                                   context.Request.Headers[HeaderNames.ContentType].FirstOrDefault()) ?? "";
 
                     var mediaTypes = accept.Split(',').Select(a => a.Trim());
-                    var selectedContentType = t.SupportedMediaTypes.SingleOrDefault(a => mediaTypes.Any(c => c.Equals(a, StringComparison.OrdinalIgnoreCase)));
+                    var selectedContentType = t.SupportedMediaTypes.FirstOrDefault(a => mediaTypes.Any(c => c.Equals(a, StringComparison.OrdinalIgnoreCase)));
                     if (selectedContentType != null)
                     {
                         p.ContentType = new(selectedContentType);
