@@ -275,7 +275,7 @@ public class UserService : IUserService
             throw new ArgumentException("CreateUser arguments are invalid or missing.");
 
         var encryptedLockSecret = EncryptionHelper.Encrypt(user.LockSecret);
-        var serverUser = ServerUser.CreateNew("CyveTor", user.UserKey, user.Username, user.DisplayName, null, null, null, null, encryptedLockSecret, 1);
+        var serverUser = ServerUser.CreateNew("CyveTor", user.UserKey, user.Username, user.DisplayName, user.Username, null, null, null, encryptedLockSecret, 1);
 
         // Archive users if those would exceed the license quantity limit
         var isUserCountBelowLicenseLimit =

@@ -203,7 +203,7 @@ public partial class UserService : IUserService
     [SupportedOSPlatform("windows")]
     private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
-        var activeDirectoryDetails = System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Machine), System.DirectoryServices.AccountManagement.IdentityType.SamAccountName, user.Username);
+        var activeDirectoryDetails = System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain), System.DirectoryServices.AccountManagement.IdentityType.SamAccountName, user.Username);
         if (activeDirectoryDetails == null)
         {
             await this.DeleteUserSessionsAsync(user.UserId, cancellationToken);
