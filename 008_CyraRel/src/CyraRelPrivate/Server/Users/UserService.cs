@@ -199,7 +199,7 @@ public partial class UserService(
 			var timeOffRequestsAffected = await _timeOffRequestDatabase.GetAffectedByAsync(user.Id, MonthOrRange.All, cancellationToken).ConfigureAwait(false);
 
 			foreach (TimeOffRequest? ourRequests in timeOffRequestsAffected.Where(a => a.Id == timeOffRequest.Id)) {
-				var updatedRequest = ourRequests with { AffectedUserIds = ourRequests.AffectedUserIds.Where(a => a != timeOffRequest.UserId).ToArray() };
+				var updatedRequest = ourRequests with { AffectedUserIds = ourRequests.AffectedUserIds.Where(a => a != user.Id).ToArray() };
 				await _timeOffRequestDatabase.SaveAsync(updatedRequest, cancellationToken).ConfigureAwait(false);
 			}
 		}
@@ -226,7 +226,7 @@ public partial class UserService(
 
 		foreach (var leaveOfAbsence in leaveOfAbsences) {
 			await _leaveOfAbsenceDatabase.MaybeRemoveLeaveOfAbsenceAsync(leaveOfAbsence.Id, cancellationToken);
-			await _attachmentDatabase.InvalidateChildrenReferenceAsync(user.Id, AttachmentParentPurpose.LeaveOfAbsence, cancellationToken).ConfigureAwait(false);
+			await _attachmentDatabase.InvalidateChildrenReferenceAsync(leaveOfAbsence.Id, AttachmentParentPurpose.LeaveOfAbsence, cancellationToken).ConfigureAwait(false);
 		}
 
 		await _attachmentDatabase.InvalidateChildrenReferenceAsync(user.Id, AttachmentParentPurpose.UserAttachment, cancellationToken).ConfigureAwait(false);
