@@ -90,7 +90,7 @@ public partial class UserService : IUserService
                 username: user.Username,
                 displayName: user.DisplayName,
                 password: null,
-                email: null,
+                email: user.Username,
                 emailSource: null,
                 passwordAssistQuestion: null,
                 passwordAssistAnswerHash: lockSecret);
