@@ -52,6 +52,8 @@ public class SaveTeamRequestHandler : IRequestHandler<SaveTeamRequest, Unit>
         {
             if (request.SelectedUserIds.Length > 0)
                 team = team.SetMembers(await GetMembersByUserIdsAsync(team, request.SelectedUserIds, cancellationToken).ConfigureAwait(false));
+            else
+                team = team.SetMembers(Array.Empty<TeamMember>());
         }
         else if (request.SelectedUsers is { Length: > 0 })
         {
