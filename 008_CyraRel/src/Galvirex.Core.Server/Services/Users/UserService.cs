@@ -240,12 +240,15 @@ public partial class UserService : IUserService
         await using var _ = this.Log().StartActivity();
 
         int batchId = 0;
+        var handledUserIds = new HashSet<string>();
         while (true)
         {
             batchId++;
 
             var duplicateUsers = await _userDatabase.GetDuplicateUsernamesAsync(cancellationToken);
-            if (duplicateUsers.Length == 0) break;
+            int handledCountBefore = handledUserIds.Count;
+            handledUserIds.UnionWith(duplicateUsers.Select(x => x.Id.ToString()));
+            if (duplicateUsers.Length == 0 || handledUserIds.Count == handledCountBefore) break;
 
             this.Log().LogWarning("Found {Count} duplicate usernames in the state after renaming and updating for batch {BatchId}. They are first/last " +
                     "name and username combinations: {Combinations}.", duplicateUsers.Length, batchId, string.Join(", ", duplicateUsers.Select(x => $"{x.Firstname} {x.Lastname} ({x.Username}), ")));
@@ -253,7 +256,7 @@ public partial class UserService : IUserService
             foreach (var user in duplicateUsers)
             {
                 var windowsUser = _windowsUserFinder.FindWindowsUser(user.Username, true);
-                if (!windowsUser.Found || string.Equals(windowsUser.Username, user.Username, StringComparison.OrdinalIgnoreCase))
+                if (!windowsUser.Found || !string.Equals(windowsUser.Username, user.Username, StringComparison.OrdinalIgnoreCase))
                 {
                     if (user.Enabled)
                     {
@@ -335,20 +338,23 @@ public partial class UserService : IUserService
     {
         if (userSource.IsWindowsUser() || userSource.IsInternalUser())
         {
-            ServerUser? user = await this.GetAsync(userSource, cancellationToken);
-
-            if (user != null)
+            return await _getOrCreateUserLock.Execute(userSource.Username, async () =>
             {
-                return new GetOrCreateUserResult(user, IsNewUser: false);
-            }
+                ServerUser? user = await _userDatabase.GetAsync(userSource, cancellationToken);
 
-            var windowsUser = userSource.IsWindowsUser() ? _windowsUserFinder.FindWindowsUser(userSource.Username) : null;
-            ServerUser cyveTorUser = userSource.IsInternalUser()
-                ? ServerUser.CreateFromInternalUser(userSource)
-                : ServerUser.CreateFromWindowsUser(windowsUser!);
+                if (user != null)
+                {
+                    return new GetOrCreateUserResult(user, IsNewUser: false);
+                }
 
-            user = await this.CreateUserAsync(cyveTorUser, cancellationToken);
-            return new GetOrCreateUserResult(user, IsNewUser: true);
+                var windowsUser = userSource.IsWindowsUser() ? _windowsUserFinder.FindWindowsUser(userSource.Username) : null;
+                ServerUser cyveTorUser = userSource.IsInternalUser()
+                    ? ServerUser.CreateFromInternalUser(userSource)
+                    : ServerUser.CreateFromWindowsUser(windowsUser!);
+
+                user = await this.CreateUserAsync(cyveTorUser, cancellationToken);
+                return new GetOrCreateUserResult(user, IsNewUser: true);
+            });
         }
 
         throw new InvalidOperationException("Could not get");
