@@ -185,9 +185,9 @@ public class MultiMethodSignInUserResolver(
                 "The directory did not return the {MethodType} account '{ExternalKey}' with its status (status {AccountStatus}, reason {AccountStatusReason}, error {SyncError}); its first sign-in is refused.",
                 identity.MethodType,
                 identity.ExternalKey,
-                lookup!.Verdict?.Status,
-                lookup.Verdict?.Reason,
-                lookup.SyncError);
+                lookup?.Verdict?.Status,
+                lookup?.Verdict?.Reason,
+                lookup?.SyncError);
 
             return null;
         }
