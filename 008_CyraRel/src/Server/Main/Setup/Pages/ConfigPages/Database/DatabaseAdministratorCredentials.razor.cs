@@ -42,7 +42,7 @@ public class DatabaseAdministratorCredentials : ComponentBase
 
         CancellationTokenSource = new();
         Translation = await TranslationCache.GetTranslationAsync();
-        if (DatabaseSetupState.DatabaseProvider == "MsSql")
+        if (SystemInfo.Current.IsWindows() && DatabaseSetupState.DatabaseProvider == "MsSql")
         {
             AuthenticationType = "Windows";
         }
