@@ -9,7 +9,7 @@ public class RequestProfilerMiddleware(RequestDelegate next)
 {
     public async Task Invoke(HttpContext context)
     {
-        var path = context.Request.Path.Value ?? "/";
+        var path = string.IsNullOrEmpty(context.Request.Path.Value) ? "/" : context.Request.Path.Value;
         var firstSegmentEnd = path.IndexOf('/', 1);
         var area = firstSegmentEnd < 0 ? path : path[..firstSegmentEnd];
         using (Profiler.NewTask($"Request {context.Request.Method} {area.ToLowerInvariant()}"))
