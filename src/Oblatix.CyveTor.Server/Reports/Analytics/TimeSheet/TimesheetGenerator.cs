@@ -72,7 +72,7 @@ public class TimesheetGenerator(TimesheetEntryReader entryReader, TranslationCac
     {
         var line = new object?[length];
         line[0] = label;
-        line[Math.Max(parameters.GroupBy.Length, 1)] = FormatDuration(parameters, duration);
+        line[Math.Min(Math.Max(parameters.GroupBy.Length, 1), length - 1)] = FormatDuration(parameters, duration);
         return line;
     }
 
