@@ -20,7 +20,7 @@ public class AuthorizationReader(ServerRoleDatabase serverRoleDatabase, Authoriz
         var defaultRoleId = appSettings.GetSnapshotForGlobalScope().GetPermissionsDefaultServerRoleId();
         return authorizerCache.GetOrAddAsync(user, defaultRoleId, async () =>
         {
-            var resourceRoleKeys = (await serverRoleDatabase.GetServerRoleMembersAsync(cancellationToken).ConfigureAwait(false))
+            var resourceRoleKeys = (await serverRoleDatabase.GetServerRoleMembersAsync(CancellationToken.None).ConfigureAwait(false))
                 .Where(m => m.MemberId == user.UserId)
                 .Select(m => m.ResourceRoleKey)
                 .Append(new ResourceRoleKey(ResourceKey.Server, defaultRoleId));
@@ -45,7 +45,7 @@ public class AuthorizationReader(ServerRoleDatabase serverRoleDatabase, Authoriz
             }
 
             return new AuthorizationToken(new Dictionary<ResourceKey, IReadOnlySet<Operation>> { [ResourceKey.Server] = serverOperations }, resourceIds);
-        });
+        }).WaitAsync(cancellationToken);
     }
 
     /// <summary>
