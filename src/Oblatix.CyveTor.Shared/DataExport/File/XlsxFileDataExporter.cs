@@ -96,10 +96,29 @@ internal sealed class XlsxFileDataExporter : FileDataExporter
         await _sheet.WriteStartElementAsync(null, "is", MainNamespace).ConfigureAwait(false);
         await _sheet.WriteStartElementAsync(null, "t", MainNamespace).ConfigureAwait(false);
         await _sheet.WriteAttributeStringAsync("xml", "space", null, "preserve").ConfigureAwait(false);
-        await _sheet.WriteStringAsync(string.Concat(text.Where(XmlConvert.IsXmlChar))).ConfigureAwait(false);
+        await _sheet.WriteStringAsync(RemoveInvalidXmlChars(text)).ConfigureAwait(false);
         await _sheet.WriteEndElementAsync().ConfigureAwait(false);
         await _sheet.WriteEndElementAsync().ConfigureAwait(false);
         await _sheet.WriteEndElementAsync().ConfigureAwait(false);
+    }
+
+    private static string RemoveInvalidXmlChars(string text)
+    {
+        var builder = new StringBuilder(text.Length);
+        for (var i = 0; i < text.Length; i++)
+        {
+            if (XmlConvert.IsXmlChar(text[i]))
+            {
+                builder.Append(text[i]);
+            }
+            else if (i + 1 < text.Length && XmlConvert.IsXmlSurrogatePair(text[i + 1], text[i]))
+            {
+                builder.Append(text, i, 2);
+                i++;
+            }
+        }
+
+        return builder.ToString();
     }
 
     private async Task WriteCellAsync(string? type, string? style, string? value)
