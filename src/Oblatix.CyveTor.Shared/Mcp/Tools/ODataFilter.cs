@@ -383,7 +383,7 @@ public sealed class ODataFilter
                 i++;
                 tokens.Add(('l', text.ToString(), text.ToString()));
             }
-            else if (char.IsDigit(c) || (c == '-' && i + 1 < filter.Length && char.IsDigit(filter[i + 1])))
+            else if (char.IsDigit(c) || (c == '-' && i + 1 < filter.Length && char.IsDigit(filter[i + 1])) || IsGuidAt(filter, i))
             {
                 var start = i++;
                 while (i < filter.Length && (char.IsLetterOrDigit(filter[i]) || filter[i] is '.' or ':' or '-' or '+'))
@@ -437,6 +437,9 @@ public sealed class ODataFilter
 
         throw new ArgumentException($"Invalid $filter: unknown literal '{text}'.");
     }
+
+    private static bool IsGuidAt(string filter, int i) =>
+        i + 36 <= filter.Length && Guid.TryParseExact(filter.Substring(i, 36), "D", out _);
 
     private (char Kind, string Text, object? Value) Next() =>
         _position < _tokens.Count ? _tokens[_position++] : throw Error("Unexpected end");
