@@ -26,9 +26,17 @@ public class LocalDiskScreenshotStorageProvider(ScreenshotDirectoryBuilder direc
     {
         Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
         var temporaryPath = filePath + ".uploading";
-        await using (var file = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
+        try
         {
-            await content.CopyToAsync(file, cancellationToken).ConfigureAwait(false);
+            await using (var file = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
+            {
+                await content.CopyToAsync(file, cancellationToken).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            File.Delete(temporaryPath);
+            throw;
         }
 
         File.Move(temporaryPath, filePath, true);
