@@ -67,7 +67,8 @@ public class TagActivityChangeBuilder
             {
                 var tags = existing.Tags.Concat(activity.Tags).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                 var notes = string.Join(Environment.NewLine, new[] { existing.Notes, activity.Notes }.Where(n => !string.IsNullOrEmpty(n)).Distinct());
-                Create(new TagActivity(new ActivityTimeInterval(overlapStart, overlapEnd), tags, notes.Length == 0 ? null : notes));
+                Create(new TagActivity(new ActivityTimeInterval(overlapStart, overlapEnd), tags, notes.Length == 0 ? null : notes)
+                    with { Status = existing.Status == TagActivityStatus.Draft ? activity.Status : existing.Status });
                 uncovered = uncovered.SelectMany(u => Cut(u, overlapStart, overlapEnd)).ToList();
             }
         }
