@@ -10,14 +10,16 @@ public sealed class ChangeLogIndex
 {
     private readonly ImmutableDictionary<(string EntityTypeName, int EntityId), EntityValues> _entities;
     private readonly ImmutableDictionary<(string EntityTypeName, int EntityId), DateTime> _createdUtcTimes;
+    private readonly ImmutableDictionary<string, int> _highestEntityIds;
 
     private ChangeLogIndex(string publishKey, RandomSequence lastChangeId, ImmutableDictionary<(string, int), EntityValues> entities,
-        ImmutableDictionary<(string, int), DateTime> createdUtcTimes)
+        ImmutableDictionary<(string, int), DateTime> createdUtcTimes, ImmutableDictionary<string, int> highestEntityIds)
     {
         PublishKey = publishKey;
         LastChangeId = lastChangeId;
         _entities = entities;
         _createdUtcTimes = createdUtcTimes;
+        _highestEntityIds = highestEntityIds;
     }
 
     public string PublishKey { get; }
@@ -31,16 +33,18 @@ public sealed class ChangeLogIndex
     {
         var changeLog = timeline.PublicChangeLog ?? throw new TimelineNotFoundException(timeline.TimelineKey);
         return new ChangeLogIndex(timeline.PublishKey, changeLog.GetChangeId(0), ImmutableDictionary<(string, int), EntityValues>.Empty,
-            ImmutableDictionary<(string, int), DateTime>.Empty);
+            ImmutableDictionary<(string, int), DateTime>.Empty, ImmutableDictionary<string, int>.Empty);
     }
 
     public ChangeLogIndex Apply(IReadOnlyCollection<Change> changes)
     {
         var entities = _entities.ToBuilder();
         var createdUtcTimes = _createdUtcTimes.ToBuilder();
+        var highestEntityIds = _highestEntityIds.ToBuilder();
         foreach (var change in changes)
         {
             var key = (change.EntityTypeName, change.EntityId);
+            highestEntityIds[change.EntityTypeName] = Math.Max(highestEntityIds.GetValueOrDefault(change.EntityTypeName), change.EntityId);
             if (change.Type == ChangeType.Delete)
             {
                 entities.Remove(key);
@@ -56,7 +60,8 @@ public sealed class ChangeLogIndex
             }
         }
 
-        return new ChangeLogIndex(PublishKey, changes.LastOrDefault()?.ChangeId ?? LastChangeId, entities.ToImmutable(), createdUtcTimes.ToImmutable());
+        return new ChangeLogIndex(PublishKey, changes.LastOrDefault()?.ChangeId ?? LastChangeId, entities.ToImmutable(), createdUtcTimes.ToImmutable(),
+            highestEntityIds.ToImmutable());
     }
 
     public EntityValues? Get(string entityTypeName, int entityId) => _entities.GetValueOrDefault((entityTypeName, entityId));
@@ -68,7 +73,7 @@ public sealed class ChangeLogIndex
         _entities.Where(e => e.Key.EntityTypeName == entityTypeName).Select(e => (e.Key.EntityId, e.Value));
 
     /// <summary>
-    /// The id a new entity of the type gets: one more than the highest so far.
+    /// The id a new entity of the type gets: one more than the highest so far, deleted entities included.
     /// </summary>
-    public int GetNextEntityId(string entityTypeName) => GetEntities(entityTypeName).Select(e => e.EntityId).DefaultIfEmpty(0).Max() + 1;
+    public int GetNextEntityId(string entityTypeName) => _highestEntityIds.GetValueOrDefault(entityTypeName) + 1;
 }
