@@ -119,6 +119,9 @@ public class DefaultRoleTests(PasswordSignInServer fixture) : IClassFixture<Pass
         await RequestAsync(admin, "GetServerRolesRequest", new { });
         await RequestAsync(user, "GetPersonalDayWorkSummaryDashboardRequest", new { date = "2026-03-10" });
         Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync("ui-api/requests/GetServerRolesRequest", new { })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("ui-api/diagnostics/getReportProgress")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden,
+            (await user.PostAsync("ui-api/generalSettings/saveCustomWorkTimeSettings?customWorkTimeSettingsJson=%5B%5D", null)).StatusCode);
     }
 
     private async Task<HttpClient> SignInAsync(string username, string password)

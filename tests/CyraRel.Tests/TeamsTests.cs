@@ -7,7 +7,7 @@ namespace CyraRel.Tests;
 public class TeamsTests(MultiMethodServer fixture) : IClassFixture<MultiMethodServer>
 {
     [Fact]
-    public async Task A_team_made_by_the_administrator_is_among_its_members_teams()
+    public async Task A_team_made_by_the_administrator_is_among_its_members_teams_until_its_members_are_cleared()
     {
         var tokens = await MultiMethodServer.ReadTokensAsync(await fixture.RedeemCodeAsync(await fixture.AuthorizeAsync()));
 
@@ -17,6 +17,13 @@ public class TeamsTests(MultiMethodServer fixture) : IClassFixture<MultiMethodSe
 
         var teams = await PostAsync(tokens.AccessToken, "GetUserTeamsRequest", new { userId = 1 });
         Assert.Contains("\"name\":\"Developers\"", await teams.Content.ReadAsStringAsync());
+
+        var teamId = JsonDocument.Parse(await teams.Content.ReadAsStringAsync()).RootElement.GetProperty("teams").EnumerateArray()
+            .Single(t => t.GetProperty("name").GetString() == "Developers").GetProperty("teamId").GetInt32();
+        (await PostAsync(tokens.AccessToken, "SaveTeamRequest",
+            new { teamId, teamName = "Developers", selectedUsers = Array.Empty<string>(), selectedUserIds = Array.Empty<int>() })).EnsureSuccessStatusCode();
+        teams = await PostAsync(tokens.AccessToken, "GetUserTeamsRequest", new { userId = 1 });
+        Assert.DoesNotContain("\"name\":\"Developers\"", await teams.Content.ReadAsStringAsync());
     }
 
     [Fact]
