@@ -8,11 +8,11 @@ namespace Oblatix.CyveTor.Server.Mailing;
 /// </summary>
 public class MailUrlBuilder(GlobalAppSettings appSettings)
 {
-    public string GetServerUrlAsync() => appSettings.GetSnapshot().GetActualServerUrl().TrimEnd('/');
+    public string GetServerUrl() => appSettings.GetSnapshot().GetActualServerUrl().TrimEnd('/');
 
     /// <summary>
     /// The page where the holder of a password link secret (activation, invitation or reset) sets the password.
     /// </summary>
     public string GetSetPasswordUrl(string secret) =>
-        $"{GetServerUrlAsync()}/authentication/setPassword/{Uri.EscapeDataString(secret)}";
+        $"{GetServerUrl()}/authentication/setPassword/{Uri.EscapeDataString(secret)}";
 }

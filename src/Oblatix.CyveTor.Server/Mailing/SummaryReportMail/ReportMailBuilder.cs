@@ -57,7 +57,7 @@ public class ReportMailBuilder(
         var last = range.End.AddDays(-1);
         var periodText = range.Start == last ? FormatDate(range.Start) : $"{FormatDate(range.Start)} – {FormatDate(last)}";
         var current = entries.Where(e => e.Day >= range.Start).ToArray();
-        var serverUrl = mailUrlBuilder.GetServerUrlAsync();
+        var serverUrl = mailUrlBuilder.GetServerUrl();
         var reportType = EmailReportTypeFormatter.ParseMailReportType(emailReportSettings.MailReportType);
 
         if (reportType == EmailReportType.RequiredPresenceViolations)

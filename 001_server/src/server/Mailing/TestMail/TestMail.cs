@@ -14,7 +14,7 @@ public class TestMail(
 		var translation = await translationCache.GetTranslationAsync(returnEnglishWhenUnknown: false, cancellationToken).ConfigureAwait(false);
 		var model = new TestMailModel(
 			Subject: translation.Mapper.GetValueOrDefault("emailMessage.testEmailSubject") ?? "CyveTor Server test email",
-			ServerUrl: mailUrlBuilder.GetServerUrlAsync(),
+			ServerUrl: mailUrlBuilder.GetServerUrl(),
 			Translation: translation);
 
 		var mail = mailGenerator.GenerateMailMessages(settings.MailAddress, settings.Recipients, model);

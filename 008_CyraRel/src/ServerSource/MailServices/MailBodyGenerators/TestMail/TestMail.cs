@@ -27,7 +27,7 @@ public class TestMail
 		var translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
 		var mailModel = new TestMailModel(
 			Subject: translation.Mapper.GetValueOrDefault("emailMessage.testEmailSubject") ?? "CyveTor Server test email",
-			ServerUrl: _mailUrlBuilder.GetServerUrlAsync(),
+			ServerUrl: _mailUrlBuilder.GetServerUrl(),
 			Translation: translation);
 		Mail mail = _mailGenerator.GenerateMailMessages(settings.MailAddress, settings.Recipients, mailModel);
 
