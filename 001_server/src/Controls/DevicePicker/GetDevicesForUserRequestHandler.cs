@@ -8,7 +8,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Controls.DevicePicker;
 
-[UiRequest(UiRequestAccess.Public)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetDevicesForUserRequest : IRequest<GetDevicesForUserResponse>;
 
 public record GetDevicesForUserResponse(DeviceModel[] Devices);

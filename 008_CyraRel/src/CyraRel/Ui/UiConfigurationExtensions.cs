@@ -57,7 +57,7 @@ public class UiRequestAuthenticationMiddleware
     {
         var requestAttribute = context.GetUiRequestAttributeOnThisServer(requestName);
 
-        if (requestAttribute is not null && requestAttribute.Access != UiRequestAccess.Anonymous)
+        if (requestAttribute is not null && requestAttribute.Access != UiRequestAccess.None)
         {
             var policyProvider = context.RequestServices.GetRequiredService<IAuthorizationPolicyProvider>();
             var policy = await policyProvider.GetDefaultPolicyAsync();
@@ -85,7 +85,7 @@ public class UiRequestAuthorizationFilter : IEndpointFilter
             return Results.NotFound($"Request '{requestName}' not found");
         }
 
-        if (requestAttribute.Access != UiRequestAccess.Anonymous)
+        if (requestAttribute.Access != UiRequestAccess.None)
         {
             var token = context.HttpContext.RequestServices.GetRequiredService<IAuthorizationTokenAccessor>();
 
@@ -114,7 +114,7 @@ public class UiRequestAuthorizationFilter : IEndpointFilter
 
     private static IEnumerable<Operation> GetRequiredOperations(UiRequestAccess requestAccess)
     {
-        if (requestAccess is not UiRequestAccess.Anonymous)
+        if (requestAccess is not UiRequestAccess.None)
         {
             yield return Operation.ViewOwnData;
         }

@@ -12,7 +12,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods
 {
-    [UiRequest(UiRequestAccess.LocalhostOnly)]
+    [UiRequest(UiRequestAccess.Administration)]
     public record SaveSignInMethodEnabledRequest(
         string MethodType,
         bool Enabled)

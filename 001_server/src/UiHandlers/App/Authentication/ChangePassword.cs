@@ -3,7 +3,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.Authentication;
 
-[UiRequest(UiRequestAccess.PublicOrAuthorized)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record ChangePasswordRequest(string OldPassword, string Password, string ConfirmPassword)
     : IRequest<ChangePasswordResponse>;
 

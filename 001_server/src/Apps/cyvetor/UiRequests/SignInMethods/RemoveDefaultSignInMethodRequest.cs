@@ -8,7 +8,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 
-[UiRequest(UiRequestAccess.CurrentSession)]
+[UiRequest(UiRequestAccess.Administration)]
 public record RemoveDefaultSignInMethodRequest : IRequest<Unit>;
 
 public class RemoveDefaultSignInMethodRequestHandler(

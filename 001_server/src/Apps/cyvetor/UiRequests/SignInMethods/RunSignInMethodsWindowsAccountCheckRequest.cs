@@ -4,7 +4,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 
-[UiRequest(UiRequestAccess.CurrentSession)]
+[UiRequest(UiRequestAccess.Administration)]
 public record RunSignInMethodsWindowsAccountCheckRequest : IRequest<SignInMethodsWindowsAccountCheckResponse>;
 
 public record SignInMethodsWindowsAccountCheckResponse(

@@ -4,5 +4,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.Authentication;
 
-[UiRequest(UiRequestAccess.Anonymous)]
+[UiRequest(UiRequestAccess.None)]
 public record RequestPasswordResetRequest(string Email) : IRequest<Unit>;

@@ -3,7 +3,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.Authentication;
 
-[UiRequest(UiRequestAccess.Anonymous)]
+[UiRequest(UiRequestAccess.None)]
 public record SetPasswordRequest(string Secret, string Password, string ConfirmPassword) : IRequest<SetPasswordResponse>;
 
 public record SetPasswordResponse(bool Success, string Message);

@@ -10,7 +10,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Leave;
 
-[UiRequest(UiRequestAccess.ServerMessageServer)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetPersonalLeaveLegendRequest(int Year) : IRequest<GetPersonalLeaveLegendResponse>
 {
 }

@@ -5,7 +5,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Leave.LeaveApproval
 {
-    [UiRequest(UiRequestAccess.User)]
+    [UiRequest(UiRequestAccess.Authenticated)]
     public record SetLeaveDeleteApprovalRequest(int Id, bool IsDeleteApproved, string? ApproverNotes, string Timestamp) : IRequest<SetLeaveDeleteApprovalResponse>;
 
     public record SetLeaveDeleteApprovalResponse(bool Success);

@@ -3,7 +3,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard;
 
-[UiRequest(UiRequestAccess.User)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetPersonalDayWorkSummaryDashboardRequest(
 	DateOnly Date
 ) : IRequest<GetPersonalDayWorkSummaryDashboardResponse>;

@@ -6,7 +6,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 
-[UiRequest(UiRequestAccess.SignedArea)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetSignInMethodsClientsRequest : IRequest<GetSignInMethodsClientsResponse>;
 
 public record GetSignInMethodsClientsResponse(

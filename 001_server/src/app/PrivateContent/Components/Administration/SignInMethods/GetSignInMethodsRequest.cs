@@ -3,7 +3,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 
-[UiRequest(UiRequestAccess.SignedArea)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetSignInMethodsRequest : IRequest<GetSignInMethodsResponse>;
 
 public record GetSignInMethodsResponse(bool NewSignInSystemEnabled, string[] DuplicateProfileEmails,

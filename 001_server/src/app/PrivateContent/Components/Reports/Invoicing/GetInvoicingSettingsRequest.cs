@@ -38,5 +38,5 @@ public class GetInvoicingSettingsRequestHandler : IRequestHandler<GetInvoicingSe
     }
 }
 
-[UiRequest(UiRequestAccess.AuthenticatedUser)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetInvoicingSettingsRequest : IRequest<GetInvoicingSettingsResponse>;

@@ -5,5 +5,5 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
 
 public record GetLastInvoiceResponse(GetInvoiceModel? Invoice);
 
-[UiRequest(UiRequestAccess.AuthenticatedUser)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetLastInvoiceRequest : IRequest<GetLastInvoiceResponse>;

@@ -6,7 +6,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams;
 
-[UiRequest(UiRequestAccess.ReadOnly)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetActiveDirectoryGroupsRequest(string DomainName) : IRequest<GetActiveDirectoryGroupsResponse>;
 
 public record GetActiveDirectoryGroupsResponse(ActiveDirectoryGroupModel[] Groups);

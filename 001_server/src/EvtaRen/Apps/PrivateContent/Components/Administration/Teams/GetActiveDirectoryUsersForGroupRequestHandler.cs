@@ -3,7 +3,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams;
 
-[UiRequest(UiRequestAccess.ReadOnly)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetActiveDirectoryUsersForGroupRequest(string DomainName, string GroupSid) : IRequest<GetActiveDirectoryUsersForGroupResponse>;
 
 public record GetActiveDirectoryUsersForGroupResponse(ActiveDirectoryUserModel[] ActiveDirectoryUsers);

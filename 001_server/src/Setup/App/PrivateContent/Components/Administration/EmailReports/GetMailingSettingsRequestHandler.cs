@@ -8,7 +8,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.EmailReports;
 
-[UiRequest(UiRequestAccess.CompanyAdmin)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetMailingSettingsRequest : IRequest<GetMailingSettingsResponse>;
 
 public record GetMailingSettingsResponse(

@@ -16,7 +16,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// Returns the sign in method types offered for a new account and whether the effective authentication type is
 /// MultiMethod (the new sign in system).
 /// </summary>
-[UiRequest(UiRequestAccess.Logged)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetAddUserSignInMethodsRequest : IRequest<GetAddUserSignInMethodsResponse>;
 
 public record GetAddUserSignInMethodsResponse

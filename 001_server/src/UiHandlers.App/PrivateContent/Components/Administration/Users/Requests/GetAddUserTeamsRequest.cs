@@ -10,7 +10,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.Logged)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetAddUserTeamsRequest : IRequest<GetAddUserTeamsResponse>;
 
 public record GetAddUserTeamsResponse(TeamModel[] Teams);

@@ -16,7 +16,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// Resolves an account of the given directory method by its identifier, to populate a new account with the
 /// external identity. A failed resolution is not an error of the request, it is reported by the error text.
 /// </summary>
-[UiRequest(UiRequestAccess.Logged)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetDirectoryAccountRequest(string MethodType, string Identifier) : IRequest<GetDirectoryAccountResponse>;
 
 public record GetDirectoryAccountResponse(DirectoryAccountModel Account, string ErrorText);

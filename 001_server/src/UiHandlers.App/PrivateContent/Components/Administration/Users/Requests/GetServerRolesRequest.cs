@@ -1,4 +1,4 @@
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[Oblatix.CyveTor.Shared.Ui.UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Logged)]
+[Oblatix.CyveTor.Shared.Ui.UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Administration)]
 public record GetServerRolesRequest : Oblatix.CyveTor.Shared.Mediator.IRequest<GetServerRolesResponse>;

@@ -15,7 +15,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.SignIn;
 /// Reads the content of the sign-in screen.
 /// </summary>
 /// <param name="ReturnUrl">The URL to navigate to after signing in, if any.</param>
-[UiRequest(UiRequestAccess.Anonymous)]
+[UiRequest(UiRequestAccess.None)]
 public record GetSignInScreenRequest(string? ReturnUrl) : IRequest<GetSignInScreenResponse>;
 
 /// <summary>

@@ -8,7 +8,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.SignIn;
 /// </summary>
 /// <param name="Email">The email of the user signing in.</param>
 /// <param name="Password">The password of the user signing in.</param>
-[UiRequest(UiRequestAccess.Anonymous)]
+[UiRequest(UiRequestAccess.None)]
 public record SignInWithPasswordRequest(string Email, string Password) : IRequest<SignInResponse>;
 
 /// <summary>

@@ -8,7 +8,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.PendingSignInSwitch
 {
-    [UiRequest(UiRequestAccess.Access)]
+    [UiRequest(UiRequestAccess.Administration)]
     public record GetPendingSignInSystemSwitchRequest : IRequest<GetPendingSignInSystemSwitchResponse>;
     
     public record GetPendingSignInSystemSwitchResponse(bool SwitchPending, string? SwitchFailure);

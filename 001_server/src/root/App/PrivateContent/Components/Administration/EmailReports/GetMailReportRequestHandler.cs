@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.EmailReports;
 
-[UiRequest(UiRequestAccess.CompanyAdmin)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetMailReportRequest(string MailReportId) : IRequest<GetMailReportResponse>;
 
 public record GetMailReportResponse(EmailReportModel EmailReport);

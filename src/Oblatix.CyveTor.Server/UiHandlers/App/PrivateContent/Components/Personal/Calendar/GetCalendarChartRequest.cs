@@ -6,5 +6,5 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
 /// <summary>
 /// The leave calendar around From..To: the leaves, the users and the kind of each day.
 /// </summary>
-[UiRequest(UiRequestAccess.User)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetCalendarChartRequest(DateOnly From, DateOnly To) : IRequest<GetCalendarChartResponse>;

@@ -6,5 +6,5 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
 /// <summary>
 /// Saves an invoicing client: a new one without an id (or with 0), else the one with the id.
 /// </summary>
-[UiRequest(UiRequestAccess.User)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record SaveInvoicingClientRequest(int? Id, string ClientName, string Address) : IRequest<SaveInvoicingClientResponse>;

@@ -6,5 +6,5 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
 /// <summary>
 /// The invoice with the id; none without an id.
 /// </summary>
-[UiRequest(UiRequestAccess.AuthenticatedUser)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetInvoiceRequest(int? Id) : IRequest<GetInvoiceResponse>;

@@ -10,7 +10,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.EmailReports;
 
-[UiRequest(UiRequestAccess.Writer)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SaveEmailReportRequest(
     string? MailReportId, // null: new email report should be created; otherwise: email report with MailReportId should be updated
     EmailReportRecipientTypeModel? Type,

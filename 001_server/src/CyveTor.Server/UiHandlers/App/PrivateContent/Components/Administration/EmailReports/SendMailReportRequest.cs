@@ -3,5 +3,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.EmailReports;
 
-[UiRequest(UiRequestAccess.Writer)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SendMailReportRequest(string MailReportId) : IRequest<SendMailReportResponse>;

@@ -9,7 +9,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 
-[UiRequest(UiRequestAccess.PrivateShell)]
+[UiRequest(UiRequestAccess.Administration)]
 public record CancelSignInSystemSwitchRequest : IRequest<CancelSignInSystemSwitchResponse>;
 
 public record CancelSignInSystemSwitchResponse;

@@ -12,7 +12,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 
-[UiRequest(UiRequestAccess.PrivateShell)]
+[UiRequest(UiRequestAccess.Administration)]
 public record DeleteEntraConfigurationRequest : IRequest<Unit>;
 
 public class DeleteEntraConfigurationRequestHandler : IRequestHandler<DeleteEntraConfigurationRequest, Unit>

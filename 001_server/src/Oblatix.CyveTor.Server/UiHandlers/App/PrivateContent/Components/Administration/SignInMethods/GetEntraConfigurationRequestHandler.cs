@@ -8,5 +8,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 
-[UiRequest(UiRequestAccess.PrivateShell)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetEntraConfigurationRequest : IRequest<GetEntraConfigurationResponse>;

@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
 /// <summary>
 /// Saves the invoice tax catalog into global app settings.
 /// </summary>
-[UiRequest(UiRequestAccess.Remote)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SaveInvoiceTaxesRequest(SaveInvoiceTaxModel[] Taxes) : IRequest<Unit>;
 
 public class SaveInvoiceTaxesRequestHandler : IRequestHandler<SaveInvoiceTaxesRequest, Unit>

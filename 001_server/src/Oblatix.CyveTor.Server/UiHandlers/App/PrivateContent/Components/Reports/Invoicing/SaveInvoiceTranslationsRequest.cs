@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
 /// <summary>
 /// Saves invoice detail translations to global app settings.
 /// </summary>
-[UiRequest(UiRequestAccess.Remote)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SaveInvoiceTranslationsRequest(
     SaveInvoiceTranslationsModel Translations) : IRequest<Unit>;
 

@@ -11,7 +11,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
 /// <summary>
 /// Saves invoicing settings.
 /// </summary>
-[UiRequest(UiRequestAccess.Remote)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SaveInvoicingSettingsRequest(
     bool SetDefault,
     int? DefaultRate,

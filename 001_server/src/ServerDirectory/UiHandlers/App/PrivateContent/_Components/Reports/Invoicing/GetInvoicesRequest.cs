@@ -3,6 +3,6 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Invoicing
 {
-    [UiRequest(UiRequestAccess.AuthenticatedUser)]
+    [UiRequest(UiRequestAccess.Authenticated)]
     public record GetInvoicesRequest() : IRequest<GetInvoicesResponse>;
 }

@@ -3,7 +3,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Developer.ApiClients;
 
-[UiRequest(UiRequestAccess.SystemManager)]
+[UiRequest(UiRequestAccess.Administration)]
 public record CreateApiClientRequest(
     string ClientName,
     ApiClientTypeModel Type,

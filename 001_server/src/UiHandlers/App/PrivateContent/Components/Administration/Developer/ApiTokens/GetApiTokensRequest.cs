@@ -3,5 +3,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Developer.ApiTokens;
 
-[UiRequest(UiRequestAccess.SystemManager)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetApiTokensRequest : IRequest<GetApiTokensResponse>;

@@ -4,5 +4,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Developer.ApiTokens;
 
-[UiRequest(UiRequestAccess.SystemManager)]
+[UiRequest(UiRequestAccess.Administration)]
 public record RenameApiTokenRequest(string TokenId, string TokenName) : IRequest<Unit>;

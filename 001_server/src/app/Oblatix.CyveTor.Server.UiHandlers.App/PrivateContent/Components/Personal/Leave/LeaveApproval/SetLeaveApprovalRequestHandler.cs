@@ -6,7 +6,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Leave.LeaveApproval;
 
-[UiRequest(UiRequestAccess.Post)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record SetLeaveApprovalRequest(
 	int Id,
 	bool IsApproved,

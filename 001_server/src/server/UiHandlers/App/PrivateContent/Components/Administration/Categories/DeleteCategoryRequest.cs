@@ -8,7 +8,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Categories;
 
-[UiRequest(UiRequestAccess.Shell)]
+[UiRequest(UiRequestAccess.Administration)]
 public record DeleteCategoryRequest(int Id)
     : IRequest<Unit>;
 

@@ -9,7 +9,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Categories;
 
-[UiRequest(UiRequestAccess.Shell)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SaveCategoryRequest(int? Id, string CategoryName, string Color)
     : IRequest<Unit>;
 

@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Categories;
 
-[UiRequest(UiRequestAccess.Shell)]
+[UiRequest(UiRequestAccess.Administration)]
 public record ValidateCategoryNameRequest(int? CategoryId, string CategoryName)
     : IRequest<ValidateCategoryNameResponse>;
 

@@ -6,5 +6,5 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
 /// <summary>
 /// The leave of the year (0: this year) of each user whose leaves the current user approves.
 /// </summary>
-[UiRequest(UiRequestAccess.User)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetAnnualLeaveSummaryRequest(int Year) : IRequest<GetAnnualLeaveSummaryResponse>;

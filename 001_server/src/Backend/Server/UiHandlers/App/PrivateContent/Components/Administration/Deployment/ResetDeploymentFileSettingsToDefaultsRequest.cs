@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// <summary>
 /// Clears deployment file settings so the application uses default deployment files for everyone.
 /// </summary>
-[UiRequest(UiRequestAccess.Online, DeploymentLocation.OnPremises)]
+[UiRequest(UiRequestAccess.Administration, DeploymentLocation.OnPremises)]
 public record ResetDeploymentFileSettingsToDefaultsRequest : IRequest<Unit>;
 
 /// <summary>

@@ -14,5 +14,5 @@ using Oblatix.CyveTor.Shared.Ui;
 /// the manually entered name.</param>
 /// <param name="DisplayName">The manually entered display name (used only with <c>null</c>
 /// <paramref name="SourceMethodType" />); required.</param>
-[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Users)]
+[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Administration)]
 public record SaveUserDisplayNameRequest(int UserId, string? SourceMethodType, string? DisplayName) : IRequest<Unit>;

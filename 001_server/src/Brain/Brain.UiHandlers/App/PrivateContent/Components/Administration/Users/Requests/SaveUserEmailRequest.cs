@@ -13,5 +13,5 @@ using Oblatix.CyveTor.Shared.Ui;
 /// the manually typed address.</param>
 /// <param name="Email">The manually typed email address (used only with <c>null</c>
 /// <paramref name="SourceMethodType" />); validated.</param>
-[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Users)]
+[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Administration)]
 public record SaveUserEmailRequest(int UserId, string? SourceMethodType, string? Email) : IRequest<Unit>;

@@ -9,5 +9,5 @@ using Oblatix.CyveTor.Shared.Ui;
 /// </summary>
 /// <param name="UserId">The ID of the user to update.</param>
 /// <param name="RoleIds">The list of role IDs to assign to the user.</param>
-[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Users)]
+[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Administration)]
 public record SaveUserRolesRequest(int UserId, int[] RoleIds) : IRequest<Unit>;

@@ -6,7 +6,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Developer.ApiTokens;
 
-[UiRequest(UiRequestAccess.AdministratorOnly)]
+[UiRequest(UiRequestAccess.Administration)]
 public record CreateApiTokenRequest(int UserId, string TokenName, DateTimeOffset? ExpiresTime) : IRequest<CreateApiTokenResponse>;
 
 public record CreateApiTokenResponse(ApiTokenModel Token, string Value);

@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Developer.ApiTokens;
 
-[UiRequest(UiRequestAccess.AdministratorOnly)]
+[UiRequest(UiRequestAccess.Administration)]
 public record DeleteApiTokenRequest(string TokenId) : IRequest<Unit>;
 
 public class DeleteApiTokenRequestHandler : IRequestHandler<DeleteApiTokenRequest, Unit>

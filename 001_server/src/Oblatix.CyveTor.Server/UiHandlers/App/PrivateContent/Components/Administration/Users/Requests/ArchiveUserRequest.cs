@@ -9,7 +9,7 @@ using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.AllowAnonymous)]
+[UiRequest(UiRequestAccess.Administration)]
 public record ArchiveUserRequest(int UserId, bool KeepUserAsAdministrator) : IRequest<Unit>;
 
 public class ArchiveUserRequestHandler : IRequestHandler<ArchiveUserRequest, Unit>

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.AllowAnonymous)]
+[UiRequest(UiRequestAccess.Administration)]
 public record ChangeUserEmailRequest(int UserId, string NewEmail) : IRequest<Unit>;
 
 public class ChangeUserEmailRequestHandler : IRequestHandler<ChangeUserEmailRequest, Unit>

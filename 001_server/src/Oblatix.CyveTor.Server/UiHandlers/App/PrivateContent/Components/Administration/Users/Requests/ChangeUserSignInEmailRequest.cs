@@ -13,7 +13,7 @@ using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.AllowAnonymous)]
+[UiRequest(UiRequestAccess.Administration)]
 public record ChangeUserSignInEmailRequest(int UserId, string Email) : IRequest<Unit>;
 
 public class ChangeUserSignInEmailRequestHandler : IRequestHandler<ChangeUserSignInEmailRequest, Unit>

@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.AllowAnonymous)]
+[UiRequest(UiRequestAccess.Administration)]
 public record DeleteUserRequest(int UserId) : IRequest<Unit>;
 
 public class DeleteUserRequestHandler : IRequestHandler<DeleteUserRequest, Unit>

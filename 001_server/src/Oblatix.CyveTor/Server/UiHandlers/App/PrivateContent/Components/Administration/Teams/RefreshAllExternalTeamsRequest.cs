@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams;
 
-[UiRequest(UiRequestAccess.Page)]
+[UiRequest(UiRequestAccess.Administration)]
 public record RefreshAllExternalTeamsRequest : IRequest<Unit>;
 
 public class RefreshAllExternalTeamsRequestHandler : IRequestHandler<RefreshAllExternalTeamsRequest, Unit>

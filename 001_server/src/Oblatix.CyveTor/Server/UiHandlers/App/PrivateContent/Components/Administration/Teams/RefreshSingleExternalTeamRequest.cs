@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams;
 
-[UiRequest(UiRequestAccess.Page)]
+[UiRequest(UiRequestAccess.Administration)]
 public record RefreshSingleExternalTeamRequest(int TeamId) : IRequest<Unit>;
 
 public class RefreshSingleExternalTeamRequestHandler : IRequestHandler<RefreshSingleExternalTeamRequest, Unit>

@@ -6,7 +6,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams;
 
-[UiRequest(UiRequestAccess.Page)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SaveTeamRequest(
     int? TeamId,
     string TeamName,

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.SignInMethods;
 
-[UiRequest(UiRequestAccess.AccountAdministrator)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SetDefaultSignInMethodRequest(string MethodType) : IRequest<Unit>;
 
 public class SetDefaultSignInMethodRequestHandler : IRequestHandler<SetDefaultSignInMethodRequest, Unit>
@@ -62,7 +62,7 @@ public class SetDefaultSignInMethodRequestHandler : IRequestHandler<SetDefaultSi
     }
 }
 
-[UiRequest(UiRequestAccess.AccountAdministrator)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SwitchSignInSystemRequest : IRequest<SwitchSignInSystemResponse>;
 
 public record SwitchSignInSystemResponse;
@@ -118,7 +118,7 @@ public class SwitchSignInSystemRequestHandler : IRequestHandler<SwitchSignInSyst
     }
 }
 
-[UiRequest(UiRequestAccess.AccountAdministrator)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SyncSignInMethodRequest(string MethodType) : IRequest<Unit>;
 
 public class SyncSignInMethodRequestHandler : IRequestHandler<SyncSignInMethodRequest, Unit>
@@ -158,7 +158,7 @@ public class SyncSignInMethodRequestHandler : IRequestHandler<SyncSignInMethodRe
     }
 }
 
-[UiRequest(UiRequestAccess.AccountAdministrator)]
+[UiRequest(UiRequestAccess.Administration)]
 public record TestEntraConnectionRequest(string TenantId, string ClientId, string ClientSecret) : IRequest<TestEntraConnectionResponse>;
 
 public record TestEntraConnectionResponse(string? Error, string Text);

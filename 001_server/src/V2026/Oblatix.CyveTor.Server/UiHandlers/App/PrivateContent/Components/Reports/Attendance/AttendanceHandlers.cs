@@ -8,7 +8,7 @@ using Autofac;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Attendance;
 
-[UiRequest(UiRequestAccess.Read)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record GetAttendanceReportsRequest(
         DateOnly From,
         DateOnly To,

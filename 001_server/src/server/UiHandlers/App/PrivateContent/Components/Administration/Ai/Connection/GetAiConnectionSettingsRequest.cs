@@ -4,5 +4,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Ai.Connection;
 
-[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.SignIn, DeploymentLocation.Local)]
+[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Administration, DeploymentLocation.Local)]
 public record GetAiConnectionSettingsRequest : IRequest<GetAiConnectionSettingsResponse>;

@@ -4,5 +4,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Ai.StarterMessages;
 
-[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.SignIn)]
+[UiRequest(Oblatix.CyveTor.Shared.Ui.UiRequestAccess.Administration)]
 public record SetAiStarterMessageEnabledRequest(string Id, bool Enabled) : IRequest<Unit>;

@@ -5,7 +5,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 
 #region Get Settings
 
-[UiRequest(UiRequestAccess.Shell)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetAiTaggingSettingsRequest : IRequest<GetAiTaggingSettingsResponse>;
 
 #endregion

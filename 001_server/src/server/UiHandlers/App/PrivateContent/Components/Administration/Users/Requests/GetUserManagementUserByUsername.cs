@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.Authentication)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetUserManagementUserByUsernameRequest(string Username) : IRequest<GetUserManagementUserByUsernameResponse>
 {
 }

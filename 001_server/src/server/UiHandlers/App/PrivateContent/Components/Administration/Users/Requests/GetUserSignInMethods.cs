@@ -5,7 +5,7 @@ using OpenIddict.Abstractions;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.Authentication)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetUserSignInMethodsRequest(int UserId) : IRequest<GetUserSignInMethodsResponse>
 {
 }

@@ -14,7 +14,7 @@ using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.External)]
+[UiRequest(UiRequestAccess.Administration)]
 public record ResetUserSignInMethodPasswordRequest(int UserId)
     : IRequest<ResetUserSignInMethodPasswordResponse>;
 

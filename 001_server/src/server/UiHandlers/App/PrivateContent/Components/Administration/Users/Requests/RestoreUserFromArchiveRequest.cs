@@ -9,7 +9,7 @@ using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests
 {
-    [UiRequest(UiRequestAccess.External)]
+    [UiRequest(UiRequestAccess.Administration)]
     public record RestoreUserFromArchiveRequest(int UserId) : IRequest<Unit>;
 
     public class RestoreUserFromArchiveRequestHandler : IRequestHandler<RestoreUserFromArchiveRequest, Unit>

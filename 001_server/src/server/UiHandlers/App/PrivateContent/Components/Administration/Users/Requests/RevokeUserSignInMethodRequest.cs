@@ -4,5 +4,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Users.Requests;
 
-[UiRequest(UiRequestAccess.External)]
+[UiRequest(UiRequestAccess.Administration)]
 public record RevokeUserSignInMethodRequest(int UserId, string MethodType) : IRequest<Unit>;

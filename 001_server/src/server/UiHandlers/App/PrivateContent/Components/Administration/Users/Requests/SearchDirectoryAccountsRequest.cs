@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// Searches the directory configured for a sign-in method, so a user can be added from a directory
 /// account instead of being typed in.
 /// </summary>
-[UiRequest(UiRequestAccess.EditUsers)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SearchDirectoryAccountsRequest(string MethodType, string Query) : IRequest<SearchDirectoryAccountsResponse>;
 
 /// <summary>

@@ -7,5 +7,5 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// <summary>
 /// Sets which of the user's teams is their primary team, or clears it.
 /// </summary>
-[UiRequest(UiRequestAccess.EditUsers)]
+[UiRequest(UiRequestAccess.Administration)]
 public record SetPrimaryTeamRequest(int UserId, int? TeamId) : IRequest<Unit>;

@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// <summary>
 /// Deletes a multi-method API client by its client ID.
 /// </summary>
-[UiRequest(UiRequestAccess.Online)]
+[UiRequest(UiRequestAccess.Administration)]
 public record DeleteApiClientRequest(string ClientId) : IRequest<Unit>;
 
 /// <summary>

@@ -14,7 +14,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// <summary>
 /// Returns all configured multi-method API clients.
 /// </summary>
-[UiRequest(UiRequestAccess.Online)]
+[UiRequest(UiRequestAccess.Administration)]
 public record GetApiClientsRequest : IRequest<GetApiClientsResponse>;
 
 /// <summary>

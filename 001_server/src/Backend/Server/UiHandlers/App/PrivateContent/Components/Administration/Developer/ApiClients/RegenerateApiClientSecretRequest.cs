@@ -11,7 +11,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// <summary>
 /// Regenerates the secret for a multi-method API client and returns the new bare secret.
 /// </summary>
-[UiRequest(UiRequestAccess.Online)]
+[UiRequest(UiRequestAccess.Administration)]
 public record RegenerateApiClientSecretRequest(string ClientId) : IRequest<RegenerateApiClientSecretResponse>;
 
 /// <summary>

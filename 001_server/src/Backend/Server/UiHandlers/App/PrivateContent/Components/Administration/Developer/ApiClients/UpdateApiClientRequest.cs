@@ -14,7 +14,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 /// <summary>
 /// Updates an API client name and registered redirect URIs by client ID.
 /// </summary>
-[UiRequest(UiRequestAccess.Online)]
+[UiRequest(UiRequestAccess.Administration)]
 public record UpdateApiClientRequest(string ClientId, string ClientName, string[] RedirectUris) : IRequest<Unit>;
 
 /// <summary>

@@ -3,5 +3,5 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.TagEditor;
 
-[UiRequest(UiRequestAccess.NotAuthenticated)]
+[UiRequest(UiRequestAccess.Authenticated)]
 public record RenameTagRequest(int CommonId, string NewName, int? UserId, int? TeamId) : IRequest<Unit>, ITagEditorUpdateRequest;
