@@ -21,7 +21,7 @@
           builder.Use(next => new ExtendedSamplingTelemetryProcessor(next, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
         }
 
-        var excludedTypes = settings.ExcludedTypes == null ? null : string.Join(",", settings.ExcludedTypes);
+        var excludedTypes = settings.ExcludedTypes == null ? null : string.Join(";", settings.ExcludedTypes);
         builder.UseSampling(settings.Percentage.Value, excludedTypes, null);
         builder.Build();
 
