@@ -1,7 +1,9 @@
 // Stand-in for the OAuth 2 servers of the plugins' services (Zoom, Google, Harvest, Atlassian): registered apps,
 // an authorize page that signs in one account and redirects with a code, and a token endpoint that exchanges codes
-// and refresh tokens. Access tokens are unsigned JWTs naming the account in the claim "uid".
+// and refresh tokens, checking a PKCE verifier where the code was asked for with a challenge (RFC 7636). Access tokens
+// are unsigned JWTs naming the account in the claim "uid".
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -13,7 +15,7 @@ namespace CyraRel.Tests.StandIns;
 /// </summary>
 public sealed class OAuthStandIn(string account, string? scope = null)
 {
-    private readonly ConcurrentDictionary<string, (string ClientId, string RedirectUri)> _codes = new();
+    private readonly ConcurrentDictionary<string, (string ClientId, string RedirectUri, string? Challenge)> _codes = new();
     private readonly ConcurrentDictionary<string, string> _refreshTokens = new();
     private readonly ConcurrentDictionary<string, string> _accessTokens = new();
 
@@ -33,20 +35,24 @@ public sealed class OAuthStandIn(string account, string? scope = null)
         }
 
         var code = Guid.NewGuid().ToString("N");
-        _codes[code] = (clientId, redirectUri);
+        // Kept as S256 of the verifier, which a plain challenge is itself.
+        var challenge = request.Query["code_challenge"].ToString() is { Length: > 0 } c ? request.Query["code_challenge_method"] == "S256" ? c : S256(c) : null;
+        _codes[code] = (clientId, redirectUri, challenge);
         return Results.Redirect($"{redirectUri}?code={code}&state={Uri.EscapeDataString(request.Query["state"].ToString())}" +
                                 (scope == null ? "" : "&scope=" + Uri.EscapeDataString(scope)));
     }
 
     /// <summary>
-    /// Exchanges a code (sent with the redirect address it was given for) or a refresh token of the app; null for
-    /// wrong credentials or grants.
+    /// Exchanges a code (sent with the redirect address it was given for, and the verifier of its challenge) or a
+    /// refresh token of the app; null for wrong credentials or grants.
     /// </summary>
-    public object? Token(string? clientId, string? clientSecret, string? grantType, string? code, string? redirectUri, string? refreshToken)
+    public object? Token(string? clientId, string? clientSecret, string? grantType, string? code, string? redirectUri, string? refreshToken,
+        string? codeVerifier = null)
     {
         var valid = clientId != null && Apps.TryGetValue(clientId, out var secret) && secret == clientSecret && grantType switch
         {
-            "authorization_code" => code != null && _codes.TryRemove(code, out var issued) && issued == (clientId, redirectUri ?? issued.RedirectUri),
+            "authorization_code" => code != null && _codes.TryRemove(code, out var issued) && issued == (clientId, redirectUri ?? issued.RedirectUri,
+                codeVerifier == null ? null : S256(codeVerifier)),
             "refresh_token" => refreshToken != null && _refreshTokens.TryRemove(refreshToken, out var owner) && owner == clientId,
             _ => false
         };
@@ -67,6 +73,8 @@ public sealed class OAuthStandIn(string account, string? scope = null)
     /// </summary>
     public bool IsAuthorized(HttpRequest request) =>
         request.Headers.Authorization.ToString() is { } header && header.StartsWith("Bearer ") && _accessTokens.ContainsKey(header["Bearer ".Length..]);
+
+    private static string S256(string verifier) => System.Buffers.Text.Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
 
     private static string Base64Url(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -1,6 +1,7 @@
 // Stand-in for the outside services the server's plugins call, one local web app serving each host's paths under
 // /{host}/: Zoom (zoom.us, api.zoom.us), Google (accounts.google.com, oauth2.googleapis.com, www.googleapis.com),
-// Harvest (id.getharvest.com, api.harvestapp.com) and Atlassian (auth.atlassian.com, api.atlassian.com).
+// Harvest (id.getharvest.com, api.harvestapp.com), Atlassian (auth.atlassian.com, api.atlassian.com) and a Jira Server's
+// OAuth 2 (jira.example.com).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -21,7 +22,7 @@ public sealed class PluginServices : IAsyncDisposable
     public const string JiraCloudId = "cloud-1";
 
     private static readonly string[] Hosts = ["zoom.us", "api.zoom.us", "accounts.google.com", "oauth2.googleapis.com", "www.googleapis.com",
-        "id.getharvest.com", "api.harvestapp.com", "auth.atlassian.com", "api.atlassian.com"];
+        "id.getharvest.com", "api.harvestapp.com", "auth.atlassian.com", "api.atlassian.com", "jira.example.com"];
 
     private readonly WebApplication _app;
     private int _nextWorklogId = 10000;
@@ -32,6 +33,7 @@ public sealed class PluginServices : IAsyncDisposable
     public OAuthStandIn Google { get; } = new("google-user-1");
     public OAuthStandIn Harvest { get; } = new("5550001", "harvest:5550001");
     public OAuthStandIn Atlassian { get; } = new("atlassian-user-1");
+    public OAuthStandIn JiraServer { get; } = new("jira-user-1");
 
     /// <summary>
     /// Zoom's scheduled meetings, as the API gives them (id, topic, start_time, duration in minutes).
@@ -131,6 +133,13 @@ public sealed class PluginServices : IAsyncDisposable
             var body = await r.ReadFromJsonAsync<Dictionary<string, string?>>() ?? [];
             return TokenResult(Atlassian.Token(body.GetValueOrDefault("client_id"), body.GetValueOrDefault("client_secret"), body.GetValueOrDefault("grant_type"),
                 body.GetValueOrDefault("code"), body.GetValueOrDefault("redirect_uri"), body.GetValueOrDefault("refresh_token")));
+        });
+        _app.MapGet("/jira.example.com/rest/oauth2/latest/authorize", (HttpRequest r) => JiraServer.Authorize(r));
+        _app.MapPost("/jira.example.com/rest/oauth2/latest/token", async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            return TokenResult(JiraServer.Token(form["client_id"], form["client_secret"], form["grant_type"], form["code"], form["redirect_uri"],
+                form["refresh_token"], form["code_verifier"]));
         });
         _app.MapGet("/api.atlassian.com/oauth/token/accessible-resources", (HttpRequest r) => Atlassian.IsAuthorized(r)
             ? Results.Json(new[] { new { id = JiraCloudId, name = "Example site", url = "https://example.atlassian.net" } })

@@ -26,7 +26,7 @@ public sealed class PluginsServer : ReportsServer
     {
         Services = services;
         Ai = ai;
-        foreach (var oauth in new[] { services.Zoom, services.Google, services.Harvest, services.Atlassian })
+        foreach (var oauth in new[] { services.Zoom, services.Google, services.Harvest, services.Atlassian, services.JiraServer })
         {
             oauth.Apps["app-id"] = "app-secret";
         }
@@ -146,6 +146,17 @@ public class PluginsTests(PluginsServer server) : IClassFixture<PluginsServer>
     {
         await server.ConfigureAsync("jira", App);
 
+        Assert.Equal("/private/administration/connections-settings/my-connections", await server.ConnectAsync("jira"));
+    }
+
+    [Fact]
+    public async Task Jira_server_connects_with_a_new_pkce_challenge_for_each_sign_in()
+    {
+        await server.ConfigureAsync("jira", new { clientId = "app-id", clientSecret = "app-secret", serverUrl = "https://jira.example.com" });
+
+        async Task<string?> ChallengeAsync() =>
+            System.Web.HttpUtility.ParseQueryString(new Uri((await server.Client.GetFromJsonAsync<string>("ui-api/jira/getoauthuri"))!).Query)["code_challenge"];
+        Assert.NotEqual(await ChallengeAsync(), await ChallengeAsync());
         Assert.Equal("/private/administration/connections-settings/my-connections", await server.ConnectAsync("jira"));
     }
 

@@ -13,19 +13,19 @@ public class AuthenticationApi
         _httpClientFactory = httpClientFactory;
     }
 
-    public async Task<JiraCredentials?> GetAuthenticationTokensFromAuthorizationCodeAsync(bool isCloud, string? serverUrl, string clientId, string clientSecret, string redirectUrl, string authorizationCode, CancellationToken cancellationToken = default)
+    public async Task<JiraCredentials?> GetAuthenticationTokensFromAuthorizationCodeAsync(bool isCloud, string? serverUrl, string clientId, string clientSecret, string redirectUrl, string authorizationCode, string? codeVerifier, CancellationToken cancellationToken = default)
     {
-        return await GetAuthenticationTokensAsync(isCloud, serverUrl, clientId, clientSecret, redirectUrl, authorizationCode, null, cancellationToken).ConfigureAwait(false);
+        return await GetAuthenticationTokensAsync(isCloud, serverUrl, clientId, clientSecret, redirectUrl, authorizationCode, null, codeVerifier, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<JiraCredentials?> GetAuthenticationTokensFromRefreshAsync(bool isCloud, string? serverUrl, string clientId, string clientSecret, string refreshToken, CancellationToken cancellationToken = default)
     {
-        return await GetAuthenticationTokensAsync(isCloud, serverUrl, clientId, clientSecret, null, null, refreshToken, cancellationToken).ConfigureAwait(false);
+        return await GetAuthenticationTokensAsync(isCloud, serverUrl, clientId, clientSecret, null, null, refreshToken, null, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<JiraCredentials?> GetAuthenticationTokensAsync(bool isCloud, string? serverUrl, string clientId, string clientSecret, string? redirectUrl, string? authorizationCode, string? refreshToken, CancellationToken cancellationToken = default)
+    private async Task<JiraCredentials?> GetAuthenticationTokensAsync(bool isCloud, string? serverUrl, string clientId, string clientSecret, string? redirectUrl, string? authorizationCode, string? refreshToken, string? codeVerifier, CancellationToken cancellationToken = default)
     {
-        var tokenRequestContent = CreateContent(isCloud, clientId, clientSecret, redirectUrl, authorizationCode, refreshToken);
+        var tokenRequestContent = CreateContent(isCloud, clientId, clientSecret, redirectUrl, authorizationCode, refreshToken, codeVerifier);
 
         var credentialsUrl = serverUrl != null ?
                                     $"{serverUrl}/rest/oauth2/latest/token" :
@@ -93,7 +93,7 @@ public class AuthenticationApi
         return jsonResult;
     }
 
-    private HttpContent CreateContent(bool isCloud, string clientId, string clientSecret, string? redirectUrl, string? authorizationCode, string? refreshToken)
+    private HttpContent CreateContent(bool isCloud, string clientId, string clientSecret, string? redirectUrl, string? authorizationCode, string? refreshToken, string? codeVerifier)
     {
         if (isCloud)
         {
@@ -123,7 +123,7 @@ public class AuthenticationApi
                     { "client_id", clientId },
                     { "client_secret", clientSecret },
                     { "redirect_uri", redirectUrl },
-                    { "code_verifier", "rtoijhiotrjhiotrnhitrnhitrjihjrtiokopekrgpjirengirnhgntrphn" }
+                    { "code_verifier", codeVerifier }
                 };
 
                 return new FormUrlEncodedContent(tokenRequest);

@@ -1,3 +1,6 @@
+using System.Buffers.Text;
+using System.Security.Cryptography;
+using System.Text;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Shared;
 using CyveTor.Jira.Authentication;
@@ -27,7 +30,8 @@ public class AuthenticationSessionService
     public string StartSession(AuthenticationSession session)
     {
         var state = GetSessionKey();
-        _sessions.Add(state, session);
+        var codeVerifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        _sessions.Add(state, session with { CodeVerifier = codeVerifier });
 
         if (session.Configuration.IsCloud)
         {
@@ -42,13 +46,13 @@ public class AuthenticationSessionService
                 "&prompt=consent";
         }
         
-        var pkceChallenege = "rtoijhiotrjhiotrnhitrnhitrjihjrtiokopekrgpjirengirnhgntrphn";
+        var pkceChallenege = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(codeVerifier)));
 
         return $"{session.Configuration.ServerUrl}/rest/oauth2/latest/authorize?" +
                           $"client_id={session.Configuration.ClientId}&redirect_uri={session.Configuration.RedirectUri}&response_type=code" +
                           $"&scope=WRITE" +
                           $"&code_challenge={pkceChallenege}" +
-                          $"&code_challenge_method=plain" +
+                          $"&code_challenge_method=S256" +
                           $"&state={state}";
     }
 
@@ -89,6 +93,7 @@ public class AuthenticationSessionService
                                     session.Configuration.ClientSecret, 
                                     session.Configuration.RedirectUri, 
                                     authorizationCode, 
+                                    session.CodeVerifier,
                                     cancellationToken);
 
             return new CallbackHandlerResult(session, credentials, null);
