@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -69,7 +70,7 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
     public async Task Stale_or_unfit_timeline_updates_are_refused()
     {
         var published = await fixture.PublishAsync("apps-2", "CyveTor/Applications");
-        await fixture.PostChangesAsync(published, TrackerServer.Create("group", 1, new { name = "Word" }));
+        var updated = await fixture.PostChangesAsync(published, TrackerServer.Create("group", 1, new { name = "Word" }));
 
         Assert.Equal(HttpStatusCode.Conflict, (await Tracker.PostAsync("api/timelines/apps-2/changes", TrackerServer.V3(new
         {
@@ -91,6 +92,21 @@ public class TrackerApiTests(TrackerServer fixture) : IClassFixture<TrackerServe
         }))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Tracker.PostAsync("api/timelines",
             TrackerServer.V3(new { timelineKey = "unknown-1", schema = new { name = "Other/Unknown", baseName = "Other/UnknownBase" } }))).StatusCode);
+
+        // A compressed body is held to the request body limit (30 MB) once decompressed as well.
+        using var compressed = new MemoryStream();
+        await using (var gzip = new GZipStream(compressed, CompressionLevel.Fastest, leaveOpen: true))
+        {
+            await TrackerServer.V3(new
+            {
+                expectedLastChangeId = updated.GetProperty("lastChangeId").GetString(),
+                schema = TrackerServer.Schema("CyveTor/Applications"),
+                changes = new[] { TrackerServer.Create("group", 2, new { name = new string('a', 31_000_000) }) }
+            }).CopyToAsync(gzip);
+        }
+
+        Assert.Equal(HttpStatusCode.RequestEntityTooLarge, (await Tracker.PostAsync("api/timelines/apps-2/changes", new ByteArrayContent(compressed.ToArray())
+            { Headers = { ContentType = new MediaTypeHeaderValue(TrackerServer.V3MediaType), ContentEncoding = { "gzip" } } })).StatusCode);
     }
 
     [Fact]
