@@ -8,8 +8,8 @@ namespace CyraRel.Tests;
 
 /// <summary>
 /// A server with annual leave allowances whose administrator (user 1) has 20 days of annual leave in 2026, asked for
-/// annual leave on 16-18 March and asked to delete an approved sick leave of 1-2 June. No request creates leaves, so
-/// they are written into the data folder before the start.
+/// annual leave on 16-18 March, asked to delete an approved sick leave of 1-2 June and is on sick leave on 6-10 April.
+/// No request creates leaves, so they are written into the data folder before the start.
 /// </summary>
 public sealed class LeaveServer() : ReportsServer(new JsonObject { ["leave"] = new JsonObject { ["annualLeaveAllowanceEnabled"] = true } }, SeedAsync)
 {
@@ -25,6 +25,8 @@ public sealed class LeaveServer() : ReportsServer(new JsonObject { ["leave"] = n
         await documents.CreateAsync(new Leave(0, 1, annual.Id, new(2026, 3, 16), new(2026, 3, 18), DayFractionType.FullDay, LeaveApprovalStatus.Pending, null!),
             CancellationToken.None);
         await documents.CreateAsync(new Leave(0, 1, sick.Id, new(2026, 6, 1), new(2026, 6, 2), DayFractionType.FullDay, LeaveApprovalStatus.DeleteRequested, null!),
+            CancellationToken.None);
+        await documents.CreateAsync(new Leave(0, 1, sick.Id, new(2026, 4, 6), new(2026, 4, 10), DayFractionType.FullDay, LeaveApprovalStatus.Approved, null!),
             CancellationToken.None);
         await documents.CreateAsync(new AnnualLeave(0, 1, 2026, 20), CancellationToken.None);
     }
@@ -73,6 +75,18 @@ public class LeaveTests(LeaveServer server) : IClassFixture<LeaveServer>
             Assert.Equal(20, remaining.GetProperty("allowedDays").GetDecimal());
             Assert.Equal(17, remaining.GetProperty("remainingDays").GetDecimal());
         }
+    }
+
+    [Fact]
+    public async Task Attendance_counts_the_leave_days_of_a_user_without_activity()
+    {
+        await server.PublishAsync("CyveTor/ComputerUsage", ReportsServer.Group(1, "Computer"));
+
+        var report = await server.RequestAsync("GetAttendanceReportsRequest", new { from = "2026-04-06", to = "2026-04-10", daysOfWeek = "", hoursOfDay = "" });
+
+        var admin = Assert.Single(report.GetProperty("items").EnumerateArray());
+        Assert.Equal(5, admin.GetProperty("leaveWorkdaysCount").GetInt32());
+        Assert.Equal(0, admin.GetProperty("absentWorkdayCount").GetInt32());
     }
 
     private async Task<JsonElement[]> GetLeavesAsync() =>
