@@ -34,14 +34,14 @@ public partial class UserService : IUserService
             }
 
             user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-            return new GetOrCreateUserResult(user, isNew: false);
+            return new GetOrCreateUserResult(user, existingUserFound: false);
         }
         else if (user.Username != (userSource.Username ?? ""))
         {
             user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.Name, user.UserKey), cancellationToken).ConfigureAwait(false);
         }
 
-        return new GetOrCreateUserResult(user, isNew: true);
+        return new GetOrCreateUserResult(user, existingUserFound: true);
     }
 
     public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
