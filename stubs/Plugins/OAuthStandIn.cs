@@ -1,4 +1,4 @@
-// Stand-in for the OAuth 2 servers of the plugins' services (Zoom, Google, Harvest, Atlassian): registered apps,
+// Stand-in for the OAuth 2 servers of the plugins' services (Zoom, Google, Harvest, Atlassian, a Jira Server): registered apps,
 // an authorize page that signs in one account and redirects with a code, and a token endpoint that exchanges codes
 // and refresh tokens, checking a PKCE verifier where the code was asked for with a challenge (RFC 7636). Access tokens
 // are unsigned JWTs naming the account in the claim "uid".
